@@ -23,7 +23,7 @@ namespace NetDoctor.Contracts;
 public sealed record DiagnosticRequest
 {
     /// <summary>What to optimize for; selects the plan and the explanation.</summary>
-    public DiagnosticScenario Scenario { get; init; } = DiagnosticScenario.Automatic;
+    public DiagnosticScenario Scenario { get; init; } = DiagnosticScenario.General;
 
     /// <summary>Which interface every probe leaves through.</summary>
     public AdapterSelection Adapter { get; init; } = AdapterSelection.Automatic;

@@ -11,8 +11,8 @@ using System.Net;
 using NetDoctor.Contracts;
 using NetDoctor.Core.Engine;
 using NetDoctor.Core.Stages;
-using static NetDoctor.Core.Engine.NextSteps;
-using static NetDoctor.Core.Engine.VerdictBuilder;
+using static NetDoctor.Core.Analysis.NextSteps;
+using static NetDoctor.Core.Analysis.VerdictBuilder;
 
 namespace NetDoctor.Core.Analysis;
 

@@ -9,7 +9,7 @@
  */
 using NetDoctor.Contracts;
 using NetDoctor.Core.Engine;
-using static NetDoctor.Core.Engine.VerdictBuilder;
+using static NetDoctor.Core.Analysis.VerdictBuilder;
 using static NetDoctor.Core.Engine.Text;
 
 namespace NetDoctor.Core.Analysis;
