@@ -114,7 +114,7 @@ internal static partial class ConfigurationReader
             // Wireless adapters are marked unprobed rather than querying the
             // native wireless services on every request.
             adapters = adapters.Select(a => IsWireless(a)
-                ? a with { Wireless = new WirelessDetails { Availability = WirelessDetailsAvailability.Unprobed } }
+                ? a with { Wireless = new WirelessDetails { Availability = WirelessDetailsAvailability.NotRequested } }
                 : a).ToList();
         }
 
@@ -300,7 +300,7 @@ internal static partial class ConfigurationReader
         }
 
         var origin = scope == AddressScope.LinkLocal
-            ? AddressOrigin.Apipa
+            ? AddressOrigin.SelfAssigned
             : information.PrefixOrigin switch
             {
                 PrefixOrigin.Manual => AddressOrigin.Manual,
@@ -441,8 +441,8 @@ internal static partial class ConfigurationReader
         var rules = new List<DnsPolicyRule>();
         foreach (var (path, source) in new[]
                  {
-                     (@"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient\DnsPolicyConfig", DnsPolicySource.Policy),
-                     (@"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig", DnsPolicySource.Service)
+                     (@"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient\DnsPolicyConfig", DnsPolicySource.GroupPolicy),
+                     (@"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig", DnsPolicySource.Local)
                  })
         {
             try

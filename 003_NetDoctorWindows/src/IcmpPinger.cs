@@ -70,7 +70,7 @@ internal static class IcmpPinger
         // straight after the failed call.
         if (handle == IntPtr.Zero || handle == IntPtr.Subtract(IntPtr.Zero, 1))
         {
-            return new ProbeReply(ReachabilityOutcome.LocalError, null, $"ICMP could not be opened (error {Marshal.GetLastPInvokeError()})");
+            return new ProbeReply(ReachabilityOutcome.Error, null, $"ICMP could not be opened (error {Marshal.GetLastPInvokeError()})");
         }
 
         try
@@ -122,7 +122,7 @@ internal static class IcmpPinger
                 var detail = Describe(status);
                 return new ProbeReply(outcome, null, detail);
             }
-            return new ProbeReply(ReachabilityOutcome.Success, Math.Round(rtt, 3), null);
+            return new ProbeReply(ReachabilityOutcome.Reached, Math.Round(rtt, 3), null);
         }
         finally
         {
@@ -136,13 +136,13 @@ internal static class IcmpPinger
     /// </summary>
     internal static ReachabilityOutcome Classify(uint status) => status switch
     {
-        IpReqTimedOut => ReachabilityOutcome.Timeout,
-        11002 or 11003 or 11004 or 11005 or 11018 or 11040 => ReachabilityOutcome.Blocked,
-        11013 or 11041 => ReachabilityOutcome.Blocked, // time to live expired in transit
+        IpReqTimedOut => ReachabilityOutcome.NoReply,
+        11002 or 11003 or 11004 or 11005 or 11018 or 11040 => ReachabilityOutcome.Unreachable,
+        11013 or 11041 => ReachabilityOutcome.Unreachable, // time to live expired in transit
         ErrorInvalidParameter or ErrorNetworkUnreachable or 11012 /* no route */ => ReachabilityOutcome.NoRoute,
-        ErrorHostUnreachable => ReachabilityOutcome.Blocked,
-        ErrorAccessDenied => ReachabilityOutcome.LocallyBlocked, // blocked by our own firewall
-        _ => ReachabilityOutcome.LocalError,
+        ErrorHostUnreachable => ReachabilityOutcome.Unreachable,
+        ErrorAccessDenied => ReachabilityOutcome.BlockedLocally, // blocked by our own firewall
+        _ => ReachabilityOutcome.Error,
     };
 
     /// <summary>

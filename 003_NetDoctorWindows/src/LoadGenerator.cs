@@ -91,7 +91,7 @@ internal static class LoadGenerator
         // out of three still gives Completed with no detail.
         var reason = cancellationToken.IsCancellationRequested ? LoadStopReason.Cancelled
             : budget.Exhausted ? LoadStopReason.ByteLimit
-            : limit.IsCancellationRequested ? LoadStopReason.Timeout
+            : limit.IsCancellationRequested ? LoadStopReason.DurationLimit
             : errors.All(e => e is not null) ? LoadStopReason.Failed
             : LoadStopReason.Completed;
         // The result is reported as withheld, instead of with the streams' own errors, only when

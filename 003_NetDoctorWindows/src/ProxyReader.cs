@@ -251,7 +251,7 @@ internal static class ProxyReader
             // Only a Direct or non-empty Proxies reply is used here. A null reply or any error
             // outcome falls through to the manual proxy.
             if (reply?.Outcome == ProxyResolutionOutcome.Direct) return ProxyChoice.Direct;
-            if (reply?.Outcome == ProxyResolutionOutcome.Proxies
+            if (reply?.Outcome == ProxyResolutionOutcome.Proxy
                 && reply.Proxies is { Count: > 0 } proxies && Uri.TryCreate("http://" + proxies[0], UriKind.Absolute, out var chosen))
                 // The script's reply carries no credentials.
                 return new ProxyChoice(chosen, null);
@@ -295,7 +295,7 @@ internal static class ProxyReader
         var user = ReadUser();
         // Unlike Choose, a missing configuration is reported as a lookup error rather than treated
         // as a direct connection.
-        if (user is null) return new ProxyReply(ProxyResolutionOutcome.LookupError, [], "the proxy settings could not be read");
+        if (user is null) return new ProxyReply(ProxyResolutionOutcome.Error, [], "the proxy settings could not be read");
 
         if (user.AutoDetect || user.AutoConfigUrl is not null)
         {
@@ -315,7 +315,7 @@ internal static class ProxyReader
             }
             catch (TimeoutException)
             {
-                return new ProxyReply(ProxyResolutionOutcome.LookupError, [], "automatic proxy configuration did not finish in time");
+                return new ProxyReply(ProxyResolutionOutcome.Error, [], "automatic proxy configuration did not finish in time");
             }
             // ResolveAutomatically returns null only when discovery alone found no script;
             // execution then continues to the manual settings.
@@ -327,11 +327,11 @@ internal static class ProxyReader
         if (user.Proxy is { } manual && ProxyFor(url, manual) is { } server)
             return IsBypassed(url, user.Bypass)
                 ? new ProxyReply(ProxyResolutionOutcome.Direct, [], null)
-                : new ProxyReply(ProxyResolutionOutcome.Proxies, [server], null);
+                : new ProxyReply(ProxyResolutionOutcome.Proxy, [server], null);
 
         // Auto-detection alone that found nothing is reported as no network.
         return user.AutoDetect && user.AutoConfigUrl is null
-            ? new ProxyReply(ProxyResolutionOutcome.NoNetwork, [], null)
+            ? new ProxyReply(ProxyResolutionOutcome.AutoDetectFoundNothing, [], null)
             : new ProxyReply(ProxyResolutionOutcome.Direct, [], null);
     }
 
@@ -347,7 +347,7 @@ internal static class ProxyReader
         // depend on the proxy being resolved.
         var session = WinHttp.WinHttpOpen("NetDoctor", WinHttp.WinHttpAccessTypeNoProxy, null, null, 0);
         if (session == IntPtr.Zero)
-            return new ProxyReply(ProxyResolutionOutcome.LookupError, [],
+            return new ProxyReply(ProxyResolutionOutcome.Error, [],
                 $"WinHTTP could not start (error {Marshal.GetLastPInvokeError()})");
         // The script address is copied to unmanaged memory that the options structure points to.
         // It must stay allocated through both lookups and is freed only in the finally block.
@@ -389,7 +389,7 @@ internal static class ProxyReader
                     // passes validation counts as direct.
                     var proxies = ProxyEntries(list).Select(e => e.Server).Distinct(StringComparer.OrdinalIgnoreCase).Take(8).ToList();
                     return proxies.Count > 0
-                        ? new ProxyReply(ProxyResolutionOutcome.Proxies, proxies, null)
+                        ? new ProxyReply(ProxyResolutionOutcome.Proxy, proxies, null)
                         : new ProxyReply(ProxyResolutionOutcome.Direct, [], null);
                 }
                 return new ProxyReply(ProxyResolutionOutcome.Direct, [], null);
@@ -401,18 +401,18 @@ internal static class ProxyReader
                 // the signed-in retry means sign-in is needed, while one without a retry means the
                 // script demanded authentication that was never offered.
                 case WinHttp.ErrorWinHttpLoginFailure when retried:
-                    return new ProxyReply(ProxyResolutionOutcome.NeedsSignIn, [], $"WinHTTP error {error}");
+                    return new ProxyReply(ProxyResolutionOutcome.ScriptSignInRefused, [], $"WinHTTP error {error}");
                 case WinHttp.ErrorWinHttpLoginFailure:
-                    return new ProxyReply(ProxyResolutionOutcome.AuthenticationRequired, [], $"WinHTTP error {error}");
+                    return new ProxyReply(ProxyResolutionOutcome.ScriptSignInWithheld, [], $"WinHTTP error {error}");
                 case ErrorAutoDetectionFailed when user.AutoConfigUrl is null:
                     // Auto-detection found no script; the caller falls back to the manual settings.
                     return null;
                 case WinHttp.ErrorWinHttpUnableToDownloadScript:
-                    return new ProxyReply(ProxyResolutionOutcome.DownloadFailed, [], $"WinHTTP error {error}");
+                    return new ProxyReply(ProxyResolutionOutcome.ScriptDownloadFailed, [], $"WinHTTP error {error}");
                 case WinHttp.ErrorWinHttpBadAutoProxyScript:
-                    return new ProxyReply(ProxyResolutionOutcome.BadScript, [], $"WinHTTP error {error}");
+                    return new ProxyReply(ProxyResolutionOutcome.ScriptFailed, [], $"WinHTTP error {error}");
                 default:
-                    return new ProxyReply(ProxyResolutionOutcome.LookupError, [], $"WinHTTP error {error}");
+                    return new ProxyReply(ProxyResolutionOutcome.Error, [], $"WinHTTP error {error}");
             }
         }
         finally

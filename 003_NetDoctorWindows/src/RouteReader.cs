@@ -95,7 +95,7 @@ internal static class RouteReader
         }
         if (result != IpHelper.ErrorSuccess)
         {
-            return new NeighborEntry(NeighborState.Unreadable);
+            return new NeighborEntry(NeighborState.Unknown);
         }
 
         // States 2 and 3 both map to Probing; any value outside 0-6 is reported as Unreadable.
@@ -104,10 +104,10 @@ internal static class RouteReader
             0 => NeighborState.Unreachable,
             1 => NeighborState.Incomplete,
             2 or 3 => NeighborState.Probing,
-            4 => NeighborState.Delay,
+            4 => NeighborState.Probing,
             5 => NeighborState.Reachable,
             6 => NeighborState.Permanent,
-            _ => NeighborState.Unreadable,
+            _ => NeighborState.Unknown,
         };
 
         // A MAC address counts only when the entry has one and the neighbour is neither

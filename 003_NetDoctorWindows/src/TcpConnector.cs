@@ -52,11 +52,11 @@ internal static class TcpConnector
         {
             await socket.ConnectAsync(target, timeout.Token).ConfigureAwait(false);
             var elapsed = Stopwatch.GetElapsedTime(started).TotalMilliseconds;
-            return new ProbeReply(ReachabilityOutcome.Success, Math.Round(elapsed, 3));
+            return new ProbeReply(ReachabilityOutcome.Reached, Math.Round(elapsed, 3));
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return new ProbeReply(ReachabilityOutcome.Blackholed);
+            return new ProbeReply(ReachabilityOutcome.NoReply);
         }
         catch (SocketException failure)
         {
@@ -76,13 +76,13 @@ internal static class TcpConnector
         SocketError.ConnectionRefused => new ProbeReply(
             ReachabilityOutcome.Refused,
             Math.Round(elapsedMs, 3)),
-        SocketError.TimedOut => new ProbeReply(ReachabilityOutcome.Blackholed),
+        SocketError.TimedOut => new ProbeReply(ReachabilityOutcome.NoReply),
         SocketError.AddressNotAvailable or SocketError.NetworkUnreachable =>
             new ProbeReply(ReachabilityOutcome.NoRoute, Detail: "no route from this computer"),
         SocketError.HostUnreachable => new ProbeReply(ReachabilityOutcome.Unreachable, Detail: "host unreachable"),
         SocketError.AccessDenied => new ProbeReply(
-            ReachabilityOutcome.Blocked,
+            ReachabilityOutcome.BlockedLocally,
             Detail: "blocked by this computer"),
-        _ => new ProbeReply(ReachabilityOutcome.Unreadable, Detail: error.ToString()),
+        _ => new ProbeReply(ReachabilityOutcome.Error, Detail: error.ToString()),
     };
 }

@@ -27,34 +27,34 @@ public static class NetDoctorContract
 public enum AdapterKind { Ethernet, Wireless, Cellular, Vpn, VirtualSwitch, TransitionTunnel, Bluetooth, Loopback, Other }
 public enum AdapterStatus { Connected, Disconnected, NotConfiguredForIp, Disabled, Unknown }
 public enum IpFamily { IPv4, IPv6 }
-public enum AddressScope { Global, Private, SharedCarrierNat, UniqueLocal, LinkLocal, Loopback, Other }
-public enum AddressOrigin { Manual, Dhcp, RouterAdvertisement, SelfAssigned, WellKnown, Other, Unknown }
+public enum AddressScope { Global, Private, SharedCarrierNat, UniqueLocal, LinkLocal, Loopback, Reserved, Other }
+public enum AddressOrigin { Manual, Dhcp, RouterAdvertisement, SelfAssigned, TemporaryRandomized, WellKnown, Other, Unknown }
 public enum AddressState { Preferred, Deprecated, Tentative, Duplicate, Invalid, Unknown }
 public enum RouteOrigin { Manual, WellKnown, Dhcp, RouterAdvertisement, Other, Unknown }
 public enum WirelessDetailsAvailability { Available, NotConnected, RestrictedByWindows, Unavailable, NotRequested }
 public enum PathBinding { FollowsRouting, BoundToAdapter, SystemResolver }
-public enum PathSelection { Automatic, UserSelected }
+public enum PathSelection { Automatic, UserSelected, NoConnectedAdapter }
 public enum PathStatus { Available, NoDefaultRoute, NoUsableAddress, NotConfigured }
 public enum TargetRole { Gateway, ConfiguredDnsServer, ControlResolver, ReferenceEndpoint, WebCheck, UserEndpoint, LoadServer }
-public enum ProbeKind { IcmpEcho, TcpConnect, DnsQuery, HttpRequest, HttpsRequest, LoadDownload, LoadUpload }
+public enum ProbeKind { IcmpEcho, TcpConnect, DnsQuery, HttpRequest, HttpsRequest, LoadDownload, LoadUpload, Discovery }
 public enum ProbeScope { LocalNetwork, ConfiguredDnsServer, PublicEndpoint, UserSpecified, ProxyInfrastructure, LoadTest }
 public enum ProbeCondition { Always, WhenNeeded }
 public enum ProbeMethod { IcmpEcho, TcpConnect }
-public enum ReachabilityOutcome { Reached, Refused, NoReply, Unreachable, NoRoute, BlockedLocally, Error }
+public enum ReachabilityOutcome { Reached, Refused, NoReply, Unreachable, NoRoute, BlockedLocally, Error, NotAttempted }
 public enum DnsResolverKind { System, ConfiguredServer, ControlResolver }
 public enum DnsRecordType { A, AAAA }
-public enum DnsOutcome { Answered, NoRecords, NameNotFound, ServerFailure, Refused, TimedOut, NetworkError, Error }
+public enum DnsOutcome { Answered, NoRecords, NameNotFound, ServerFailure, Refused, TimedOut, NetworkError, Error, NotAttempted }
 public enum CertificateProblem { Untrusted, NameMismatch, NotTimeValid, Revoked, Missing, Other }
 public enum DnsPolicySource { GroupPolicy, Local }
-public enum HttpCheckPurpose { CaptivePortal, SecureWeb, Ipv6Web }
+public enum HttpCheckPurpose { CaptivePortal, SecureWeb, Ipv6Web, FileDownload }
 public enum HttpOutcome { Expected, UnexpectedResponse, Redirected, TlsFailure, NameResolutionFailed, ConnectionFailed, ProxyFailed, TimedOut, Error }
 public enum ProxyResolutionOutcome { Direct, Proxy, AutoDetectFoundNothing, ScriptDownloadFailed, ScriptFailed, Error, ScriptSignInWithheld, ScriptSignInRefused }
 public enum LoadDirection { Download, Upload, Both }
 public enum LoadStopReason { DurationLimit, ByteLimit, Completed, Cancelled, Failed }
-public enum SamplingPhase { Idle, LoadedDownload, LoadedUpload }
+public enum SamplingPhase { Idle, LoadedDownload, LoadedUpload, RecoveryAfterLoad }
 public enum DiagnosticProgressKind { StageStarted, StageCompleted, Sample, LoadTransfer }
 public enum DiagnosticStage { Adapters, Path, Addressing, Gateway, Dns, ControlDns, InternetConnectivity, Proxy, Web, CaptivePortal, Wireless, IdleLatency, Stability, AdapterComparison, UserEndpoint, LoadedLatency, Analysis }
-public enum DiagnosticCompletion { Completed, Cancelled, TimedOut, NotStarted }
+public enum DiagnosticCompletion { Completed, Cancelled, TimedOut, NotStarted, AdapterChanged }
 public enum ConnectionChangeKind { AdapterDisconnected, AdapterConnected, AddressChanged, DefaultRouteChanged }
 
 public enum NeighborState { Reachable, Stale, Probing, Incomplete, Unreachable, Permanent, Absent, Unknown }

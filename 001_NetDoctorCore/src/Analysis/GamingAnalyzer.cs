@@ -35,7 +35,7 @@ internal static class GamingAnalyzer
 
         // A connectivity problem found earlier makes every number meaningless as a latency complaint: a connection that
         // times out is not a steady one. The diagnosis keeps its own framing but says why no gaming advice is possible.
-        if (general.Outcome == VerdictOutcome.ConnectivityProblem)
+        if (general.Outcome == VerdictOutcome.Failing)
         {
             // Each caveat begins with a space because it is joined straight onto the existing
             // explanation.
@@ -54,14 +54,14 @@ internal static class GamingAnalyzer
             if (!run.PublicAllowed)
             {
                 return BgVerdictBuilder.Verdict(
-                    VerdictOutcome.NeedsFollowUp, VerdictKind.GamingNotChecked, ProblemArea.Unknown, Confidence.Unlikely,
+                    VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Low,
                     "Latency could not be measured without contacting public endpoints.",
                     "The gaming diagnosis measures latency to public reference endpoints, which the request did not permit.",
                     Array.Empty<string>(), Array.Empty<string>(), new[] { "Run the gaming diagnosis with public endpoints permitted." });
             }
 
             return BgVerdictBuilder.Verdict(
-                VerdictOutcome.NeedsFollowUp, VerdictKind.GamingNotChecked, ProblemArea.Unknown, Confidence.Unlikely,
+                VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Low,
                 "Latency could not be measured.",
                 "No sampling took place, so there is no evidence about latency, jitter or loss.",
                 Array.Empty<string>(), Array.Empty<string>(), new[] { "Run the gaming diagnosis again." });
@@ -90,11 +90,11 @@ internal static class GamingAnalyzer
         {
             // Only a lost network or shifted traffic raises confidence to Likely; any other change
             // kind stays at Possible.
-            bool collapsed = f.PathChanges.Any(c => c.Kind is ConnectionChangeKind.NetworkLost or ConnectionChangeKind.TrafficShifted);
+            bool collapsed = f.PathChanges.Any(c => c.Kind is ConnectionChangeKind.AdapterDisconnected or ConnectionChangeKind.DefaultRouteChanged);
             // Trim removes the trailing space left when the idle sentence is empty.
             return BgVerdictBuilder.Verdict(
-                VerdictOutcome.ProblemFound, f.Wireless ? VerdictKind.GamingUnstableWifi : VerdictKind.GamingUnstableLocal, ProblemArea.LocalNetwork,
-                collapsed ? Confidence.Likely : Confidence.Possible,
+                VerdictOutcome.Failing, f.Wireless ? VerdictKind.LocalWirelessInstability : VerdictKind.LocalNetworkInstability, ProblemArea.LocalNetwork,
+                collapsed ? Confidence.Medium : Confidence.Low,
                 collapsed
                     ? "The connection dropped or switched adapters during the test, which causes disconnects and rubber-banding."
                     : "The connection changed during the test.",
@@ -120,7 +120,7 @@ internal static class GamingAnalyzer
                 // strengthens the case that the Wi-Fi link, not the router, is unsteady.
                 string steady = f.WiredSteady is { } wired ? $" Over Ethernet ({Text.Name(wired.Adapter)}), the local link was steady ({Stats(wired)})." : string.Empty;
                 return BgVerdictBuilder.Verdict(
-                    VerdictOutcome.ProblemFound, VerdictKind.GamingUnstableWifi, ProblemArea.LocalNetwork, f.LocalConfidence,
+                    VerdictOutcome.Failing, VerdictKind.LocalWirelessInstability, ProblemArea.LocalNetwork, f.LocalConfidence,
                     "Your Wi-Fi link is unstable, which can cause ping spikes and packet loss in games.",
                     $"{shape}{signal}{steady} Instability that starts on the first hop points to the Wi-Fi link: interference, "
                         + "distance or other devices sharing the airtime.",
@@ -134,7 +134,7 @@ internal static class GamingAnalyzer
             if (f.Cellular)
             {
                 return BgVerdictBuilder.Verdict(
-                    VerdictOutcome.ProblemFound, VerdictKind.GamingUnstableLocal, ProblemArea.LocalNetwork, f.LocalConfidence,
+                    VerdictOutcome.Failing, VerdictKind.LocalNetworkInstability, ProblemArea.LocalNetwork, f.LocalConfidence,
                     "Your mobile connection is unstable from its first hop, which can cause ping spikes and packet loss in games.",
                     $"{shape} Instability that starts on the first hop points to the mobile link: signal strength or a busy cell.",
                     new[] { "gaming-local-instability" }, alternatives, GamingSteps.Cellular);
@@ -143,7 +143,7 @@ internal static class GamingAnalyzer
             // Fallback for wired adapters and for any adapter kind that is neither Wi-Fi nor
             // cellular, including no identified physical adapter.
             return BgVerdictBuilder.Verdict(
-                VerdictOutcome.ProblemFound, VerdictKind.GamingUnstableLocal, ProblemArea.LocalNetwork, f.LocalConfidence,
+                VerdictOutcome.Failing, VerdictKind.LocalNetworkInstability, ProblemArea.LocalNetwork, f.LocalConfidence,
                 "Your local network is unstable, which can cause ping spikes and packet loss in games.",
                 $"{shape} Instability that starts on the first hop points to the local network: the cable, a switch, or the router itself.",
                 new[] { "gaming-local-instability" }, alternatives.Concat(new[] { "The router may be overloaded by other devices' traffic." }), GamingSteps.Wired);
@@ -185,7 +185,7 @@ internal static class GamingAnalyzer
             ProblemArea area = load.Router switch
             {
                 RouterUnderLoad.Rose => ProblemArea.LocalNetwork,
-                RouterUnderLoad.Steady => ProblemArea.InternetOrProvider,
+                RouterUnderLoad.Steady => ProblemArea.Upstream,
                 _ => ProblemArea.Unknown,
             };
 
@@ -193,7 +193,7 @@ internal static class GamingAnalyzer
             // through a VPN. The extra alternative tells the user how to separate the VPN's queue
             // from the link's.
             return BgVerdictBuilder.Verdict(
-                VerdictOutcome.ProblemFound, VerdictKind.GamingQueueingUnderLoad, area, load.Confidence,
+                VerdictOutcome.Failing, VerdictKind.QueueingUnderLoad, area, load.Confidence,
                 "Your connection responds normally when idle, but latency rises substantially during network activity.",
                 $"Idle, the median latency to the {bestLoaded.Series.TargetLabel} was {Text.Ms(bestLoaded.Stats.MedianMs)}{Jitter(bestLoaded.Stats, " (jitter ", ")")}.{increase}{newLoss}{router} "
                 + "Queueing under load may be contributing to gaming lag whenever the connection is busy.",
@@ -217,7 +217,7 @@ internal static class GamingAnalyzer
             if (f.Vpn)
             {
                 return BgVerdictBuilder.Verdict(
-                    VerdictOutcome.ProblemFound, VerdictKind.GamingUnstableVpn, ProblemArea.VpnOrSecurity, f.UpstreamConfidence,
+                    VerdictOutcome.Failing, VerdictKind.VpnPathInstability, ProblemArea.Vpn, f.UpstreamConfidence,
                     "Latency beyond your router is unstable, and your traffic goes through a VPN that may be contributing.",
                     $"{shape} All internet traffic goes through the VPN {Text.Name(run.PrimaryPlan.Adapter)}, so the instability lies somewhere on the VPN "
                         + "path: the VPN server, the route to it, or your internet connection beneath it. The exact source cannot be identified.",
@@ -228,12 +228,12 @@ internal static class GamingAnalyzer
             // are listed. With only one, which here means the only reference, confidence is
             // Unlikely and only the first two steps are given.
             return BgVerdictBuilder.Verdict(
-                VerdictOutcome.ProblemFound, VerdictKind.GamingUnstableUpstream, ProblemArea.InternetOrProvider, f.UpstreamConfidence,
+                VerdictOutcome.Failing, VerdictKind.UpstreamInstability, ProblemArea.Upstream, f.UpstreamConfidence,
                 "Your local network is steady, but latency to internet endpoints was unstable during the test.",
                 $"{shape} This suggests instability beyond your local network, although the exact source cannot be identified: it may be the router's "
                     + "internet connection, the provider's network or the route to these endpoints.",
                 new[] { "gaming-upstream-instability" }, alternatives.Concat(new[] { "Congestion at busy times of day can cause this; repeat the test at another time." }),
-                f.UpstreamConfidence == Confidence.Possible ? GamingSteps.Upstream : GamingSteps.Upstream.Take(2));
+                f.UpstreamConfidence == Confidence.Low ? GamingSteps.Upstream : GamingSteps.Upstream.Take(2));
         }
 
         // The combinations left here are the ones where the router could not be measured, so the
@@ -241,7 +241,7 @@ internal static class GamingAnalyzer
         if (f.AllReferencesUnstable)
         {
             return BgVerdictBuilder.Verdict(
-                VerdictOutcome.ProblemFound, VerdictKind.GamingUnstableUnlocated, ProblemArea.Unknown, Confidence.Unlikely,
+                VerdictOutcome.Failing, VerdictKind.UnlocatedInstability, ProblemArea.Unknown, Confidence.Low,
                 "Latency to the internet is unstable, but where it starts cannot be determined.",
                 $"The reference endpoints showed instability ({Text.List(f.UnstableReferences.Select(s => $"{s.Series.TargetLabel}: {Stats(s)}"))}), "
                     + "but the router could not be measured, so the local network cannot be compared with the path beyond it.",
@@ -258,7 +258,7 @@ internal static class GamingAnalyzer
             // so First always finds a steady reference.
             SeriesFact steady = f.References.Except(f.UnstableReferences).First();
             return BgVerdictBuilder.Verdict(
-                VerdictOutcome.ProblemFound, VerdictKind.GamingUnstableDestination, ProblemArea.RemoteTarget, Confidence.Unlikely,
+                VerdictOutcome.Failing, VerdictKind.DestinationSpecific, ProblemArea.RemoteDestination, Confidence.Low,
                 "Your connection looks steady; only one reference endpoint showed instability.",
                 $"The {f.UnstableReferences[0].Series.TargetLabel} was unsteady ({Stats(f.UnstableReferences[0])}), "
                 + $"while the {steady.Series.TargetLabel} was steady ({Stats(steady)}) at the same time. That points to the route to that one destination rather than to your connection."
@@ -275,7 +275,7 @@ internal static class GamingAnalyzer
             && f.UnstableReferences.Length == 0)
         {
             return BgVerdictBuilder.Verdict(
-                VerdictOutcome.ProblemFound, VerdictKind.GamingUnstableDestination, ProblemArea.RemoteTarget, Confidence.Possible,
+                VerdictOutcome.Failing, VerdictKind.DestinationSpecific, ProblemArea.RemoteDestination, Confidence.Low,
                 "Your connection looks steady; the endpoint you named is not.",
                 $"The reference endpoints were steady ({Text.List(f.References.Select(s => $"{s.Series.TargetLabel}: {Stats(s)}"))}), but "
                     + $"{named.Series.TargetLabel} was not ({Stats(named)}). That points to that endpoint or the route to it. NetDoctor cannot confirm it is the server your game uses during a match.",
@@ -285,12 +285,12 @@ internal static class GamingAnalyzer
 
         // Nothing gaming-specific was found, so a general verdict that needs follow-up is returned
         // unchanged.
-        if (general.Outcome == VerdictOutcome.NeedsFollowUp)
+        if (general.Outcome == VerdictOutcome.Inconclusive)
         {
             return general;
         }
 
-        if (general.Outcome == VerdictOutcome.ProblemFound)
+        if (general.Outcome == VerdictOutcome.Failing)
         {
             // Latency was steady, but the general problem still stands, so its verdict is kept and
             // extended; Trim drops the trailing space when the idle sentence is empty.
@@ -312,7 +312,7 @@ internal static class GamingAnalyzer
     private static Verdict Healthy(DiagnosticRun run, Facts f, string idle, List<string> alternatives)
     {
         GamingFacts latency = run.Facts.Gaming;
-        bool interrupted = run.Facts.Interrupted.Contains(DiagnosticStage.GamingLatency);
+        bool interrupted = run.Facts.Interrupted.Contains(DiagnosticStage.IdleLatency);
         string duration = Text.Seconds(run.Request.Gaming.SamplingDuration);
 
         // Reads back the informational findings that AddFindings added and folds their
@@ -340,15 +340,15 @@ internal static class GamingAnalyzer
                 ? " Under load, median latency changed by " + Text.Ms(Math.Max(0, change)) + "."
                 : " Latency under load could not be compared with idle latency.";
 
-        Confidence confidence = Confidence.Likely;
+        Confidence confidence = Confidence.Medium;
         if (alternatives.Count > 0 || interrupted || irregular.Length > 0 || samples < 20 || (f.Load.Ran && f.Load.Increase is null))
         {
-            confidence = Confidence.Possible;
+            confidence = Confidence.Low;
         }
 
         if (samples < 10)
         {
-            confidence = Confidence.Unlikely;
+            confidence = Confidence.Low;
         }
 
         // The wording differs depending on whether anything irregular was listed, so a steady run
@@ -360,7 +360,7 @@ internal static class GamingAnalyzer
         // Only findings of Warning severity or above are attached by code. The informational
         // findings appear in the explanation text instead.
         return BgVerdictBuilder.Verdict(
-            VerdictOutcome.HealthyNoIssue, VerdictKind.Healthy, ProblemArea.None, confidence,
+            VerdictOutcome.Healthy, VerdictKind.NoProblemFound, ProblemArea.None, confidence,
             "No latency, jitter or packet-loss problem was measured during the test.",
             idle + summary + loaded + (findings.Length > 0 ? " " + findings : string.Empty)
                 + (samples < 20
@@ -390,7 +390,7 @@ internal static class GamingAnalyzer
         bool dataMoved = run.Load.Any(static l => l.BytesTransferred > 0);
         SeriesFact[] loaded = best is null
             ? Array.Empty<SeriesFact>()
-            : latency.Loaded.Where(s => s.Role == TargetRole.Reference && s.Series.Target == best.Series.Target && s.Stats.Sent > 0).ToArray();
+            : latency.Loaded.Where(s => s.Role == TargetRole.ReferenceEndpoint && s.Series.Target == best.Series.Target && s.Stats.Sent > 0).ToArray();
         bool loadedLoss = loaded.Any(static s => GamingThresholds.IsLossy(s.Stats));
         // Lossy series sort first, then the highest median. A missing median sorts as the maximum,
         // so a non-lossy series without a median is chosen ahead of one with a number.
@@ -430,7 +430,7 @@ internal static class GamingAnalyzer
         // Likely needs a rise of at least 100, at least 5 replies in every loaded series, data
         // actually moved, and no VPN. A null rise makes the comparison false. For example, a rise
         // of 120 with one series answering only 4 times gives Possible.
-        Confidence confidence = increase >= 100 && fewestReplies >= 5 && dataMoved && !vpn ? Confidence.Likely : Confidence.Possible;
+        Confidence confidence = increase >= 100 && fewestReplies >= 5 && dataMoved && !vpn ? Confidence.Medium : Confidence.Low;
 
         return new LoadResult
         {
@@ -463,7 +463,7 @@ internal static class GamingAnalyzer
         if (f.GatewayUnstable && !f.AllReferencesUnstable && references.Any(r => !unstable.Contains(r)))
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-gateway-ping-deprioritized", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Inferred, Confidence.Possible,
+                "gaming-gateway-ping-deprioritized", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Inferred, Confidence.Low,
                 "The router answers pings irregularly, but forwards traffic steadily",
                 "Pings to the router were irregular (" + Stats(gateway!) + "), but at least one endpoint beyond it was steady at the same time. Routers often answer pings addressed to themselves last, so this is not a fault.",
                 new[] { gateway!.Series.Id }.Concat(references.Select(static r => r.Series.Id))));
@@ -486,7 +486,7 @@ internal static class GamingAnalyzer
                 // The area follows the VPN flag, just as the verdict switches between the VPN and
                 // provider cases.
                 run.Findings.Add(BgVerdictBuilder.Finding(
-                    "gaming-upstream-instability", FindingSeverity.Problem, f.Vpn ? ProblemArea.VpnOrSecurity : ProblemArea.InternetOrProvider, EvidenceBasis.Inferred, f.UpstreamConfidence,
+                    "gaming-upstream-instability", FindingSeverity.Problem, f.Vpn ? ProblemArea.Vpn : ProblemArea.Upstream, EvidenceBasis.Inferred, f.UpstreamConfidence,
                     "Instability starts beyond the router",
                     $"The router was steady ({Stats(gateway!)}), but {Text.List(unstable.Select(static s => s.Series.TargetLabel + " (" + Stats(s) + ")"))} {(unstable.Length == 1 ? "was" : "were")} not.",
                     new[] { gateway!.Series.Id }.Concat(unstable.Select(static r => r.Series.Id))));
@@ -494,7 +494,7 @@ internal static class GamingAnalyzer
             else
             {
                 run.Findings.Add(BgVerdictBuilder.Finding(
-                    "gaming-unlocated-instability", FindingSeverity.Problem, ProblemArea.Unknown, EvidenceBasis.Inferred, Confidence.Unlikely,
+                    "gaming-unlocated-instability", FindingSeverity.Problem, ProblemArea.Unknown, EvidenceBasis.Inferred, Confidence.Low,
                     "Instability whose origin cannot be located",
                     "The reference endpoints were unsteady, but the router could not be measured, so the local network cannot be compared with the path beyond it.",
                     unstable.Select(static r => r.Series.Id)));
@@ -505,7 +505,7 @@ internal static class GamingAnalyzer
             // Instability towards a single destination is only a Warning, because a steady
             // reference shows the connection itself carries traffic normally.
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-destination-instability", FindingSeverity.Warning, ProblemArea.RemoteTarget, EvidenceBasis.Inferred, Confidence.Unlikely,
+                "gaming-destination-instability", FindingSeverity.Warning, ProblemArea.RemoteDestination, EvidenceBasis.Inferred, Confidence.Low,
                 "Instability towards one destination",
                 Text.List(unstable.Select(static s => s.Series.TargetLabel + " (" + Stats(s) + ")")) + " " + (unstable.Length == 1 ? "was" : "were") + " unsteady while another reference endpoint was steady.",
                 references.Select(static r => r.Series.Id)));
@@ -516,7 +516,7 @@ internal static class GamingAnalyzer
         if (latency.IdleUser is { } named && GamingThresholds.IsUnstable(named.Stats, 20) && unstable.Length == 0)
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-endpoint-instability", FindingSeverity.Problem, ProblemArea.RemoteTarget, EvidenceBasis.Inferred, Confidence.Possible,
+                "gaming-endpoint-instability", FindingSeverity.Problem, ProblemArea.RemoteDestination, EvidenceBasis.Inferred, Confidence.Low,
                 "The endpoint you named is unsteady",
                 Capitalize(named.Series.TargetLabel) + " was unsteady (" + Stats(named) + ") while the reference endpoints were steady.",
                 new[] { named.Series.Id }.Concat(references.Select(static r => r.Series.Id))));
@@ -528,7 +528,7 @@ internal static class GamingAnalyzer
             ProblemArea area = f.Load.Router switch
             {
                 RouterUnderLoad.Rose => ProblemArea.LocalNetwork,
-                RouterUnderLoad.Steady => ProblemArea.InternetOrProvider,
+                RouterUnderLoad.Steady => ProblemArea.Upstream,
                 _ => ProblemArea.Unknown,
             };
             // The evidence lists every load burst and every loaded series, not just the reference
@@ -548,7 +548,7 @@ internal static class GamingAnalyzer
         if (single is not null)
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-isolated-loss", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Observed, Confidence.Likely,
+                "gaming-isolated-loss", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.Medium,
                 "A single lost probe",
                 $"One of {single.Stats.Sent} probes to the {single.Series.TargetLabel} got no reply. A single loss is too little to indicate a problem.",
                 new[] { single.Series.Id }));
@@ -558,7 +558,7 @@ internal static class GamingAnalyzer
         if (latency.Traffic is { } traffic && traffic.ReceiveMbps + traffic.SendMbps >= 1)
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-background-traffic", FindingSeverity.Warning, ProblemArea.ThisComputer, EvidenceBasis.Observed, Confidence.Likely,
+                "gaming-background-traffic", FindingSeverity.Warning, ProblemArea.ThisDevice, EvidenceBasis.Measured, Confidence.Medium,
                 "Other traffic during the test",
                 $"While latency was sampled, this computer's adapter carried about {Text.Mbps(traffic.ReceiveMbps)} down and {Text.Mbps(traffic.SendMbps)} up besides NetDoctor's own probes. Downloads, updates, streaming or cloud sync can raise latency; which program it was is not known.",
                 new[] { traffic.Id }));
@@ -567,7 +567,7 @@ internal static class GamingAnalyzer
         if (f.PathChanges.Length > 0)
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-connection-changed", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Observed, Confidence.Likely,
+                "gaming-connection-changed", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Measured, Confidence.Medium,
                 "The connection changed during the test",
                 string.Join(" ", f.PathChanges.Select(static c => c.Detail)),
                 f.PathChanges.Select(static c => c.Id)));
@@ -579,7 +579,7 @@ internal static class GamingAnalyzer
         if (otherChanges.Length > 0)
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-other-adapter-changed", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Observed, Confidence.Likely,
+                "gaming-other-adapter-changed", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.Medium,
                 "Another adapter changed during the test",
                 string.Join(" ", otherChanges.Select(static c => c.Detail)) + " That adapter did not carry the measured traffic.",
                 otherChanges.Select(static c => c.Id)));
@@ -589,17 +589,17 @@ internal static class GamingAnalyzer
         if (f.Wireless && f.Physical?.Wireless?.SignalQualityPercent is { } quality && quality < 50)
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-wifi-weak-signal", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Observed, Confidence.Likely,
+                "gaming-wifi-weak-signal", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Measured, Confidence.Medium,
                 "Weak Wi-Fi signal",
                 $"Windows reports a Wi-Fi signal quality of {quality}%. A weak signal causes retransmissions, which add latency spikes and loss.",
                 new[] { "wifi" }));
         }
 
         // Fires only on Wi-Fi, when some Ethernet adapter exists but is not up.
-        if (f.Wireless && run.Inventory.Adapters.Any(static a => a.Kind == AdapterKind.Ethernet && a.Status != AdapterStatus.Up))
+        if (f.Wireless && run.Inventory.Adapters.Any(static a => a.Kind == AdapterKind.Ethernet && a.Status != AdapterStatus.Connected))
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-ethernet-available", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Observed, Confidence.Likely,
+                "gaming-ethernet-available", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.Medium,
                 "An Ethernet adapter is available",
                 "This computer has an Ethernet adapter that is not connected. For games, a cable to the router usually gives steadier latency than Wi-Fi.",
                 new[] { "adapters" }));
@@ -608,7 +608,7 @@ internal static class GamingAnalyzer
         if (f.Vpn)
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-through-vpn", FindingSeverity.Warning, ProblemArea.VpnOrSecurity, EvidenceBasis.Observed, Confidence.Likely,
+                "gaming-through-vpn", FindingSeverity.Warning, ProblemArea.Vpn, EvidenceBasis.Measured, Confidence.Medium,
                 "Game traffic would go through a VPN",
                 "The measured path goes through a VPN. A VPN adds the detour to its server to every packet, and its server's load and location affect latency. Comparing with the VPN disconnected shows how much it adds.",
                 new[] { "path" }));
@@ -618,7 +618,7 @@ internal static class GamingAnalyzer
         if (latency.UserEndpointProblem is { } problem)
         {
             run.Findings.Add(BgVerdictBuilder.Finding(
-                "gaming-endpoint-no-response", FindingSeverity.Info, ProblemArea.Unknown, EvidenceBasis.Observed, Confidence.Likely,
+                "gaming-endpoint-no-response", FindingSeverity.Info, ProblemArea.Unknown, EvidenceBasis.Measured, Confidence.Medium,
                 "Your endpoint could not be measured",
                 problem,
                 new[] { "latency.endpoint" }));
@@ -714,7 +714,7 @@ internal static class GamingAnalyzer
         {
             GamingFacts latency = run.Facts.Gaming;
             Physical = GamingStages.PhysicalAdapter(run);
-            Wireless = Physical?.Kind == AdapterKind.Wifi;
+            Wireless = Physical?.Kind == AdapterKind.Wireless;
             Cellular = Physical?.Kind == AdapterKind.Cellular;
             Vpn = run.PrimaryPlan?.ThroughVpn == true;
             // Wireless links get a looser gateway threshold, so ordinary radio jitter alone does
@@ -746,11 +746,11 @@ internal static class GamingAnalyzer
             // Likely only for Wi-Fi with either a signal below 50 or a steady wired comparison,
             // and more than one reference. A null quality makes the comparison false.
             LocalConfidence = Wireless && (quality < 50 || WiredSteady is not null) && References.Length > 1
-                ? Confidence.Likely
-                : Confidence.Possible;
+                ? Confidence.Medium
+                : Confidence.Low;
             // Several unstable references make upstream instability Possible; a single one leaves
             // it Unlikely.
-            UpstreamConfidence = UnstableReferences.Length > 1 ? Confidence.Possible : Confidence.Unlikely;
+            UpstreamConfidence = UnstableReferences.Length > 1 ? Confidence.Low : Confidence.Low;
             // Computed last because LoadOf needs Best, Gateway and Vpn, which are set above.
             Load = LoadOf(run, Best, Gateway, Vpn);
         }

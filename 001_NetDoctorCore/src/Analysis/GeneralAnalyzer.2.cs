@@ -46,7 +46,7 @@ internal static partial class GeneralAnalyzer
                     FindingSeverity.Info,
                     ProblemArea.None,
                     EvidenceBasis.Inferred,
-                    dns.SystemWorks ? Confidence.Firm : Confidence.Probable,
+                    dns.SystemWorks ? Confidence.High : Confidence.Medium,
                     "Split DNS: a server for specific domains only",
                     $"The DNS server {Text.Address(server.Server)} {Behavior(server.Behavior)} for public test names, and {scoped}. Servers like this answer only for their own domains, so this is expected and not a fault."
                         + (dns.SystemWorks ? " Public names resolved normally through Windows." : string.Empty),
@@ -58,10 +58,10 @@ internal static partial class GeneralAnalyzer
                 // The area is Vpn for a VPN server and DnsName otherwise.
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-scoped-server-silent",
-                    dns.SystemWorks ? FindingSeverity.Warning : FindingSeverity.Error,
-                    server.IsVpnServer ? ProblemArea.Vpn : ProblemArea.DnsName,
-                    EvidenceBasis.Observed,
-                    Confidence.Firm,
+                    dns.SystemWorks ? FindingSeverity.Warning : FindingSeverity.Problem,
+                    server.IsVpnServer ? ProblemArea.Vpn : ProblemArea.Dns,
+                    EvidenceBasis.Measured,
+                    Confidence.High,
                     "A DNS server for specific domains does not answer",
                     $"The DNS server {Text.Address(server.Server)} did not answer at all, and {scoped}. A server meant only for certain domains should still refuse other names; silence means it cannot be reached, so names in its domains will not resolve either.",
                     server.Observations.Select(o => o.Id)));
@@ -80,9 +80,9 @@ internal static partial class GeneralAnalyzer
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-server-not-answering",
                     FindingSeverity.Warning,
-                    ProblemArea.DnsName,
-                    EvidenceBasis.Observed,
-                    Confidence.Firm,
+                    ProblemArea.Dns,
+                    EvidenceBasis.Measured,
+                    Confidence.High,
                     "A configured DNS server does not work",
                     $"The DNS server {Text.Address(server.Server)} ({DisplayText.Escape(server.Source, 120)}) {Behavior(server.Behavior)}, while names still resolved through Windows, which fell back to another server. Each fallback can add a delay of a second or more when a name is first looked up.",
                     server.Observations.Select(o => o.Id)));
@@ -96,9 +96,9 @@ internal static partial class GeneralAnalyzer
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-some-names-failed",
                     FindingSeverity.Warning,
-                    ProblemArea.DnsName,
-                    EvidenceBasis.Observed,
-                    Confidence.Firm,
+                    ProblemArea.Dns,
+                    EvidenceBasis.Measured,
+                    Confidence.High,
                     "Some test names did not resolve",
                     $"The Windows resolver resolved some test names but not {Text.List(failed.Select(o => DisplayText.TestName(o.Name)).Distinct())}. Intermittent DNS failures make some websites or connections fail to start.",
                     failed.Select(o => o.Id)));
@@ -112,9 +112,9 @@ internal static partial class GeneralAnalyzer
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-slow",
                     FindingSeverity.Warning,
-                    ProblemArea.DnsName,
-                    EvidenceBasis.Observed,
-                    Confidence.Firm,
+                    ProblemArea.Dns,
+                    EvidenceBasis.Measured,
+                    Confidence.High,
                     "Slow name resolution",
                     $"The Windows resolver took {Text.Ms(slowest)} to answer a test name. Answers usually take well under 200 ms; slow DNS makes every new website or connection start late.",
                     dns.System.Select(o => o.Id)));
@@ -135,9 +135,9 @@ internal static partial class GeneralAnalyzer
             run.Findings.Add(VerdictBuilder.Finding(
                 "dns-answers-altered",
                 FindingSeverity.Warning,
-                ProblemArea.DnsName,
-                EvidenceBasis.Observed,
-                Confidence.Firm,
+                ProblemArea.Dns,
+                EvidenceBasis.Measured,
+                Confidence.High,
                 "DNS answers differ from the documented ones",
                 $"{Text.List(altered.Select(o => DisplayText.TestName(o.Name)).Distinct())} resolved to {Text.List(altered.SelectMany(o => o.Addresses).Distinct())}, not to the documented addresses. "
                     + (blocked
@@ -155,9 +155,9 @@ internal static partial class GeneralAnalyzer
             run.Findings.Add(VerdictBuilder.Finding(
                 "dns-control-answers",
                 FindingSeverity.Info,
-                ProblemArea.DnsName,
-                EvidenceBasis.Observed,
-                Confidence.Firm,
+                ProblemArea.Dns,
+                EvidenceBasis.Measured,
+                Confidence.High,
                 "Public control resolvers answer",
                 $"As a control only, the public resolvers {Text.List(dns.Controls.Where(c => c.Answered).Select(c => c.Name))} answered the same test name. DNS traffic reaches the internet; the configured resolution path is what fails.",
                 dns.Controls.Select(c => c.Id)));
@@ -180,8 +180,8 @@ internal static partial class GeneralAnalyzer
                     "internet-ping-filtered",
                     FindingSeverity.Info,
                     ProblemArea.None,
-                    EvidenceBasis.Observed,
-                    Confidence.Firm,
+                    EvidenceBasis.Measured,
+                    Confidence.High,
                     "Ping is filtered, connections work",
                     $"Some {Text.Family(family.Family)} reference endpoints did not answer ping but accepted TCP connections. Ping is often filtered along the way; it is not a sign of a problem when connections work.",
                     family.EvidenceIds));
@@ -197,9 +197,9 @@ internal static partial class GeneralAnalyzer
                 run.Findings.Add(VerdictBuilder.Finding(
                     "internet-destination-unreachable",
                     FindingSeverity.Notice,
-                    ProblemArea.Destination,
+                    ProblemArea.RemoteDestination,
                     EvidenceBasis.Inferred,
-                    Confidence.Probable,
+                    Confidence.Medium,
                     "One reference endpoint did not answer",
                     $"{Text.List(missed.Select(e => $"{e.Endpoint.Operator} ({Text.Address(e.Address)})"))} could not be reached over {Text.Family(family.Family)}, while other endpoints could. That points to those destinations or the route to them, not to this connection as a whole.",
                     missed.SelectMany(e => e.Icmp is null ? new[] { e.Tcp.Id } : new[] { e.Tcp.Id, e.Icmp.Id })));
@@ -212,9 +212,9 @@ internal static partial class GeneralAnalyzer
                 run.Findings.Add(VerdictBuilder.Finding(
                     "probes-blocked-locally",
                     FindingSeverity.Warning,
-                    ProblemArea.Computer,
-                    EvidenceBasis.Observed,
-                    Confidence.Firm,
+                    ProblemArea.ThisDevice,
+                    EvidenceBasis.Measured,
+                    Confidence.High,
                     "This computer blocked connections",
                     "Windows refused to open some connections because a firewall rule or security software on this computer blocked them.",
                     family.EvidenceIds));
@@ -230,9 +230,9 @@ internal static partial class GeneralAnalyzer
                 run.Findings.Add(VerdictBuilder.Finding(
                     "internet-connections-reset",
                     FindingSeverity.Warning,
-                    ProblemArea.Internet,
+                    ProblemArea.Upstream,
                     EvidenceBasis.Inferred,
-                    Confidence.Probable,
+                    Confidence.Medium,
                     "Connections were reset on the way",
                     $"Connections to {Text.List(resetIn.Select(e => $"{e.Endpoint.Operator} ({Text.Address(e.Address)})"))} on port {443} were reset. These servers always accept connections on that port, so the reset came from something on the path: a firewall, a captive portal or security software. They are not counted as reached.",
                     resetIn.Select(e => e.Tcp.Id)));
@@ -252,9 +252,9 @@ internal static partial class GeneralAnalyzer
             run.Findings.Add(VerdictBuilder.Finding(
                 "ipv6-not-working",
                 FindingSeverity.Warning,
-                ProblemArea.Internet,
-                EvidenceBasis.Observed,
-                Confidence.Firm,
+                ProblemArea.Upstream,
+                EvidenceBasis.Measured,
+                Confidence.High,
                 "IPv6 is configured but does not reach the internet",
                 $"This computer has an IPv6 route to the internet through {Text.Name(v6.Adapter)}, but no reference endpoint could be reached over IPv6, while IPv4 works. Programs try IPv6 first and fall back to IPv4, which can make some connections slow or fail.",
                 v6.EvidenceIds));
@@ -276,10 +276,10 @@ internal static partial class GeneralAnalyzer
 
             run.Findings.Add(VerdictBuilder.Finding(
                 "clock-wrong",
-                FindingSeverity.Error,
-                ProblemArea.Computer,
-                EvidenceBasis.Observed,
-                Confidence.Firm,
+                FindingSeverity.Problem,
+                ProblemArea.ThisDevice,
+                EvidenceBasis.Measured,
+                Confidence.High,
                 "This computer's clock is wrong",
                 $"This computer's clock is about {Text.Seconds(TimeSpan.FromSeconds(Math.Abs(clock.OffsetSeconds)))} {direction} of a web server's clock. Secure websites reject connections when the clock is far off, because certificates then appear expired or not yet valid.",
                 [clock.SourceObservationId]));
@@ -294,14 +294,14 @@ internal static partial class GeneralAnalyzer
 
             // Results whose certificate problems do not include NotTrusted, or that have no
             // issuer, are skipped, and the loop moves on to the next result.
-            if (tls.CertificateProblems.Contains(CertificateProblem.NotTrusted) && tls.Issuer is not null)
+            if (tls.CertificateProblems.Contains(CertificateProblem.Untrusted) && tls.Issuer is not null)
             {
                 run.Findings.Add(VerdictBuilder.Finding(
                     "tls-untrusted-issuer",
                     FindingSeverity.Warning,
-                    ProblemArea.Internet,
-                    EvidenceBasis.Observed,
-                    Confidence.Firm,
+                    ProblemArea.Upstream,
+                    EvidenceBasis.Measured,
+                    Confidence.High,
                     "A secure connection was answered with an untrusted certificate",
                     $"{loaded.System.Url} presented a certificate issued by '{DisplayText.Escape(tls.Issuer, 120)}', which this computer does not trust. Security software, a company firewall or a captive portal that inspects secure connections does this.",
                     [loaded.System.Id]));
@@ -319,14 +319,14 @@ internal static partial class GeneralAnalyzer
         // Every remaining result must fail through the system path and load directly. For example,
         // with two URLs, one that also fails directly cancels the finding. The length check
         // matters because All is true on an empty array.
-        if (direct.Length > 0 && direct.All(w => w.System.Outcome != HttpOutcome.Loaded && w.Direct!.Outcome == HttpOutcome.Loaded))
+        if (direct.Length > 0 && direct.All(w => w.System.Outcome != HttpOutcome.Expected && w.Direct!.Outcome == HttpOutcome.Expected))
         {
             run.Findings.Add(VerdictBuilder.Finding(
                 "proxy-failing",
-                FindingSeverity.Error,
+                FindingSeverity.Problem,
                 ProblemArea.Proxy,
                 EvidenceBasis.Inferred,
-                Confidence.Firm,
+                Confidence.High,
                 "The proxy fails, direct access works",
                 $"Requests through the configured proxy failed ({Text.List(direct.Select(w => w.System.Outcome.ToString()))}), but the same requests made directly succeeded. The proxy, or the setting that points to it, is the problem.",
                 direct.SelectMany(w => new[] { w.System.Id, w.Direct!.Id })));
@@ -340,8 +340,8 @@ internal static partial class GeneralAnalyzer
                 "proxy-script-failed",
                 FindingSeverity.Warning,
                 ProblemArea.Proxy,
-                EvidenceBasis.Observed,
-                Confidence.Firm,
+                EvidenceBasis.Measured,
+                Confidence.High,
                 "The proxy auto-configuration script failed",
                 "Windows could not download or run the configured proxy auto-configuration (PAC) script. Programs that use the system proxy settings may then connect directly, which some networks block, or fail.",
                 run.Facts.Proxy.Resolutions.Select(r => r.Id)));
@@ -359,7 +359,7 @@ internal static partial class GeneralAnalyzer
 
         // Passed or otherwise settled tests are left as they are. Only a Fail or Warn can be
         // overturned.
-        if (index < 0 || run.Tests[index].Status is not (TestStatus.Fail or TestStatus.Warn))
+        if (index < 0 || run.Tests[index].Status is not (TestStatus.Failed or TestStatus.Warning))
         {
             return;
         }
@@ -380,7 +380,7 @@ internal static partial class GeneralAnalyzer
             // failed.
             run.Tests[index] = current with
             {
-                Status = TestStatus.Pass,
+                Status = TestStatus.Passed,
                 Summary = current.Summary + " The internet was reached through it, so it forwards traffic: it only ignores probes addressed to itself.",
             };
         }

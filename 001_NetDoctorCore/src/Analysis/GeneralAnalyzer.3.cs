@@ -37,10 +37,10 @@ internal static partial class GeneralAnalyzer
         // the verdict's evidence "adapters-none" refers to an entry in run.Findings.
         if (adapters.Length == 0)
         {
-            run.Findings.Add(VerdictBuilder.Finding("adapters-none", FindingSeverity.Critical, ProblemArea.Adapter, 
-                EvidenceBasis.ObservedFailure, Confidence.Certain, "No network adapter", 
+            run.Findings.Add(VerdictBuilder.Finding("adapters-none", FindingSeverity.Problem, ProblemArea.ThisDevice, 
+                EvidenceBasis.Measured, Confidence.High, "No network adapter", 
                 "Windows reports no enabled network adapter that can carry traffic.", ["adapters"]));
-            return VerdictBuilder.Verdict(VerdictOutcome.Problem, VerdictKind.NoAdapter, ProblemArea.Adapter, Confidence.Certain,
+            return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NoNetworkAdapter, ProblemArea.ThisDevice, Confidence.High,
                 title: "This computer has no working network adapter.",
                 explanation: "Windows reports no enabled Ethernet, Wi-Fi or other network adapter that can carry traffic. Disabled adapters and adapters without a working driver do not appear.",
                 evidence: ["adapters-none"], limits: [], nextSteps: NextSteps.NoAdapter);
@@ -52,7 +52,7 @@ internal static partial class GeneralAnalyzer
         // Status Up is distinct from Connected here. This check runs before the connected count,
         // so a selected adapter that is Up yields an inconclusive verdict even when no adapter is
         // connected.
-        if (selected?.Status == AdapterStatus.Up)
+        if (selected?.Status == AdapterStatus.NotConfiguredForIp)
             return SelectedNotConfiguredForIp(selected, connected);
         if (connected.Length == 0)
         {
@@ -60,12 +60,12 @@ internal static partial class GeneralAnalyzer
             // connected at this point, and they choose which next steps are offered.
             var hasWifi = adapters.Any(a => a.Kind == AdapterKind.Wireless);
             var hasEthernet = adapters.Any(a => a.Kind == AdapterKind.Ethernet);
-            run.Findings.Add(VerdictBuilder.Finding("adapters-none-connected", FindingSeverity.Critical, ProblemArea.Network,
-                EvidenceBasis.ObservedFailure, Confidence.Certain, "Not connected",
+            run.Findings.Add(VerdictBuilder.Finding("adapters-none-connected", FindingSeverity.Problem, ProblemArea.LocalNetwork,
+                EvidenceBasis.Measured, Confidence.High, "Not connected",
                 "None of the adapters (" + Text.List(adapters.Select(ConfigurationStages.Describe)) + ") has a connected link.",
                 ["adapters"]));
             // The explanation names every relevant adapter together with its reported status.
-            return VerdictBuilder.Verdict(VerdictOutcome.Problem, VerdictKind.NotConnected, ProblemArea.Network, Confidence.Certain,
+            return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NotConnected, ProblemArea.LocalNetwork, Confidence.High,
                 title: "This computer is not connected to any network.",
                 explanation: "Windows reports no connected link on any adapter: "
                              + Text.List(adapters.Select(a => ConfigurationStages.Describe(a) + " is " + Status(a.Status))) + ".",
@@ -94,11 +94,11 @@ internal static partial class GeneralAnalyzer
         var internet = run.Facts.Internet.Where(f => !f.Alternate).ToArray();
         var internetWorks = internet.Length > 0;
         var internetReached = internet.Any(f => f.AnyReached);
-        var webWorks = run.Facts.Web.Any(w => w.System.Outcome == HttpOutcome.Reachable);
+        var webWorks = run.Facts.Web.Any(w => w.System.Outcome == HttpOutcome.Expected);
         // Only checks whose purpose is DirectWeb count here. One reachable DirectWeb check rules
         // out the captive portal verdict below.
-        var webByIpWorked = run.Facts.Web.Any(w => w.Check.Purpose == HttpCheckPurpose.DirectWeb
-                                                   && w.System.Outcome == HttpOutcome.Reachable);
+        var webByIpWorked = run.Facts.Web.Any(w => w.Check.Purpose == HttpCheckPurpose.SecureWeb
+                                                   && w.System.Outcome == HttpOutcome.Expected);
         // The proxy-failing finding must already be in run.Findings at this point. If it is
         // present, it also vetoes the captive portal verdict.
         var proxyFailing = run.Findings.Any(f => f.Code == "proxy-failing");
@@ -135,8 +135,8 @@ internal static partial class GeneralAnalyzer
                 return ScriptSignInWithheld(run, "Connections to public endpoints by IP address failed, and so did the web checks made without the proxy configuration.");
 
             if (!webWorks && !PathGatewaysDown(run)
-                && run.Facts.Proxy.Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.NoAnswer
-                                                        or ProxyResolutionOutcome.Undecided))
+                && run.Facts.Proxy.Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.Error
+                                                        or ProxyResolutionOutcome.Error))
                 return ScriptUnavailable(run, "Connections to public endpoints by IP address failed, and so did the web checks made without the proxy configuration.");
 
             // No internet despite connectivity (test 5) - the deepest valid answer. A working web connection
@@ -185,7 +185,7 @@ internal static partial class GeneralAnalyzer
                 $"The selected {subject} is not connected to a network, so it could not be tested.",
                 $"Windows reports {ConfigurationStages.Describe(bound)} as disconnected, so it has no link to carry traffic",
                 "Selected adapter not connected"),
-            AdapterStatus.NotPresent => (
+            AdapterStatus.Disabled => (
                 $"The selected {subject} is not available, so it could not be tested.",
                 $"Windows reports the device of {ConfigurationStages.Describe(bound)} as not present: the adapter may be disabled, or its hardware or driver may be unavailable. It cannot carry traffic",
                 "Selected adapter not available"),
@@ -198,12 +198,12 @@ internal static partial class GeneralAnalyzer
         // The problem area is Network for a disconnected link and Adapter for every other status,
         // in both the finding and the verdict. The meaning carries no final period, so the finding
         // adds one and the verdict appends its own clause.
-        run.Findings.Add(VerdictBuilder.Finding("adapter-selected-not-connected", FindingSeverity.Critical,
-            bound.Status == AdapterStatus.Disconnected ? ProblemArea.Network : ProblemArea.Adapter,
-            EvidenceBasis.ObservedFailure, Confidence.Certain, title, meaning + ".", ["adapters"]));
+        run.Findings.Add(VerdictBuilder.Finding("adapter-selected-not-connected", FindingSeverity.Problem,
+            bound.Status == AdapterStatus.Disconnected ? ProblemArea.LocalNetwork : ProblemArea.ThisDevice,
+            EvidenceBasis.Measured, Confidence.High, title, meaning + ".", ["adapters"]));
 
-        return VerdictBuilder.Verdict(VerdictOutcome.Problem, VerdictKind.NotConnected,
-            bound.Status == AdapterStatus.Disconnected ? ProblemArea.Network : ProblemArea.Adapter, Confidence.Certain,
+        return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NotConnected,
+            bound.Status == AdapterStatus.Disconnected ? ProblemArea.LocalNetwork : ProblemArea.ThisDevice, Confidence.High,
             title: observation,
             explanation: meaning + ", and NetDoctor sent no probes through it."
                          + NotTestedInItsPlace(name, connected),
@@ -223,7 +223,7 @@ internal static partial class GeneralAnalyzer
         // The verdict is inconclusive rather than a problem, because an adapter that is Up without
         // IP can be normal. Unlike the other early exits, this method has no access to the run and
         // adds nothing to run.Findings.
-        return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.MeasurementPrerequisite, Confidence.Inconclusive,
+        return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Low,
             title: $"The selected adapter {name} has no IP configuration of its own, so it could not be tested.",
             explanation: $"Windows reports {ConfigurationStages.Describe(bound)} as up but not configured for IP. This is normal when it is shared with a Hyper-V or other virtual switch, whose virtual adapter then carries its traffic; its link itself may be working."
                          + switchHint + " Probes cannot be bound to an adapter without IP, so NetDoctor sent none through it."
@@ -254,7 +254,7 @@ internal static partial class GeneralAnalyzer
         // explanation is reused verbatim.
         var duplicate = run.Findings.FirstOrDefault(f => f.Code == "address-conflict");
         if (duplicate is not null)
-            return VerdictBuilder.Verdict(VerdictOutcome.Problem, VerdictKind.AddressConflict, ProblemArea.Network, Confidence.Certain,
+            return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.AddressConflict, ProblemArea.LocalNetwork, Confidence.High,
                 title: "Another device on the network uses this computer's IP address.",
                 explanation: duplicate.Explanation, evidence: [duplicate.Code], limits: [], nextSteps: NextSteps.AddressConflict);
 
@@ -266,7 +266,7 @@ internal static partial class GeneralAnalyzer
             // present. Otherwise the route facts are quoted and the evidence list stays empty.
             var missing = run.Findings.FirstOrDefault(f => f.Code is "address-dhcp-no-answer" or "address-link-local-only");
             var observation = missing?.Explanation ?? ("The connected adapter has no usable address: " + routeFacts);
-            return VerdictBuilder.Verdict(VerdictOutcome.Problem, VerdictKind.NoAddress, ProblemArea.Network, Confidence.Certain,
+            return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NoValidAddress, ProblemArea.LocalNetwork, Confidence.High,
                 title: "The network connection has no valid IP address, so nothing beyond this computer can be reached.",
                 explanation: observation,
                 evidence: missing is null ? Array.Empty<string>() : new[] { missing.Code },
@@ -276,12 +276,12 @@ internal static partial class GeneralAnalyzer
         // This is checked only after no plan lacks a usable address, so a plan that has an address
         // but no gateway yields NoGateway. If neither status is present, the fallthrough reports
         // that no IP family is enabled.
-        if (plans.Any(p => p.Status == PathStatus.NoGateway))
+        if (plans.Any(p => p.Status == PathStatus.NoDefaultRoute))
         {
-            run.Findings.Add(VerdictBuilder.Finding("path-no-default-route", FindingSeverity.Critical, ProblemArea.Network,
-                EvidenceBasis.ObservedFailure, Confidence.Certain, "No default gateway",
+            run.Findings.Add(VerdictBuilder.Finding("path-no-default-route", FindingSeverity.Problem, ProblemArea.LocalNetwork,
+                EvidenceBasis.Measured, Confidence.High, "No default gateway",
                 "There is no route to the internet: " + routeFacts, ["path"]));
-            return VerdictBuilder.Verdict(VerdictOutcome.Problem, VerdictKind.NoGateway, ProblemArea.Network, Confidence.Certain,
+            return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NoDefaultGateway, ProblemArea.LocalNetwork, Confidence.High,
                 "The network connection has no default gateway, so the internet is out of reach.",
                 "The adapter has an address but no default gateway, so Windows has no route for traffic beyond the local network. "
                 + routeFacts,
@@ -291,7 +291,7 @@ internal static partial class GeneralAnalyzer
         }
 
         // Neither IP family is enabled on the connected adapters.
-        return VerdictBuilder.Verdict(VerdictOutcome.Problem, VerdictKind.NoAddress, ProblemArea.Adapter, Confidence.Certain,
+        return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NoValidAddress, ProblemArea.ThisDevice, Confidence.High,
             "The connected adapter has no IP configuration.",
             "Neither IPv4 nor IPv6 is enabled on the connected adapters. " + routeFacts,
             evidence: [], limits: [], nextSteps: NextSteps.NoAddress);
@@ -304,7 +304,7 @@ internal static partial class GeneralAnalyzer
         // enough to report without public probes. An empty list never triggers this branch.
         var gateways = run.Facts.Gateways.Where(g => !g.Alternate).ToArray();
         if (gateways.Length > 0 && gateways.All(g => g.State == GatewayState.Unreachable))
-            return GatewayDown(run, gateways, Confidence.Certain);
+            return GatewayDown(run, gateways, Confidence.High);
         var dns = run.Facts.Dns;
         var onlyScope = "Only the local network and the configured DNS servers were tested, "
                         + "because probes to public endpoints were not permitted.";
@@ -312,7 +312,7 @@ internal static partial class GeneralAnalyzer
         // resolve into a success: calling the silence confirmation would report "the local network works"
         // while facts already recorded say it does not.
         if (dns.SystemFailedEntirely)
-            return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.MeasurementPrerequisite, Confidence.Inconclusive,
+            return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Low,
                 title: "Names do not resolve, but without testing the internet the cause cannot be located.",
                 explanation: "The Windows resolver could not resolve the test names. " + onlyScope
                              + " A DNS failure and a general internet outage look the same from here.",
@@ -322,7 +322,7 @@ internal static partial class GeneralAnalyzer
         // "responded" only when every gateway is Responding, and the "did not answer" wording
         // otherwise. Example: one Responding and one Unreachable gateway gives the third form. The
         // name clause is added only when dns.SystemWorks.
-        return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.MeasurementPrerequisite, Confidence.Probable,
+        return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Medium,
             title: "The local network works; the internet was not tested.",
             explanation: onlyScope + " The adapter and its address are in order"
                          + (gateways.Length == 0 ? string.Empty
@@ -339,14 +339,14 @@ internal static partial class GeneralAnalyzer
         // stricter: it is Certain only with two or more signs, a strong HTTP sign and no proxy in
         // the path. Example: Strength 3 seen through a proxy gives a Certain finding but a
         // Probable verdict.
-        run.Findings.Add(VerdictBuilder.Finding("captive-portal", FindingSeverity.Critical, ProblemArea.InternetAccess,
-            EvidenceBasis.DirectObservation, captive.Strength >= 2 ? Confidence.Certain : Confidence.Probable,
+        run.Findings.Add(VerdictBuilder.Finding("captive-portal", FindingSeverity.Problem, ProblemArea.CaptivePortal,
+            EvidenceBasis.Measured, captive.Strength >= 2 ? Confidence.High : Confidence.Medium,
             "Captive portal",
             "Signs of a captive portal: " + Text.List(captive.Signs) + ".", captive.EvidenceIds));
         // The limits follow a set order. The proxy caveat wins first, then no caveat at two or
         // more signs, and otherwise the web-filter caveat.
-        return VerdictBuilder.Verdict(VerdictOutcome.Problem, VerdictKind.CaptivePortal, ProblemArea.InternetAccess,
-            captive.Strength >= 2 && captive.StrongHttp && !captive.ThroughProxy ? Confidence.Certain : Confidence.Probable,
+        return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.CaptivePortal, ProblemArea.CaptivePortal,
+            captive.Strength >= 2 && captive.StrongHttp && !captive.ThroughProxy ? Confidence.High : Confidence.Medium,
             title: "This network requires you to sign in or accept terms before it gives internet access.",
             explanation: "Web traffic is being intercepted: " + Text.List(captive.Signs)
                          + ". This is how hotel, airport, café and guest networks show their sign-in page.",
@@ -368,13 +368,13 @@ internal static partial class GeneralAnalyzer
         // case the reference endpoints are treated as blocked rather than the proxy, with
         // Inconclusive confidence. Otherwise the proxy is the likely gate and the confidence is
         // Probable.
-        if (!run.Facts.Web.Any(w => w.System.Outcome == HttpOutcome.Reachable && w.System.ProxyUsed is not null))
+        if (!run.Facts.Web.Any(w => w.System.Outcome == HttpOutcome.Expected && w.System.ProxyUsed is not null))
         {
-            run.Findings.Add(VerdictBuilder.Finding("reference-endpoints-blocked", FindingSeverity.Warning, ProblemArea.MeasurementPrerequisite,
-                EvidenceBasis.DirectObservation, Confidence.Inconclusive, "Web works, but the reference endpoints could not be reached",
+            run.Findings.Add(VerdictBuilder.Finding("reference-endpoints-blocked", FindingSeverity.Warning, ProblemArea.Unknown,
+                EvidenceBasis.Measured, Confidence.Low, "Web works, but the reference endpoints could not be reached",
                 "Web requests succeeded directly, but connections to the public reference endpoints by IP address did not. The network may block those particular addresses, or allow only web traffic.",
                 evidence));
-            return VerdictBuilder.Verdict(VerdictOutcome.Degraded, VerdictKind.ProxyOnly, ProblemArea.MeasurementPrerequisite, Confidence.Inconclusive,
+            return VerdictBuilder.Verdict(VerdictOutcome.Degraded, VerdictKind.ProxyFailure, ProblemArea.Unknown, Confidence.Low,
                 title: "Websites work, but connections to the reference endpoints by IP address failed.",
                 explanation: "Web requests reached their servers, but direct connections to public reference endpoints "
                              + "by IP address did not. Browsing should work; other programs may or may not connect, "
@@ -388,10 +388,10 @@ internal static partial class GeneralAnalyzer
                 nextSteps: NextSteps.ProxyOnly);
         }
         run.Findings.Add(VerdictBuilder.Finding("direct-connections-blocked", FindingSeverity.Warning, ProblemArea.Proxy,
-            EvidenceBasis.DirectObservation, Confidence.Probable, "Only proxied web traffic reaches the internet",
+            EvidenceBasis.Measured, Confidence.Medium, "Only proxied web traffic reaches the internet",
             "Web requests through the proxy succeeded, but direct connections to the reference endpoints did not. Company and school networks often allow only web traffic through their proxy or firewall.",
             evidence));
-        return VerdictBuilder.Verdict(VerdictOutcome.Degraded, VerdictKind.ProxyOnly, ProblemArea.Proxy, Confidence.Probable,
+        return VerdictBuilder.Verdict(VerdictOutcome.Degraded, VerdictKind.ProxyFailure, ProblemArea.Proxy, Confidence.Medium,
             title: "Websites work through the proxy, but direct internet connections are blocked.",
             explanation: "Web requests reached their servers through the proxy, but direct connections to public "
                          + "endpoints by IP address did not. Browsing should work; programs that do not use the web "

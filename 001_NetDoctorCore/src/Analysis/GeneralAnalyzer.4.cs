@@ -51,10 +51,10 @@ internal static partial class GeneralAnalyzer
         // becomes evidence, including checks with no proxy name.
         run.Findings.Add(VerdictBuilder.Finding(
             id: "proxy-authentication-required",
-            severity: FindingSeverity.ServiceProblem,
-            area: ProblemArea.ProxyConfiguration,
-            basis: EvidenceBasis.Observed,
-            confidence: Confidence.Likely,
+            severity: FindingSeverity.Problem,
+            area: ProblemArea.Proxy,
+            basis: EvidenceBasis.Measured,
+            confidence: Confidence.Medium,
             title: "The proxy asks for sign-in",
             explanation: credentialsOffered
                 ? $"{proxies} answered the web checks with a demand for sign-in (status 407) and did not accept the sign-in NetDoctor offered."
@@ -68,10 +68,10 @@ internal static partial class GeneralAnalyzer
         // single finding added above.
         return credentialsOffered
             ? VerdictBuilder.Verdict(
-                outcome: VerdictOutcome.BrokenFound,
-                kind: VerdictKind.ProxyAuthenticationFailed,
-                area: ProblemArea.ProxyConfiguration,
-                actionConfidence: Confidence.Possible,
+                outcome: VerdictOutcome.Failing,
+                kind: VerdictKind.ProxyFailure,
+                area: ProblemArea.Proxy,
+                actionConfidence: Confidence.Low,
                 headline: "The proxy does not accept your sign-in, so websites cannot be reached through it.",
                 explanation: $"{proxies} is reachable and answered, so the network up to it works, but it asked for sign-in (status 407) and refused the sign-in NetDoctor offered (your Windows sign-in, or the user name set for the proxy).",
                 findings: new[] { "proxy-authentication-required" },
@@ -83,20 +83,20 @@ internal static partial class GeneralAnalyzer
                 nextSteps: NextSteps.ProxyAuthentication)
             : signInSupported
                 ? VerdictBuilder.Verdict(
-                    outcome: VerdictOutcome.Undetermined,
-                    kind: VerdictKind.ProxyAuthenticationFailed,
-                    area: ProblemArea.ProxyConfiguration,
-                    actionConfidence: Confidence.Possible,
+                    outcome: VerdictOutcome.Inconclusive,
+                    kind: VerdictKind.ProxyFailure,
+                    area: ProblemArea.Proxy,
+                    actionConfidence: Confidence.Low,
                     headline: "The proxy asks for sign-in, so web access through it was not tested.",
                     explanation: $"{proxies} is reachable and answered, so the network up to it works, but it asked for sign-in (status 407) by a method NetDoctor does not answer, such as a user name and password. Programs that sign in to the proxy may still reach websites.",
                     findings: new[] { "proxy-authentication-required" },
                     alternatives: new[] { "The proxy may accept your Windows sign-in only from programs it knows." },
                     nextSteps: NextSteps.ProxyAuthentication)
                 : VerdictBuilder.Verdict(
-                    outcome: VerdictOutcome.Undetermined,
-                    kind: VerdictKind.ProxyAuthenticationFailed,
-                    area: ProblemArea.ProxyConfiguration,
-                    actionConfidence: Confidence.Possible,
+                    outcome: VerdictOutcome.Inconclusive,
+                    kind: VerdictKind.ProxyFailure,
+                    area: ProblemArea.Proxy,
+                    actionConfidence: Confidence.Low,
                     headline: "The proxy asks for sign-in, so web access through it was not tested.",
                     explanation: $"{proxies} is reachable and answered, so the network up to it works, but it asked for sign-in (status 407). NetDoctor did not offer your Windows sign-in to it, because only a proxy you configured yourself receives it. Programs that sign in to the proxy may still reach websites.",
                     findings: new[] { "proxy-authentication-required" },
@@ -112,10 +112,10 @@ internal static partial class GeneralAnalyzer
     /// script could not be read at all.
     /// </summary>
     private static Verdict ProxyNotEvaluated(DiagnosticRun run, string observed) => VerdictBuilder.Verdict(
-        outcome: VerdictOutcome.Undetermined,
-        kind: VerdictKind.ProxyNotEvaluated,
-        area: ProblemArea.ProxyConfiguration,
-        actionConfidence: Confidence.Unknown,
+        outcome: VerdictOutcome.Inconclusive,
+        kind: VerdictKind.ProxyFailure,
+        area: ProblemArea.Proxy,
+        actionConfidence: Confidence.Low,
         headline: "Web access could not be tested without your automatic proxy configuration.",
         explanation: observed + " Your proxy settings name a configuration script, which NetDoctor does not "
             + "evaluate while internet traffic goes through " + NetworkStages.TunnelName(run)
@@ -139,13 +139,13 @@ internal static partial class GeneralAnalyzer
         // If no resolution has this outcome, the finding is still added, just with no evidence
         // ids.
         var refused = run.Facts.Proxy.Resolutions
-            .Where(r => r.Outcome == ProxyResolutionOutcome.CredentialsWithheld).ToArray();
+            .Where(r => r.Outcome == ProxyResolutionOutcome.ScriptSignInWithheld).ToArray();
         run.Findings.Add(VerdictBuilder.Finding(
             id: "proxy-script-authentication-required",
-            severity: FindingSeverity.ServiceProblem,
-            area: ProblemArea.ProxyConfiguration,
-            basis: EvidenceBasis.Observed,
-            confidence: Confidence.Likely,
+            severity: FindingSeverity.Problem,
+            area: ProblemArea.Proxy,
+            basis: EvidenceBasis.Measured,
+            confidence: Confidence.Medium,
             title: "The proxy configuration asks for sign-in",
             explanation: "The server of the proxy auto-configuration script asked for sign-in. NetDoctor gives "
                          + "your Windows sign-in only to the server of a script you named while automatic "
@@ -154,10 +154,10 @@ internal static partial class GeneralAnalyzer
         // Undetermined rather than BrokenFound: the web checks ran without the script's proxy, so
         // their failure may only reflect a network that requires that proxy.
         return VerdictBuilder.Verdict(
-            outcome: VerdictOutcome.Undetermined,
-            kind: VerdictKind.ProxyAuthenticationFailed,
-            area: ProblemArea.ProxyConfiguration,
-            actionConfidence: Confidence.Possible,
+            outcome: VerdictOutcome.Inconclusive,
+            kind: VerdictKind.ProxyFailure,
+            area: ProblemArea.Proxy,
+            actionConfidence: Confidence.Low,
             headline: "Web access could not be tested: the proxy configuration asks for sign-in.",
             explanation: observed + " The server of your automatic proxy configuration asked for sign-in, which "
                          + "NetDoctor does not give to a configuration found by automatic detection, so "
@@ -199,10 +199,10 @@ internal static partial class GeneralAnalyzer
         // was offered and refused, so the outcome is BrokenFound.
         bool refused = run.Facts.Proxy.ScriptSignInRefused;
         return VerdictBuilder.Verdict(
-        outcome: VerdictOutcome.BrokenFound,
-        kind: VerdictKind.ProxyAuthenticationFailed,
-        area: ProblemArea.ProxyConfiguration,
-        actionConfidence: Confidence.Possible,
+        outcome: VerdictOutcome.Failing,
+        kind: VerdictKind.ProxyFailure,
+        area: ProblemArea.Proxy,
+        actionConfidence: Confidence.Low,
         headline: refused
             ? "The server of your proxy configuration script refuses your Windows sign-in, and websites could not be reached without it."
             : "Your proxy configuration script cannot be loaded, and websites could not be reached without it.",
@@ -227,14 +227,14 @@ internal static partial class GeneralAnalyzer
         // Returned unchanged unless automatic detection was skipped and the verdict is BrokenFound
         // or Undetermined; any other outcome is left alone even when detection was skipped.
         if (!(run.Facts.Proxy.AutomaticNotEvaluated
-              && verdict.Outcome is VerdictOutcome.BrokenFound or VerdictOutcome.Undetermined))
+              && verdict.Outcome is VerdictOutcome.Failing or VerdictOutcome.Inconclusive))
             return verdict;
         // A with-expression gives a new Verdict, so the passed one is not altered. Likely drops to
         // Unknown while Possible and Unknown stay as they are, and one alternative naming the
         // tunnel is appended after the existing ones.
         return verdict with
         {
-            Confidence = verdict.Confidence == Confidence.Likely ? Confidence.Unknown : verdict.Confidence,
+            Confidence = verdict.Confidence == Confidence.Medium ? Confidence.Low : verdict.Confidence,
             AlternativeExplanations = verdict.AlternativeExplanations.Concat(new[]
             {
                 "Automatic proxy detection was not evaluated while internet traffic goes through "
@@ -268,10 +268,10 @@ internal static partial class GeneralAnalyzer
         if (main.Any(f => f.BlockedLocally))
         {
             return VerdictBuilder.Verdict(
-                outcome: VerdictOutcome.BrokenFound,
-                kind: VerdictKind.InternetUnavailable,
-                area: ProblemArea.LocalDevice,
-                actionConfidence: Confidence.Likely,
+                outcome: VerdictOutcome.Failing,
+                kind: VerdictKind.InternetUnreachable,
+                area: ProblemArea.ThisDevice,
+                actionConfidence: Confidence.Medium,
                 headline: "This computer's firewall or security software is blocking internet connections.",
                 explanation: "Windows refused to open connections to the internet because a firewall "
                              + "rule or security software on this computer blocked them, before "
@@ -288,10 +288,10 @@ internal static partial class GeneralAnalyzer
         {
             run.Findings.Add(VerdictBuilder.Finding(
                 id: "route-selection-wrong-adapter",
-                severity: FindingSeverity.ServiceProblem,
-                area: ProblemArea.LocalDevice,
-                basis: EvidenceBasis.ObservedRoute,
-                confidence: Confidence.Likely,
+                severity: FindingSeverity.Problem,
+                area: ProblemArea.ThisDevice,
+                basis: EvidenceBasis.Measured,
+                confidence: Confidence.Medium,
                 title: "Traffic uses an adapter that does not work",
                 explanation: $"Windows sends internet traffic through {Text.Name(plan.Adapter)}, where nothing could "
                              + $"be reached, while a test through {Text.Name(reachable.Adapter)} reached the internet.",
@@ -299,10 +299,10 @@ internal static partial class GeneralAnalyzer
             // The wording blames the lowest route metric, and the next steps are built from both
             // the chosen and the working adapter.
             return VerdictBuilder.Verdict(
-                outcome: VerdictOutcome.BrokenFound,
-                kind: VerdictKind.RouteSelectionMismatch,
-                area: ProblemArea.LocalDevice,
-                actionConfidence: Confidence.Likely,
+                outcome: VerdictOutcome.Failing,
+                kind: VerdictKind.RouteSelectionProblem,
+                area: ProblemArea.ThisDevice,
+                actionConfidence: Confidence.Medium,
                 headline: $"Windows sends internet traffic through {Text.Name(plan.Adapter)}, which has no internet " +
                           $"access, although {Text.Name(reachable.Adapter)} does.",
                 explanation: $"The route through {Text.Name(plan.Adapter)} ({Text.Kind(plan.Adapter.Kind)}) has the lowest "
@@ -329,20 +329,20 @@ internal static partial class GeneralAnalyzer
                   $"{Text.Name(gateway.Adapter)} answered.";
             run.Findings.Add(VerdictBuilder.Finding(
                 id: "vpn-no-traffic",
-                severity: FindingSeverity.ServiceProblem,
-                area: ProblemArea.VpnTunnel,
-                basis: EvidenceBasis.ObservedRoute,
-                confidence: gateway is not null ? Confidence.Likely : Confidence.Possible,
+                severity: FindingSeverity.Problem,
+                area: ProblemArea.Vpn,
+                basis: EvidenceBasis.Measured,
+                confidence: gateway is not null ? Confidence.Medium : Confidence.Low,
                 title: "Nothing passes through the VPN",
                 explanation: $"Internet traffic goes through the VPN {Text.Name(plan.Adapter)}, and no reference endpoint "
                              + $"could be reached through it.{mapped}",
                 evidence: barrierIds.Concat(gateway?.EvidenceIds ?? [])));
             // The VPN product name is appended in parentheses only when the adapter reports one.
             return VerdictBuilder.Verdict(
-                outcome: VerdictOutcome.BrokenFound,
-                kind: VerdictKind.VpnNoTraffic,
-                area: ProblemArea.VpnTunnel,
-                actionConfidence: gateway is not null ? Confidence.Likely : Confidence.Possible,
+                outcome: VerdictOutcome.Failing,
+                kind: VerdictKind.VpnConnectivityFailure,
+                area: ProblemArea.Vpn,
+                actionConfidence: gateway is not null ? Confidence.Medium : Confidence.Low,
                 headline: "Your VPN is connected, but no internet traffic gets through it.",
                 explanation: $"Windows routes internet traffic through the VPN {Text.Name(plan.Adapter)}" +
                              (plan.Adapter.VpnProduct is { } product ? $" ({product})" : string.Empty) +
@@ -357,7 +357,7 @@ internal static partial class GeneralAnalyzer
         // The same test as PathGatewaysDown: all main gateways unreachable hands over to
         // GatewayDown with Likely confidence.
         if (gateways.Length != 0 && gateways.All(g => g.State == GatewayState.Unreachable))
-            return GatewayDown(run, gateways, Confidence.Likely);
+            return GatewayDown(run, gateways, Confidence.Medium);
 
         // Gateway wording: no gateways gives nothing, all responding lists their addresses, any
         // Silent one means the router is known on the link but ignored probes, and anything else,
@@ -376,10 +376,10 @@ internal static partial class GeneralAnalyzer
         // Likely needs all gateways responding, at least one web check and no reset connections.
         // For example, one responding and one silent gateway makes gatewaysUp false, so confidence
         // is Possible and the area is RoutingOrGateway.
-        Confidence confidence = gatewaysUp && webChecked && !reset ? Confidence.Likely : Confidence.Possible;
+        Confidence confidence = gatewaysUp && webChecked && !reset ? Confidence.Medium : Confidence.Low;
         // Only a fully answering router with no resets points past the local network to the
         // internet or provider.
-        ProblemArea area = gatewaysUp && !reset ? ProblemArea.InternetOrProvider : ProblemArea.RoutingOrGateway;
+        ProblemArea area = gatewaysUp && !reset ? ProblemArea.Upstream : ProblemArea.LocalNetwork;
 
         // The alternatives grow by case: resets first, then the captive-portal and blocked-address
         // hints when no web check ran, then router or network causes chosen by gatewaysUp.
@@ -404,9 +404,9 @@ internal static partial class GeneralAnalyzer
         // whatever state each gateway is in.
         run.Findings.Add(VerdictBuilder.Finding(
             id: "internet-unreachable",
-            severity: FindingSeverity.ServiceProblem,
+            severity: FindingSeverity.Problem,
             area: area,
-            basis: EvidenceBasis.ObservedRoute,
+            basis: EvidenceBasis.Measured,
             confidence: confidence,
             title: "The internet cannot be reached",
             explanation: $"No reference endpoint could be reached by IP address over {protocols}."
@@ -417,8 +417,8 @@ internal static partial class GeneralAnalyzer
         // InternetOrProvider. When connections were reset, the verdict also lists the reset
         // finding id next to the unreachable one.
         return VerdictBuilder.Verdict(
-            outcome: VerdictOutcome.BrokenFound,
-            kind: VerdictKind.InternetUnavailable,
+            outcome: VerdictOutcome.Failing,
+            kind: VerdictKind.InternetUnreachable,
             area: area,
             actionConfidence: confidence,
             headline: gatewaysUp && !reset
@@ -457,19 +457,19 @@ internal static partial class GeneralAnalyzer
         {
             run.Findings.Add(VerdictBuilder.Finding(
                 id: "vpn-no-traffic",
-                severity: FindingSeverity.ServiceProblem,
-                area: ProblemArea.VpnTunnel,
-                basis: EvidenceBasis.ObservedRoute,
-                confidence: Confidence.Possible,
+                severity: FindingSeverity.Problem,
+                area: ProblemArea.Vpn,
+                basis: EvidenceBasis.Measured,
+                confidence: Confidence.Low,
                 title: "No IPv4 traffic passes through the VPN",
                 explanation: $"IPv4 internet traffic goes through the VPN {Text.Name(plan.Adapter)}, and no reference " +
                              "endpoint could be reached through it, while IPv6 reached the internet.",
                 evidence: v4Ids.Concat(v6Ids)));
             return VerdictBuilder.Verdict(
-                outcome: VerdictOutcome.BrokenFound,
-                kind: VerdictKind.VpnNoTraffic,
-                area: ProblemArea.VpnTunnel,
-                actionConfidence: Confidence.Possible,
+                outcome: VerdictOutcome.Failing,
+                kind: VerdictKind.VpnConnectivityFailure,
+                area: ProblemArea.Vpn,
+                actionConfidence: Confidence.Low,
                 headline: "Your VPN is connected, but no IPv4 traffic gets through it.",
                 explanation: $"Windows routes IPv4 internet traffic through the VPN {Text.Name(plan.Adapter)}, and " +
                              "nothing on the internet answered over IPv4, while IPv6 connections worked. Most " +
@@ -491,10 +491,10 @@ internal static partial class GeneralAnalyzer
         // is observed, while what to do about it is less certain.
         run.Findings.Add(VerdictBuilder.Finding(
             id: "ipv4-not-working",
-            severity: FindingSeverity.ServiceProblem,
-            area: localHeals ? ProblemArea.InternetOrProvider : ProblemArea.RoutingOrGateway,
-            basis: EvidenceBasis.Observed,
-            confidence: Confidence.Likely,
+            severity: FindingSeverity.Problem,
+            area: localHeals ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
+            basis: EvidenceBasis.Measured,
+            confidence: Confidence.Medium,
             title: "IPv4 does not reach the internet",
             explanation: $"No reference endpoint could be reached over IPv4 through {Text.Name(plan.Adapter)}, " +
                          "while IPv6 worked.",
@@ -502,10 +502,10 @@ internal static partial class GeneralAnalyzer
         // The verdict's area follows the same localHeals choice as the finding, and its next steps
         // are the same ones as the general no-internet case.
         return VerdictBuilder.Verdict(
-            outcome: VerdictOutcome.BrokenFound,
-            kind: VerdictKind.FamilyUnavailable,
-            area: localHeals ? ProblemArea.InternetOrProvider : ProblemArea.RoutingOrGateway,
-            actionConfidence: Confidence.Possible,
+            outcome: VerdictOutcome.Failing,
+            kind: VerdictKind.Ipv6Degraded,
+            area: localHeals ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
+            actionConfidence: Confidence.Low,
             headline: "Your connection works over IPv6, but IPv4 does not reach the internet.",
             explanation: "Connections over IPv4 to independent public endpoints all failed, while IPv6 connections "
                          + "worked." + (localHeals ? " The router answers over IPv4, so the local network works." : string.Empty)

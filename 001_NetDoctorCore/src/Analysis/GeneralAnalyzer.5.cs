@@ -26,7 +26,7 @@ internal static partial class GeneralAnalyzer
         // The finding is added before either return, so both verdicts can refer to it by the id
         // "gateway-unreachable".
         run.Findings.Add(VerdictBuilder.Finding(
-            "gateway-unreachable", FindingSeverity.Critical, ProblemArea.Router, EvidenceBasis.Direct, confidence,
+            "gateway-unreachable", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Measured, confidence,
             "The router cannot be reached",
             string.Concat("The default gateway ", Text.List(gateways.Select(g => Text.Address(g.Gateway))),
                           " answered neither ping nor TCP probes, and Windows could not resolve its hardware " +
@@ -38,9 +38,9 @@ internal static partial class GeneralAnalyzer
             // Confidence is fixed at Medium here instead of the caller's value, because the
             // alternate router's own upstream is unproven.
             return VerdictBuilder.Verdict(
-                VerdictOutcome.LocalFault,
-                VerdictKind.RouteSelectedWithoutUpstream,
-                ProblemArea.Router,
+                VerdictOutcome.Failing,
+                VerdictKind.RouteSelectionProblem,
+                ProblemArea.LocalNetwork,
                 Confidence.Medium,
                 $"Windows sends internet traffic through {Text.Name(plan.Adapter)}, whose router cannot be " +
                 $"reached, although the router of {Text.Name(alternate.Adapter)} responds.",
@@ -56,9 +56,9 @@ internal static partial class GeneralAnalyzer
         // Next steps depend on the adapter kind: wireless gets GatewayWireless, while a null
         // adapter or any other kind gets Gateway.
         return VerdictBuilder.Verdict(
-            VerdictOutcome.LocalFault,
+            VerdictOutcome.Failing,
             VerdictKind.GatewayUnreachable,
-            ProblemArea.Router,
+            ProblemArea.LocalNetwork,
             confidence,
             "Your router cannot be reached, so nothing beyond this computer works.",
             $"The default gateway {Text.List(gateways.Select(g => Text.Address(g.Gateway)))} on " +

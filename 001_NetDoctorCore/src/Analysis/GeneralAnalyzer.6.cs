@@ -56,12 +56,12 @@ internal static partial class GeneralAnalyzer
             // finding id cites "dns.servers".
             if (configured.Length == 0)
             {
-                run.Findings.Add(Finding("dns-no-servers", FindingSeverity.Important, ProblemArea.Dns, EvidenceBasis.Configuration,
+                run.Findings.Add(Finding("dns-no-servers", FindingSeverity.Problem, ProblemArea.Dns, EvidenceBasis.Measured,
                     Confidence.High, "No DNS servers configured",
                     "The adapters that carry traffic have no DNS servers configured, so Windows has nowhere to send queries.",
                     allNames.Append("adapters")));
 
-                return Verdict(VerdictOutcome.ProblemFound, VerdictKind.LocalFault, ProblemArea.Dns, Confidence.High,
+                return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, Confidence.High,
                     "Names do not resolve because no DNS server is configured.",
                     "Windows could not resolve any test name, and no DNS server is configured on the adapters that carry traffic. " +
                     Reachability,
@@ -70,12 +70,12 @@ internal static partial class GeneralAnalyzer
 
             // Confidence is only Medium because no single server was checked. The details name
             // filtering and interception as possible causes that this test cannot rule out.
-            run.Findings.Add(Finding("dns-resolution-failing", FindingSeverity.Important, ProblemArea.Dns, EvidenceBasis.Behavior, Confidence.Medium,
+            run.Findings.Add(Finding("dns-resolution-failing", FindingSeverity.Problem, ProblemArea.Dns, EvidenceBasis.Measured, Confidence.Medium,
                 "Names do not resolve",
                 $"Windows could not resolve any test name with the configured DNS servers ({Text.List(configured.Select(s => DisplayText.Escape(s, 60)))}). " +
                 Reachability, allNames));
 
-            return Verdict(VerdictOutcome.ProblemFound, VerdictKind.LocalFault, ProblemArea.Dns, Confidence.Medium,
+            return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, Confidence.Medium,
                 "The internet works, but names do not resolve, so websites and game servers cannot be found by name.",
                 $"Windows could not resolve any test name with the configured DNS servers ({Text.List(configured.Select(s => DisplayText.Escape(s, 60)))}). " +
                 Reachability +
@@ -87,19 +87,19 @@ internal static partial class GeneralAnalyzer
         }
 
         // Name resolution policy rule sending everything to a server that does not answer.
-        ServerFact[] policyServers = f.Servers.Where(s => s.CoversAllNames && s.Behavior is ServerBehavior.Silent or ServerBehavior.Refused).ToArray();
+        ServerFact[] policyServers = f.Servers.Where(s => s.CoversAllNames && s.Behavior is ServerBehavior.Silent or ServerBehavior.Refusing).ToArray();
 
         // A server that covers all names and is silent or refused outranks every adapter server,
         // because Windows sends every name to it. The wording uses only the first server's
         // behavior: with Silent then Refused, the text describes both with the Silent phrase.
         if (policyServers.Length != 0)
         {
-            run.Findings.Add(Finding("dns-policy-server-failing", FindingSeverity.Important, ProblemArea.Dns, EvidenceBasis.Behavior, Confidence.High,
+            run.Findings.Add(Finding("dns-policy-server-failing", FindingSeverity.Problem, ProblemArea.Dns, EvidenceBasis.Measured, Confidence.High,
                 "A name resolution policy sends every name to a server that does not work",
                 $"A name resolution policy rule sends every name to {Text.List(policyServers.Select(s => Text.Address(s.Server)))}, which {Behavior(policyServers[0].Behavior)}. Windows follows the rule, so no name resolves.",
                 allNames.Concat(policyServers.SelectMany(s => s.Observations.Select(o => o.Id)))));
 
-            return Verdict(VerdictOutcome.ProblemFound, VerdictKind.LocalFault, ProblemArea.Dns, Confidence.High,
+            return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, Confidence.High,
                 "Names do not resolve: a name resolution policy sends them to a DNS server that does not answer.",
                 $"A name resolution policy (set by Group Policy, a management tool or a VPN client) sends every name to {Text.List(policyServers.Select(s => Text.Address(s.Server)))}, which {Behavior(policyServers[0].Behavior)}. " +
                 Reachability,
@@ -120,7 +120,7 @@ internal static partial class GeneralAnalyzer
         {
             bool certain = scoped.Any(s => s.IsVpnServer);
 
-            return Verdict(VerdictOutcome.ProblemFound, certain ? VerdictKind.DependsExternal : VerdictKind.LocalFault,
+            return Verdict(VerdictOutcome.Failing, certain ? VerdictKind.VpnDnsFailure : VerdictKind.DnsFailure,
                 certain ? ProblemArea.Vpn : ProblemArea.Dns, Confidence.Medium,
                 "Names do not resolve: the only DNS servers configured do not answer.",
                 $"The DNS servers {Text.List(scoped.Select(s => Text.Address(s.Server) + " (" + DisplayText.Escape(s.Source, 80) + ")"))} did not answer at all, and no other DNS server is configured for public names. " +
@@ -139,20 +139,20 @@ internal static partial class GeneralAnalyzer
 
             // Every VPN server must be silent or refused. If even one answers, this branch is
             // skipped and the later checks decide.
-            if (vpnServers.Length != 0 && vpnServers.All(s => s.Behavior is ServerBehavior.Silent or ServerBehavior.Refused))
+            if (vpnServers.Length != 0 && vpnServers.All(s => s.Behavior is ServerBehavior.Silent or ServerBehavior.Refusing))
             {
                 // The evidence combines the failed system lookups with the direct-query
                 // observations of each VPN server.
                 string[] evidence = allNames.Concat(vpnServers.SelectMany(s => s.Observations.Select(o => o.Id))).ToArray();
 
-                run.Findings.Add(Finding("vpn-dns-not-answering", FindingSeverity.Important, ProblemArea.Vpn, EvidenceBasis.Behavior, Confidence.High,
+                run.Findings.Add(Finding("vpn-dns-not-answering", FindingSeverity.Problem, ProblemArea.Vpn, EvidenceBasis.Measured, Confidence.High,
                     "The VPN's DNS servers do not answer",
                     $"Windows sends DNS queries through the VPN {Text.Name(plan.Adapter)}, whose DNS servers ({Text.List(vpnServers.Select(s => Text.Address(s.Server)))}) {Behavior(vpnServers[0].Behavior)}. " +
                     Reachability, evidence));
 
                 // ControlFinding(f) adds the control-resolver finding ids to the verdict. The
                 // extra sentence appears only when the controls answered through the same path.
-                return Verdict(VerdictOutcome.ProblemFound, VerdictKind.DependsExternal, ProblemArea.Vpn, Confidence.High,
+                return Verdict(VerdictOutcome.Failing, VerdictKind.VpnDnsFailure, ProblemArea.Vpn, Confidence.High,
                     "Your VPN carries the traffic, but its DNS servers do not answer, so names do not resolve.",
                     $"The VPN {Text.Name(plan.Adapter)} provides the DNS servers {Text.List(vpnServers.Select(s => Text.Address(s.Server)))}, and they {Behavior(vpnServers[0].Behavior)}. " +
                     $"Windows could not resolve any test name. " + Reachability +
@@ -167,12 +167,12 @@ internal static partial class GeneralAnalyzer
         // now gives the same no-servers verdict as the untested branch above.
         if (f.Servers.Count == 0)
         {
-            run.Findings.Add(Finding("dns-no-servers", FindingSeverity.Important, ProblemArea.Dns, EvidenceBasis.Configuration, Confidence.High,
+            run.Findings.Add(Finding("dns-no-servers", FindingSeverity.Problem, ProblemArea.Dns, EvidenceBasis.Measured, Confidence.High,
                 "No DNS servers configured",
                 "The adapters that carry traffic have no DNS servers configured, so Windows has nowhere to send queries.",
                 allNames.Append("dns.servers")));
 
-            return Verdict(VerdictOutcome.ProblemFound, VerdictKind.LocalFault, ProblemArea.Dns, Confidence.High,
+            return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, Confidence.High,
                 "Names do not resolve because no DNS server is configured.",
                 "Windows could not resolve any test name, and no DNS server is configured on the adapters that carry traffic. " +
                 Reachability,
@@ -185,12 +185,12 @@ internal static partial class GeneralAnalyzer
         {
             // Every server's observations are listed as evidence, since all of them together show
             // that no public resolver exists.
-            run.Findings.Add(Finding("dns-no-public-servers", FindingSeverity.Important, ProblemArea.Dns, EvidenceBasis.Behavior, Confidence.Medium,
+            run.Findings.Add(Finding("dns-no-public-servers", FindingSeverity.Problem, ProblemArea.Dns, EvidenceBasis.Measured, Confidence.Medium,
                 "Only DNS servers for specific domains are configured",
                 $"The only DNS servers configured ({Text.List(f.Servers.Select(s => Text.Address(s.Server) + ", " + DisplayText.Escape(s.Source, 80)))}) serve specific domains and do not resolve public names.",
                 [.. allNames, .. f.Servers.SelectMany(s => s.Observations.Select(o => o.Id))]));
 
-            return Verdict(VerdictOutcome.ProblemFound, VerdictKind.LocalFault, ProblemArea.Dns, Confidence.Medium,
+            return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, Confidence.Medium,
                 "Names do not resolve: no DNS server for public names is configured.",
                 $"Windows could not resolve any test name. The DNS servers configured serve specific domains only (a VPN's or a company's), and none is configured for public names. " +
                 Reachability,
@@ -206,12 +206,12 @@ internal static partial class GeneralAnalyzer
         // resolver rather than in the servers, so the area becomes WindowsResolver.
         if (answering.Length != 0)
         {
-            run.Findings.Add(Finding("dns-windows-resolver-failing", FindingSeverity.Important, ProblemArea.WindowsResolver, EvidenceBasis.Behavior, Confidence.Medium,
+            run.Findings.Add(Finding("dns-windows-resolver-failing", FindingSeverity.Problem, ProblemArea.Dns, EvidenceBasis.Measured, Confidence.Medium,
                 "Windows' resolver fails while the servers answer",
                 $"Queried directly, {Text.List(answering.Select(s => Text.Address(s.Server)))} answered correctly, but the Windows resolver could not resolve the same names.",
                 [.. allNames, .. answering.SelectMany(s => s.Observations.Select(o => o.Id))]));
 
-            return Verdict(VerdictOutcome.ProblemFound, VerdictKind.LocalFault, ProblemArea.WindowsResolver, Confidence.Medium,
+            return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, Confidence.Medium,
                 "Names do not resolve on this computer, although its DNS servers answer.",
                 $"The DNS servers {Text.List(answering.Select(s => Text.Address(s.Server)))} answered direct queries, but the Windows resolver, which applications use, failed. Something on this computer between applications and the DNS servers is interfering. " +
                 Reachability,
@@ -232,12 +232,12 @@ internal static partial class GeneralAnalyzer
         // have failed. An untested control never leads here.
         if (f.ControlTested && f.ControlAllFailed)
         {
-            run.Findings.Add(Finding("dns-traffic-blocked", FindingSeverity.Important, ProblemArea.NetworkPath, EvidenceBasis.Behavior, Confidence.Medium,
+            run.Findings.Add(Finding("dns-traffic-blocked", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Measured, Confidence.Medium,
                 "DNS traffic appears to be blocked",
                 $"Neither the configured servers ({serverList}) nor public control resolvers answered, although other connections to the internet work.",
                 [.. allNames, .. observations, .. f.Controls.Select(o => o.Id)]));
 
-            return Verdict(VerdictOutcome.ProblemFound, VerdictKind.LocalFault, ProblemArea.NetworkPath, Confidence.Medium,
+            return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.LocalNetwork, Confidence.Medium,
                 "Names do not resolve: DNS traffic appears to be blocked.",
                 $"The configured DNS servers ({serverList}) and public control resolvers all failed to answer, while connections to the internet by IP address worked. " +
                 Reachability,
@@ -252,7 +252,7 @@ internal static partial class GeneralAnalyzer
         // traffic reaches the internet, so the fault lies with the configured servers.
         Confidence confidence = f.ControlWorks ? Confidence.High : Confidence.Medium;
 
-        run.Findings.Add(Finding("dns-configured-servers-not-answering", FindingSeverity.Important, ProblemArea.Dns, EvidenceBasis.Behavior, confidence,
+        run.Findings.Add(Finding("dns-configured-servers-not-answering", FindingSeverity.Problem, ProblemArea.Dns, EvidenceBasis.Measured, confidence,
             "The configured DNS servers do not work",
             $"The configured DNS servers ({serverList}) did not resolve the test names, and neither did Windows. " +
             Reachability,
@@ -274,7 +274,7 @@ internal static partial class GeneralAnalyzer
         // The closing verdict appends a control sentence only when the controls worked and a
         // router sentence only when a server is a gateway. The next steps switch from DnsServers
         // to DnsRouter in that same gateway case.
-        return Verdict(VerdictOutcome.ProblemFound, VerdictKind.LocalFault, ProblemArea.Dns, confidence,
+        return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, confidence,
             "The internet works, but your DNS servers are not answering, so websites cannot be found by name.",
             $"The configured DNS servers ({serverList}) did not resolve any test name. {Reachability}" +
             (f.ControlWorks ? " As a control, public resolvers answered the same query, so DNS traffic itself reaches the internet." : string.Empty) +

@@ -28,12 +28,12 @@ internal static partial class GeneralAnalyzer
         // With no web results there is nothing to judge, so the caller gets null rather than a
         // verdict that everything works.
         if (web.Length == 0) return null;
-        var domestic = web.Where(w => w.Check.Purpose == HttpCheckPurpose.Https).ToArray();
-        var international = web.Where(w => w.Check.Purpose == HttpCheckPurpose.PlainHttp).ToArray();
+        var domestic = web.Where(w => w.Check.Purpose == HttpCheckPurpose.SecureWeb).ToArray();
+        var international = web.Where(w => w.Check.Purpose == HttpCheckPurpose.CaptivePortal).ToArray();
         // Both flags are false when their group is empty, because All on an empty array would
         // otherwise report a failure that never happened.
-        var allSecureFailed = domestic.Length > 0 && domestic.All(w => w.System.Outcome != HttpOutcome.Success);
-        var allPlainFailed = international.Length > 0 && international.All(w => w.System.Outcome != HttpOutcome.Success);
+        var allSecureFailed = domestic.Length > 0 && domestic.All(w => w.System.Outcome != HttpOutcome.Expected);
+        var allPlainFailed = international.Length > 0 && international.All(w => w.System.Outcome != HttpOutcome.Expected);
 
         if (allSecureFailed || allPlainFailed)
         {
@@ -41,7 +41,7 @@ internal static partial class GeneralAnalyzer
             // Proxy authentication is chosen only when the proxy challenged and every failing
             // check reported that authentication was required. For example, two failures where
             // only one was a 407-style challenge fall through to the checks below.
-            if (challenged is not null && web.Where(w => w.System.Outcome != HttpOutcome.Success).All(w => w.ProxyAuthenticationRequired))
+            if (challenged is not null && web.Where(w => w.System.Outcome != HttpOutcome.Expected).All(w => w.ProxyAuthenticationRequired))
                 return ProxyAuthentication(run, challenged);
         }
 
@@ -54,7 +54,7 @@ internal static partial class GeneralAnalyzer
         if (run.Findings.Any(f => f.Code == "proxy-failing") && (allSecureFailed || allPlainFailed))
         {
             return Verdict(
-                VerdictOutcome.LocalProblem, VerdictKind.BrowserProxyProblem, ProblemArea.BrowserProxy, Confidence.High,
+                VerdictOutcome.Failing, VerdictKind.ProxyFailure, ProblemArea.Proxy, Confidence.High,
                 "Websites fail because the configured proxy does not work.",
                 $"Web requests through the proxy set in Windows failed, while the same requests made directly succeeded.",
                 new[] { "proxy-failing" }, [], NextSteps.Proxy);
@@ -64,7 +64,7 @@ internal static partial class GeneralAnalyzer
             return ScriptUnavailable(run, "Names resolve and the internet is reachable by IP address, but the web checks made without the proxy configuration failed.");
 
         // A failed check here is any outcome other than Success, including IPv6 endpoint checks.
-        var failed = web.Where(w => w.System.Outcome != HttpOutcome.Success).ToArray();
+        var failed = web.Where(w => w.System.Outcome != HttpOutcome.Expected).ToArray();
         if (failed.Length > 0)
         {
             // The DNS verdict needs every failure to be a name resolution failure and a whole
@@ -76,12 +76,12 @@ internal static partial class GeneralAnalyzer
                 // dns-web-names-failing as its supporting code.
                 run.Findings.Add(Finding(
                     "dns-web-names-failing", FindingSeverity.Warning, ProblemArea.Dns,
-                    EvidenceBasis.Inference,
+                    EvidenceBasis.Inferred,
                     Confidence.High, "Some names do not resolve",
                     $"The host names of {List(failed.Select(w => w.System.Url))} could not be resolved, although other test names resolved.",
                     failed.Select(w => w.System.Id)));
                 return Verdict(
-                    VerdictOutcome.LocalProblem, VerdictKind.DnsProblem, ProblemArea.Dns, Confidence.Medium,
+                    VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, Confidence.Medium,
                     "Some names do not resolve, so some websites cannot be found.",
                     $"The web checks failed because their host names could not be resolved ({List(failed.Select(w => w.System.Url))}), while the DNS test names resolved and the internet is reachable by IP address.",
                     new[] { "dns-web-names-failing" },
@@ -114,7 +114,7 @@ internal static partial class GeneralAnalyzer
                 // and whether an alternative cause is offered.
                 var confirmedByServerTime = run.Findings.Any(f => f.Code == "clock-wrong");
                 return Verdict(
-                    VerdictOutcome.LocalProblem, VerdictKind.TlsFailure, ProblemArea.Clock,
+                    VerdictOutcome.Failing, VerdictKind.SecureWebFailure, ProblemArea.ThisDevice,
                     confirmedByServerTime ? Confidence.High : Confidence.Medium,
                     confirmedByServerTime
                         ? "Secure websites fail because this computer's clock is wrong."
@@ -132,10 +132,10 @@ internal static partial class GeneralAnalyzer
             // This is reached only when the clock was not blamed, so an untrusted certificate is
             // read as interception. Any tls-untrusted-issuer findings are cited, and that list can
             // be empty.
-            if (domestic.Any(w => w.System.Outcome == HttpOutcome.CertificateUntrusted))
+            if (domestic.Any(w => w.System.Outcome == HttpOutcome.TlsFailure))
             {
                 return Verdict(
-                    VerdictOutcome.LocalProblem, VerdictKind.TlsFailure, ProblemArea.Tls, Confidence.Medium,
+                    VerdictOutcome.Failing, VerdictKind.SecureWebFailure, ProblemArea.Unknown, Confidence.Medium,
                     "Secure websites fail because their certificates are replaced on the way.",
                     "HTTPS connections were answered with certificates this computer does not accept (untrusted, for another site, or expired while this computer's clock is right), so something between this computer and the websites intercepts secure connections. Names resolve and the internet is reachable.",
                     run.Findings.Where(f => f.Code == "tls-untrusted-issuer").Select(f => f.Code),
@@ -150,13 +150,13 @@ internal static partial class GeneralAnalyzer
             // certificate cause. The finding lists each URL with its outcome so the verdict can
             // cite web-https-failing.
             run.Findings.Add(Finding(
-                "web-https-failing", FindingSeverity.Warning, ProblemArea.Tls,
-                EvidenceBasis.DirectMeasurement,
+                "web-https-failing", FindingSeverity.Warning, ProblemArea.Unknown,
+                EvidenceBasis.Measured,
                 Confidence.Medium, "Secure web connections fail",
                 $"All HTTPS checks failed: {List(domestic.Select(w => $"{w.System.Url} ({w.System.Outcome})"))}. Names resolve and the internet is reachable by IP address.",
                 domestic.Select(w => w.System.Id)));
             return Verdict(
-                VerdictOutcome.LocalProblem, VerdictKind.TlsFailure, ProblemArea.Tls, Confidence.Medium,
+                VerdictOutcome.Failing, VerdictKind.SecureWebFailure, ProblemArea.Unknown, Confidence.Medium,
                 "Names resolve and the internet is reachable, but secure (HTTPS) websites fail.",
                 $"Every HTTPS check failed ({List(domestic.Select(w => w.System.Detail))}), while DNS and connections by IP address work.",
                 new[] { "web-https-failing" },
@@ -171,13 +171,13 @@ internal static partial class GeneralAnalyzer
         if (allPlainFailed && domestic.Length > 0)
         {
             run.Findings.Add(Finding(
-                "web-http-failing", FindingSeverity.Uncertain, ProblemArea.Tls,
-                EvidenceBasis.DirectMeasurement,
+                "web-http-failing", FindingSeverity.Notice, ProblemArea.Unknown,
+                EvidenceBasis.Measured,
                 Confidence.Medium, "Plain HTTP fails while HTTPS works",
                 "The plain-HTTP checks failed, while the HTTPS checks worked. Most websites use HTTPS, so browsing mostly works, but Windows' own connectivity check uses plain HTTP and may report 'No internet'.",
                 international.Select(w => w.System.Id)));
             return Verdict(
-                VerdictOutcome.WorkingWithCaveat, VerdictKind.PartialInternetFailure, ProblemArea.Tls, Confidence.Medium,
+                VerdictOutcome.Degraded, VerdictKind.PartialConnectivity, ProblemArea.Unknown, Confidence.Medium,
                 "Secure websites work, but plain HTTP requests fail.",
                 $"The plain-HTTP checks failed ({List(international.Select(w => w.System.Detail))}), while the HTTPS checks succeeded.",
                 new[] { "web-http-failing" },
@@ -192,7 +192,7 @@ internal static partial class GeneralAnalyzer
         if (run.Facts.Proxy.ScriptFailed)
         {
             return Verdict(
-                VerdictOutcome.WorkingWithCaveat, VerdictKind.BrowserProxyProblem, ProblemArea.BrowserProxy, Confidence.Medium,
+                VerdictOutcome.Degraded, VerdictKind.ProxyFailure, ProblemArea.Proxy, Confidence.Medium,
                 "The proxy auto-configuration script fails; browsing works without it here.",
                 "Windows could not download or run the configured proxy auto-configuration script. The web checks still worked, probably because requests fell back to direct connections, which some networks do not allow.",
                 new[] { "proxy-script-failed" }, [], NextSteps.Proxy);
@@ -201,19 +201,19 @@ internal static partial class GeneralAnalyzer
         // IPv6 endpoint failures are left out here and handled in Degradations instead. The count
         // is still compared with all web checks, so with three checks and one non-IPv6 failure, 1
         // is less than 3 and this branch applies.
-        var secondary = web.Where(w => w.System.Outcome != HttpOutcome.Success && w.Check.Purpose != HttpCheckPurpose.Ipv6Endpoint).ToArray();
+        var secondary = web.Where(w => w.System.Outcome != HttpOutcome.Expected && w.Check.Purpose != HttpCheckPurpose.Ipv6Web).ToArray();
         // If every check failed and none of the earlier branches matched, this branch does not
         // apply and the method returns null.
         if (secondary.Length > 0 && secondary.Length < web.Length)
         {
             run.Findings.Add(Finding(
-                "web-destination-failed", FindingSeverity.Info, ProblemArea.Service,
-                EvidenceBasis.DirectMeasurement,
+                "web-destination-failed", FindingSeverity.Info, ProblemArea.RemoteDestination,
+                EvidenceBasis.Measured,
                 Confidence.Medium, "One web check failed",
                 $"{List(secondary.Select(w => w.System.Url))} failed while the other web checks worked. That points to the destination, not to this connection.",
                 secondary.Select(w => w.System.Id)));
             return Verdict(
-                VerdictOutcome.WorkingWithCaveat, VerdictKind.AllTestSitesUnreachable, ProblemArea.Service, Confidence.Low,
+                VerdictOutcome.Degraded, VerdictKind.DestinationSpecific, ProblemArea.RemoteDestination, Confidence.Low,
                 "Your connection works; one test site did not respond as expected.",
                 $"{List(secondary.Select(w => w.System.Detail))} The other web checks, DNS and connections by IP address worked, so the problem is most likely that site or the route to it.",
                 new[] { "web-destination-failed" },
@@ -236,7 +236,7 @@ internal static partial class GeneralAnalyzer
             // The verdict's explanation reuses the explanation text of the existing finding and
             // adds a note about timeouts.
             return Verdict(
-                VerdictOutcome.WorkingWithCaveat, VerdictKind.Ipv6MayBeIgnored, ProblemArea.Tls, Confidence.Medium,
+                VerdictOutcome.Degraded, VerdictKind.Ipv6Degraded, ProblemArea.Upstream, Confidence.Medium,
                 "Your connection works over IPv4, but IPv6 is configured and failing.",
                 ipv6.Explanation + " Browsers usually recover quickly, but some programs wait for IPv6 to time out.",
                 new[] { ipv6.Code }, ["The router or internet provider may announce IPv6 without routing it properly."], NextSteps.Ipv6);
@@ -244,20 +244,20 @@ internal static partial class GeneralAnalyzer
 
         // The property pattern requires MainInternet to return a non-null result that reached an
         // IPv6 destination. This separates a failing IPv6 web check from IPv6 being down entirely.
-        if (run.Facts.Web.Any(w => w.Check.Purpose == HttpCheckPurpose.Ipv6Endpoint && w.System.Outcome != HttpOutcome.Success)
-            && MainInternet(run, IpFamily.InternetProtocolVersion6) is { AnyReached: true })
+        if (run.Facts.Web.Any(w => w.Check.Purpose == HttpCheckPurpose.Ipv6Web && w.System.Outcome != HttpOutcome.Expected)
+            && MainInternet(run, IpFamily.IPv6) is { AnyReached: true })
         {
             // This takes the first IPv6 endpoint check, whose detail text is used in both the
             // finding and the verdict.
-            var web = run.Facts.Web.First(w => w.Check.Purpose == HttpCheckPurpose.Ipv6Endpoint);
+            var web = run.Facts.Web.First(w => w.Check.Purpose == HttpCheckPurpose.Ipv6Web);
             run.Findings.Add(Finding(
-                "ipv6-web-failing", FindingSeverity.Uncertain, ProblemArea.Tls,
-                EvidenceBasis.Inference,
+                "ipv6-web-failing", FindingSeverity.Notice, ProblemArea.Upstream,
+                EvidenceBasis.Inferred,
                 Confidence.Medium, "Web access over IPv6 fails",
                 $"The IPv6 web check failed: {web.System.Detail}",
                 new[] { web.System.Id }));
             return Verdict(
-                VerdictOutcome.WorkingWithCaveat, VerdictKind.Ipv6MayBeIgnored, ProblemArea.Tls, Confidence.Low,
+                VerdictOutcome.Degraded, VerdictKind.Ipv6Degraded, ProblemArea.Upstream, Confidence.Low,
                 "Your connection works, but web access over IPv6 failed.",
                 $"Connections over IPv6 by address worked, but {web.System.Detail}",
                 new[] { "ipv6-web-failing" }, ["The IPv6 test site itself may be having problems."], NextSteps.Ipv6);
@@ -272,7 +272,7 @@ internal static partial class GeneralAnalyzer
             // cause in the form of a DNS filter the user chose.
             var altered = dns.Any(f => f.Code == "dns-answers-altered");
             return Verdict(
-                VerdictOutcome.WorkingWithCaveat, VerdictKind.DnsDegraded, ProblemArea.Dns, Confidence.Medium,
+                VerdictOutcome.Degraded, VerdictKind.DnsDegraded, ProblemArea.Dns, Confidence.Medium,
                 altered ? "Your connection works, but DNS answers are being changed." : "Your connection works, but DNS is unreliable or slow, which can make websites start slowly.",
                 string.Join(" ", dns.Select(f => f.Explanation)),
                 dns.Select(f => f.Code),
@@ -286,7 +286,7 @@ internal static partial class GeneralAnalyzer
             // This verdict gives no alternative causes and no next steps, only the finding's own
             // explanation.
             return Verdict(
-                VerdictOutcome.WorkingWithCaveat, VerdictKind.AllTestSitesUnreachable, ProblemArea.Service, Confidence.Low,
+                VerdictOutcome.Degraded, VerdictKind.DestinationSpecific, ProblemArea.RemoteDestination, Confidence.Low,
                 "Your connection works; one reference endpoint did not respond.",
                 endpoint.Explanation,
                 new[] { endpoint.Code }, [], []);
@@ -296,7 +296,7 @@ internal static partial class GeneralAnalyzer
         if (conflict is not null)
         {
             return Verdict(
-                VerdictOutcome.WorkingWithCaveat, VerdictKind.AddressConflict, ProblemArea.Connectivity, Confidence.High,
+                VerdictOutcome.Degraded, VerdictKind.AddressConflict, ProblemArea.LocalNetwork, Confidence.High,
                 "Your connection works, but an IP address conflict was detected.",
                 conflict.Explanation,
                 new[] { conflict.Code }, [], NextSteps.AddressConflict);

@@ -39,7 +39,7 @@ internal static partial class GeneralAnalyzer
 
         // Only these three core tests count; if any of them was skipped, interrupted or timed out,
         // confidence drops to High instead of Proven.
-        var notRun = run.Tests.Where(test => test.Status is TestStatus.Skipped or TestStatus.Interrupted or TestStatus.TimedOut && test.Id is "internet.ip" or "web.https" or "dns.system").Select(t => t.Title).ToArray();
+        var notRun = run.Tests.Where(test => test.Status is TestStatus.Skipped or TestStatus.Interrupted or TestStatus.Interrupted && test.Id is "internet.ip" or "web.https" or "dns.system").Select(t => t.Title).ToArray();
 
         var plan = run.PrimaryPlan;
         var main = run.MainInternet(plan.Family);
@@ -75,8 +75,8 @@ internal static partial class GeneralAnalyzer
 
         // Codes of findings at Warning severity or higher are attached, the same findings whose
         // titles fill the caveats text.
-        return VerdictBuilder.Verdict(VerdictOutcome.Healthy, VerdictKind.Healthy,
-            ProblemArea.None, notRun.Length > 0 ? Confidence.High : Confidence.Proven,
+        return VerdictBuilder.Verdict(VerdictOutcome.Healthy, VerdictKind.NoProblemFound,
+            ProblemArea.None, notRun.Length > 0 ? Confidence.High : Confidence.High,
             "Your network and internet connection are working.",
             $"Traffic leaves through {Name(plan.Adapter)} ({Kind(plan.Adapter.Kind)}){works}"
                 + (notRun.Length > 0 ? " Not tested: " + List(notRun) + "." : string.Empty)
@@ -89,8 +89,8 @@ internal static partial class GeneralAnalyzer
 
 
     private static Verdict Unfinished(DiagnosticRun run, string reason) =>
-        VerdictBuilder.Verdict(VerdictOutcome.Unknown, VerdictKind.NotComplete,
-            ProblemArea.Unknown, Confidence.None,
+        VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Incomplete,
+            ProblemArea.Unknown, Confidence.Low,
             "There is not enough evidence for a conclusion.", reason, [], [],
             ["Run the diagnosis again."]);
 
@@ -129,7 +129,7 @@ internal static partial class GeneralAnalyzer
     {
         AdapterStatus.Disconnected => "disconnected",
         AdapterStatus.Disabled => "disabled or not present",
-        AdapterStatus.NotConfigured => "not configured for IP",
+        AdapterStatus.NotConfiguredForIp => "not configured for IP",
         _ => "in an unknown state",
     };
 }

@@ -52,14 +52,14 @@ internal static partial class GeneralAnalyzer
         // Holds only relevant adapters that are up with an IP configuration. The Wi-Fi check below
         // searches it for a wired rival, and the split-tunnel check searches it for connected
         // VPNs.
-        var adapters = ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.Up).ToArray();
+        var adapters = ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.Connected).ToArray();
 
         // Adapters that are up without IP get one information finding each, with no problem area,
         // because this state is expected for an adapter shared with a virtual switch.
-        foreach (var adapter in ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.UpWithoutIp))
+        foreach (var adapter in ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.NotConfiguredForIp))
         {
             run.Findings.Add(VerdictBuilder.Finding(
-                "adapter-not-configured-for-ip", FindingSeverity.Information, ProblemArea.None, EvidenceBasis.Observed, Confidence.Certain,
+                "adapter-not-configured-for-ip", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.High,
                 title: "Adapter used by a virtual switch",
                 explanation: $"{Text.Name(adapter)} is up but has no IP configuration of its own. " +
                              "This is normal when it is shared with a Hyper-V or other virtual switch, " +
@@ -72,7 +72,7 @@ internal static partial class GeneralAnalyzer
         if (run.BoundAdapter is { } chosen)
         {
             run.Findings.Add(VerdictBuilder.Finding(
-                "path-user-selected", FindingSeverity.Information, ProblemArea.None, EvidenceBasis.Observed, Confidence.Certain,
+                "path-user-selected", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.High,
                 title: "Adapter selected for the test",
                 explanation: $"Probes were bound to {Text.Name(chosen)} as requested, regardless of how Windows " +
                              "routes traffic. Results describe that adapter, which may differ from what " +
@@ -90,7 +90,7 @@ internal static partial class GeneralAnalyzer
             if (plan.ThroughVpn)
             {
                 run.Findings.Add(VerdictBuilder.Finding(
-                    "path-through-vpn", FindingSeverity.Information, ProblemArea.Vpn, EvidenceBasis.Observed, Confidence.Certain,
+                    "path-through-vpn", FindingSeverity.Info, ProblemArea.Vpn, EvidenceBasis.Measured, Confidence.High,
                     title: "Internet traffic goes through a VPN",
                     explanation: $"Windows routes {family} internet traffic through the VPN adapter " +
                                  $"{Text.Name(adapter)}{(adapter.VpnProduct is null ? string.Empty : $" ({adapter.VpnProduct})")}. " +
@@ -101,7 +101,7 @@ internal static partial class GeneralAnalyzer
             if (adapter.Kind == AdapterKind.VirtualSwitch)
             {
                 run.Findings.Add(VerdictBuilder.Finding(
-                    "path-virtual-switch", FindingSeverity.Information, ProblemArea.None, EvidenceBasis.Observed, Confidence.Certain,
+                    "path-virtual-switch", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.High,
                     title: "Traffic uses a virtual switch adapter",
                     explanation: $"{family} internet traffic leaves through {Text.Name(adapter)}, a virtual " +
                                  "switch adapter. With an external Hyper-V switch this is expected: it " +
@@ -118,10 +118,10 @@ internal static partial class GeneralAnalyzer
                 // one of this family's default routes. Only the first such wired adapter is named.
                 if (adapter.Kind == AdapterKind.Wireless
                     && adapters.FirstOrDefault(other =>
-                        other.Kind == AdapterKind.Wired && routes.Any(r => r.AdapterId == other.Id)) is { } wired)
+                        other.Kind == AdapterKind.Ethernet && routes.Any(r => r.AdapterId == other.Id)) is { } wired)
                 {
                     run.Findings.Add(VerdictBuilder.Finding(
-                        "path-wifi-preferred-over-ethernet", FindingSeverity.Advice, ProblemArea.Path, EvidenceBasis.Observed, Confidence.Certain,
+                        "path-wifi-preferred-over-ethernet", FindingSeverity.Notice, ProblemArea.ThisDevice, EvidenceBasis.Measured, Confidence.High,
                         title: "Wi-Fi is used although Ethernet is connected",
                         explanation: $"Both {Text.Name(wired)} (Ethernet) and {Text.Name(adapter)} (Wi-Fi) have a default route, and Windows prefers Wi-Fi because its route has the " +
                                      "lower metric. Wired connections are usually steadier. Windows normally prefers Ethernet automatically, so a manually set interface metric may be the reason.",
@@ -135,7 +135,7 @@ internal static partial class GeneralAnalyzer
                 if (defaultAdapters > 1)
                 {
                     run.Findings.Add(VerdictBuilder.Finding(
-                        "path-multiple-default-routes", FindingSeverity.Information, ProblemArea.None, EvidenceBasis.Observed, Confidence.Certain,
+                        "path-multiple-default-routes", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.High,
                         title: $"Several adapters offer an {family} route to the internet",
                         explanation: $"{Text.Count(routes.Select(r => r.AdapterId).Distinct(StringComparer.OrdinalIgnoreCase).Count(), "adapter")} have an {family} default route. " +
                                      $"Windows uses the one with the lowest metric, {Text.Name(adapter)}; the others are standby routes, used only if it disappears.",
@@ -161,7 +161,7 @@ internal static partial class GeneralAnalyzer
                 ? $"The VPN {Text.Name(vpn?.Adapter)}"
                 : $"{Text.Name(vpn!.Adapter)}, which may be a VPN,";
             run.Findings.Add(VerdictBuilder.Finding(
-                "path-vpn-family-bypass", FindingSeverity.Warning, ProblemArea.Vpn, EvidenceBasis.Observed, certain ? Confidence.Certain : Confidence.Strongly,
+                "path-vpn-family-bypass", FindingSeverity.Warning, ProblemArea.Vpn, EvidenceBasis.Measured, certain ? Confidence.High : Confidence.High,
                 title: $"{Text.Family(withheld.Family)} traffic bypasses the VPN",
                 explanation: $"{described} carries {Text.Family(vpn?.Family ?? IpFamily.IPv4)} internet traffic, but {Text.Family(withheld.Family)} traffic leaves through " +
                              $"{Text.Name(withheld.Adapter)}, outside {(certain ? "the VPN" : "it")}. Websites and services reachable over " +
@@ -179,7 +179,7 @@ internal static partial class GeneralAnalyzer
             if (!reached && run.AvailablePlans.Any())
             {
                 run.Findings.Add(VerdictBuilder.Finding(
-                    "path-vpn-split-tunnel", FindingSeverity.Information, ProblemArea.None, EvidenceBasis.Observed, Confidence.Certain,
+                    "path-vpn-split-tunnel", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.High,
                     title: "A VPN is connected for specific networks only",
                     explanation: $"The VPN {Text.Name(vpn)}{(vpn.VpnProduct is null ? string.Empty : $" ({vpn.VpnProduct})")} " +
                                  "is connected, but internet traffic does not go through it: only the networks it routes do (split tunnelling). " +
@@ -200,10 +200,10 @@ internal static partial class GeneralAnalyzer
 
             // A gateway that is healthy despite no ICMP reply answered another probe, so this note
             // rests on the gateway's own evidence alone.
-            if (gateway.State == GatewayState.Healthy && !gateway.IcmpAnswered)
+            if (gateway.State == GatewayState.Responding && !gateway.IcmpAnswered)
             {
                 run.Findings.Add(VerdictBuilder.Finding(
-                    "gateway-ignores-ping", FindingSeverity.Information, ProblemArea.None, EvidenceBasis.Observed, Confidence.Certain,
+                    "gateway-ignores-ping", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.High,
                     title: "The router does not answer ping",
                     explanation: $"The gateway {Text.Address(gateway.Gateway)} ignored ICMP echo requests but " +
                                  "answered a TCP probe. Many routers are configured this way; it is not a fault.",
@@ -216,7 +216,7 @@ internal static partial class GeneralAnalyzer
                 // when internet is not null, the ! operator is sound. Both branches share one
                 // finding ID, and the else keeps it to at most one per gateway.
                 run.Findings.Add(VerdictBuilder.Finding(
-                    "gateway-ignores-ping", FindingSeverity.Information, ProblemArea.None, EvidenceBasis.TwoObservedSources, Confidence.Certain,
+                    "gateway-ignores-ping", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.High,
                     title: "The router does not answer probes but forwards traffic",
                     explanation: $"The gateway {Text.Address(gateway.Gateway)} answered neither ping nor TCP probes, " +
                                  "yet the internet was reached through it. It simply filters probes addressed to itself; that is not a fault.",
@@ -228,7 +228,7 @@ internal static partial class GeneralAnalyzer
             if (gateway.BlockedLocally)
             {
                 run.Findings.Add(VerdictBuilder.Finding(
-                    "probes-blocked-locally", FindingSeverity.Warning, ProblemArea.Path, EvidenceBasis.Observed, Confidence.Certain,
+                    "probes-blocked-locally", FindingSeverity.Warning, ProblemArea.ThisDevice, EvidenceBasis.Measured, Confidence.High,
                     title: "This computer blocked probes",
                     explanation: "Windows refused to send some probes because a firewall rule or security software on this computer " +
                                  "blocked them. Results involving those probes are incomplete.",

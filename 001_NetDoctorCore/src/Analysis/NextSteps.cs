@@ -65,8 +65,8 @@ internal static class NextSteps
             : adapter.Kind switch
             {
                 AdapterKind.Wireless => $"Check that Wi-Fi is turned on and airplane mode is off, then connect {name} to your Wi-Fi network.",
-                AdapterKind.Wired => $"Check that the network cable of {name} is firmly plugged in at both ends; try another cable or router port.",
-                AdapterKind.Tunnel => $"Connect the VPN {name} in its app.",
+                AdapterKind.Ethernet => $"Check that the network cable of {name} is firmly plugged in at both ends; try another cable or router port.",
+                AdapterKind.Vpn => $"Connect the VPN {name} in its app.",
                 _ => $"Connect {name} to its network.",
             };
         // Always two steps: the adapter-specific one, then the alternative of choosing another

@@ -99,8 +99,8 @@ internal static class VerdictBuilder
         {
             return Verdict(
                 VerdictOutcome.Inconclusive,
-                VerdictKind.Undetermined,
-                ProblemArea.Undetermined,
+                VerdictKind.Inconclusive,
+                ProblemArea.Unknown,
                 Confidence.Low,
                 $"The diagnosis {stop} before it finished, so there is no complete answer.",
                 verdict.Outcome is VerdictOutcome.Healthy
@@ -114,8 +114,8 @@ internal static class VerdictBuilder
         // These adapter kinds keep their confidence and alternatives; only the note is appended to
         // their explanation.
         bool layerToLayerKind = verdict.Kind
-            is VerdictKind.NoNetworkAdapter or VerdictKind.AdapterDisabled or VerdictKind.AdapterHardwareDown
-            or VerdictKind.AdapterTestingDown or VerdictKind.AdapterStateUnknown;
+            is VerdictKind.NoNetworkAdapter or VerdictKind.NotConnected or VerdictKind.NotConnected
+            or VerdictKind.NotConnected or VerdictKind.NotConnected;
 
         // Every other field, including outcome, kind, headline and next steps, is kept; confidence
         // drops one step, so High becomes Medium, and Medium or Low becomes Low.

@@ -224,7 +224,7 @@ internal sealed class DiagnosticRun(
     {
         // Every non-ICMP method shares the "tcp" sequence. Any Id the caller set is replaced, and
         // because "with" yields a new record the caller must use the return value.
-        observation = observation with { Id = NextId(observation.Method == ProbeMethod.Icmp ? "icmp" : "tcp") };
+        observation = observation with { Id = NextId(observation.Method == ProbeMethod.IcmpEcho ? "icmp" : "tcp") };
         Reachability.Add(observation);
         return observation;
     }
@@ -390,7 +390,7 @@ internal sealed class DiagnosticRun(
         // unspecified is left null rather than formatted.
         return new ProbePath
         {
-            Binding = binding is null ? PathBinding.Unbound : PathBinding.Bound,
+            Binding = binding is null ? PathBinding.FollowsRouting : PathBinding.BoundToAdapter,
             AdapterId = adapter?.Id,
             AdapterName = adapter?.Name,
             SourceAddress = (binding?.SourceAddress ?? route?.SourceAddress) is { } source

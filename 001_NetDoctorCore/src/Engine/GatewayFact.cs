@@ -47,7 +47,7 @@ internal sealed record GatewayFact
     /// </summary>
     public GatewayState State =>
         IcmpAnswered || TcpAnswered ? GatewayState.Responding
-        : Neighbor is NeighborState.Unreachable or NeighborState.Failed ? GatewayState.Unreachable
-        : Neighbor is NeighborState.Resolved or NeighborState.Stale or NeighborState.Probing or NeighborState.Unknown ? GatewayState.Silent
+        : Neighbor is NeighborState.Unreachable or NeighborState.Unreachable ? GatewayState.Unreachable
+        : Neighbor is NeighborState.Reachable or NeighborState.Stale or NeighborState.Probing or NeighborState.Unknown ? GatewayState.Silent
         : GatewayState.NoReplies;
 }

@@ -25,15 +25,15 @@ internal sealed record EndpointResult
     /// An ICMP answer counts even when TCP failed, so an address that only answers ping is still
     /// reached.
     /// </summary>
-    public bool Reached => Tcp.Outcome is ReachabilityOutcome.Connected || Icmp?.Outcome is ReachabilityOutcome.Connected;
+    public bool Reached => Tcp.Outcome is ReachabilityOutcome.Reached || Icmp?.Outcome is ReachabilityOutcome.Reached;
 
-    public bool Rejected => Tcp.Outcome is ReachabilityOutcome.Rejected;
+    public bool Rejected => Tcp.Outcome is ReachabilityOutcome.Refused;
 
     /// <summary>
     /// True only when an ICMP probe was made and did not connect while TCP did. An address with no
     /// ICMP probe never counts as ignored.
     /// </summary>
-    public bool IcmpIgnored => Icmp is { Outcome: not ReachabilityOutcome.Connected } && Tcp.Outcome is ReachabilityOutcome.Connected;
+    public bool IcmpIgnored => Icmp is { Outcome: not ReachabilityOutcome.Reached } && Tcp.Outcome is ReachabilityOutcome.Reached;
 }
 
 /// <summary>

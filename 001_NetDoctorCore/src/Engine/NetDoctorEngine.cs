@@ -106,14 +106,14 @@ public sealed class NetDoctorEngine : INetDoctorEngine
             NetworkStages.Gateway,
             new[] { ("gateway", "Default gateway") });
         var internet = new StageDefinition(
-            DiagnosticStage.Internet,
+            DiagnosticStage.InternetConnectivity,
             NetworkStages.Internet,
             new[] { ("internet.ip", "Internet by IP address") });
 
         // The gaming list keeps name resolution but passes true to NetworkStages.Dns and declares
         // only dns.system. It leaves out control DNS, proxy, web and captive portal, and adds the
         // Wi-Fi, latency, stability, comparison, endpoint and loaded-latency stages.
-        if (scenario == DiagnosticScenario.GamingConnection)
+        if (scenario == DiagnosticScenario.Gaming)
         {
             return new[]
             {
@@ -252,7 +252,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
                 request,
                 runStartedUtc,
                 clock.UtcNow,
-                DiagnosticCompletion.Failed,
+                DiagnosticCompletion.NotStarted,
                 null,
                 "The network configuration could not be read ("
                 + DisplayText.Escape(ex.GetType().Name, 80) + ": "
@@ -285,7 +285,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
                     request,
                     runStartedUtc,
                     clock.UtcNow,
-                    DiagnosticCompletion.Failed,
+                    DiagnosticCompletion.NotStarted,
                     run.Inventory,
                     "No adapter with the identifier "
                     + DisplayText.Escape(adapterId, 80)
@@ -383,7 +383,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
                 // build-up failures that explain a dependent outcome) keep
                 // their own measurement; only the rest get the stage's time.
                 if (run.Tests[i].DurationMs is null
-                    && run.Tests[i].Status is not (TestStatus.Skipped or TestStatus.Error))
+                    && run.Tests[i].Status is not (TestStatus.Skipped or TestStatus.Failed))
                 {
                     run.Tests[i] = run.Tests[i] with { DurationMs = stageMs };
                 }
@@ -410,7 +410,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
         run.Report(new DiagnosticProgress
         {
             Kind = DiagnosticProgressKind.StageStarted,
-            Stage = DiagnosticStage.Finish,
+            Stage = DiagnosticStage.Analysis,
             CompletedStages = run.CompletedStages,
             TotalStages = run.TotalStages,
         });
@@ -419,7 +419,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
         // an incomplete run is always marked incomplete.
         GeneralAnalyzer.AddFindings(run);
         var verdict = GeneralAnalyzer.Decide(run);
-        if (request.Scenario == DiagnosticScenario.GamingConnection)
+        if (request.Scenario == DiagnosticScenario.Gaming)
         {
             verdict = GamingAnalyzer.Analyze(run, verdict);
         }
@@ -439,7 +439,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
         run.Report(new DiagnosticProgress
         {
             Kind = DiagnosticProgressKind.StageCompleted,
-            Stage = DiagnosticStage.Finish,
+            Stage = DiagnosticStage.Analysis,
             CompletedStages = run.CompletedStages,
             TotalStages = run.TotalStages,
         });
@@ -480,7 +480,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
             },
             Findings = MergeFindings(run.Findings),
             Verdict = verdict,
-            Gaming = request.Scenario == DiagnosticScenario.GamingConnection ? GamingSummary(run) : null,
+            Gaming = request.Scenario == DiagnosticScenario.Gaming ? GamingSummary(run) : null,
             ProbesSent = run.Ledger(),
             Limitations = Limitations(run),
         };
@@ -567,7 +567,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
                 "Public endpoints were not contacted, so the internet connection itself was not tested.");
         }
 
-        if (run.Request.Scenario == DiagnosticScenario.GamingConnection)
+        if (run.Request.Scenario == DiagnosticScenario.Gaming)
         {
             limitations.Add(
                 "Latency is measured with ICMP echo requests or TCP connection set-up. Games" +
@@ -606,15 +606,15 @@ public sealed class NetDoctorEngine : INetDoctorEngine
             Inventory = inventory,
             Verdict = VerdictBuilder.Verdict(
                 VerdictOutcome.Inconclusive,
-                completion == DiagnosticCompletion.Failed
-                    ? VerdictKind.GatheringIncomplete : VerdictKind.DiagnosisIncomplete,
-                ProblemArea.Undetermined,
+                completion == DiagnosticCompletion.NotStarted
+                    ? VerdictKind.Incomplete : VerdictKind.Incomplete,
+                ProblemArea.Unknown,
                 Confidence.Low,
                 "The diagnosis could not start.",
                 detail,
                 unfinishedAreas: Array.Empty<string>(),
                 limitations: Array.Empty<string>(),
-                nextSteps: completion != DiagnosticCompletion.Failed
+                nextSteps: completion != DiagnosticCompletion.NotStarted
                     ? new[] { "Run the diagnosis again." }
                     : new[] { "Choose an adapter from the current list and run the diagnosis again." }),
         };

@@ -118,13 +118,13 @@ internal static class ProbePlanner
             // never get loaded-latency attempts: with 30 samples and 22 loaded attempts the
             // primary gateway gets 3 + 52 = 55 pings and an alternate 3 + 30 = 33.
             int extra = gaming && external ? sampleAttempts + (target.Alternate ? 0 : loadedLatencyAttempts) : 0;
-            Add(ProbeKind.Ping, ProbeScope.Gateway, address, null, null, why, ProbeCondition.Always, 3 + extra);
+            Add(ProbeKind.IcmpEcho, ProbeScope.LocalNetwork, address, null, null, why, ProbeCondition.Always, 3 + extra);
             // The TCP fallbacks to the gateway on ports 53, 80 and 443 are conditional, described
             // as used when it ignores ping.
             foreach (int port in new[] { 53, 80, 443 })
             {
-                Add(ProbeKind.TcpConnect, ProbeScope.Gateway, address, port, null, why + ", if it ignores ping",
-                    ProbeCondition.Conditional, 1 + extra);
+                Add(ProbeKind.TcpConnect, ProbeScope.LocalNetwork, address, port, null, why + ", if it ignores ping",
+                    ProbeCondition.WhenNeeded, 1 + extra);
             }
         }
 
@@ -135,16 +135,16 @@ internal static class ProbePlanner
             PublicEndpoint reference = ProbeCatalog.ReferenceEndpoints[0];
             foreach (var group in NetworkStages.GatewayTargets(run).Where(g => g.Alternate).GroupBy(g => g.Family))
             {
-                Add(ProbeKind.TcpConnect, ProbeScope.Internet, IpFacts.Format(reference.For(group.Key)), 443,
+                Add(ProbeKind.TcpConnect, ProbeScope.PublicEndpoint, IpFacts.Format(reference.For(group.Key)), 443,
                     reference.Operator,
                     "check whether another connected adapter reaches the internet, only if the default one does not",
-                    ProbeCondition.Conditional, group.Count());
+                    ProbeCondition.WhenNeeded, group.Count());
             }
         }
 
         // The resolver is asked two names per check when gaming and four otherwise.
         int dnsPerCheck = gaming ? 2 : 4;
-        Add(ProbeKind.DnsQuery, ProbeScope.System, "Windows resolver (your configured DNS servers)", null, null,
+        Add(ProbeKind.DnsQuery, ProbeScope.ConfiguredDnsServer, "Windows resolver (your configured DNS servers)", null, null,
             "look up fixed test names as applications do", ProbeCondition.Always, dnsPerCheck);
         if (!gaming)
         {
@@ -152,21 +152,21 @@ internal static class ProbePlanner
             // four times each.
             foreach (NetworkStages.ServerTarget server in NetworkStages.ConfiguredServers(run, null))
             {
-                Add(ProbeKind.DnsQuery, ProbeScope.System, IpFacts.Format(server.Address), 53, null,
+                Add(ProbeKind.DnsQuery, ProbeScope.ConfiguredDnsServer, IpFacts.Format(server.Address), 53, null,
                     "check each configured DNS server directly", ProbeCondition.Always, 4);
             }
 
-            if (external && request.Probes.ControlDns != ControlDnsMode.Disabled)
+            if (external && request.Probes.ControlDns != ControlDnsMode.Never)
             {
                 foreach (PublicEndpoint resolver in ProbeCatalog.ControlResolvers)
                 {
                     // ForceWhenRelevant makes the control queries unconditional; the other enabled
                     // mode leaves them conditional.
-                    Add(ProbeKind.DnsQuery, ProbeScope.Internet, Address(resolver, plans), 53,
+                    Add(ProbeKind.DnsQuery, ProbeScope.PublicEndpoint, Address(resolver, plans), 53,
                         resolver.Operator, "control comparison for DNS",
-                        request.Probes.ControlDns == ControlDnsMode.ForceWhenRelevant
+                        request.Probes.ControlDns == ControlDnsMode.Always
                             ? ProbeCondition.Always
-                            : ProbeCondition.Conditional,
+                            : ProbeCondition.WhenNeeded,
                         2);
                 }
             }
@@ -188,12 +188,12 @@ internal static class ProbePlanner
                     // When gaming, both the TCP and ping probes also carry every sampling and
                     // loaded-latency attempt.
                     int extra = gaming ? sampleAttempts + loadedLatencyAttempts : 0;
-                    Add(ProbeKind.TcpConnect, ProbeScope.Internet, address, 443, publicEndpoint.Operator,
+                    Add(ProbeKind.TcpConnect, ProbeScope.PublicEndpoint, address, 443, publicEndpoint.Operator,
                         gaming
                             ? "reach the internet by IP address, and measure latency if it ignores ping" + loadNote
                             : "reach the internet by IP address, without DNS",
                         ProbeCondition.Always, 1 + extra);
-                    Add(ProbeKind.Ping, ProbeScope.Internet, address, null, publicEndpoint.Operator,
+                    Add(ProbeKind.IcmpEcho, ProbeScope.PublicEndpoint, address, null, publicEndpoint.Operator,
                         gaming ? "reach the internet and measure latency" + loadNote : "reach the internet by IP address",
                         ProbeCondition.Always, 2 + extra);
                 }
@@ -221,13 +221,13 @@ internal static class ProbePlanner
                     // HTTPS URLs are disclosed as secure requests and any other scheme as plain
                     // HTTP.
                     ProbeKind probeKind = check.Url.Scheme == Uri.UriSchemeHttps ? ProbeKind.HttpsRequest : ProbeKind.HttpRequest;
-                    Add(probeKind, ProbeScope.Internet, check.Url.ToString(), null, check.Operator,
+                    Add(probeKind, ProbeScope.PublicEndpoint, check.Url.ToString(), null, check.Operator,
                         "web, secure web and captive portal checks", ProbeCondition.Always, webAttempts);
                 }
 
                 // One resolver lookup per web attempt: three web checks with a proxy setting give
                 // 3 × 2 = 6 queries.
-                Add(ProbeKind.DnsQuery, ProbeScope.System, "Windows resolver (web check host names)", null, null,
+                Add(ProbeKind.DnsQuery, ProbeScope.ConfiguredDnsServer, "Windows resolver (web check host names)", null, null,
                     "resolve the web checks' host names", ProbeCondition.Always, webChecks.Count * webAttempts);
             }
         }
@@ -289,20 +289,20 @@ internal static class ProbePlanner
             // names.
             if (!IPAddress.TryParse(endpoint.Host, out _))
             {
-                Add(ProbeKind.DnsQuery, ProbeScope.System, "Windows resolver (your endpoint)", null, null,
+                Add(ProbeKind.DnsQuery, ProbeScope.ConfiguredDnsServer, "Windows resolver (your endpoint)", null, null,
                     "resolve the endpoint you named",
                     ProbeCondition.Always, 1);
             }
 
-            Add(ProbeKind.Ping, ProbeScope.UserEndpoint, destination, null, null,
+            Add(ProbeKind.IcmpEcho, ProbeScope.UserSpecified, destination, null, null,
                 "measure the endpoint you named",
                 ProbeCondition.Always, 3 + sampleAttempts);
             // The TCP fallback exists only when the endpoint names a port.
             if (endpoint.Port is { } userPort)
             {
-                Add(ProbeKind.TcpConnect, ProbeScope.UserEndpoint, destination, userPort, null,
+                Add(ProbeKind.TcpConnect, ProbeScope.UserSpecified, destination, userPort, null,
                     "measure the endpoint you named if it ignores ping",
-                    ProbeCondition.Conditional, 1 + sampleAttempts);
+                    ProbeCondition.WhenNeeded, 1 + sampleAttempts);
             }
         }
 
@@ -313,8 +313,8 @@ internal static class ProbePlanner
         // public endpoints, so its data use is always shown.
         if (gaming && request.Gaming.LoadedLatency is { } disclosed)
         {
-            bool download = disclosed.Direction is LoadDirection.DownloadOnly or LoadDirection.Both;
-            bool upload = disclosed.Direction is LoadDirection.UploadOnly or LoadDirection.Both;
+            bool download = disclosed.Direction is LoadDirection.Download or LoadDirection.Both;
+            bool upload = disclosed.Direction is LoadDirection.Upload or LoadDirection.Both;
             var downloadUrl = new Uri(disclosed.DownloadUrl);
             var uploadUrl = new Uri(disclosed.UploadUrl);
             int directions = download && upload ? 2 : 1;
@@ -349,7 +349,7 @@ internal static class ProbePlanner
             }
 
             // Load host lookups are disclosed at LoadStreamsDisclosed per direction.
-            Add(ProbeKind.DnsQuery, ProbeScope.System, "Windows resolver (load test host name)", null, null,
+            Add(ProbeKind.DnsQuery, ProbeScope.ConfiguredDnsServer, "Windows resolver (load test host name)", null, null,
                 "resolve the load test server's name",
                 ProbeCondition.Always, directions * LoadStreamsDisclosed);
             // Proxy discovery for the load is listed only outside a tunnel guard and only as
@@ -358,14 +358,14 @@ internal static class ProbePlanner
             {
                 Add(ProbeKind.HttpRequest, ProbeScope.LocalNetwork, loadScriptUrl, null, null,
                     "Windows downloads your proxy auto-configuration script for the load test",
-                    ProbeCondition.Conditional, 2 * directions);
+                    ProbeCondition.WhenNeeded, 2 * directions);
             }
 
             if (!guarded && proxyConfiguration.AutoDetect)
             {
                 Add(ProbeKind.DnsQuery, ProbeScope.LocalNetwork, "automatic proxy detection (WPAD) on the local network",
                     null, null, "Windows looks for a proxy auto-configuration script for the load test",
-                    ProbeCondition.Conditional, 4 * directions);
+                    ProbeCondition.WhenNeeded, 4 * directions);
             }
 
             // The operator's name where it is known, else the distinct host names, compared without case.
@@ -392,7 +392,7 @@ internal static class ProbePlanner
             // Looks for another VPN adapter that is up; if the bound adapter is itself a VPN, the
             // other must have stronger TunnelGuard evidence to count.
             NetworkAdapter? tunnel = run.Inventory.Adapters.FirstOrDefault(a =>
-                a.Kind == AdapterKind.Vpn && a.Status == AdapterStatus.Up && a.Id != run.BoundAdapter.Id
+                a.Kind == AdapterKind.Vpn && a.Status == AdapterStatus.Connected && a.Id != run.BoundAdapter.Id
                 && (run.BoundAdapter.Kind != AdapterKind.Vpn
                     || TunnelGuard.EvidenceOf(a) > TunnelGuard.EvidenceOf(run.BoundAdapter)));
             if (tunnel is not null)

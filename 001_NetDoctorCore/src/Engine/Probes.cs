@@ -30,11 +30,10 @@ internal static class Probes
     /// <summary>The scope every probe for a target lives in.</summary>
     public static ProbeScope ScopeOf(TargetRole role) => role switch
     {
-        TargetRole.Gateway => ProbeScope.Gateway,
-        TargetRole.PrivateLan => ProbeScope.PrivateLan,
-        TargetRole.ActiveStrangerHost => ProbeScope.ActiveStrangerHost,
-        TargetRole.UserConsentedPeer => ProbeScope.UserConsentedPeer,
-        _ => ProbeScope.PublicInternet,
+        TargetRole.Gateway => ProbeScope.LocalNetwork,
+        TargetRole.LoadServer => ProbeScope.LoadTest,
+        TargetRole.UserEndpoint => ProbeScope.UserSpecified,
+        _ => ProbeScope.PublicEndpoint,
     };
 
     /// <summary>
@@ -86,13 +85,13 @@ internal static class Probes
             }
             // Recorded before the request goes out, so the attempt appears in the audit log even
             // if the ping then fails.
-            run.Account(ProbeKind.Ping, ScopeOf(role), IpFacts.Format(target), null, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.Ping));
+            run.Account(ProbeKind.IcmpEcho, ScopeOf(role), IpFacts.Format(target), null, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.IcmpEcho));
             var reply = await run.Platform
                 .PingAsync(new PingProbe(target, timeout) { Binding = binding }, run.Token)
                 .ConfigureAwait(false);
             // Only a Reachable reply contributes a round-trip time; any other outcome stores null
             // even if the reply carries a time.
-            rtts.Add(reply.Outcome == ReachabilityOutcome.Reachable ? reply.RttMs : null);
+            rtts.Add(reply.Outcome == ReachabilityOutcome.Reached ? reply.RttMs : null);
             outcomes.Add(reply.Outcome);
             error ??= reply.Error;
         }
@@ -101,18 +100,18 @@ internal static class Probes
         // NotAttempted, TimedOut combine to NotAttempted. With attempts = 0 both lists are empty
         // and Combine returns Unknown.
         var outcome = Combine(outcomes);
-        var replied = outcomes.Count(o => o == ReachabilityOutcome.Reachable);
+        var replied = outcomes.Count(o => o == ReachabilityOutcome.Reached);
         var what = $"{label} ({Text.Address(target)})";
         // The Reachable branch reports the minimum of the non-null times; Min over double? skips
         // the nulls left by failed or withheld attempts.
-        var detail = outcome == ReachabilityOutcome.Reachable
+        var detail = outcome == ReachabilityOutcome.Reached
             ? $"{Text.Number(replied)} of {Text.Count(attempts, "ICMP echo request")} to {what} got a reply; the fastest took {Text.Ms(rtts.Where(r => r.HasValue).Min())}."
             : $"ICMP echo requests to {what} {Text.Outcome(outcome)} ({Text.Count(attempts, "attempt")}, {Text.Ms(timeout.TotalMilliseconds)} timeout each){Suffix(error)}.";
 
         return new ReachabilityObservation
         {
             Id = string.Empty,
-            Method = ProbeMethod.Ping,
+            Method = ProbeMethod.IcmpEcho,
             Role = role,
             TargetLabel = label,
             Target = IpFacts.Format(target),
@@ -169,12 +168,12 @@ internal static class Probes
         // suffix.
         var detail = reply.Outcome switch
         {
-            ReachabilityOutcome.Reachable => $"A TCP connection to {what} was accepted in {Text.Ms(reply.RttMs)}.",
-            ReachabilityOutcome.Refused when role == TargetRole.ServiceBackend =>
+            ReachabilityOutcome.Reached => $"A TCP connection to {what} was accepted in {Text.Ms(reply.RttMs)}.",
+            ReachabilityOutcome.Refused when role == TargetRole.ReferenceEndpoint =>
                 $"The TCP connection to {what} was reset in {Text.Ms(reply.RttMs)}. This server always accepts connections on that port, so something on the path rejected it.",
             ReachabilityOutcome.Refused =>
                 $"{Capitalize(what)} refused the TCP connection in {Text.Ms(reply.RttMs)}; it is reachable, but nothing listens on that port.",
-            ReachabilityOutcome.TimedOut =>
+            ReachabilityOutcome.NoReply =>
                 $"A TCP connection to {what} got no answer within {Text.Ms(timeout.TotalMilliseconds)}{Suffix(reply.Error)}.",
             _ => $"A TCP connection to {what} {Text.Outcome(reply.Outcome)}{Suffix(reply.Error)}.",
         };
@@ -191,7 +190,7 @@ internal static class Probes
             Port = target.Port,
             Path = path,
             Outcome = reply.Outcome,
-            AttemptsMs = [reply.Outcome is ReachabilityOutcome.Reachable or ReachabilityOutcome.Refused ? reply.RttMs : null],
+            AttemptsMs = [reply.Outcome is ReachabilityOutcome.Reached or ReachabilityOutcome.Refused ? reply.RttMs : null],
             Detail = detail,
         };
     }
@@ -215,10 +214,10 @@ internal static class Probes
         // A query through the Windows resolver has no single server address to route to, so its
         // path is marked Resolver instead of being derived.
         var path = server is null
-            ? new ProbePath { Binding = PathBinding.Resolver }
+            ? new ProbePath { Binding = PathBinding.SystemResolver }
             : run.PathTo(server, binding);
         // The scope follows the resolver kind alone, not whether a server address was given.
-        var scope = resolver == DnsResolverKind.System ? ProbeScope.PublicInternet : ProbeScope.PrivateLan;
+        var scope = resolver == DnsResolverKind.System ? ProbeScope.PublicEndpoint : ProbeScope.LocalNetwork;
         var serverDescription = server is null
             ? "Windows resolver (your configured DNS servers)"
             : IpFacts.Format(server);
@@ -233,7 +232,7 @@ internal static class Probes
         // Placeholder only: the loop always runs at least once, and each pass either sets a
         // NotAttempted reply and breaks or assigns the platform's reply, so this value is never
         // reported.
-        DnsReply reply = new(DnsOutcome.Unsupported, [], null, null);
+        DnsReply reply = new(DnsOutcome.Error, [], null, null);
         for (var attempt = 0; attempt < attempts; attempt++)
         {
             // The tunnel check applies only to direct queries. If a first direct query timed out
@@ -263,7 +262,7 @@ internal static class Probes
         // for this record type. Example: expected {A}, answers {B, A} gives true; answers {B}
         // gives false.
         var expected = name.Expected(type);
-        bool? matches = reply.Outcome == DnsOutcome.Answer && expected.Count > 0
+        bool? matches = reply.Outcome == DnsOutcome.Answered && expected.Count > 0
             ? reply.Answers.Any(answer => expected.Any(e => e.Equals(answer)))
             : null;
 
@@ -288,7 +287,7 @@ internal static class Probes
         // it has one. The timed-out sentence quotes the configured timeout instead.
         var detail = reply.Outcome switch
         {
-            DnsOutcome.Answer => $"{who} answered {question}{answers}{took}.{correction}",
+            DnsOutcome.Answered => $"{who} answered {question}{answers}{took}.{correction}",
             DnsOutcome.TimedOut => $"{who} did not answer {question} within {Text.Ms(timeout.TotalMilliseconds)}{tries}.",
             _ => $"{who} {Text.Outcome(reply.Outcome)} for {question}{took}{Suffix(reply.Error)}.",
         };
@@ -327,12 +326,12 @@ internal static class Probes
     {
         // HTTPS checks are recorded as a TLS handshake and plain HTTP as a GET; the TLS
         // observation below is built only for the former.
-        var kind = check.Url.Scheme == Uri.UriSchemeHttps ? ProbeKind.TlsHandshake : ProbeKind.HttpGet;
+        var kind = check.Url.Scheme == Uri.UriSchemeHttps ? ProbeKind.HttpsRequest : ProbeKind.HttpRequest;
         // Any purpose other than the two named ones is described as the HTTPS check.
         var purposeText = check.Purpose switch
         {
-            HttpCheckPurpose.CaptivePortalAndWeb => "captive portal and web access check",
-            HttpCheckPurpose.Ipv6WebAccess => "web access over IPv6",
+            HttpCheckPurpose.CaptivePortal => "captive portal and web access check",
+            HttpCheckPurpose.Ipv6Web => "web access over IPv6",
             _ => "secure web (HTTPS) check",
         };
         // While the tunnel is guarded, AutomaticProxy is switched off. The tunnel interfaces and
@@ -377,15 +376,15 @@ internal static class Probes
             // the generic sentence.
             var detail = outcome switch
             {
-                HttpOutcome.ExpectedResponse =>
+                HttpOutcome.Expected =>
                     $"{page}{via} returned the expected response in {Text.Ms(reply.ElapsedMs)}.",
                 HttpOutcome.Redirected =>
                     $"{page}{via} redirected to {DisplayText.Escape(redirectHost ?? "another location", 120)} ({status}) instead of returning the expected response.",
                 HttpOutcome.UnexpectedResponse =>
                     $"{page}{via} returned {status} with content other than the expected response.",
-                HttpOutcome.SecureConnectionFailed =>
+                HttpOutcome.TlsFailure =>
                     $"The secure connection to {page}{via} failed{CertificateText(reply)}.",
-                HttpOutcome.NameNotResolved =>
+                HttpOutcome.NameResolutionFailed =>
                     $"{page}: the host name could not be resolved.",
                 HttpOutcome.ConnectionFailed =>
                     $"{page}{via}: the connection could not be made{Suffix(reply.Error)}.",
@@ -405,7 +404,7 @@ internal static class Probes
             // A certificate NetDoctor accepted still leaves its story on the observation: the issuer the
             // endpoint vouched for, and the not-a-defect mismatch reason (docs/network-diagnostics.md
             // § The local PKI boundary). A secure-connection failure carries the reasons in the detail.
-            var tls = kind == ProbeKind.TlsHandshake && (reply.CertificateProblems.Count > 0 || reply.CertificateIssuer is not null)
+            var tls = kind == ProbeKind.HttpsRequest && (reply.CertificateProblems.Count > 0 || reply.CertificateIssuer is not null)
                 ? new TlsObservation { CertificateProblems = reply.CertificateProblems, Issuer = reply.CertificateIssuer }
                 : null;
 
@@ -422,11 +421,11 @@ internal static class Probes
                 Path = mode == ProxyMode.Direct || reply.ProxyUsed is null
                     ? new ProbePath
                     {
-                        Binding = binding is null ? PathBinding.DefaultRoute : PathBinding.SourceAddress,
+                        Binding = binding is null ? PathBinding.FollowsRouting : PathBinding.BoundToAdapter,
                         AdapterId = binding is null ? null : run.AdapterByIndex(binding.InterfaceIndex)?.Id,
                         AdapterName = binding is null ? null : run.AdapterByIndex(binding.InterfaceIndex)?.Name,
                     }
-                    : new ProbePath { Binding = PathBinding.DefaultRoute }, // a proxied request leaves on the Windows-configured path NetDoctor does not bind
+                    : new ProbePath { Binding = PathBinding.FollowsRouting }, // a proxied request leaves on the Windows-configured path NetDoctor does not bind
                 Outcome = outcome,
                 StatusCode = reply.StatusCode,
                 RedirectHost = outcome == HttpOutcome.Redirected ? redirectHost : null,
@@ -450,7 +449,7 @@ internal static class Probes
                 // entries are written on every call, so two checks produce two resolver entries.
                 run.Account(
                     kind,
-                    ProbeScope.PublicInternet,
+                    ProbeScope.PublicEndpoint,
                     check.Url.GetLeftPart(UriPartial.Path),
                     null,
                     check.Operator,
@@ -461,7 +460,7 @@ internal static class Probes
                 // that lookup is itself a contact the audit report must not omit.
                 run.Account(
                     ProbeKind.DnsQuery,
-                    ProbeScope.PrivateLan,
+                    ProbeScope.LocalNetwork,
                     "Windows resolver (web check host names)",
                     null,
                     null,
@@ -483,17 +482,17 @@ internal static class Probes
         switch (reply.Failure)
         {
             case HttpFailure.NameResolution:
-                return HttpOutcome.NameNotResolved;
+                return HttpOutcome.NameResolutionFailed;
             case HttpFailure.Connection:
                 return HttpOutcome.ConnectionFailed;
             case HttpFailure.Tls:
-                return HttpOutcome.SecureConnectionFailed;
+                return HttpOutcome.TlsFailure;
             case HttpFailure.Proxy:
                 return HttpOutcome.ProxyFailed;
             case HttpFailure.Timeout:
                 return HttpOutcome.TimedOut;
             case HttpFailure.Other:
-                return HttpOutcome.Unclassified;
+                return HttpOutcome.Error;
         }
 
         // 407 is the proxy's own challenge — the proxy refused on its own terms before the request could
@@ -515,7 +514,7 @@ internal static class Probes
         var contentMatches = check.ExpectedBodyPrefix is null
             || reply.BodyPrefix?.StartsWith(check.ExpectedBodyPrefix, StringComparison.Ordinal) == true;
         return reply.StatusCode == check.ExpectedStatus && contentMatches
-            ? HttpOutcome.ExpectedResponse
+            ? HttpOutcome.Expected
             : HttpOutcome.UnexpectedResponse;
     }
 
@@ -529,12 +528,12 @@ internal static class Probes
         // after Reachable because a refusal still proves the host answered; TimedOut comes last.
         ReachabilityOutcome[] preference =
         {
-            ReachabilityOutcome.Reachable,
+            ReachabilityOutcome.Reached,
             ReachabilityOutcome.Refused,
             ReachabilityOutcome.Unreachable,
-            ReachabilityOutcome.Rejected,
+            ReachabilityOutcome.Refused,
             ReachabilityOutcome.NotAttempted,
-            ReachabilityOutcome.TimedOut,
+            ReachabilityOutcome.NoReply,
         };
         foreach (var candidate in preference)
         {
@@ -545,7 +544,7 @@ internal static class Probes
         }
         // Reached for an empty collection, or for one holding only values outside the list such as
         // Unknown.
-        return ReachabilityOutcome.Unknown;
+        return ReachabilityOutcome.Error;
     }
 
     private static string CertificateText(HttpReply reply)
@@ -560,11 +559,11 @@ internal static class Probes
         // phrase. The result starts with a colon so it reads on directly from "failed".
         var problems = reply.CertificateProblems.Select(problem => problem switch
         {
-            CertificateProblem.UntrustedChain => "the certificate is not trusted",
+            CertificateProblem.Untrusted => "the certificate is not trusted",
             CertificateProblem.NameMismatch => "the certificate is for a different site",
-            CertificateProblem.NotValidAtThisTime => "the certificate is expired or not yet valid",
+            CertificateProblem.NotTimeValid => "the certificate is expired or not yet valid",
             CertificateProblem.Revoked => "the certificate was revoked",
-            CertificateProblem.MissingCertificate => "no certificate was presented",
+            CertificateProblem.Missing => "no certificate was presented",
             _ => "the certificate was rejected",
         });
         var issuer = reply.CertificateIssuer is null ? string.Empty : $"; it was issued by '{DisplayText.Escape(reply.CertificateIssuer, 120)}'";

@@ -59,13 +59,13 @@ internal sealed record ServerFact
         {
             // The test MatchesExpected != false lets a null, meaning no expected answer was
             // recorded, count as a real answer; only an explicit false is held back.
-            if (Observations.Any(o => o.Outcome is DnsOutcome.Resolved or DnsOutcome.NameNotFound
+            if (Observations.Any(o => o.Outcome is DnsOutcome.Answered or DnsOutcome.NameNotFound
                                       && o.MatchesExpected != false))
                 return ServerBehavior.Answering;      // Resolved or negative — either is a real answer
             // This line is reached only when every Resolved observation was explicitly marked as
             // not matching, so any Resolved seen here is a wrong answer.
-            if (Observations.Any(o => o.Outcome == DnsOutcome.Resolved)) return ServerBehavior.Mismatched;
-            if (Observations.Any(o => o.Outcome is DnsOutcome.Refused or DnsOutcome.Unreachable)) return ServerBehavior.Refusing;
+            if (Observations.Any(o => o.Outcome == DnsOutcome.Answered)) return ServerBehavior.Mismatched;
+            if (Observations.Any(o => o.Outcome is DnsOutcome.Refused or DnsOutcome.NetworkError)) return ServerBehavior.Refusing;
             // With an empty Observations list, none of the checks above match and this line
             // returns Silent.
             if (!Observations.Any(o => o.Outcome == DnsOutcome.TimedOut)) return ServerBehavior.Silent;
@@ -136,7 +136,7 @@ internal sealed class DnsFacts
     /// NameNotFound counts as working because a negative answer still proves the resolver replied.
     /// Unlike the per-server check, a mismatched answer also counts here.
     /// </summary>
-    public bool SystemWorks => System.Any(o => o.Outcome is DnsOutcome.Resolved or DnsOutcome.NameNotFound);
+    public bool SystemWorks => System.Any(o => o.Outcome is DnsOutcome.Answered or DnsOutcome.NameNotFound);
     /// <summary>
     /// Requires both SystemTested and a non-empty list, so an untested or empty resolver never
     /// reads as failed. For example, a tested resolver with a single TimedOut observation gives
@@ -149,21 +149,21 @@ internal sealed class DnsFacts
 
     /// <summary>The slowest real answer from the system resolver, in milliseconds.</summary>
     public double? SlowestSystemMs => System
-        .Where(o => o.Outcome is DnsOutcome.Resolved or DnsOutcome.NameNotFound)
+        .Where(o => o.Outcome is DnsOutcome.Answered or DnsOutcome.NameNotFound)
         .Max(o => o.ElapsedMs);
 
     /// <summary>
     /// Stricter than the all-failed test below: only a Resolved answer not marked wrong counts. A
     /// lone NameNotFound therefore makes neither ControlWorks nor ControlAllFailed true.
     /// </summary>
-    public bool ControlWorks => Controls.Any(o => o.Outcome == DnsOutcome.Resolved && o.MatchesExpected != false);
+    public bool ControlWorks => Controls.Any(o => o.Outcome == DnsOutcome.Answered && o.MatchesExpected != false);
 
     /// <summary>
     /// Like SystemFailedEntirely, this needs the test to have run and at least one observation, so
     /// an empty list never reads as a failure.
     /// </summary>
     public bool ControlAllFailed => ControlTested && Controls.Count > 0
-                                    && !Controls.Any(o => o.Outcome is DnsOutcome.Resolved or DnsOutcome.NameNotFound);
+                                    && !Controls.Any(o => o.Outcome is DnsOutcome.Answered or DnsOutcome.NameNotFound);
 }
 
 /// <summary>
@@ -181,15 +181,15 @@ internal sealed class ProxyFacts
     /// A refused sign-in is counted as a script failure too, so ScriptSignInRefused true always
     /// implies ScriptFailed true. ScriptBlockedHttp is not counted here.
     /// </summary>
-    public bool ScriptFailed => Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.ScriptParseError or ProxyResolutionOutcome.ScriptFetchFailed
-                                                      or ProxyResolutionOutcome.AuthenticationRequired);
-    public bool ScriptSignInRefused => Resolutions.Any(r => r.Outcome == ProxyResolutionOutcome.AuthenticationRequired);
+    public bool ScriptFailed => Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.ScriptFailed or ProxyResolutionOutcome.ScriptDownloadFailed
+                                                      or ProxyResolutionOutcome.ScriptSignInRefused);
+    public bool ScriptSignInRefused => Resolutions.Any(r => r.Outcome == ProxyResolutionOutcome.ScriptSignInRefused);
     public bool ProxyInUse => Resolutions.Any(r => r.Outcome == ProxyResolutionOutcome.Proxy);
     /// <summary>
     /// This is kept apart from ScriptFailed, so a blocked script fetch over HTTP is reported
     /// through this flag alone.
     /// </summary>
-    public bool ScriptSignInWithheld => Resolutions.Any(r => r.Outcome == ProxyResolutionOutcome.ScriptBlockedHttp);
+    public bool ScriptSignInWithheld => Resolutions.Any(r => r.Outcome == ProxyResolutionOutcome.ScriptSignInWithheld);
     public bool AutomaticNotEvaluated { get; set; }
     public bool ScriptNotEvaluated { get; set; }
 }
@@ -226,7 +226,7 @@ internal sealed record WebResult
     /// Direct probe is never consulted.
     /// </summary>
     public bool ProxyAuthenticationRequired =>
-        System.Outcome == HttpOutcome.HttpError && System.StatusCode == 407;
+        System.Outcome == HttpOutcome.UnexpectedResponse && System.StatusCode == 407;
 }
 
 /// <summary>
@@ -277,7 +277,7 @@ internal sealed class GamingFacts
     /// Unlike IdleGateway, alternate series are not filtered out, and every match is returned in
     /// list order.
     /// </summary>
-    public IEnumerable<SeriesFact> IdleReferences => Idle.Where(s => s.Role == TargetRole.ExternalReference);
+    public IEnumerable<SeriesFact> IdleReferences => Idle.Where(s => s.Role == TargetRole.ReferenceEndpoint);
     /// <summary>
     /// Takes only the first user-endpoint series and is null when none was added.
     /// </summary>

@@ -152,7 +152,7 @@ public static class RequestNormalizer
     public static TimeSpan DefaultTimeLimit(DiagnosticScenario scenario, GamingOptions gaming)
     {
         ArgumentNullException.ThrowIfNull(gaming);
-        if (scenario is not DiagnosticScenario.GamingLatency)
+        if (scenario is not DiagnosticScenario.Gaming)
         {
             return NetDoctorLimits.DefaultGeneralTimeLimit;
         }

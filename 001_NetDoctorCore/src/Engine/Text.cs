@@ -99,15 +99,15 @@ internal static class Text
         AdapterKind.Wireless => "Wi-Fi",
         AdapterKind.Cellular => "mobile broadband",
         AdapterKind.Vpn => "VPN",
-        AdapterKind.Virtual => "virtual switch",
-        AdapterKind.Tunnel => "IPv6 transition tunnel",
+        AdapterKind.VirtualSwitch => "virtual switch",
+        AdapterKind.TransitionTunnel => "IPv6 transition tunnel",
         AdapterKind.Bluetooth => "Bluetooth",
         AdapterKind.Loopback => "loopback",
         _ => "network"
     };
 
     /// <summary>The name of an address family.</summary>
-    public static string Family(IpFamily family) => family == IpFamily.V6 ? "IPv6" : "IPv4";
+    public static string Family(IpFamily family) => family == IpFamily.IPv6 ? "IPv6" : "IPv4";
 
     /// <summary>A list of items with an "and" before the last one — "Ethernet and Wi-Fi".</summary>
     public static string List(IEnumerable<string> items)
@@ -150,23 +150,23 @@ internal static class Text
         // Reaching a port and reaching a computer are not the same thing — the two words carry that difference.
         ReachabilityOutcome.Refused => "refused the connection (so it is reachable)",
         // The silence that follows is the whole finding, so the word carries it; saying which port is left to the sentence around it.
-        ReachabilityOutcome.Timeout => "did not reply",
+        ReachabilityOutcome.NoReply => "did not reply",
         ReachabilityOutcome.Unreachable => "was reported unreachable",
         ReachabilityOutcome.NoRoute => "could not be sent (no route)",
-        ReachabilityOutcome.AccessDenied => "was blocked by this computer's firewall or security software",
+        ReachabilityOutcome.BlockedLocally => "was blocked by this computer's firewall or security software",
         _ => "failed"
     };
 
     /// <summary>A name-resolution result as one short past-tense fragment.</summary>
     public static string Outcome(DnsOutcome outcome) => outcome switch
     {
-        DnsOutcome.Success => "answered",
-        DnsOutcome.EmptyAnswer => "answered that the name has no record of that type",
-        DnsOutcome.NonExistent => "answered that the name does not exist",
+        DnsOutcome.Answered => "answered",
+        DnsOutcome.NoRecords => "answered that the name has no record of that type",
+        DnsOutcome.NameNotFound => "answered that the name does not exist",
         DnsOutcome.ServerFailure => "answered with a server failure",
         DnsOutcome.Refused => "refused the query",
-        DnsOutcome.Timeout => "did not answer in time",
-        DnsOutcome.Unreachable => "could not be reached",
+        DnsOutcome.TimedOut => "did not answer in time",
+        DnsOutcome.NetworkError => "could not be reached",
         _ => "failed"
     };
 }

@@ -104,7 +104,7 @@ namespace NetDoctor.Core.Inventory
                 || Contains(description, "ISATAP") || Contains(description, "IP-HTTPS"))
             {
                 return new AdapterClassification(
-                    AdapterKind.IPv6Transition,
+                    AdapterKind.TransitionTunnel,
                     "Windows reports an IPv6 transition tunnel (Teredo, 6to4, ISATAP or IP-HTTPS).",
                     null);
             }
@@ -214,7 +214,7 @@ namespace NetDoctor.Core.Inventory
                 if (hardware && mediaIsEthernet)
                 {
                     return new AdapterClassification(
-                        AdapterKind.WiredEthernet,
+                        AdapterKind.Ethernet,
                         "Windows reports a hardware Ethernet (IEEE 802.3) adapter.",
                         null);
                 }
@@ -224,14 +224,14 @@ namespace NetDoctor.Core.Inventory
                 if (facts.IsHardware is null && facts.PhysicalMedium == Medium8023)
                 {
                     return new AdapterClassification(
-                        AdapterKind.WiredEthernet,
+                        AdapterKind.Ethernet,
                         "Windows reports an Ethernet (IEEE 802.3) adapter.",
                         null);
                 }
                 // Reached for IsHardware false, for null without medium 14, and for hardware that
                 // reports neither 802.3 nor a connector.
                 return new AdapterClassification(
-                    AdapterKind.Unknown,
+                    AdapterKind.Other,
                     "The adapter presents itself as Ethernet but Windows does not report it as wired hardware; it is probably virtual.",
                     null);
             }
@@ -239,7 +239,7 @@ namespace NetDoctor.Core.Inventory
             // A catch-all for interface types not tested above, so an unhandled type ends here as
             // Unknown instead of failing.
             return new AdapterClassification(
-                AdapterKind.Unknown,
+                AdapterKind.Other,
                 "Windows reports an interface type NetDoctor does not specifically recognise.",
                 null);
         }

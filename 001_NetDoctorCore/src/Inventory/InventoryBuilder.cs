@@ -46,8 +46,8 @@ public static class InventoryBuilder
                 Kind = classification.Kind,
                 KindBasis = classification.Basis,
                 VpnProduct = classification.VpnProduct,
-                IsHardware = facts.IsHardware == true && classification.Kind is AdapterKind.Physical or AdapterKind.Wireless
-                    or AdapterKind.Virtual or AdapterKind.WindowsLoopback,
+                IsHardware = facts.IsHardware == true && classification.Kind is AdapterKind.Ethernet or AdapterKind.Wireless
+                    or AdapterKind.VirtualSwitch or AdapterKind.Loopback,
                 Status = StatusOf(facts),
                 ReceiveLinkSpeedBitsPerSecond = facts.ReceiveLinkSpeedBitsPerSecond,
                 TransmitLinkSpeedBitsPerSecond = facts.TransmitLinkSpeedBitsPerSecond,
@@ -115,17 +115,17 @@ public static class InventoryBuilder
         // check.
         if (facts.OperationalState == OperationalState.Up && !facts.IpBound)
         {
-            return AdapterStatus.Unconfigured;
+            return AdapterStatus.NotConfiguredForIp;
         }
 
         // An Up adapter counts as Connected unless its media is known to be disconnected; a null
         // media state counts as connected.
         return facts.OperationalState switch
         {
-            OperationalState.Up => facts.MediaConnected != false ? AdapterStatus.Connected : AdapterStatus.Unplugged,
+            OperationalState.Up => facts.MediaConnected != false ? AdapterStatus.Connected : AdapterStatus.Disconnected,
             OperationalState.Down or OperationalState.Dormant or OperationalState.LowerLayerDown
-                => AdapterStatus.Unplugged,
-            OperationalState.NotPresent => AdapterStatus.NotPresent,
+                => AdapterStatus.Disconnected,
+            OperationalState.NotPresent => AdapterStatus.Disabled,
             _ => AdapterStatus.Unknown
         };
     }

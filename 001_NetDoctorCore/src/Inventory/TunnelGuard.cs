@@ -39,7 +39,7 @@ public static class TunnelGuard
     public static TunnelEvidence EvidenceOf(NetworkAdapter? adapter) => adapter?.Kind switch
     {
         AdapterKind.Vpn when adapter.VpnProduct is not null => TunnelEvidence.Identified,
-        AdapterKind.Vpn or AdapterKind.Tunnel => TunnelEvidence.Possible,
+        AdapterKind.Vpn or AdapterKind.TransitionTunnel => TunnelEvidence.Possible,
         _ => TunnelEvidence.None
     };
 }

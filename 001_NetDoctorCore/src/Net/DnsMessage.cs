@@ -27,12 +27,12 @@ public sealed record DnsResponse(int ResponseCode, bool Truncated, IReadOnlyList
     /// <summary>What the response says about the name, in the vocabulary the rest of the diagnosis uses.</summary>
     public DnsOutcome Outcome => ResponseCode switch
     {
-        0 => Answers.Count > 0 ? DnsOutcome.Ok : DnsOutcome.NoData,
+        0 => Answers.Count > 0 ? DnsOutcome.Answered : DnsOutcome.NoRecords,
         2 => DnsOutcome.ServerFailure,
-        3 => DnsOutcome.NoSuchName,
+        3 => DnsOutcome.NameNotFound,
         5 => DnsOutcome.Refused,
 
-        _ => DnsOutcome.Malformed
+        _ => DnsOutcome.Error
     };
 }
 

@@ -123,7 +123,7 @@ public static class IpFacts
                     : Private10.Contains(address) || Private172.Contains(address) || Private192.Contains(address)
                         ? AddressScope.Private
                         : SharedCgnat.Contains(address)
-                            ? AddressScope.SharedCarrier
+                            ? AddressScope.SharedCarrierNat
                             : address.GetAddressBytes()[0] is >= 224 or 0
                                 ? AddressScope.Reserved
                                 : AddressScope.Global;
@@ -152,7 +152,7 @@ public static class IpFacts
         // Private, shared carrier, unique-local and global addresses pass the scope test. The
         // state must then be Unknown or Valid.
         return address.Scope is not (AddressScope.LinkLocal or AddressScope.Loopback or AddressScope.Reserved)
-               && address.State is AddressState.Unknown or AddressState.Valid;
+               && address.State is AddressState.Unknown or AddressState.Preferred;
     }
 
     /// <summary>

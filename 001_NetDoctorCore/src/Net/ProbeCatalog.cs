@@ -37,11 +37,11 @@ namespace NetDoctor.Core.Net
         /// </summary>
         public static long ApproximateBytes(ProbeKind kind) => kind switch
         {
-            ProbeKind.TcpDns  => 160,
-            ProbeKind.Https   => 300,
-            ProbeKind.PlainHttp => 250,
+            ProbeKind.TcpConnect  => 160,
+            ProbeKind.HttpsRequest   => 300,
+            ProbeKind.HttpRequest => 250,
             ProbeKind.DnsQuery => 2000,
-            ProbeKind.Download => 12000,
+            ProbeKind.LoadDownload => 12000,
             _ => 0,
         };
 
@@ -136,7 +136,7 @@ namespace NetDoctor.Core.Net
         /// </summary>
         public static WebCheck CloudflareSecure { get; } = new(
             new Uri("https://cp.cloudflare.com/generate_204"), "Cloudflare",
-            HttpCheckPurpose.SecureEgress, 204, null);
+            HttpCheckPurpose.SecureWeb, 204, null);
 
         /// <summary>
         /// A second SecureEgress check from another operator, so a failure at one operator can be
@@ -144,7 +144,7 @@ namespace NetDoctor.Core.Net
         /// </summary>
         public static WebCheck GoogleSecure { get; } = new(
             new Uri("https://www.gstatic.com/generate_204"), "Google",
-            HttpCheckPurpose.SecureEgress, 204, null);
+            HttpCheckPurpose.SecureWeb, 204, null);
 
         /// <summary>
         /// Uses the same path and expected body as MicrosoftCaptive on a host with an ipv6 label.
@@ -152,7 +152,7 @@ namespace NetDoctor.Core.Net
         /// </summary>
         public static WebCheck MicrosoftIpv6 { get; } = new(
             new Uri("http://ipv6.msftconnecttest.com/connecttest.txt"), "Microsoft",
-            HttpCheckPurpose.Ipv6, 200, "Microsoft Connect Test");
+            HttpCheckPurpose.Ipv6Web, 200, "Microsoft Connect Test");
 
         /// <summary>
         /// The general web checks HTTP failures are judged together. The

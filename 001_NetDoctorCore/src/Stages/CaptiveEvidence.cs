@@ -55,7 +55,7 @@ internal sealed record CaptiveEvidence
         var ids = new List<string>();
         var strength = 0;
 
-        var controls = run.Facts.Web.Where(w => w.Check.Purpose == HttpCheckPurpose.ConnectivityControl).ToArray();
+        var controls = run.Facts.Web.Where(w => w.Check.Purpose == HttpCheckPurpose.CaptivePortal).ToArray();
         var strongHttp = false;
         var unexpectedPage = false;
         var proxy = false;
@@ -65,12 +65,12 @@ internal sealed record CaptiveEvidence
             // A redirect only counts as evidence when it points somewhere the documented host
             // never points — an https upgrade or a www redirect is ordinary and must not be read
             // as captive. An answer that cannot say where it pointed proves nothing of the sort.
-            var offHostRedirect = o.Outcome == HttpOutcome.Redirect
+            var offHostRedirect = o.Outcome == HttpOutcome.Redirected
                 && o.RedirectHost is { } target
                 && !string.Equals(target, w.Check.Url.IdnHost, StringComparison.OrdinalIgnoreCase);
             // A 2xx successful page on a control counts as unexpected, but it is weaker than a 511
             // or a redirect and never sets StrongHttp.
-            var unexpected = o.Outcome == HttpOutcome.SuccessfulPage && o.StatusCode is >= 200 and < 300;
+            var unexpected = o.Outcome == HttpOutcome.UnexpectedResponse && o.StatusCode is >= 200 and < 300;
 
             strongHttp |= o.StatusCode == 511 || offHostRedirect;
             unexpectedPage |= unexpected;
@@ -103,9 +103,9 @@ internal sealed record CaptiveEvidence
         }
 
         var invalidCerts = run.Facts.Web
-            .Where(w => w.Check.Purpose == HttpCheckPurpose.SiteReachability)
+            .Where(w => w.Check.Purpose == HttpCheckPurpose.SecureWeb)
             .Where(w => w.System.Tls is { } t && t.CertificateProblems.Any(
-                p => p is CertificateProblem.NameMismatch or CertificateProblem.UntrustedRoot))
+                p => p is CertificateProblem.NameMismatch or CertificateProblem.Untrusted))
             .Select(w => w.System)
             .ToArray();
         // Certificates never raise strength alone: with HTTP and DNS signs plus bad certificates
@@ -122,7 +122,7 @@ internal sealed record CaptiveEvidence
             Strength = strength,
             Signs = signs,
             EvidenceIds = ids,
-            CaptiveChecksPassed = controls.Length > 0 && controls.All(w => w.System.Outcome == HttpOutcome.ExpectedAnswer),
+            CaptiveChecksPassed = controls.Length > 0 && controls.All(w => w.System.Outcome == HttpOutcome.Expected),
             StrongHttp = strongHttp,
             ThroughProxy = proxy,
         };

@@ -30,7 +30,7 @@ internal static class ConfigurationStages
     /// "no usable adapter" into a puzzle about adapters nobody asked NetDoctor to look at.
     /// </remarks>
     public static IEnumerable<NetworkAdapter> Relevant(NetworkInventory inventory)
-        => inventory.Adapters.Where(a => a.Kind != AdapterKind.Loopback && a.Kind != AdapterKind.WirelessHosted);
+        => inventory.Adapters.Where(a => a.Kind != AdapterKind.Loopback && a.Kind != AdapterKind.Wireless);
 
     /// <summary>
     /// Sorts the relevant adapters into connected, up without an address, and the rest. The branch
@@ -45,7 +45,7 @@ internal static class ConfigurationStages
         // adapter instances.
         var adapters = Relevant(run.Inventory).ToArray();
         var connected = adapters.Where(a => a.Status == AdapterStatus.Connected).ToArray();
-        var unconfigured = adapters.Where(a => a.Status == AdapterStatus.UpWithoutAddress).ToArray();
+        var unconfigured = adapters.Where(a => a.Status == AdapterStatus.NotConfiguredForIp).ToArray();
 
         TestStatus status;
         string summary;
@@ -175,7 +175,7 @@ internal static class ConfigurationStages
         run.Tests.Add(new TestResult
         {
             Id = "path",
-            Stage = DiagnosticStage.UplinkPath,
+            Stage = DiagnosticStage.Path,
             Title = "Route to the internet",
             Status = usable.Length > 0 ? TestStatus.Passed : TestStatus.Failed,
             Summary = summary
@@ -210,8 +210,8 @@ internal static class ConfigurationStages
 
         if (bound is not null && bound.Status != AdapterStatus.Connected)
         {
-            return Unavailable(family, PathStatus.NoUsableAdapter,
-                $"{what}: the selected adapter {Text.Name(bound)} is not connected.", PathSelection.BoundAdapter);
+            return Unavailable(family, PathStatus.NoUsableAddress,
+                $"{what}: the selected adapter {Text.Name(bound)} is not connected.", PathSelection.UserSelected);
         }
 
         // No connected candidate has a configuration object for this family at all.
@@ -221,18 +221,18 @@ internal static class ConfigurationStages
                 ? $"no connected adapter has {what} enabled."
                 : $"the selected adapter {Text.Name(bound)} does not have {what} enabled.";
 
-            return Unavailable(family, PathStatus.NoConfiguredAdapter, $"{what}: {scope}",
-                bound is null ? PathSelection.NoConnectedAdapter : PathSelection.BoundAdapter);
+            return Unavailable(family, PathStatus.NotConfigured, $"{what}: {scope}",
+                bound is null ? PathSelection.NoConnectedAdapter : PathSelection.UserSelected);
         }
 
         // The family is configured, but no address qualifies as a source. The message uses "has"
         // for one adapter and "have" for several.
         if (candidates.Length == 0)
         {
-            return Unavailable(family, PathStatus.NoUsableAdapter,
+            return Unavailable(family, PathStatus.NoUsableAddress,
                 $"{what}: {Text.List(carrying.Select(a => Text.Name(a)))} {(carrying.Length == 1 ? "has" : "have")} "
                 + $"no usable {what} address (only link-local, duplicate or not yet valid addresses).",
-                bound is null ? PathSelection.NoConnectedAdapter : PathSelection.BoundAdapter);
+                bound is null ? PathSelection.NoConnectedAdapter : PathSelection.UserSelected);
         }
 
         // Limits the lookup to the bound adapter's interface. Null means the whole route table is
@@ -256,7 +256,7 @@ internal static class ConfigurationStages
                 : $"the selected adapter {Text.Name(bound)} has no route to the internet (no default gateway).";
 
             return Unavailable(family, PathStatus.NoDefaultRoute, $"{what}: {why}",
-                bound is null ? PathSelection.NoConnectedAdapter : PathSelection.BoundAdapter);
+                bound is null ? PathSelection.NoConnectedAdapter : PathSelection.UserSelected);
         }
 
         // A missing or unspecified next hop means the route has no gateway. Otherwise the gateway
@@ -305,8 +305,8 @@ internal static class ConfigurationStages
                 Gateway = gateway is null ? null : IpFacts.Format(gateway),
                 SourceAddress = source is null ? null : IpFacts.Format(source),
                 EffectiveMetric = route?.EffectiveMetric,
-                ThroughVpn = adapter.Kind == AdapterKind.VpnTunnel,
-                Selection = bound is null ? PathSelection.NoConnectedAdapter : PathSelection.BoundAdapter,
+                ThroughVpn = adapter.Kind == AdapterKind.Vpn,
+                Selection = bound is null ? PathSelection.NoConnectedAdapter : PathSelection.UserSelected,
                 RouteLookupDestination = IpFacts.Format(reference),
                 Explanation = explanation,
                 OtherDefaultRoutes = others
@@ -487,7 +487,7 @@ internal static class ConfigurationStages
         // problem is usually why the uplink never became available in the first place.
         return Relevant(run.Inventory)
             .Where(a => a.Status == AdapterStatus.Connected && (run.BoundAdapter is null || a.Id == run.BoundAdapter.Id))
-            .OrderBy(a => a.Kind is AdapterKind.VpnTunnel or AdapterKind.Unknown ? 1 : 0)
+            .OrderBy(a => a.Kind is AdapterKind.Vpn or AdapterKind.Other ? 1 : 0)
             .ThenBy(a => a.InterfaceIndex);
     }
 
@@ -516,9 +516,9 @@ internal static class ConfigurationStages
             run.Findings.Add(new Finding
             {
                 Code = "address-conflict",
-                Severity = FindingSeverity.Fault,
+                Severity = FindingSeverity.Problem,
                 Area = ProblemArea.LocalNetwork,
-                Basis = EvidenceBasis.Observed,
+                Basis = EvidenceBasis.Measured,
                 Confidence = Confidence.High,
                 Title = "IP address conflict",
                 Explanation = $"Windows' duplicate address detection found that another device on the network uses {addresses}, "
@@ -553,9 +553,9 @@ internal static class ConfigurationStages
                 run.Findings.Add(new Finding
                 {
                     Code = dhcp ? "address-dhcp-no-answer" : "address-link-local-only",
-                    Severity = FindingSeverity.Fault,
+                    Severity = FindingSeverity.Problem,
                     Area = ProblemArea.LocalNetwork,
-                    Basis = EvidenceBasis.Observed,
+                    Basis = EvidenceBasis.Measured,
                     Confidence = Confidence.High,
                     Title = dhcp ? "No address from DHCP" : "Only a link-local address",
                     Explanation = dhcp
@@ -618,8 +618,8 @@ internal static class ConfigurationStages
                     {
                         Code = "address-gateway-off-link",
                         Severity = FindingSeverity.Warning,
-                        Area = ProblemArea.ThisComputer,
-                        Basis = EvidenceBasis.Observed,
+                        Area = ProblemArea.ThisDevice,
+                        Basis = EvidenceBasis.Measured,
                         Confidence = Confidence.High,
                         Title = "Gateway outside the local network",
                         Explanation = $"The default gateway {gatewayText} of {name} is not inside any of its address ranges "

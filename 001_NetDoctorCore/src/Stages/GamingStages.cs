@@ -39,7 +39,7 @@ internal static class GamingStages
         // back when there is no plan.
         NetworkAdapter? adapter = run.PrimaryPlan?.Adapter;
         // Ethernet, Wi-Fi, mobile and other non-virtual adapters need no lookup.
-        if (adapter is null || adapter.Kind != AdapterKind.Virtual)
+        if (adapter is null || adapter.Kind != AdapterKind.VirtualSwitch)
         {
             return adapter;
         }
@@ -51,7 +51,7 @@ internal static class GamingStages
         return
             ConfigurationStages.DefaultRoutes(run.Inventory, run.PrimaryPlan!.Family)
                 .Select(r => run.Inventory.Adapters.FirstOrDefault(a => a.Id == r.AdapterId))
-                .FirstOrDefault(a => a is { Kind: AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Mobile or AdapterKind.Tethered });
+                .FirstOrDefault(a => a is { Kind: AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Cellular or AdapterKind.Cellular });
     }
 
     /// <summary>The Wi-Fi link of the connection that carries internet traffic: signal, radio and link rate.</summary>
@@ -84,7 +84,7 @@ internal static class GamingStages
         WirelessDetails? details = adapter.Wireless;
         // Pass is the default, so NotRequested and null availability still pass with a plain
         // description.
-        TestStatus status = TestStatus.Pass;
+        TestStatus status = TestStatus.Passed;
         string summary;
         switch (details?.Availability)
         {
@@ -98,12 +98,12 @@ internal static class GamingStages
                 // known values from 0 to 49 do.
                 if (details.SignalQualityPercent is < 50)
                 {
-                    status = TestStatus.Warn;
+                    status = TestStatus.Warning;
                     summary += " A weak signal increases retransmissions, which show up as latency spikes and loss.";
                 }
 
                 break;
-            case WirelessDetailsAvailability.Withheld:
+            case WirelessDetailsAvailability.RestrictedByWindows:
                 status = TestStatus.Inconclusive;
                 // Withheld details are inconclusive rather than a failure, because the link itself
                 // is known to be Wi-Fi.
@@ -162,7 +162,7 @@ internal static class GamingStages
             {
                 run.Add(new ConnectionChangeObservation
                 {
-                    Id = string.Empty, Kind = ConnectionChangeKind.LinkDown, AdapterId = before.Id,
+                    Id = string.Empty, Kind = ConnectionChangeKind.AdapterDisconnected, AdapterId = before.Id,
                     Detail = $"{Text.Name(before)} disconnected during the test."
                 });
             }
@@ -170,7 +170,7 @@ internal static class GamingStages
             {
                 run.Add(new ConnectionChangeObservation
                 {
-                    Id = string.Empty, Kind = ConnectionChangeKind.LinkUp, AdapterId = before.Id,
+                    Id = string.Empty, Kind = ConnectionChangeKind.AdapterConnected, AdapterId = before.Id,
                     Detail = $"{Text.Name(before)} connected during the test."
                 });
             }
@@ -178,7 +178,7 @@ internal static class GamingStages
             {
                 run.Add(new ConnectionChangeObservation
                 {
-                    Id = string.Empty, Kind = ConnectionChangeKind.IpChanged, AdapterId = before.Id,
+                    Id = string.Empty, Kind = ConnectionChangeKind.AddressChanged, AdapterId = before.Id,
                     Detail = $"The addresses of {Text.Name(before)} changed during the test."
                 });
             }
@@ -203,7 +203,7 @@ internal static class GamingStages
                 NetworkAdapter? moved = recheck.Adapters.FirstOrDefault(a => a.InterfaceIndex == decision.InterfaceIndex);
                 run.Add(new ConnectionChangeObservation
                 {
-                    Id = string.Empty, Kind = ConnectionChangeKind.RouteChanged, AdapterId = moved?.Id,
+                    Id = string.Empty, Kind = ConnectionChangeKind.DefaultRouteChanged, AdapterId = moved?.Id,
                     Detail = $"Internet traffic moved from {Text.Name(plan.Adapter)} to {Text.Name(moved)} during the test."
                 });
             }
@@ -255,7 +255,7 @@ internal static class GamingStages
         if (plan.ThroughVpn)
         {
             GatewayFact? beneath = run.Facts.Gateways.FirstOrDefault(
-                g => g.Alternate && g.Adapter.Kind != AdapterKind.Virtual && g.State == TestStatus.Pass
+                g => g.Alternate && g.Adapter.Kind != AdapterKind.VirtualSwitch && g.State == TestStatus.Passed
                      && g.Adapter.Id == PhysicalAdapter(run)?.Id);
             if (beneath is not null)
             {
@@ -268,7 +268,7 @@ internal static class GamingStages
                 targets.Add(target with { Label = "local router (beneath the VPN)" });
             }
         }
-        else if (gateway is { State: TestStatus.Pass })
+        else if (gateway is { State: TestStatus.Passed })
         {
             // The same address the probe measured, bound the same way.
             targets.Add(GatewayTarget(gateway, plan.Binding, alternate: false));
@@ -292,8 +292,8 @@ internal static class GamingStages
             // pinged; any other is timed by TCP connect on port 443.
             foreach (EndpointResult endpoint in internetFact.Endpoints.Where(e => e.Reached))
             {
-                bool echo = endpoint.Icmp?.Outcome == ReachabilityOutcome.Success;
-                targets.Add(new SampleTarget(TargetRole.InternetReference, $"{endpoint.Endpoint.Operator} reference endpoint",
+                bool echo = endpoint.Icmp?.Outcome == ReachabilityOutcome.Reached;
+                targets.Add(new SampleTarget(TargetRole.ReferenceEndpoint, $"{endpoint.Endpoint.Operator} reference endpoint",
                     endpoint.Address,
                     echo ? ProbeMethod.IcmpEcho : ProbeMethod.TcpConnect, echo ? null : 443,
                     binding, Alternate: false, internetFact.Adapter, endpoint.Endpoint));
@@ -305,7 +305,7 @@ internal static class GamingStages
         if (run.Request.Probes.AllowAlternateAdapters && run.BoundAdapter is null)
         {
             foreach (GatewayFact other in run.Facts.Gateways
-                         .Where(g => g.Alternate && g.State == TestStatus.Pass && targets.All(t => t.Adapter?.Id != g.Adapter.Id))
+                         .Where(g => g.Alternate && g.State == TestStatus.Passed && targets.All(t => t.Adapter?.Id != g.Adapter.Id))
                          .Take(1))
             {
                 IPAddress source = RouteSelector.SourceFor(other.Adapter, other.Family);
@@ -349,10 +349,10 @@ internal static class GamingStages
             var name = new DnsTestName(endpoint.Host, "user", Array.Empty<IPAddress>(), Array.Empty<IPAddress>());
             // The record type follows the primary plan's family: AAAA on an IPv6 plan, A
             // otherwise.
-            DnsRecordType type = run.PrimaryPlan!.Family == IpFamily.IPv6 ? DnsRecordType.Aaaa : DnsRecordType.A;
+            DnsRecordType type = run.PrimaryPlan!.Family == IpFamily.IPv6 ? DnsRecordType.AAAA : DnsRecordType.A;
             // The lookup is recorded as an observation whether or not it succeeds, so the outcome
             // can be cited in the problem message.
-            DnsObservation lookup = run.Add(await Probes.QueryAsync(run, DnsResolverKind.Windows, null,
+            DnsObservation lookup = run.Add(await Probes.QueryAsync(run, DnsResolverKind.System, null,
                 "Windows resolver (your endpoint)", name, type, purpose: "resolve the endpoint you named").ConfigureAwait(false));
             // The first answer that parses as an address is used; answers that are not addresses
             // are skipped.
@@ -398,7 +398,7 @@ internal static class GamingStages
         // ping.
         ReachabilityObservation echo = await Probes.PingAsync(run, address, TargetRole.UserEndpoint, label,
             attempts: 3, Timeouts.Sample, plan.Binding, "check how your endpoint can be measured").ConfigureAwait(false);
-        if (run.Add(echo).Outcome == ReachabilityOutcome.Success)
+        if (run.Add(echo).Outcome == ReachabilityOutcome.Reached)
         {
             targets.Add(new SampleTarget(TargetRole.UserEndpoint, label, address, ProbeMethod.IcmpEcho, null,
                 plan.Binding, false, plan.Adapter, null));
@@ -412,7 +412,7 @@ internal static class GamingStages
             ReachabilityObservation tcp = await Probes.ConnectAsync(run, new IPEndPoint(address, port),
                 TargetRole.UserEndpoint, label, Timeouts.ReferenceTcp, plan.Binding,
                 "check how your endpoint can be measured").ConfigureAwait(false);
-            if (run.Add(tcp).Outcome is ReachabilityOutcome.Success or ReachabilityOutcome.Refused)
+            if (run.Add(tcp).Outcome is ReachabilityOutcome.Reached or ReachabilityOutcome.Refused)
             {
                 targets.Add(new SampleTarget(TargetRole.UserEndpoint, label, address, ProbeMethod.TcpConnect, port,
                     plan.Binding, false, plan.Adapter, null));
@@ -496,8 +496,8 @@ internal static class GamingStages
                     samples[i].Add(new LatencySample(Math.Round(offset.TotalMilliseconds, 0), rounds[i].Rtt));
                     run.Report(new DiagnosticProgress
                     {
-                        Kind = DiagnosticProgressKind.SampleTaken,
-                        Stage = phase == SamplingPhase.Idle ? DiagnosticStage.GamingIdle : DiagnosticStage.GamingLoad,
+                        Kind = DiagnosticProgressKind.Sample,
+                        Stage = phase == SamplingPhase.Idle ? DiagnosticStage.IdleLatency : DiagnosticStage.LoadedLatency,
                         CompletedStages = run.CompletedStages, TotalStages = run.TotalStages,
                         Sample = new SampleProgress
                         {
@@ -560,8 +560,8 @@ internal static class GamingStages
             : await run.Platform.ConnectAsync(new TcpProbe(new IPEndPoint(target.Address, target.Port!.Value), Timeouts.Sample) { Binding = target.Binding }, run.Token).ConfigureAwait(false);
         // A TCP refusal counts as an answer for gateways and the user's endpoint, but not for
         // reference endpoints, where only a full success counts.
-        bool answered = reply.Outcome == ReachabilityOutcome.Success
-                        || (reply.Outcome == ReachabilityOutcome.Refused && target.Role != TargetRole.InternetReference);
+        bool answered = reply.Outcome == ReachabilityOutcome.Reached
+                        || (reply.Outcome == ReachabilityOutcome.Refused && target.Role != TargetRole.ReferenceEndpoint);
         // A reply slower than the sample timeout is treated as lost, as is any reply without an
         // RTT. For example, with a 1000 ms timeout a reply at 1200 ms becomes null.
         double? rtt = answered && reply.RttMs is { } value && value <= Timeouts.Sample.TotalMilliseconds
@@ -582,7 +582,7 @@ internal static class GamingStages
         GamingFacts gaming = run.Facts.Gaming;
         if (!gaming.Sampled)
         {
-            run.Tests.Add(NetworkStages.Skipped("latency.stability", DiagnosticStage.GamingStability, "Stability over the sampling window", "Skipped: latency was not sampled."));
+            run.Tests.Add(NetworkStages.Skipped("latency.stability", DiagnosticStage.Stability, "Stability over the sampling window", "Skipped: latency was not sampled."));
             return Task.CompletedTask;
         }
 
@@ -617,7 +617,7 @@ internal static class GamingStages
 
         // Fail when the route moved, when a change touched the adapter that carries traffic, or
         // when a non-gateway series had 3 or more spikes or a loss run of 3 or more.
-        bool pathChanged = run.Changes.Any(c => c.Kind == ConnectionChangeKind.RouteChanged
+        bool pathChanged = run.Changes.Any(c => c.Kind == ConnectionChangeKind.DefaultRouteChanged
                                                 || IsPathChange(run, c))
                            || evidence.Any(s => s.Stats.Spikes >= 3 || s.Stats.LongestLossBurst >= 3);
         // Warn on any recorded connection change, or on any main series, gateway included, with a
@@ -628,9 +628,9 @@ internal static class GamingStages
         run.Tests.Add(new TestResult
         {
             Id = "latency.stability",
-            Stage = DiagnosticStage.GamingStability,
+            Stage = DiagnosticStage.Stability,
             Title = "Stability over the sampling window",
-            Status = pathChanged ? TestStatus.Fail : variable ? TestStatus.Warn : TestStatus.Pass,
+            Status = pathChanged ? TestStatus.Failed : variable ? TestStatus.Warning : TestStatus.Passed,
             Summary = findings.Count > 0
                 ? string.Join(" ", findings)
                 : "No latency spikes, loss bursts or connection changes over " + Text.Seconds(run.Request.Gaming.SamplingDuration) +
@@ -653,14 +653,14 @@ internal static class GamingStages
             string why = gaming.Sampled
                 ? "Not applicable: only one connected adapter" + (connection is null ? string.Empty : $" ({Text.Name(connection)}, {Text.Kind(connection.Kind)})") + " could be compared, or its gateway did not answer."
                 : "Skipped: latency was not sampled.";
-            run.Tests.Add(NetworkStages.Skipped("latency.adapters", DiagnosticStage.GamingAdapters, "Ethernet and Wi-Fi comparison", why));
+            run.Tests.Add(NetworkStages.Skipped("latency.adapters", DiagnosticStage.AdapterComparison, "Ethernet and Wi-Fi comparison", why));
             return Task.CompletedTask;
         }
 
         // Formats one adapter's median, jitter and loss; an adapter that is missing is shown as
         // kind Unknown.
         static string Line(SeriesFact s) =>
-            $"{Text.Name(s.Adapter)} ({Text.Kind(s.Adapter?.Kind ?? AdapterKind.Unknown)}): median {Text.Ms(s.Stats.MedianMs)}, jitter {Text.Ms(s.Stats.JitterMs)}, loss {Text.Percent(s.Stats.LossPercent)}";
+            $"{Text.Name(s.Adapter)} ({Text.Kind(s.Adapter?.Kind ?? AdapterKind.Other)}): median {Text.Ms(s.Stats.MedianMs)}, jitter {Text.Ms(s.Stats.JitterMs)}, loss {Text.Percent(s.Stats.LossPercent)}";
 
         // Warns only when the unused adapter's jitter is more than 2 ms below the gateway's and
         // its loss is no worse. For example, 3 ms against 6 ms warns, while 4.5 ms against 6 ms
@@ -673,9 +673,9 @@ internal static class GamingStages
         run.Tests.Add(new TestResult
         {
             Id = "latency.adapters",
-            Stage = DiagnosticStage.GamingAdapters,
+            Stage = DiagnosticStage.AdapterComparison,
             Title = "Ethernet and Wi-Fi comparison",
-            Status = noisier ? TestStatus.Warn : TestStatus.Pass,
+            Status = noisier ? TestStatus.Warning : TestStatus.Passed,
             Summary = $"To each adapter's own gateway — {Line(gateway)} (used for internet traffic); {Line(other)}." +
                       (noisier ? " The adapter Windows is not using measured a steadier local link." : string.Empty),
             ObservationIds = new[] { gateway.Series.Id, other.Series.Id }
@@ -690,7 +690,7 @@ internal static class GamingStages
         // sampled. Only the last case reaches the grading.
         if (run.Request.Gaming.Endpoint is null)
         {
-            run.Tests.Add(NetworkStages.Skipped("latency.endpoint", DiagnosticStage.GamingEndpoint, "Your endpoint", "Not requested: no endpoint was named. NetDoctor has no built-in game server addresses."));
+            run.Tests.Add(NetworkStages.Skipped("latency.endpoint", DiagnosticStage.UserEndpoint, "Your endpoint", "Not requested: no endpoint was named. NetDoctor has no built-in game server addresses."));
             return Task.CompletedTask;
         }
 
@@ -698,8 +698,8 @@ internal static class GamingStages
         {
             run.Tests.Add(new TestResult
             {
-                Id = "latency.endpoint", Stage = DiagnosticStage.GamingEndpoint, Title = "Your endpoint",
-                Status = TestStatus.NotTested, Summary = problem
+                Id = "latency.endpoint", Stage = DiagnosticStage.UserEndpoint, Title = "Your endpoint",
+                Status = TestStatus.Skipped, Summary = problem
             });
             return Task.CompletedTask;
         }
@@ -707,7 +707,7 @@ internal static class GamingStages
         SeriesFact? series = gaming.IdleUser;
         if (series is null)
         {
-            run.Tests.Add(NetworkStages.Skipped("latency.endpoint", DiagnosticStage.GamingEndpoint, "Your endpoint", "Skipped: latency was not sampled."));
+            run.Tests.Add(NetworkStages.Skipped("latency.endpoint", DiagnosticStage.UserEndpoint, "Your endpoint", "Skipped: latency was not sampled."));
             return Task.CompletedTask;
         }
 
@@ -716,7 +716,7 @@ internal static class GamingStages
         run.Tests.Add(new TestResult
         {
             Id = "latency.endpoint",
-            Stage = DiagnosticStage.GamingEndpoint,
+            Stage = DiagnosticStage.UserEndpoint,
             Title = "Your endpoint",
             Status = IdleStatus([series]),
             Summary = DescribeSeries(series) + " NetDoctor cannot confirm that this is the server your game uses during a match.",
@@ -733,7 +733,7 @@ internal static class GamingStages
         // rather than skipped.
         if (!run.PublicAllowed)
         {
-            run.Tests.Add(NetworkStages.NotPermitted("latency.idle", DiagnosticStage.GamingIdle, "Idle latency, jitter and loss",
+            run.Tests.Add(NetworkStages.NotPermitted("latency.idle", DiagnosticStage.IdleLatency, "Idle latency, jitter and loss",
                 "Not run: probes to public endpoints were not permitted."));
             return;
         }
@@ -742,7 +742,7 @@ internal static class GamingStages
         // relies on both.
         if (run.PrimaryPlan is null || !run.Facts.Internet.Any(f => !f.Alternate && f.AnyReached))
         {
-            run.Tests.Add(NetworkStages.Skipped("latency.idle", DiagnosticStage.GamingIdle, "Idle latency, jitter and loss",
+            run.Tests.Add(NetworkStages.Skipped("latency.idle", DiagnosticStage.IdleLatency, "Idle latency, jitter and loss",
                 "Skipped: the internet could not be reached, so latency cannot be measured."));
             return;
         }
@@ -816,9 +816,9 @@ internal static class GamingStages
         run.Tests.Add(new TestResult
         {
             Id = "latency.idle",
-            Stage = DiagnosticStage.GamingIdle,
+            Stage = DiagnosticStage.IdleLatency,
             Title = "Idle latency, jitter and loss",
-            Status = cutShort ? TestStatus.Cancelled : GradedStatus(main),
+            Status = cutShort ? TestStatus.Interrupted : GradedStatus(main),
             Summary = summary,
             ObservationIds = run.Facts.Gaming.Idle.Select(s => s.Series.Id)
                 .Concat(traffic is null ? Array.Empty<string>() : new[] { traffic.Id }).ToList()
@@ -893,9 +893,9 @@ internal static class GamingStages
         // to the last case, which adds the escaped error text cut to 160 characters.
         string ending = reply.StopReason switch
         {
-            LoadStopReason.DataLimit => "stopping at the " + Text.Bytes(load.MaxBytes) + " data limit",
-            LoadStopReason.TimeLimit => "stopping at the " + Text.Seconds(load.MaxDuration) + " time limit",
-            LoadStopReason.ServerEnded => "until the server ended the transfer",
+            LoadStopReason.ByteLimit => "stopping at the " + Text.Bytes(load.MaxBytes) + " data limit",
+            LoadStopReason.DurationLimit => "stopping at the " + Text.Seconds(load.MaxDuration) + " time limit",
+            LoadStopReason.Completed => "until the server ended the transfer",
             LoadStopReason.Cancelled => "before it was cancelled",
             _ => "before it failed" + (reply.Error is { } error ? " (" + DisplayText.Escape(error, 160) + ")" : string.Empty)
         };
@@ -907,7 +907,7 @@ internal static class GamingStages
     {
         // Throws on a null change; run itself is not checked.
         ArgumentNullException.ThrowIfNull(change);
-        if (change.Kind == ConnectionChangeKind.RouteChanged)
+        if (change.Kind == ConnectionChangeKind.DefaultRouteChanged)
         {
             return true;
         }
@@ -939,7 +939,7 @@ internal static class GamingStages
         // The status beyond the gateway stands unless it is a Pass and the gateway is Warn or
         // Fail, in which case it becomes Warn. A Pass beyond a failing gateway therefore yields
         // Warn, and a NotTested bottleneck stays NotTested.
-        return date != TestStatus.Pass || gate is not (TestStatus.Fail or TestStatus.Warn) ? date : TestStatus.Warn;
+        return date != TestStatus.Passed || gate is not (TestStatus.Failed or TestStatus.Warning) ? date : TestStatus.Warning;
     }
 
     /// <summary>The status of a set of series by their loss, jitter and spikes.</summary>
@@ -949,24 +949,24 @@ internal static class GamingStages
         // No series, or series that sent nothing, give NotTested rather than Pass.
         if (measured.Length == 0 || measured.All(s => s.Stats.Sent == 0))
         {
-            return TestStatus.NotTested;
+            return TestStatus.Skipped;
         }
 
         // Fail when any series is lossy by GamingThresholds or has jitter of 20 ms or more;
         // unknown jitter counts as 0.
         if (measured.Any(s => GamingThresholds.IsLossy(s.Stats) || (s.Stats.JitterMs ?? 0) >= 20))
         {
-            return TestStatus.Fail;
+            return TestStatus.Failed;
         }
 
         // Warn on any loss at all, jitter of 10 to 20 ms, or a single spike. For example, 0.5%
         // loss with 4 ms jitter warns.
         if (measured.Any(s => (s.Stats.LossPercent ?? 0) > 0 || (s.Stats.JitterMs ?? 0) >= 10 || s.Stats.Spikes > 0))
         {
-            return TestStatus.Warn;
+            return TestStatus.Warning;
         }
 
-        return TestStatus.Pass;
+        return TestStatus.Passed;
     }
 
     public static string DescribeSeries(SeriesFact series)
@@ -1015,8 +1015,8 @@ internal static class GamingStages
             // moves.
             run.Report(new DiagnosticProgress
             {
-                Kind = DiagnosticProgressKind.MeasurementProgress,
-                Stage = DiagnosticStage.GamingLoad,
+                Kind = DiagnosticProgressKind.LoadTransfer,
+                Stage = DiagnosticStage.LoadedLatency,
                 CompletedStages = run.CompletedStages, TotalStages = run.TotalStages,
                 Activity = "Transferring data with " + host,
                 Sample = new SampleProgress

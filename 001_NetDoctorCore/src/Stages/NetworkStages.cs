@@ -42,7 +42,7 @@ internal static class NetworkStages
                 ? "Skipped: the route to the internet has no gateway to test (a point-to-point connection such as some VPNs)."
                 : "Skipped: there is no default gateway to test.";
 
-            run.Tests.Add(Skipped("gateway", DiagnosticStage.NetworkPath, "Default gateway", why));
+            run.Tests.Add(Skipped("gateway", DiagnosticStage.Path, "Default gateway", why));
             return;
         }
 
@@ -85,12 +85,12 @@ internal static class NetworkStages
                 Gateway = target.Gateway,
                 Alternate = target.Alternate,
                 Neighbor = neighbor.State,
-                IcmpAnswered = icmpFact.Outcome == ReachabilityOutcome.Succeeded,
-                TcpAnswered = tcpFacts.Any(t => t.Outcome is ReachabilityOutcome.Succeeded or ReachabilityOutcome.NotListening),
-                TcpPort = tcpFacts.FirstOrDefault(t => t.Outcome is ReachabilityOutcome.Succeeded or ReachabilityOutcome.NotListening)?.Port,
+                IcmpAnswered = icmpFact.Outcome == ReachabilityOutcome.Reached,
+                TcpAnswered = tcpFacts.Any(t => t.Outcome is ReachabilityOutcome.Reached or ReachabilityOutcome.Refused),
+                TcpPort = tcpFacts.FirstOrDefault(t => t.Outcome is ReachabilityOutcome.Reached or ReachabilityOutcome.Refused)?.Port,
                 IcmpRttMs = icmpFact.AttemptsMs.Where(r => r.HasValue).Min(),
-                BlockedLocally = icmpFact.Outcome == ReachabilityOutcome.FilteredLocally ||
-                                 tcpFacts.Any(t => t.Outcome == ReachabilityOutcome.FilteredLocally),
+                BlockedLocally = icmpFact.Outcome == ReachabilityOutcome.BlockedLocally ||
+                                 tcpFacts.Any(t => t.Outcome == ReachabilityOutcome.BlockedLocally),
                 EvidenceIds = evidenceIds
             };
 
@@ -104,7 +104,7 @@ internal static class NetworkStages
         // Inconclusive. Only alternate gateways present gives NotEvaluated.
         GatewayFact[] main = run.Facts.Gateways.Where(g => !g.Alternate).ToArray();
         TestStatus status = main.Length == 0
-            ? TestStatus.NotEvaluated
+            ? TestStatus.Inconclusive
             : main.All(g => g.State == GatewayState.Responding)
                 ? TestStatus.Passed
                 : main.Any(g => g.State == GatewayState.Unreachable) &&
@@ -121,7 +121,7 @@ internal static class NetworkStages
         run.Tests.Add(new TestResult
         {
             Id = "gateway",
-            Stage = DiagnosticStage.NetworkPath,
+            Stage = DiagnosticStage.Path,
             Title = "Default gateway",
             Status = status,
             Summary = aside + string.Join(" ", lines),
@@ -186,8 +186,8 @@ internal static class NetworkStages
         List<GatewayTarget> alternates = new();
 
         foreach (NetworkAdapter adapter in ConfigurationStages.Relevant(run.Inventory)
-                     .Where(a => a.Status == AdapterStatus.Up &&
-                                 (a.Kind is AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Cable or AdapterKind.Virtual) &&
+                     .Where(a => a.Status == AdapterStatus.Connected &&
+                                 (a.Kind is AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Ethernet or AdapterKind.VirtualSwitch) &&
                                  !used.Contains(a.Id))
                      .OrderBy(a => a.InterfaceIndex))
         {
@@ -242,7 +242,7 @@ internal static class NetworkStages
         // the ping starts on the link.
         Platform.NeighborEntry neighbor = run.Platform.FindNeighbor(target.Gateway, target.Adapter.InterfaceIndex);
 
-        ReachabilityObservation[] tcp = icmp.Outcome == ReachabilityOutcome.Succeeded
+        ReachabilityObservation[] tcp = icmp.Outcome == ReachabilityOutcome.Reached
             ? Array.Empty<ReachabilityObservation>()
             : await Task.WhenAll(GatewayPorts.Select(port =>
                 Probes.ConnectAsync(run, new IPEndPoint(target.Gateway, port), TargetRole.Gateway, label, Timeouts.GatewayTcp, target.Binding, purpose))).ConfigureAwait(false);
@@ -283,15 +283,15 @@ internal static class NetworkStages
         // has a source address in either family. Without one, no DNS server could be reached, so
         // both tests are skipped.
         bool connectionAvailable = run.AvailablePlans.Any() ||
-            ConfigurationStages.Relevant(run.Inventory).Any(a => a.Status == AdapterStatus.Up &&
+            ConfigurationStages.Relevant(run.Inventory).Any(a => a.Status == AdapterStatus.Connected &&
                 (RouteSelector.SourceFor(a, IpFamily.IPv4) is not null || RouteSelector.SourceFor(a, IpFamily.IPv6) is not null));
 
         if (!connectionAvailable)
         {
-            run.Tests.Add(Skipped("dns.system", DiagnosticStage.NameResolution, "Name resolution (Windows resolver)", "Skipped: no connected adapter has a usable address, so no DNS server can be reached."));
+            run.Tests.Add(Skipped("dns.system", DiagnosticStage.Dns, "Name resolution (Windows resolver)", "Skipped: no connected adapter has a usable address, so no DNS server can be reached."));
             if (!systemOnly)
             {
-                run.Tests.Add(Skipped("dns.servers", DiagnosticStage.NameResolution, "Configured DNS servers", "Skipped: no connected adapter has a usable address."));
+                run.Tests.Add(Skipped("dns.servers", DiagnosticStage.Dns, "Configured DNS servers", "Skipped: no connected adapter has a usable address."));
             }
 
             return;
@@ -409,9 +409,9 @@ internal static class NetworkStages
             Collect(plan.Adapter);
         }
 
-        NetworkAdapter[] connected = ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.Up).ToArray();
+        NetworkAdapter[] connected = ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.Connected).ToArray();
 
-        foreach (NetworkAdapter hardware in connected.Where(a => a.Kind == AdapterKind.Virtual))
+        foreach (NetworkAdapter hardware in connected.Where(a => a.Kind == AdapterKind.VirtualSwitch))
         {
             Collect(hardware);
         }
@@ -517,8 +517,8 @@ internal static class NetworkStages
     /// </summary>
     private static Task<DnsObservation[]> QueryServer(DiagnosticRun run, ServerTarget server, DnsRecordType type)
         => Task.WhenAll(
-            Probes.QueryAsync(run, DnsResolverKind.Specific, server.Address, server.Source, ProbeCatalog.MicrosoftNcsi, type, server.Binding, purpose: "check each configured DNS server directly"),
-            Probes.QueryAsync(run, DnsResolverKind.Specific, server.Address, server.Source, ProbeCatalog.Cloudflare, type, server.Binding, purpose: "check each configured DNS server directly"));
+            Probes.QueryAsync(run, DnsResolverKind.ConfiguredServer, server.Address, server.Source, ProbeCatalog.MicrosoftNcsi, type, server.Binding, purpose: "check each configured DNS server directly"),
+            Probes.QueryAsync(run, DnsResolverKind.ConfiguredServer, server.Address, server.Source, ProbeCatalog.Cloudflare, type, server.Binding, purpose: "check each configured DNS server directly"));
 
     /// <summary>
     /// Builds the Windows-resolver test. NoDataForType counts as success, because the name exists
@@ -529,7 +529,7 @@ internal static class NetworkStages
     private static TestResult SystemDnsTest(DiagnosticRun run)
     {
         DnsFacts dns = run.Facts.Dns;
-        DnsObservation[] succeeded = dns.System.Where(o => o.Outcome is DnsOutcome.Success or DnsOutcome.NoDataForType).ToArray();
+        DnsObservation[] succeeded = dns.System.Where(o => o.Outcome is DnsOutcome.Answered or DnsOutcome.NoRecords).ToArray();
         DnsObservation[] failed = dns.System.Except(succeeded).ToArray();
         double? slowest = dns.SlowestSystemMs;
 
@@ -552,7 +552,7 @@ internal static class NetworkStages
         return new TestResult
         {
             Id = "dns.system",
-            Stage = DiagnosticStage.NameResolution,
+            Stage = DiagnosticStage.Dns,
             Title = "Name resolution (Windows resolver)",
             Status = status,
             Summary = summary,
@@ -578,7 +578,7 @@ internal static class NetworkStages
             return new TestResult
             {
                 Id = "dns.servers",
-                Stage = DiagnosticStage.NameResolution,
+                Stage = DiagnosticStage.Dns,
                 Title = "Configured DNS servers",
                 Status = dns.SystemWorks ? TestStatus.Warning : TestStatus.Failed,
                 Summary = "No DNS servers are configured on the adapters that carry traffic."
@@ -619,7 +619,7 @@ internal static class NetworkStages
         return new TestResult
         {
             Id = "dns.servers",
-            Stage = DiagnosticStage.NameResolution,
+            Stage = DiagnosticStage.Dns,
             Title = "Configured DNS servers",
             Status = status,
             Summary = string.Join(" ", lines),
@@ -656,10 +656,10 @@ internal static class NetworkStages
 
         // Other adapters are compared only when every path runs over a hardware adapter, no connected
         // adapter is virtual, and no default or split default route belongs to a connected non-hardware adapter.
-        return !run.AvailablePlans.Any(p => p.Adapter is not { IsHardware: true, Kind: AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Cable }) &&
-               !ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.Up).Any(a => a.Kind == AdapterKind.Virtual) &&
+        return !run.AvailablePlans.Any(p => p.Adapter is not { IsHardware: true, Kind: AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Ethernet }) &&
+               !ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.Connected).Any(a => a.Kind == AdapterKind.VirtualSwitch) &&
                !run.Inventory.Routes.Any(route => (route.IsDefault || route.Destination.EndsWith("/1", StringComparison.Ordinal))
-                   && run.Inventory.Adapters.FirstOrDefault(a => a.Id == route.AdapterId) is { Status: AdapterStatus.Up } owner
+                   && run.Inventory.Adapters.FirstOrDefault(a => a.Id == route.AdapterId) is { Status: AdapterStatus.Connected } owner
                    && !owner.IsHardware);
     }
 
@@ -673,22 +673,22 @@ internal static class NetworkStages
     {
         DnsFacts dns = run.Facts.Dns;
 
-        if (run.Request.Probes.ControlDns == ControlDnsMode.Off)
+        if (run.Request.Probes.ControlDns == ControlDnsMode.Never)
         {
-            run.Tests.Add(NotPermitted("dns.control", DiagnosticStage.DnsControl, "Control DNS comparison", "Not run: control DNS queries were turned off."));
+            run.Tests.Add(NotPermitted("dns.control", DiagnosticStage.ControlDns, "Control DNS comparison", "Not run: control DNS queries were turned off."));
             return;
         }
 
         if (!run.PublicAllowed)
         {
-            run.Tests.Add(NotPermitted("dns.control", DiagnosticStage.DnsControl, "Control DNS comparison", "Not run: probes to public endpoints were not permitted."));
+            run.Tests.Add(NotPermitted("dns.control", DiagnosticStage.ControlDns, "Control DNS comparison", "Not run: probes to public endpoints were not permitted."));
             return;
         }
 
         PathPlan? plan = run.PrimaryPlan;
         if (plan is null)
         {
-            run.Tests.Add(Skipped("dns.control", DiagnosticStage.DnsControl, "Control DNS comparison", "Skipped: there is no route to the internet."));
+            run.Tests.Add(Skipped("dns.control", DiagnosticStage.ControlDns, "Control DNS comparison", "Skipped: there is no route to the internet."));
             return;
         }
 
@@ -699,12 +699,12 @@ internal static class NetworkStages
             || dns.SystemFailedEntirely
             || dns.SystemIntercepted
             || dns.SlowestSystemMs > 1000
-            || dns.System.Any(o => o.Outcome is not (DnsOutcome.Success or DnsOutcome.NoDataForType))
+            || dns.System.Any(o => o.Outcome is not (DnsOutcome.Answered or DnsOutcome.NoRecords))
             || dns.Servers.Any(s => s.Behavior != ServerBehavior.Answering && !IsExcused(run, s));
 
         if (!needed)
         {
-            run.Tests.Add(Skipped("dns.control", DiagnosticStage.DnsControl, "Control DNS comparison", "Not needed: the configured DNS servers answered correctly."));
+            run.Tests.Add(Skipped("dns.control", DiagnosticStage.ControlDns, "Control DNS comparison", "Not needed: the configured DNS servers answered correctly."));
             return;
         }
 
@@ -733,7 +733,7 @@ internal static class NetworkStages
         if (unused.Length == 0)
         {
             // Every remaining control would be reached outside the tunnel, so none is asked.
-            run.Tests.Add(Skipped("dns.control", DiagnosticStage.DnsControl, "Control DNS comparison", "Not run: Windows would reach the control resolvers outside " + TunnelName(run) + "."));
+            run.Tests.Add(Skipped("dns.control", DiagnosticStage.ControlDns, "Control DNS comparison", "Not run: Windows would reach the control resolvers outside " + TunnelName(run) + "."));
             return;
         }
 
@@ -744,7 +744,7 @@ internal static class NetworkStages
         DnsObservation[] results = await Task.WhenAll(unused.Select(resolver =>
             Probes.QueryAsync(
                 run,
-                DnsResolverKind.Control,
+                DnsResolverKind.ControlResolver,
                 resolver.For(plan.Family),
                 "control: " + resolver.Operator + " public resolver",
                 ProbeCatalog.MicrosoftNcsi,
@@ -762,13 +762,13 @@ internal static class NetworkStages
         // explains as answers with undocumented addresses. No success at all gives Failed.
         TestStatus status = dns.ControlWorks
             ? TestStatus.Passed
-            : dns.Controls.Any(o => o.Outcome == DnsOutcome.Success)
+            : dns.Controls.Any(o => o.Outcome == DnsOutcome.Answered)
                 ? TestStatus.Warning
                 : TestStatus.Failed;
 
         string summary = status switch
         {
-            TestStatus.Passed => "As a control, " + Text.List(dns.Controls.Where(o => o.Outcome == DnsOutcome.Success).Select(o => o.ServerSource.Replace("control: ", string.Empty, StringComparison.Ordinal))) + " answered correctly, so DNS traffic to the internet is not blocked.",
+            TestStatus.Passed => "As a control, " + Text.List(dns.Controls.Where(o => o.Outcome == DnsOutcome.Answered).Select(o => o.ServerSource.Replace("control: ", string.Empty, StringComparison.Ordinal))) + " answered correctly, so DNS traffic to the internet is not blocked.",
             TestStatus.Warning => "As a control, public resolvers answered, but with addresses other than the documented ones: DNS traffic appears to be intercepted on the way.",
             _ => "As a control, public resolvers did not answer either: DNS traffic to the internet appears to be blocked or not reaching the internet.",
         };
@@ -776,7 +776,7 @@ internal static class NetworkStages
         run.Tests.Add(new TestResult
         {
             Id = "dns.control",
-            Stage = DiagnosticStage.DnsControl,
+            Stage = DiagnosticStage.ControlDns,
             Title = "Control DNS comparison",
             Status = status,
             Summary = summary,
@@ -795,14 +795,14 @@ internal static class NetworkStages
     {
         if (!run.PublicAllowed)
         {
-            run.Tests.Add(NotPermitted("internet.ip", DiagnosticStage.PathAndInternet, "Internet by IP address", "Not run: probes to public endpoints were not permitted."));
+            run.Tests.Add(NotPermitted("internet.ip", DiagnosticStage.InternetConnectivity, "Internet by IP address", "Not run: probes to public endpoints were not permitted."));
             return;
         }
 
         PathPlan[] plans = run.AvailablePlans.ToArray();
         if (plans.Length == 0)
         {
-            run.Tests.Add(Skipped("internet.ip", DiagnosticStage.PathAndInternet, "Internet by IP address", "Skipped: there is no route to the internet."));
+            run.Tests.Add(Skipped("internet.ip", DiagnosticStage.InternetConnectivity, "Internet by IP address", "Skipped: there is no route to the internet."));
             return;
         }
 
@@ -850,7 +850,7 @@ internal static class NetworkStages
         run.Tests.Add(new TestResult
         {
             Id = "internet.ip",
-            Stage = DiagnosticStage.PathAndInternet,
+            Stage = DiagnosticStage.InternetConnectivity,
             Title = "Internet by IP address",
             Status = status,
             Summary = string.Join(" ", lines),
@@ -887,10 +887,10 @@ internal static class NetworkStages
                 IPAddress address = endpoint.For(family);
                 string label = endpoint.Operator + " reference endpoint";
                 Task<ReachabilityObservation> tcpTask = Probes.ConnectAsync(
-                    run, new IPEndPoint(address, 443), TargetRole.Reference, label,
+                    run, new IPEndPoint(address, 443), TargetRole.ReferenceEndpoint, label,
                     Timeouts.ReferenceTcp, binding, purpose, endpoint.Operator);
                 Task<ReachabilityObservation>? icmpTask = alternate ? null
-                    : Probes.PingAsync(run, address, TargetRole.Reference, label,
+                    : Probes.PingAsync(run, address, TargetRole.ReferenceEndpoint, label,
                         replies: 2, Timeouts.ReferenceIcmp, binding, purpose, endpoint.Operator);
 
                 await Task.WhenAll(icmpTask is null ? new[] { tcpTask } : new[] { tcpTask, icmpTask })
@@ -980,9 +980,9 @@ internal static class NetworkStages
             run.Tests.Add(new TestResult
             {
                 Id = "proxy",
-                Stage = DiagnosticStage.ProxyAndWeb,
+                Stage = DiagnosticStage.Web,
                 Title = "Proxy settings",
-                Status = TestStatus.InfoOnly,
+                Status = TestStatus.Inconclusive,
                 Summary = "The current user's proxy settings could not be read." + winHttp
             });
             return;
@@ -993,7 +993,7 @@ internal static class NetworkStages
             run.Tests.Add(new TestResult
             {
                 Id = "proxy",
-                Stage = DiagnosticStage.ProxyAndWeb,
+                Stage = DiagnosticStage.Web,
                 Title = "Proxy settings",
                 Status = TestStatus.Passed,
                 Summary = "No proxy is configured for this user; web requests go directly." + winHttp
@@ -1025,9 +1025,9 @@ internal static class NetworkStages
             run.Tests.Add(new TestResult
             {
                 Id = "proxy",
-                Stage = DiagnosticStage.ProxyAndWeb,
+                Stage = DiagnosticStage.Web,
                 Title = "Proxy settings",
-                Status = TestStatus.NotEvaluated,
+                Status = TestStatus.Inconclusive,
                 Summary = $"This user's proxy settings use {settings}. Automatic proxy configuration was not evaluated: while internet traffic goes through {TunnelName(run)}, Windows would look for it and download it by its own routing, which NetDoctor cannot keep inside the tunnel. {used}" + winHttp
             });
             return;
@@ -1038,13 +1038,13 @@ internal static class NetworkStages
         {
             // Recorded before the resolution below, because resolving the proxy is what makes
             // Windows fetch the script.
-            run.Account(ProbeKind.Http, ProbeScope.ThirdParty, script, null, null, "Windows downloads the proxy auto-configuration script", ProbeCatalog.ApproximateBytes(ProbeKind.Http));
+            run.Account(ProbeKind.HttpRequest, ProbeScope.ProxyInfrastructure, script, null, null, "Windows downloads the proxy auto-configuration script", ProbeCatalog.ApproximateBytes(ProbeKind.HttpRequest));
         }
 
         // Automatic detection looks for a script on the local network.
         if (proxy.AutoDetect)
         {
-            run.Account(ProbeKind.Discovery, ProbeScope.ThirdParty, "automatic proxy detection (WPAD) on the local network", null, null, "Windows looks for a proxy auto-configuration script", ProbeCatalog.ApproximateBytes(ProbeKind.Discovery));
+            run.Account(ProbeKind.Discovery, ProbeScope.ProxyInfrastructure, "automatic proxy detection (WPAD) on the local network", null, null, "Windows looks for a proxy auto-configuration script", ProbeCatalog.ApproximateBytes(ProbeKind.Discovery));
         }
 
         Uri[] urls = new Uri[] { ProbeCatalog.MicrosoftCaptive.Url, ProbeCatalog.CloudflareSecure.Url };
@@ -1060,12 +1060,12 @@ internal static class NetworkStages
             string detail = reply.Outcome switch
             {
                 ProxyResolutionOutcome.Direct => $"For {url}, the proxy settings choose a direct connection.",
-                ProxyResolutionOutcome.Proxied => $"For {url}, the proxy settings choose {Text.List(reply.Proxies.Select(p => DisplayText.Escape(p, 120)))}.",
-                ProxyResolutionOutcome.NoConfiguration => $"For {url}, automatic proxy detection found no configuration on this network, so requests go directly (normal on most home networks).",
-                ProxyResolutionOutcome.ScriptNotReachable => $"For {url}, the proxy auto-configuration script could not be downloaded{Detail(reply.Error)}.",
+                ProxyResolutionOutcome.Proxy => $"For {url}, the proxy settings choose {Text.List(reply.Proxies.Select(p => DisplayText.Escape(p, 120)))}.",
+                ProxyResolutionOutcome.AutoDetectFoundNothing => $"For {url}, automatic proxy detection found no configuration on this network, so requests go directly (normal on most home networks).",
+                ProxyResolutionOutcome.ScriptDownloadFailed => $"For {url}, the proxy auto-configuration script could not be downloaded{Detail(reply.Error)}.",
                 ProxyResolutionOutcome.ScriptFailed => $"For {url}, the proxy auto-configuration script failed to run{Detail(reply.Error)}.",
-                ProxyResolutionOutcome.ScriptNeedsAuthentication => $"For {url}, the server of the proxy auto-configuration script you named asked for sign-in and refused your Windows sign-in, so the script could not be downloaded{Detail(reply.Error)}.",
-                ProxyResolutionOutcome.ConfigurationRequiresAuthentication => $"For {url}, the server of the proxy auto-configuration script asked for sign-in. NetDoctor gives your Windows sign-in only to the server of a script you named while automatic detection is off, so the configuration was not evaluated and the web checks used {(proxy.EnvironmentProxySet ? "the proxy environment variables" : proxy.ManualProxies.Count > 0 ? "the manual proxy" : "a direct connection")}{Detail(reply.Error)}.",
+                ProxyResolutionOutcome.ScriptSignInRefused => $"For {url}, the server of the proxy auto-configuration script you named asked for sign-in and refused your Windows sign-in, so the script could not be downloaded{Detail(reply.Error)}.",
+                ProxyResolutionOutcome.ScriptSignInWithheld => $"For {url}, the server of the proxy auto-configuration script asked for sign-in. NetDoctor gives your Windows sign-in only to the server of a script you named while automatic detection is off, so the configuration was not evaluated and the web checks used {(proxy.EnvironmentProxySet ? "the proxy environment variables" : proxy.ManualProxies.Count > 0 ? "the manual proxy" : "a direct connection")}{Detail(reply.Error)}.",
                 _ => $"For {url}, the proxy could not be determined{Detail(reply.Error)}.",
             };
 
@@ -1083,13 +1083,13 @@ internal static class NetworkStages
         // facts.ScriptFailed is read from the resolutions registered above; this status is only
         // correct if it is evaluated after the loop.
         TestStatus status = facts.ScriptFailed ? TestStatus.Failed
-            : facts.Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.NotDetermined or ProxyResolutionOutcome.ConfigurationRequiresAuthentication) ? TestStatus.Warning
+            : facts.Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.Error or ProxyResolutionOutcome.ScriptSignInWithheld) ? TestStatus.Warning
             : TestStatus.Passed;
 
         run.Tests.Add(new TestResult
         {
             Id = "proxy",
-            Stage = DiagnosticStage.ProxyAndWeb,
+            Stage = DiagnosticStage.Web,
             Title = "Proxy settings",
             Status = status,
             Summary = "This user's proxy settings use " + settings + ". " + string.Join(" ", facts.Resolutions.Select(r => r.Detail)) + winHttp,
@@ -1108,15 +1108,15 @@ internal static class NetworkStages
     {
         if (!run.PublicAllowed)
         {
-            run.Tests.Add(NotPermitted("web.http", DiagnosticStage.WebAccess, "Web access (HTTP)", "Not run: probes to public endpoints were not permitted."));
-            run.Tests.Add(NotPermitted("web.https", DiagnosticStage.WebAccess, "Secure web access (HTTPS)", "Not run: probes to public endpoints were not permitted."));
+            run.Tests.Add(NotPermitted("web.http", DiagnosticStage.Web, "Web access (HTTP)", "Not run: probes to public endpoints were not permitted."));
+            run.Tests.Add(NotPermitted("web.https", DiagnosticStage.Web, "Secure web access (HTTPS)", "Not run: probes to public endpoints were not permitted."));
             return;
         }
 
         if (!run.AvailablePlans.Any())
         {
-            run.Tests.Add(Skipped("web.http", DiagnosticStage.WebAccess, "Web access (HTTP)", "Skipped: there is no route to the internet."));
-            run.Tests.Add(Skipped("web.https", DiagnosticStage.WebAccess, "Secure web access (HTTPS)", "Skipped: there is no route to the internet."));
+            run.Tests.Add(Skipped("web.http", DiagnosticStage.Web, "Web access (HTTP)", "Skipped: there is no route to the internet."));
+            run.Tests.Add(Skipped("web.https", DiagnosticStage.Web, "Secure web access (HTTPS)", "Skipped: there is no route to the internet."));
             return;
         }
 
@@ -1145,7 +1145,7 @@ internal static class NetworkStages
             // A retry only makes sense when the system fetch failed, actually went through a
             // proxy, and was really sent, so that the direct fetch isolates the proxy's part in
             // the failure.
-            if (system.Outcome != HttpOutcome.Success && reply.ProxyUsed is not null && !reply.Withheld)
+            if (system.Outcome != HttpOutcome.Expected && reply.ProxyUsed is not null && !reply.Withheld)
             {
                 directTasks[index] = Probes.FetchAsync(run, checks[index], ProxyMode.Direct, binding);
             }
@@ -1231,10 +1231,10 @@ internal static class NetworkStages
         if (results.Length == 0)
         {
             // All planned checks were withheld, or none was planned, so nothing could be judged.
-            return Skipped(id, DiagnosticStage.WebAccess, title, "Skipped." + aside);
+            return Skipped(id, DiagnosticStage.Web, title, "Skipped." + aside);
         }
 
-        int ok = results.Count(r => r.System.Outcome == HttpOutcome.Success);
+        int ok = results.Count(r => r.System.Outcome == HttpOutcome.Expected);
         TestStatus status = ok == results.Length ? TestStatus.Passed : ok > 0 ? TestStatus.Warning : TestStatus.Failed;
 
         // The withheld aside is trimmed and appended as its own line; empty lines are filtered out
@@ -1247,7 +1247,7 @@ internal static class NetworkStages
         return new TestResult
         {
             Id = id,
-            Stage = DiagnosticStage.WebAccess,
+            Stage = DiagnosticStage.Web,
             Title = title,
             Status = status,
             Summary = string.Join(" ", lines),
@@ -1307,7 +1307,7 @@ internal static class NetworkStages
     /// the request forbids a probe.
     /// </summary>
     public static TestResult Skipped(string id, DiagnosticStage stage, string title, string reason)
-        => new() { Id = id, Stage = stage, Title = title, Status = TestStatus.NotEvaluated, Summary = reason };
+        => new() { Id = id, Stage = stage, Title = title, Status = TestStatus.Inconclusive, Summary = reason };
 
     public static TestResult NotPermitted(string id, DiagnosticStage stage, string title, string reason)
         => new() { Id = id, Stage = stage, Title = title, Status = TestStatus.NotPermitted, Summary = reason };

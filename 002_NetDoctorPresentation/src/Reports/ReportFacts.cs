@@ -86,15 +86,15 @@ public static class ReportFacts
         // as Windows' own routing choice.
         string route = path.Binding switch
         {
-            PathBinding.ForcedAdapter => "bound to " + adapter,
-            PathBinding.ResolverChosen => "through the Windows resolver, which chooses servers and adapters itself",
+            PathBinding.BoundToAdapter => "bound to " + adapter,
+            PathBinding.SystemResolver => "through the Windows resolver, which chooses servers and adapters itself",
             _ => "through " + adapter + ", as Windows routed it",
         };
 
         // The next hop is never added for ResolverChosen, whose wording already leaves servers and
         // adapters to the resolver. For example, ForcedAdapter with the name "Wi-Fi" and the hop
         // "gw" reads "bound to 'Wi-Fi', via gw".
-        if (path.Binding != PathBinding.ResolverChosen
+        if (path.Binding != PathBinding.SystemResolver
             && path.NextHop is { Length: > 0 } hop)
         {
             route += ", via " + Show(hop, 80);
@@ -167,8 +167,8 @@ public static class ReportFacts
 
         // Either condition alone is enough. A run marked Complete that has a single Incomplete
         // test still counts as unfinished.
-        return report.Completion != DiagnosticCompletion.Complete ||
-            report.Tests.Any(test => test.Status == TestStatus.Incomplete);
+        return report.Completion != DiagnosticCompletion.Completed ||
+            report.Tests.Any(test => test.Status == TestStatus.Inconclusive);
     }
 
     /// <summary>
@@ -187,7 +187,7 @@ public static class ReportFacts
         // unfinished report. Unknown on a finished report keeps its own wording. IsUnfinished is
         // evaluated only when the outcome is Unknown.
         return !Enum.IsDefined(outcome) ||
-            (outcome == VerdictOutcome.Unknown && IsUnfinished(report))
+            (outcome == VerdictOutcome.Inconclusive && IsUnfinished(report))
             ? Wording.Outcome(VerdictOutcome.Inconclusive)
             : Wording.Outcome(outcome);
     }
@@ -206,7 +206,7 @@ public static class ReportFacts
         // The report comes back unchanged unless its outcome is Unknown and it is unfinished. In
         // that case a copy is made with every verdict field replaced, so no earlier headline,
         // alternative explanations or next steps survive next to the Inconclusive outcome.
-        return report.Verdict.Outcome != VerdictOutcome.Unknown || !IsUnfinished(report)
+        return report.Verdict.Outcome != VerdictOutcome.Inconclusive || !IsUnfinished(report)
             ? report
             : report with
             {
@@ -214,7 +214,7 @@ public static class ReportFacts
                 {
                     Outcome = VerdictOutcome.Inconclusive,
                     Kind = VerdictKind.Inconclusive,
-                    Area = ProblemArea.DiagnosisNotCompleted,
+                    Area = ProblemArea.Unknown,
                     Confidence = Confidence.Low,
                     Headline = "No complete answer: not every test finished, so a working connection cannot be confirmed.",
                     Explanation = "Nothing wrong was found in the tests that finished, but not every test finished, so NetDoctor does not report the connection as working.",
@@ -237,10 +237,10 @@ public static class ReportFacts
         // not-confirmed sentence.
         string? core = report.Completion switch
         {
-            DiagnosticCompletion.Complete => null,
-            DiagnosticCompletion.Stopped => "You stopped the diagnosis before it finished. The result shows only what was measured before: tests that did not finish are marked, and nothing that was not tested is reported as working.",
+            DiagnosticCompletion.Completed => null,
+            DiagnosticCompletion.Cancelled => "You stopped the diagnosis before it finished. The result shows only what was measured before: tests that did not finish are marked, and nothing that was not tested is reported as working.",
             DiagnosticCompletion.TimedOut => "The diagnosis reached its time limit before it finished. The result shows only what was measured before: tests that did not finish are marked, and nothing that was not tested is reported as working.",
-            DiagnosticCompletion.Failed => "The diagnosis could not start, so nothing was probed.",
+            DiagnosticCompletion.NotStarted => "The diagnosis could not start, so nothing was probed.",
             _ => "Not confirmed: the diagnosis did not finish, so a working connection cannot be confirmed.",
         };
 
@@ -257,8 +257,8 @@ public static class ReportFacts
 
         // An unfinished run whose verdict stayed Unknown also gets the not-confirmed sentence, so
         // the notice states outright that a working connection is unconfirmed.
-        if (report.Verdict.Outcome == VerdictOutcome.Unknown &&
-            report.Completion != DiagnosticCompletion.Complete)
+        if (report.Verdict.Outcome == VerdictOutcome.Inconclusive &&
+            report.Completion != DiagnosticCompletion.Completed)
         {
             core += " Not confirmed: the diagnosis did not finish, so a working connection cannot be confirmed.";
         }
@@ -268,7 +268,7 @@ public static class ReportFacts
 
     /// <summary>The name a result page gives a diagnosis of this kind.</summary>
     public static string ScenarioName(DiagnosticScenario scenario) =>
-        scenario == DiagnosticScenario.GamingPerformance ? "Gaming diagnosis" : "Internet diagnosis";
+        scenario == DiagnosticScenario.Gaming ? "Gaming diagnosis" : "Internet diagnosis";
 
     /// <summary>
     /// The adapter a forced diagnosis tested, named against the inventory it resolved

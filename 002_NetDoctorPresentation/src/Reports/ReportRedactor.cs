@@ -169,9 +169,9 @@ public static class ReportRedactor
 
                 // Targets probed in the user-target role are addresses of the named endpoint.
                 foreach (var reachable in report.Evidence.Reachability
-                    .Where(r => r.Role == TargetRole.UserTarget).Select(r => r.Target)
+                    .Where(r => r.Role == TargetRole.UserEndpoint).Select(r => r.Target)
                     .Concat(report.Evidence.Latency
-                        .Where(l => l.Role == TargetRole.UserTarget).Select(l => l.Target)))
+                        .Where(l => l.Role == TargetRole.UserEndpoint).Select(l => l.Target)))
                 {
                     plan.Address(reachable, "the endpoint you named", identifyingOnly: false, numbered: false);
                 }
@@ -235,7 +235,7 @@ public static class ReportRedactor
 
             // Only servers of the network's own resolvers are considered; other resolver kinds are
             // skipped.
-            foreach (var observation in report.Evidence.Dns.Where(d => d.Resolver == DnsResolverKind.Network))
+            foreach (var observation in report.Evidence.Dns.Where(d => d.Resolver == DnsResolverKind.ConfiguredServer))
             {
                 plan.ConfigurationAddress(observation.Server);
             }
@@ -243,7 +243,7 @@ public static class ReportRedactor
             // Targets in the gateway and public-address roles belong to this network; targets in
             // other roles are the probes' own destinations.
             foreach (var reachable in report.Evidence.Reachability
-                .Where(r => r.Role is TargetRole.Gateway or TargetRole.PublicIpv4 or TargetRole.PublicIpv6)
+                .Where(r => r.Role is TargetRole.Gateway or TargetRole.ReferenceEndpoint or TargetRole.ReferenceEndpoint)
                 .Select(r => r.Target))
             {
                 plan.ConfigurationAddress(reachable);

@@ -41,7 +41,7 @@ public sealed class DisclosureViewModel
         // keeps first-seen order, so items inside a group stay in the order of disclosure.Probes.
         // Each probe becomes its own item, even when two share a kind.
         Groups = disclosure.Probes
-            .Where(p => p.Kind is not (ProbeKind.Ping or ProbeKind.MultiSampleLoadedPing))
+            .Where(p => p.Kind is not (ProbeKind.IcmpEcho or ProbeKind.IcmpEcho))
             .GroupBy(p => p.Scope)
             .OrderBy(g => g.Key)
             .Select(g => new DisclosureGroupViewModel(
@@ -179,7 +179,7 @@ public sealed class DisclosureItemViewModel
         Operator = probe.Operator is { Length: > 0 } operatorName ? ReportFacts.Show(operatorName, 80) : null;
         Purpose = ReportFacts.Show(probe.Purpose, 4096);
         // Any condition other than IfNeeded is treated as unconditional in Detail.
-        OnlyIfNeeded = probe.Condition == ProbeCondition.IfNeeded;
+        OnlyIfNeeded = probe.Condition == ProbeCondition.WhenNeeded;
         // Only a count of exactly 1 reads "at most once". Every other value, 0 included, takes the
         // "up to … times" form, with the number rendered by format.Number.
         CountText = probe.MaximumCount == 1

@@ -98,12 +98,12 @@ public sealed class EvidenceIndex
         // informational, while failures on the path are danger.
         var status = probe.Outcome switch
         {
-            ReachabilityOutcome.Success => new StatusLabel("Reached", Tone.Success),
-            ReachabilityOutcome.PortClosed => new StatusLabel("Refused: reachable, port closed", Tone.Info),
-            ReachabilityOutcome.TimedOut => new StatusLabel("No reply", Tone.Warning),
+            ReachabilityOutcome.Reached => new StatusLabel("Reached", Tone.Success),
+            ReachabilityOutcome.Refused => new StatusLabel("Refused: reachable, port closed", Tone.Info),
+            ReachabilityOutcome.NoReply => new StatusLabel("No reply", Tone.Warning),
             ReachabilityOutcome.Unreachable => new StatusLabel("Unreachable", Tone.Danger),
             ReachabilityOutcome.NoRoute => new StatusLabel("No route", Tone.Danger),
-            ReachabilityOutcome.Blocked => new StatusLabel("Blocked on this computer", Tone.Danger),
+            ReachabilityOutcome.BlockedLocally => new StatusLabel("Blocked on this computer", Tone.Danger),
             _ => new StatusLabel("Error", Tone.Danger)
         };
         // Each attempt is a nullable time, and a null one is written as "no reply". For example,
@@ -112,7 +112,7 @@ public sealed class EvidenceIndex
         // "none".
         var attempts = string.Join(", ", probe.AttemptsMs.Select(a => a is { } d ? d.ToString("0.0", CultureInfo.CurrentCulture) + " ms" : "no reply"));
         // Any method other than Tcp is labelled as ICMP echo.
-        return new EvidenceItemViewModel(probe.Id, probe.Method is ProbeMethod.Tcp ? "TCP connection set-up" : "ICMP echo (ping)",
+        return new EvidenceItemViewModel(probe.Id, probe.Method is ProbeMethod.TcpConnect ? "TCP connection set-up" : "ICMP echo (ping)",
             ReportFacts.Show(probe.TargetLabel, 120) + ": " + ReportFacts.Target(probe.Target, probe.Port), status,
             ReportFacts.Show(probe.Detail, 4096),
             ["Attempts: " + (attempts.Length > 0 ? attempts : "none"), "Path: " + ReportFacts.Path(probe.Path)]);
@@ -124,11 +124,11 @@ public sealed class EvidenceIndex
         {
             NeighborState.Reachable => new StatusLabel("Reachable", Tone.Info),
             NeighborState.Stale => new StatusLabel("Stale (known, not confirmed recently)", Tone.Info),
-            NeighborState.Probe => new StatusLabel("Being confirmed", Tone.Info),
+            NeighborState.Probing => new StatusLabel("Being confirmed", Tone.Info),
             NeighborState.Permanent => new StatusLabel("Permanent (configured)", Tone.Info),
             NeighborState.Incomplete => new StatusLabel("Incomplete (no answer yet)", Tone.Warning),
             NeighborState.Unreachable => new StatusLabel("Unreachable", Tone.Warning),
-            NeighborState.NoEntry => new StatusLabel("No entry", Tone.Neutral),
+            NeighborState.Absent => new StatusLabel("No entry", Tone.Neutral),
             _ => new StatusLabel("Unknown", Tone.Neutral)
         };
         // Only whether the hardware address is known reaches the detail text; the address itself
@@ -144,16 +144,16 @@ public sealed class EvidenceIndex
         var status = query.Outcome switch
         {
             DnsOutcome.Answered => query.MatchesExpected is false ? new StatusLabel("Answered, not as documented", Tone.Warning) : query.MatchesExpected is true ? new StatusLabel("Answered as documented", Tone.Success) : new StatusLabel("Answered", Tone.Success),
-            DnsOutcome.NoData => new StatusLabel("No records of this type", Tone.Info),
+            DnsOutcome.NoRecords => new StatusLabel("No records of this type", Tone.Info),
             DnsOutcome.NameNotFound => new StatusLabel("Name not found", Tone.Warning),
             DnsOutcome.ServerFailure => new StatusLabel("Server failure", Tone.Danger),
             DnsOutcome.Refused => new StatusLabel("Refused", Tone.Warning),
-            DnsOutcome.Timeout => new StatusLabel("No answer", Tone.Danger),
-            DnsOutcome.NotSent => new StatusLabel("Could not be sent", Tone.Danger),
+            DnsOutcome.TimedOut => new StatusLabel("No answer", Tone.Danger),
+            DnsOutcome.NotAttempted => new StatusLabel("Could not be sent", Tone.Danger),
             _ => new StatusLabel("Error", Tone.Danger)
         };
         // Any resolver kind other than the two named ones is described as a control resolver.
-        var resolver = query.Resolver switch { DnsResolverKind.WindowsLookup => "DNS query through the Windows resolver", DnsResolverKind.SpecifiedServer => "DNS query to a configured server", _ => "DNS query to a control resolver" };
+        var resolver = query.Resolver switch { DnsResolverKind.System => "DNS query through the Windows resolver", DnsResolverKind.ConfiguredServer => "DNS query to a configured server", _ => "DNS query to a control resolver" };
         var rows = new List<string>();
         // A null server means the query went wherever Windows sent it; the source text is shown
         // either way.
@@ -169,13 +169,13 @@ public sealed class EvidenceIndex
     {
         var status = request.Outcome switch
         {
-            HttpOutcome.ExpectedResponse => new StatusLabel("Expected response", Tone.Success),
+            HttpOutcome.Expected => new StatusLabel("Expected response", Tone.Success),
             HttpOutcome.UnexpectedResponse => new StatusLabel("Unexpected response", Tone.Warning),
             HttpOutcome.Redirected => new StatusLabel("Redirected", Tone.Warning),
             HttpOutcome.TlsFailure => new StatusLabel("Certificate or TLS failure", Tone.Danger),
-            HttpOutcome.NameNotResolved => new StatusLabel("Name not resolved", Tone.Danger),
+            HttpOutcome.NameResolutionFailed => new StatusLabel("Name not resolved", Tone.Danger),
             HttpOutcome.ConnectionFailed => new StatusLabel("Connection failed", Tone.Danger),
-            HttpOutcome.ProxyFailure => new StatusLabel("Proxy failed", Tone.Danger),
+            HttpOutcome.ProxyFailed => new StatusLabel("Proxy failed", Tone.Danger),
             HttpOutcome.TimedOut => new StatusLabel("No response in time", Tone.Danger),
             _ => new StatusLabel("Error", Tone.Danger)
         };
@@ -207,12 +207,12 @@ public sealed class EvidenceIndex
         var status = resolution.Outcome switch
         {
             ProxyResolutionOutcome.Direct => new StatusLabel("Direct", Tone.Info),
-            ProxyResolutionOutcome.Proxies => new StatusLabel("Through a proxy", Tone.Info),
-            ProxyResolutionOutcome.AutoDetectionFound => new StatusLabel("Detection found nothing", Tone.Info),
-            ProxyResolutionOutcome.ScriptUnavailable => new StatusLabel("Script could not be downloaded", Tone.Danger),
-            ProxyResolutionOutcome.ScriptError => new StatusLabel("Script failed", Tone.Danger),
-            ProxyResolutionOutcome.CredentialChallenge => new StatusLabel("Script server's sign-in withheld", Tone.Warning),
-            ProxyResolutionOutcome.CredentialsRejected => new StatusLabel("Script server refused sign-in", Tone.Danger),
+            ProxyResolutionOutcome.Proxy => new StatusLabel("Through a proxy", Tone.Info),
+            ProxyResolutionOutcome.AutoDetectFoundNothing => new StatusLabel("Detection found nothing", Tone.Info),
+            ProxyResolutionOutcome.ScriptDownloadFailed => new StatusLabel("Script could not be downloaded", Tone.Danger),
+            ProxyResolutionOutcome.ScriptFailed => new StatusLabel("Script failed", Tone.Danger),
+            ProxyResolutionOutcome.ScriptSignInWithheld => new StatusLabel("Script server's sign-in withheld", Tone.Warning),
+            ProxyResolutionOutcome.ScriptSignInRefused => new StatusLabel("Script server refused sign-in", Tone.Danger),
             _ => new StatusLabel("Error", Tone.Danger)
         };
         // When there are no proxies the item has no rows, rather than an empty "Proxies:" row.
@@ -270,10 +270,10 @@ public sealed class EvidenceIndex
     {
         var kind = change.Kind switch
         {
-            ConnectionChangeKind.AdapterDown => "An adapter disconnected",
-            ConnectionChangeKind.AdapterUp => "An adapter connected",
+            ConnectionChangeKind.AdapterDisconnected => "An adapter disconnected",
+            ConnectionChangeKind.AdapterConnected => "An adapter connected",
             ConnectionChangeKind.AddressChanged => "An address changed",
-            ConnectionChangeKind.TrafficFailover => "Internet traffic moved to another adapter",
+            ConnectionChangeKind.DefaultRouteChanged => "Internet traffic moved to another adapter",
             _ => "The connection changed"
         };
         // Every kind of change gets the same warning status, since any change during the test can

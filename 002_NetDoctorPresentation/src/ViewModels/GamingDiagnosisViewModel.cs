@@ -136,7 +136,7 @@ public sealed class GamingDiagnosisViewModel : DiagnosisPageViewModel
     [
         new(LoadDirection.Download, "Download"),
         new(LoadDirection.Upload, "Upload"),
-        new(LoadDirection.DownloadThenUpload, "Download, then upload"),
+        new(LoadDirection.Both, "Download, then upload"),
     ];
 
     public IReadOnlyList<Choice<int>> LoadSecondsChoices { get; } =
@@ -162,7 +162,7 @@ public sealed class GamingDiagnosisViewModel : DiagnosisPageViewModel
     ];
 
     internal GamingDiagnosisViewModel(PageServices services)
-        : base(DiagnosticScenario.GamingConnectionQuality, services)
+        : base(DiagnosticScenario.Gaming, services)
     {
         // Each default from NetDoctorLimits must equal one listed value, or First throws and the
         // page cannot be built.
@@ -381,7 +381,7 @@ public sealed class GamingDiagnosisViewModel : DiagnosisPageViewModel
     /// </summary>
     private DiagnosticRequest BuildRequest(LoadConsent? consent) => new()
     {
-        Scenario = DiagnosticScenario.GamingConnectionQuality,
+        Scenario = DiagnosticScenario.Gaming,
         Adapter = Adapters.Selection,
         Probes = new ProbePolicy { AllowAlternateAdapters = CompareAdapters },
         IncludeWirelessDetails = IncludeWirelessDetails,

@@ -28,7 +28,7 @@ public sealed class GamingResultViewModel
         var rows = new List<LatencyRowViewModel>
         {
             new("Your router", NameFor(gaming?.Gateway, TargetRole.Gateway, idle), gaming?.Gateway, format),
-            new("The internet (fastest reference server)", NameFor(gaming?.Internet, TargetRole.PublicReference, idle), gaming?.Internet, format),
+            new("The internet (fastest reference server)", NameFor(gaming?.Internet, TargetRole.ReferenceEndpoint, idle), gaming?.Internet, format),
         };
 
         // The endpoint row appears only when the request named one; with no matching idle series
@@ -64,7 +64,7 @@ public sealed class GamingResultViewModel
         var area = report.Verdict.Area;
         // Only these two outcomes place a problem; for any other outcome no segment is flagged,
         // whatever the area says.
-        var found = report.Verdict.Outcome is VerdictOutcome.AcceptedWithNotes or VerdictOutcome.ProblemLocated;
+        var found = report.Verdict.Outcome is VerdictOutcome.Degraded or VerdictOutcome.Failing;
         // Isp and PublicPath both flag the third segment, whose title gains the VPN wording when
         // the report says the path ran through a VPN.
         Segments =
@@ -73,15 +73,15 @@ public sealed class GamingResultViewModel
             new LocationSegmentViewModel("Your local network and router", found && area == ProblemArea.LocalNetwork),
             new LocationSegmentViewModel(
                 gaming?.ThroughVpn == true ? "Beyond your router (VPN and provider)" : "Beyond your router",
-                found && area is ProblemArea.Isp or ProblemArea.PublicPath),
-            new LocationSegmentViewModel("A particular destination", found && area == ProblemArea.SpecificEndpoint),
+                found && area is ProblemArea.Upstream or ProblemArea.Upstream),
+            new LocationSegmentViewModel("A particular destination", found && area == ProblemArea.RemoteDestination),
         ];
 
         // NoProblemFound gets the reassuring sentence only for a completed run; an incomplete one
         // falls through to the neutral sentence.
         LocationText = found
             ? "Where the problem is: " + Wording.AreaExplanation(area)
-            : report.Verdict.Outcome == VerdictOutcome.NoProblemFound && report.Completion == DiagnosticCompletion.Completed
+            : report.Verdict.Outcome == VerdictOutcome.Healthy && report.Completion == DiagnosticCompletion.Completed
                 ? "No latency, jitter or packet-loss problem was located during the test."
                 : "The evidence does not place a problem on this path.";
 
@@ -221,16 +221,16 @@ public sealed class LoadResultViewModel
         // shown as NotComparable.
         Status = loadedTest?.Status switch
         {
-            TestStatus.Succeeded => StatusLabel.Measured,
+            TestStatus.Passed => StatusLabel.Measured,
             TestStatus.Skipped => StatusLabel.Skipped,
-            TestStatus.TimedOut => StatusLabel.TimedOut,
-            TestStatus.Cancelled => StatusLabel.Cancelled,
-            TestStatus.NotAttempted => StatusLabel.NotAttempted,
+            TestStatus.Interrupted => StatusLabel.TimedOut,
+            TestStatus.Interrupted => StatusLabel.Cancelled,
+            TestStatus.Skipped => StatusLabel.NotAttempted,
             _ => StatusLabel.NotComparable,
         };
         // A null Gaming makes the lifted comparison false, so IsMeasured needs a succeeded test
         // and at least one load observation.
-        IsMeasured = loadedTest?.Status == TestStatus.Succeeded && report.Gaming?.LoadObservations.Count > 0;
+        IsMeasured = loadedTest?.Status == TestStatus.Passed && report.Gaming?.LoadObservations.Count > 0;
 
         // Aggregate has no seed and throws on an empty sequence; it is reached only when
         // IsMeasured has proved at least one observation, and it joins the lines with newlines.
@@ -244,7 +244,7 @@ public sealed class LoadResultViewModel
         // Count and Max run only on a non-empty loaded list; Max takes the largest LoadedForMs
         // over every non-idle series.
         TestSummary = IsMeasured && loadedSeries.Count > 0
-            ? $"{loadedSeries.Count(s => s.Phase is SamplingPhase.Loaded or SamplingPhase.RecoveryAfterLoad)} of the samples were taken while the connection was loaded; the longest had been running {format.Duration(TimeSpan.FromMilliseconds(loadedSeries.Max(s => s.LoadedForMs)))}."
+            ? $"{loadedSeries.Count(s => s.Phase is SamplingPhase.LoadedDownload or SamplingPhase.RecoveryAfterLoad)} of the samples were taken while the connection was loaded; the longest had been running {format.Duration(TimeSpan.FromMilliseconds(loadedSeries.Max(s => s.LoadedForMs)))}."
             : null;
 
         // An empty list rather than null lets the view bind it without a check when no transfer

@@ -37,7 +37,7 @@ public sealed class GeneralDiagnosisViewModel : DiagnosisPageViewModel
     /// <summary>When the diagnosis may ask an outside resolver for a comparison.</summary>
     public IReadOnlyList<ControlDnsChoice> ControlDnsChoices { get; } =
     [
-        new(ControlDnsMode.Conditional, "Only when DNS misbehaves (recommended)"),
+        new(ControlDnsMode.WhenNeeded, "Only when DNS misbehaves (recommended)"),
         new(ControlDnsMode.Always, "Always, as a reference"),
         new(ControlDnsMode.Never, "Never"),
     ];
@@ -47,7 +47,7 @@ public sealed class GeneralDiagnosisViewModel : DiagnosisPageViewModel
     /// index 0 exists and the default is Conditional. The scenario given to the base matches the
     /// Scenario in the request built below.
     /// </summary>
-    internal GeneralDiagnosisViewModel(PageServices services) : base(DiagnosticScenario.Internet, services) =>
+    internal GeneralDiagnosisViewModel(PageServices services) : base(DiagnosticScenario.General, services) =>
         _controlDns = ControlDnsChoices[0];
 
     /// <summary>Whether the diagnosis may contact the default IPv6 and IPv4 targets.</summary>
@@ -93,7 +93,7 @@ public sealed class GeneralDiagnosisViewModel : DiagnosisPageViewModel
     /// </summary>
     protected override DiagnosticRequest BuildDescriptionRequest() => new()
     {
-        Scenario = DiagnosticScenario.Internet,
+        Scenario = DiagnosticScenario.General,
         Adapter = Adapters.Selection,
         Probes = new ProbePolicy
         {

@@ -210,14 +210,14 @@ public sealed class ReportViewModel
                 + format.Count(report.ProbesSent.Select(p => (p.Target, p.Port)).Distinct().Count(), "destination", "destinations")
                 + ". Data volumes are estimates: each probe is counted at a fixed size for its kind.";
         // A null inventory yields an empty list. Loopback and tunnel adapters are always left out.
-        Adapters = [.. report.Inventory?.Adapters.Where(a => a.Kind is not AdapterKind.Loopback and not AdapterKind.Tunnel).Select(a => new AdapterSummaryViewModel(a)) ?? []];
+        Adapters = [.. report.Inventory?.Adapters.Where(a => a.Kind is not AdapterKind.Loopback and not AdapterKind.TransitionTunnel).Select(a => new AdapterSummaryViewModel(a)) ?? []];
         ProxyText = report.Inventory?.Proxy is { } proxy ? DescribeProxy(proxy) : null;
         Layers = BuildLayers(report);
         // Each DNS policy rule becomes one line: namespaces A and B with no servers under Group
         // Policy read "A, B → no servers (Group Policy)". Any other source reads "local".
         PolicyLines = [.. report.Inventory?.DnsPolicies.Select(r => FormattableString.Invariant($"{string.Join(", ", r.Namespaces.Select(n => ReportFacts.Show(n, 200)))} → {(r.DnsServers.Count > 0 ? string.Join(", ", r.DnsServers.Select(s => ReportFacts.Show(s, 60))) : "no servers")} ({(r.Source == DnsPolicySource.GroupPolicy ? "Group Policy" : "local")})")) ?? []];
         // Only PingDoctor runs get a gaming view. Every other scenario leaves Gaming null.
-        Gaming = Scenario == DiagnosticScenario.PingDoctor ? new GamingResultViewModel(report, format) : null;
+        Gaming = Scenario == DiagnosticScenario.Gaming ? new GamingResultViewModel(report, format) : null;
         // Duration is FinishedUtc minus StartedUtc, formatted by format.Duration.
         TimingText = ReportFacts.ScenarioName(Scenario) + " started " + format.Timestamp(report.StartedUtc) + ", took " + format.Duration(report.FinishedUtc - report.StartedUtc) + ".";
         AdapterText = "Adapter tested: " + ReportFacts.AdapterTested(report) + ".";
@@ -281,7 +281,7 @@ public sealed class ReportViewModel
     /// </summary>
     private List<LayerViewModel> BuildLayers(DiagnosticReport report)
     {
-        var definitions = Scenario == DiagnosticScenario.PingDoctor ? GamingLayers : GeneralLayers;
+        var definitions = Scenario == DiagnosticScenario.Gaming ? GamingLayers : GeneralLayers;
         var layers = new List<LayerViewModel>();
         var shown = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (layer, roles) in definitions)

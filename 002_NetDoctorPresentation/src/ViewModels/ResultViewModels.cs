@@ -253,20 +253,20 @@ public sealed class PathViewModel
         ArgumentNullException.ThrowIfNull(path);
 
         // Any family other than Ipv6 is shown as IPv4.
-        Family = path.Family == IpFamily.Ipv6 ? "IPv6" : "IPv4";
+        Family = path.Family == IpFamily.IPv6 ? "IPv6" : "IPv4";
         // Works is good and Unavailable is an error. Every other status, including any added
         // later, gets the warning tone.
         Status = new StatusLabel(Wording.PathStatusName(path.Status), path.Status switch
         {
-            PathStatus.Works => Tone.Good,
-            PathStatus.Unavailable => Tone.Error,
+            PathStatus.Available => Tone.Success,
+            PathStatus.NoDefaultRoute => Tone.Danger,
             _ => Tone.Warning,
         });
         Explanation = ReportFacts.Show(path.Explanation, 4096);
         ThroughVpn = path.ThroughVpn;
         // Only Pinned counts as the user's choice. Every other selection is attributed to Windows'
         // routing.
-        Selection = path.Selection == PathSelection.Pinned ? "chosen by you" : "chosen by Windows' routing";
+        Selection = path.Selection == PathSelection.UserSelected ? "chosen by you" : "chosen by Windows' routing";
     }
 
     public string Family { get; }

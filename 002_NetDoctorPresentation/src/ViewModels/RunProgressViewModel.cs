@@ -139,7 +139,7 @@ public sealed class RunProgressViewModel : ObservableObject
                 this.Activity = progress.Activity is { Length: > 0 } activity ? ReportFacts.Show(activity, 200) : null;
 
                 // The All check stops a restarted stage from adding a second row.
-                if (progress.Stage != DiagnosticStage.Complete && this.Stages.All(s => s.Stage != progress.Stage))
+                if (progress.Stage != DiagnosticStage.Analysis && this.Stages.All(s => s.Stage != progress.Stage))
                 {
                     this.Stages.Add(new StageRowViewModel(progress.Stage));
                 }
@@ -202,7 +202,7 @@ public sealed class RunProgressViewModel : ObservableObject
 
         // Only the unloaded series belongs on the latency chart; a loaded round trip through a full
         // link is a different quantity and would distort the distribution the run is summarised by.
-        if (sample.Phase == SamplingPhase.Unloaded)
+        if (sample.Phase == SamplingPhase.Idle)
         {
             // A lost sample passes a null round trip through to the chart.
             this.Chart.AddLive(label, sample.Taken, sample.RttMs);
@@ -210,7 +210,7 @@ public sealed class RunProgressViewModel : ObservableObject
 
         // The run still owes this many samples across every destination, at one per interval.
         var remaining = Math.Max(0, sample.Planned - sample.Taken);
-        var phase = sample.Phase == SamplingPhase.Unloaded ? "Sampling latency" : "Sampling latency " + Wording.PhaseName(sample.Phase);
+        var phase = sample.Phase == SamplingPhase.Idle ? "Sampling latency" : "Sampling latency " + Wording.PhaseName(sample.Phase);
 
         this.SamplingText = remaining > 0
             ? phase + ": " + this._format.Number(sample.Taken) + " of " + this._format.Number(sample.Planned) + " samples, about " +

@@ -367,7 +367,7 @@ public static class Wording
             LoadDirection.Upload =>
                 "The loaded-latency test saturates your connection with an upload of " +
                 "generated filler data, to measure how latency rises under load.",
-            LoadDirection.DownloadThenUpload =>
+            LoadDirection.Both =>
                 "The loaded-latency test saturates your connection with a download, " +
                 "then an upload of generated filler data, to measure how latency rises " +
                 "under load.",
@@ -405,7 +405,7 @@ public static class Wording
     /// </summary>
     public static StatusLabel Outcome(VerdictOutcome outcome) => outcome switch
     {
-        VerdictOutcome.NoProblemFound => new StatusLabel("No problem found", Tone.Success),
+        VerdictOutcome.Healthy => new StatusLabel("No problem found", Tone.Success),
         VerdictOutcome.Degraded => new StatusLabel("Degraded", Tone.Warning),
         VerdictOutcome.Failing => new StatusLabel("Failing", Tone.Danger),
         _ => new StatusLabel("Inconclusive", Tone.Neutral),
@@ -421,7 +421,7 @@ public static class Wording
         TestStatus.Skipped => new StatusLabel("Skipped", Tone.Neutral),
         TestStatus.NotPermitted => new StatusLabel("Not permitted", Tone.Neutral),
         TestStatus.Unsupported => new StatusLabel("Not supported", Tone.Neutral),
-        TestStatus.TimedOut => new StatusLabel("Interrupted", Tone.Warning),
+        TestStatus.Interrupted => new StatusLabel("Interrupted", Tone.Warning),
         _ => new StatusLabel("Unknown status", Tone.Neutral),
     };
 
@@ -431,7 +431,7 @@ public static class Wording
     /// </summary>
     public static StatusLabel Severity(FindingSeverity severity) => severity switch
     {
-        FindingSeverity.Critical => new StatusLabel("Problem", Tone.Danger),
+        FindingSeverity.Problem => new StatusLabel("Problem", Tone.Danger),
         FindingSeverity.Warning => new StatusLabel("Warning", Tone.Warning),
         FindingSeverity.Notice => new StatusLabel("Notice", Tone.Info),
         _ => new StatusLabel("Info", Tone.Neutral),
@@ -486,14 +486,14 @@ public static class Wording
     public static string AreaTitle(ProblemArea area) => area switch
     {
         ProblemArea.None => "No problem located",
-        ProblemArea.LocalSystem => "This computer",
-        ProblemArea.LocalLan => "Your local network",
+        ProblemArea.ThisDevice => "This computer",
+        ProblemArea.LocalNetwork => "Your local network",
         ProblemArea.Upstream => "Beyond your router",
         ProblemArea.Dns => "DNS (name lookup)",
         ProblemArea.Vpn => "The VPN",
         ProblemArea.Proxy => "The proxy",
         ProblemArea.CaptivePortal => "A sign-in page (captive portal)",
-        ProblemArea.SpecificDestination => "A particular destination",
+        ProblemArea.RemoteDestination => "A particular destination",
         _ => "Not located",
     };
 
@@ -504,14 +504,14 @@ public static class Wording
     public static string AreaExplanation(ProblemArea area) => area switch
     {
         ProblemArea.None => "Nothing that was tested points to a problem.",
-        ProblemArea.LocalSystem => "This computer: its adapters, address settings, clock, firewall or security software.",
-        ProblemArea.LocalLan => "Your local network: the cable, the Wi-Fi or your router's local side.",
+        ProblemArea.ThisDevice => "This computer: its adapters, address settings, clock, firewall or security software.",
+        ProblemArea.LocalNetwork => "Your local network: the cable, the Wi-Fi or your router's local side.",
         ProblemArea.Upstream => "Beyond your router: its internet connection, the modem or your internet provider.",
         ProblemArea.Dns => "Name lookup: the DNS servers this computer uses, or how Windows reaches them.",
         ProblemArea.Vpn => "The VPN: its tunnel, its servers or its DNS.",
         ProblemArea.Proxy => "The proxy, or the script that configures it.",
         ProblemArea.CaptivePortal => "A sign-in or terms page that holds back web traffic.",
-        ProblemArea.SpecificDestination => "One destination, not your connection as a whole.",
+        ProblemArea.RemoteDestination => "One destination, not your connection as a whole.",
         _ => "The evidence does not show where the problem is.",
     };
 
@@ -519,23 +519,23 @@ public static class Wording
 
     public static string Stage(DiagnosticStage stage) => stage switch
     {
-        DiagnosticStage.EnumeratingAdapters => "Reading the network adapters",
-        DiagnosticStage.ClassifyingRoute => "Finding the route to the internet",
-        DiagnosticStage.CheckingAddressing => "Checking addresses and DHCP",
-        DiagnosticStage.CheckingGateway => "Checking the default gateway",
-        DiagnosticStage.CheckingDns => "Checking name resolution (DNS)",
-        DiagnosticStage.CheckingPublicDnsControl => "Comparing with control DNS resolvers, if needed",
-        DiagnosticStage.CheckingIpInternet => "Reaching the internet by IP address",
-        DiagnosticStage.CheckingProxy => "Reading the proxy settings",
-        DiagnosticStage.CheckingWeb => "Checking web access",
-        DiagnosticStage.CheckingCaptivePortal => "Looking for a sign-in page (captive portal)",
-        DiagnosticStage.ReadingWireless => "Reading the Wi-Fi link",
-        DiagnosticStage.SamplingLatency => "Sampling latency",
-        DiagnosticStage.AnalysingStability => "Analysing stability",
-        DiagnosticStage.ComparingAdapters => "Comparing adapters",
-        DiagnosticStage.MeasuringEndpoint => "Measuring the endpoint you named",
-        DiagnosticStage.MeasuringLoad => "Measuring latency under load",
-        DiagnosticStage.Reporting => "Drawing conclusions",
+        DiagnosticStage.Adapters => "Reading the network adapters",
+        DiagnosticStage.Path => "Finding the route to the internet",
+        DiagnosticStage.Addressing => "Checking addresses and DHCP",
+        DiagnosticStage.Gateway => "Checking the default gateway",
+        DiagnosticStage.Dns => "Checking name resolution (DNS)",
+        DiagnosticStage.ControlDns => "Comparing with control DNS resolvers, if needed",
+        DiagnosticStage.InternetConnectivity => "Reaching the internet by IP address",
+        DiagnosticStage.Proxy => "Reading the proxy settings",
+        DiagnosticStage.Web => "Checking web access",
+        DiagnosticStage.CaptivePortal => "Looking for a sign-in page (captive portal)",
+        DiagnosticStage.Wireless => "Reading the Wi-Fi link",
+        DiagnosticStage.IdleLatency => "Sampling latency",
+        DiagnosticStage.Stability => "Analysing stability",
+        DiagnosticStage.AdapterComparison => "Comparing adapters",
+        DiagnosticStage.UserEndpoint => "Measuring the endpoint you named",
+        DiagnosticStage.LoadedLatency => "Measuring latency under load",
+        DiagnosticStage.Analysis => "Drawing conclusions",
         _ => "Working",
     };
 
@@ -561,11 +561,11 @@ public static class Wording
     public static string ScopeTitle(ProbeScope scope) => scope switch
     {
         ProbeScope.LocalNetwork => "Your local network",
-        ProbeScope.ConfiguredDns => "Your configured DNS servers",
-        ProbeScope.PublicInternet => "Public internet endpoints",
-        ProbeScope.UserEndpoint => "The endpoint you named",
-        ProbeScope.ProxyConfiguration => "Your proxy configuration",
-        ProbeScope.LoadTestServer => "The loaded-latency test server",
+        ProbeScope.ConfiguredDnsServer => "Your configured DNS servers",
+        ProbeScope.PublicEndpoint => "Public internet endpoints",
+        ProbeScope.UserSpecified => "The endpoint you named",
+        ProbeScope.ProxyInfrastructure => "Your proxy configuration",
+        ProbeScope.LoadTest => "The loaded-latency test server",
         _ => "Other destinations",
     };
 
@@ -576,11 +576,11 @@ public static class Wording
     public static string ScopeDescription(ProbeScope scope) => scope switch
     {
         ProbeScope.LocalNetwork => "Equipment on your own network, such as your router.",
-        ProbeScope.ConfiguredDns => "The DNS servers this computer is set to use, asked through Windows or directly, for fixed test names only.",
-        ProbeScope.PublicInternet => "Public servers of the named operators, used only as fixed reference points.",
-        ProbeScope.UserEndpoint => "The host you entered.",
-        ProbeScope.ProxyConfiguration => "Your proxy settings: Windows may download the configuration script, or look for one.",
-        ProbeScope.LoadTestServer => "Contacted only if you confirm the loaded-latency test.",
+        ProbeScope.ConfiguredDnsServer => "The DNS servers this computer is set to use, asked through Windows or directly, for fixed test names only.",
+        ProbeScope.PublicEndpoint => "Public servers of the named operators, used only as fixed reference points.",
+        ProbeScope.UserSpecified => "The host you entered.",
+        ProbeScope.ProxyInfrastructure => "Your proxy settings: Windows may download the configuration script, or look for one.",
+        ProbeScope.LoadTest => "Contacted only if you confirm the loaded-latency test.",
         _ => "Destinations of a kind this version of NetDoctor does not describe; each is listed below with its purpose.",
     };
 
@@ -591,10 +591,10 @@ public static class Wording
     {
         AdapterKind.Ethernet => "Ethernet",
         AdapterKind.Wireless => "Wi-Fi",
-        AdapterKind.MobileBroadband => "Mobile broadband",
+        AdapterKind.Cellular => "Mobile broadband",
         AdapterKind.Vpn => "VPN",
         AdapterKind.VirtualSwitch => "Virtual switch",
-        AdapterKind.TunnelTransition => "IPv6 transition tunnel",
+        AdapterKind.TransitionTunnel => "IPv6 transition tunnel",
         AdapterKind.Bluetooth => "Bluetooth",
         AdapterKind.Loopback => "Loopback",
         _ => "Other adapter",
@@ -605,7 +605,7 @@ public static class Wording
     {
         AdapterStatus.Connected => "connected",
         AdapterStatus.Disconnected => "not connected",
-        AdapterStatus.NotConfigured => "not configured for IP",
+        AdapterStatus.NotConfiguredForIp => "not configured for IP",
         AdapterStatus.Disabled => "disabled",
         _ => "state unknown",
     };
@@ -613,8 +613,8 @@ public static class Wording
     /// <summary>Whether NetDoctor found a local route to the internet.</summary>
     public static string PathStatusName(PathStatus status) => status switch
     {
-        PathStatus.Viable => "route to the internet",
-        PathStatus.Unviable => "no route to the internet",
+        PathStatus.Available => "route to the internet",
+        PathStatus.NoDefaultRoute => "no route to the internet",
         PathStatus.NoUsableAddress => "no usable address",
         PathStatus.NotConfigured => "not configured",
         _ => "unknown",
@@ -626,7 +626,7 @@ public static class Wording
     public static string LoadDirectionName(LoadDirection direction) => direction switch
     {
         LoadDirection.Upload => "Upload",
-        LoadDirection.DownloadThenUpload => "Download, then upload",
+        LoadDirection.Both => "Download, then upload",
         _ => "Download",
     };
 
@@ -636,9 +636,9 @@ public static class Wording
     /// </summary>
     public static string StopReason(LoadStopReason reason) => reason switch
     {
-        LoadStopReason.FinishedByDuration => "reached its time limit",
-        LoadStopReason.FinishedByBytes => "reached its data limit",
-        LoadStopReason.FinishedByServer => "ended by the server",
+        LoadStopReason.DurationLimit => "reached its time limit",
+        LoadStopReason.ByteLimit => "reached its data limit",
+        LoadStopReason.Completed => "ended by the server",
         LoadStopReason.Cancelled => "cancelled",
         LoadStopReason.Failed => "failed",
         _ => "stopped",
@@ -650,7 +650,7 @@ public static class Wording
     /// </summary>
     public static string PhaseName(SamplingPhase phase) => phase switch
     {
-        SamplingPhase.Loaded => "under download load",
+        SamplingPhase.LoadedDownload => "under download load",
         SamplingPhase.LoadedUpload => "under upload load",
         _ => "idle",
     };

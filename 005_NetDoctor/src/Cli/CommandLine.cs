@@ -133,7 +133,7 @@ internal static class CommandLine
                         // fails here, as does a missing value.
                         ControlDnsMode? mode = Value() switch
                         {
-                            "auto" => ControlDnsMode.Automatic,
+                            "auto" => ControlDnsMode.WhenNeeded,
                             "always" => ControlDnsMode.Always,
                             "never" => ControlDnsMode.Never,
                             _ => null,
@@ -232,7 +232,7 @@ internal static class CommandLine
                 // "gaming" land here rather than in the command table.
                 DiagnosticScenario? scenario = args[index] switch
                 {
-                    "diagnose" => DiagnosticScenario.Diagnose,
+                    "diagnose" => DiagnosticScenario.General,
                     "gaming" => DiagnosticScenario.Gaming,
                     _ => null,
                 };
@@ -352,7 +352,7 @@ internal static class CommandLine
             case Command.Probes when options.ProbeScenario is DiagnosticScenario.Gaming
                 && options.ControlDns is not null:
                 return "--control-dns applies to 'netdoctor probes diagnose' only; the gaming test does not compare DNS servers.";
-            case Command.Probes when options.ProbeScenario is DiagnosticScenario.Diagnose
+            case Command.Probes when options.ProbeScenario is DiagnosticScenario.General
                 && options.HasGamingOptions:
                 return "--duration, --interval, --target, --loaded and the load options apply to 'netdoctor probes gaming' only.";
             case Command.Diagnose or Command.Gaming or Command.Adapters or Command.Probes:

@@ -94,7 +94,7 @@ internal sealed record CommandLineOptions
     {
         Command.Gaming => DiagnosticScenario.Gaming,
         Command.Probes => ProbeScenario,
-        _ => DiagnosticScenario.ActiveProbesQuick
+        _ => DiagnosticScenario.General
     };
 
     /// <summary>Converts parser output to a bounded request for the sole authorized engine.</summary>

@@ -43,11 +43,11 @@ internal static class Format
 
     internal static string Kind(ProbeKind kind) => kind switch
     {
-        ProbeKind.IcmpPing => "ICMP echo",
+        ProbeKind.IcmpEcho => "ICMP echo",
         ProbeKind.TcpConnect => "TCP connect",
-        ProbeKind.Dns => "DNS query",
-        ProbeKind.HttpHead => "HTTP request",
-        ProbeKind.HttpsFetch => "HTTPS request",
+        ProbeKind.DnsQuery => "DNS query",
+        ProbeKind.HttpRequest => "HTTP request",
+        ProbeKind.HttpsRequest => "HTTPS request",
         ProbeKind.LoadDownload => "load download",
         ProbeKind.LoadUpload => "load upload",
         _ => kind.ToString(),
@@ -55,12 +55,12 @@ internal static class Format
 
     internal static string Scope(ProbeScope scope) => scope switch
     {
-        ProbeScope.Gateway => "Your local network",
-        ProbeScope.ConfiguredResolver => "Your configured DNS servers",
-        ProbeScope.Internet => "Public internet endpoints",
-        ProbeScope.UserEndpoint => "The endpoint you named",
-        ProbeScope.Proxy => "Your proxy configuration",
-        ProbeScope.LoadTarget => "The loaded-latency test server",
+        ProbeScope.LocalNetwork => "Your local network",
+        ProbeScope.ConfiguredDnsServer => "Your configured DNS servers",
+        ProbeScope.PublicEndpoint => "Public internet endpoints",
+        ProbeScope.UserSpecified => "The endpoint you named",
+        ProbeScope.ProxyInfrastructure => "Your proxy configuration",
+        ProbeScope.LoadTest => "The loaded-latency test server",
         _ => scope.ToString(),
     };
 
@@ -71,11 +71,11 @@ internal static class Format
     internal static string KindName(AdapterKind kind) => kind switch
     {
         AdapterKind.Ethernet => "Ethernet",
-        AdapterKind.Wifi => "Wi-Fi",
+        AdapterKind.Wireless => "Wi-Fi",
         AdapterKind.Cellular => "cellular",
         AdapterKind.Vpn => "VPN",
-        AdapterKind.Virtual => "virtual switch",
-        AdapterKind.Tunnel => "IPv6 transition tunnel",
+        AdapterKind.VirtualSwitch => "virtual switch",
+        AdapterKind.TransitionTunnel => "IPv6 transition tunnel",
         AdapterKind.Bluetooth => "Bluetooth",
         AdapterKind.Loopback => "loopback",
         _ => "other",
@@ -95,14 +95,14 @@ internal static class Format
     internal static string Area(ProblemArea area) => area switch
     {
         ProblemArea.None => "none",
-        ProblemArea.LocalDevice => "this computer",
+        ProblemArea.ThisDevice => "this computer",
         ProblemArea.LocalNetwork => "local network",
-        ProblemArea.Isp => "beyond the router",
+        ProblemArea.Upstream => "beyond the router",
         ProblemArea.Dns => "DNS",
         ProblemArea.Vpn => "VPN",
         ProblemArea.Proxy => "proxy",
         ProblemArea.CaptivePortal => "captive portal",
-        ProblemArea.Destination => "a particular destination",
+        ProblemArea.RemoteDestination => "a particular destination",
         ProblemArea.Unknown => "not located",
         _ => area.ToString(),
     };

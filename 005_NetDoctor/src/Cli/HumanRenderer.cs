@@ -91,9 +91,9 @@ internal sealed class HumanRenderer
             TestStatus.Failed => "[FAIL]",
             TestStatus.Inconclusive => "[ ?? ]",
             TestStatus.Skipped => "[SKIP]",
-            TestStatus.Blocked => "[ -- ]",
-            TestStatus.Unavailable => "[ NA ]",
-            TestStatus.Cancelled => "[STOP]",
+            TestStatus.NotPermitted => "[ -- ]",
+            TestStatus.Unsupported => "[ NA ]",
+            TestStatus.Interrupted => "[STOP]",
             _ => "[ .. ]",
         };
     }
@@ -117,7 +117,7 @@ internal sealed class HumanRenderer
 
         // The note appears only for a run that did not finish and that carries a detail. Its
         // eight-space indent equals the width of "  Note: ".
-        if (report.Completion != DiagnosticCompletion.Finished && report.CompletionDetail is { } note)
+        if (report.Completion != DiagnosticCompletion.Completed && report.CompletionDetail is { } note)
         {
             Line();
             Para(note, "        ", "  Note: ");
@@ -293,7 +293,7 @@ internal sealed class HumanRenderer
         var elapsed = Format.Seconds(report.FinishedUtc - report.StartedUtc);
         var text = report.Completion switch
         {
-            DiagnosticCompletion.Finished => "Finished in " + elapsed + ".",
+            DiagnosticCompletion.Completed => "Finished in " + elapsed + ".",
             DiagnosticCompletion.Cancelled =>
                 "Cancelled after " + elapsed + "; the results above are what was measured before.",
             DiagnosticCompletion.TimedOut =>
@@ -396,7 +396,7 @@ internal sealed class HumanRenderer
             {
                 var operatorName = probe.Operator is { } op ? " (" + E(op, 40) + ")" : string.Empty;
                 // Probes that are sent only when UDP is blocked are marked as conditional.
-                var condition = probe.Condition == ProbeCondition.ConditionalOnUdpBlocked
+                var condition = probe.Condition == ProbeCondition.WhenNeeded
                     ? ", only if needed" : string.Empty;
                 Para(
                     $"{Format.Kind(probe.Kind)} to {E(Format.Target(probe.Target, probe.Port), 80)}{operatorName}: {probe.Purpose}; up to {probe.MaximumCount}{condition}.",
@@ -532,7 +532,7 @@ internal sealed class HumanRenderer
 
         // Wi-Fi details are printed only when they were actually read, and the line is skipped if
         // none of the parts has a value.
-        if (adapter.Wireless is { Availability: WirelessDetailsAvailability.Read } wireless)
+        if (adapter.Wireless is { Availability: WirelessDetailsAvailability.Available } wireless)
         {
             var parts = new List<string>();
             if (wireless.SignalQualityPercent is { } signal)
@@ -569,7 +569,7 @@ internal sealed class HumanRenderer
         // only when it is not Valid.
         var addresses = configuration.Addresses.Select(a =>
             E(a.Address, 60).ToString(CultureInfo.InvariantCulture) + "/" + a.PrefixLength.ToString(CultureInfo.InvariantCulture)
-                + (_verbose || a.State != AddressState.Valid ? $" ({Format.OriginName(a.Origin)}, {a.State.ToString().ToLowerInvariant()})" : " (" + Format.OriginName(a.Origin) + ")"));
+                + (_verbose || a.State != AddressState.Preferred ? $" ({Format.OriginName(a.Origin)}, {a.State.ToString().ToLowerInvariant()})" : " (" + Format.OriginName(a.Origin) + ")"));
 
         // An IP family that is present but has no addresses prints "no address".
         Para(configuration.Addresses.Count > 0 ? string.Join(", ", addresses) : "no address",
@@ -646,9 +646,9 @@ internal sealed class HumanRenderer
         // Any other status is reported as "state unknown".
         return status switch
         {
-            AdapterStatus.Up => "connected",
-            AdapterStatus.Down => "disconnected",
-            AdapterStatus.NoIp => "not configured for IP",
+            AdapterStatus.Connected => "connected",
+            AdapterStatus.Disconnected => "disconnected",
+            AdapterStatus.NotConfiguredForIp => "not configured for IP",
             AdapterStatus.Disabled => "disabled",
             _ => "state unknown",
         };

@@ -83,12 +83,12 @@ internal static class NetDoctorApp
         return report.Completion switch
         {
             DiagnosticCompletion.Cancelled => 130,
-            DiagnosticCompletion.NotCompleted => 3,
+            DiagnosticCompletion.NotStarted => 3,
             _ => report.Verdict.Outcome switch
             {
-                VerdictOutcome.CleanBill => 0,
-                VerdictOutcome.FoundProblem => 5,
-                VerdictOutcome.NeedsFurtherChecks => 6,
+                VerdictOutcome.Healthy => 0,
+                VerdictOutcome.Failing => 5,
+                VerdictOutcome.Degraded => 6,
                 _ => 7,
             },
         };
@@ -294,7 +294,7 @@ internal static class NetDoctorApp
             }
 
             var exitCode = ExitCodeFor(report);
-            if (report.Completion == DiagnosticCompletion.NotCompleted)
+            if (report.Completion == DiagnosticCompletion.NotStarted)
             {
                 // Everything learned before the failure stays in the result — JSON carries it, human output renders it.
                 var detail = report.CompletionDetail ?? "The diagnosis could not start.";
@@ -479,7 +479,7 @@ internal sealed class ProgressWriter(TextWriter error) : IProgress<DiagnosticPro
                 // [3/17], and a start reported after all 17 are done shows [17/17] rather than
                 // [18/17].
                 return $"  [{Math.Min(value.CompletedStages + 1, value.TotalStages)}/{value.TotalStages}] {Describe(value.Stage)}...";
-            case DiagnosticProgressKind.SampleTaken when value.Sample is { } sample:
+            case DiagnosticProgressKind.Sample when value.Sample is { } sample:
                 // Samplers run concurrently: follow the first target reported in each phase, every tenth sample and the last.
                 if (_sampledPhase != sample.Phase)
                 {
@@ -496,7 +496,7 @@ internal sealed class ProgressWriter(TextWriter error) : IProgress<DiagnosticPro
                 }
                 return $"        sampling {DisplayText.Escape(sample.TargetLabel, 60)}: {sample.Taken}/{sample.Planned}";
             // Load events without a byte count fall to the default arm and print nothing.
-            case DiagnosticProgressKind.LoadProgress when value.Sample is { BytesTransferred: { } bytes } transfer:
+            case DiagnosticProgressKind.LoadTransfer when value.Sample is { BytesTransferred: { } bytes } transfer:
                 // A new phase starts its own tally.
                 if (_loadPhase != transfer.Phase)
                 {
@@ -524,23 +524,23 @@ internal sealed class ProgressWriter(TextWriter error) : IProgress<DiagnosticPro
     /// </summary>
     private static string Describe(DiagnosticStage stage) => stage switch
     {
-        DiagnosticStage.Inventory => "Reading the network adapters",
-        DiagnosticStage.DefaultRoute => "Finding the route to the internet",
-        DiagnosticStage.Configuration => "Checking addresses and DHCP",
+        DiagnosticStage.Adapters => "Reading the network adapters",
+        DiagnosticStage.Path => "Finding the route to the internet",
+        DiagnosticStage.Addressing => "Checking addresses and DHCP",
         DiagnosticStage.Gateway => "Checking the default gateway",
         DiagnosticStage.Dns => "Checking name resolution (DNS)",
-        DiagnosticStage.ControlResolvers => "Comparing with control DNS resolvers if needed",
-        DiagnosticStage.DirectIp => "Reaching the internet by IP address",
+        DiagnosticStage.ControlDns => "Comparing with control DNS resolvers if needed",
+        DiagnosticStage.InternetConnectivity => "Reaching the internet by IP address",
         DiagnosticStage.Proxy => "Reading the proxy settings",
-        DiagnosticStage.WebAccess => "Checking web access",
+        DiagnosticStage.Web => "Checking web access",
         DiagnosticStage.CaptivePortal => "Looking for a sign-in page (captive portal)",
-        DiagnosticStage.WirelessLink => "Reading the Wi-Fi link",
-        DiagnosticStage.LatencySampling => "Sampling latency",
+        DiagnosticStage.Wireless => "Reading the Wi-Fi link",
+        DiagnosticStage.IdleLatency => "Sampling latency",
         DiagnosticStage.Stability => "Analysing stability",
         DiagnosticStage.AdapterComparison => "Comparing adapters",
-        DiagnosticStage.Endpoint => "Measuring the endpoint you named",
+        DiagnosticStage.UserEndpoint => "Measuring the endpoint you named",
         DiagnosticStage.LoadedLatency => "Measuring latency under load",
-        DiagnosticStage.Conclusion => "Drawing conclusions",
+        DiagnosticStage.Analysis => "Drawing conclusions",
         _ => stage.ToString(),
     };
 }
