@@ -28,7 +28,7 @@ internal static class IcmpPinger
     private const int ErrorAccessDenied = 5;
     private const int ErrorInvalidParameter = 87;
 
-    public static async Task<ProbeReply> PingAsync(
+    public static async Task<ProbeReply?> PingAsync(
         PingProbe probe, Func<IPAddress, int, IPAddress?> sourceFor, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();

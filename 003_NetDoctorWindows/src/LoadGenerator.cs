@@ -30,7 +30,7 @@ internal static class LoadGenerator
 
     private static readonly TimeSpan ProgressInterval = TimeSpan.FromMilliseconds(250);
 
-    public static async Task<LoadReply> TransferAsync(
+    public static async Task<LoadReply?> TransferAsync(
         LoadProbe probe, IProgress<long>? progress, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();

@@ -290,7 +290,7 @@ internal static class ProxyReader
     /// only then the manual proxy. Discovery runs off the caller's thread – it
     /// issues network requests and can block for several seconds.
     /// </summary>
-    public static async Task<ProxyReply> ResolveAsync(Uri url, CancellationToken cancellationToken)
+    public static async Task<ProxyReply?> ResolveAsync(Uri url, CancellationToken cancellationToken)
     {
         var user = ReadUser();
         // Unlike Choose, a missing configuration is reported as a lookup error rather than treated

@@ -104,7 +104,7 @@ internal static class RouteReader
             0 => NeighborState.Unreachable,
             1 => NeighborState.Incomplete,
             2 or 3 => NeighborState.Probing,
-            4 => NeighborState.Probing,
+            4 => NeighborState.Stale,
             5 => NeighborState.Reachable,
             6 => NeighborState.Permanent,
             _ => NeighborState.Unknown,

@@ -41,7 +41,7 @@ internal static class TcpConnector
         {
             return new ProbeReply(
                 ReachabilityOutcome.NoRoute,
-                Detail: $"the probe could not be bound to the selected adapter ({failure.SocketErrorCode})");
+                Error: $"the probe could not be bound to the selected adapter ({failure.SocketErrorCode})");
         }
         SocketBinding.SingleSyn(socket, probe.Timeout);
 
@@ -78,11 +78,11 @@ internal static class TcpConnector
             Math.Round(elapsedMs, 3)),
         SocketError.TimedOut => new ProbeReply(ReachabilityOutcome.NoReply),
         SocketError.AddressNotAvailable or SocketError.NetworkUnreachable =>
-            new ProbeReply(ReachabilityOutcome.NoRoute, Detail: "no route from this computer"),
-        SocketError.HostUnreachable => new ProbeReply(ReachabilityOutcome.Unreachable, Detail: "host unreachable"),
+            new ProbeReply(ReachabilityOutcome.NoRoute, Error: "no route from this computer"),
+        SocketError.HostUnreachable => new ProbeReply(ReachabilityOutcome.Unreachable, Error: "host unreachable"),
         SocketError.AccessDenied => new ProbeReply(
             ReachabilityOutcome.BlockedLocally,
-            Detail: "blocked by this computer"),
-        _ => new ProbeReply(ReachabilityOutcome.Error, Detail: error.ToString()),
+            Error: "blocked by this computer"),
+        _ => new ProbeReply(ReachabilityOutcome.Error, Error: error.ToString()),
     };
 }

@@ -32,7 +32,7 @@ internal sealed class WindowsNetworkPlatform : INetworkPlatform
     {
         // The token only keeps the read from starting; once running, it continues even if
         // WaitAsync below gives up, and the task is handed to Background.Observe.
-        var work = Task.Run(() => ConfigurationReader.Read(includeWirelessDetails), cancellationToken);
+        var work = Task.Run<PlatformConfiguration?>(() => ConfigurationReader.Read(includeWirelessDetails), cancellationToken);
         Background.Observe(work);
         // Lets the caller stop waiting on cancellation without waiting for the synchronous read to
         // finish.
@@ -88,7 +88,7 @@ internal sealed class WindowsNetworkPlatform : INetworkPlatform
     }
 
     public Task<LoadReply?> TransferAsync(
-        LoadProbe probe, IProgress<long> progress, CancellationToken cancellationToken)
+        LoadProbe probe, IProgress<long>? progress, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(probe);
         return LoadGenerator.TransferAsync(probe, progress, cancellationToken);

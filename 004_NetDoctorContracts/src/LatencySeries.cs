@@ -17,6 +17,12 @@ public sealed record LatencySeries
     public required double IntervalMs { get; init; }
     public required IReadOnlyList<LatencySample> Samples { get; init; }
     public required LatencyStatistics Statistics { get; init; }
+
+    /// <summary>
+    /// How long the load had been running when the series was taken, in milliseconds; 0 for a
+    /// series taken without load.
+    /// </summary>
+    public double LoadedForMs { get; init; }
 }
 
 /// <summary>

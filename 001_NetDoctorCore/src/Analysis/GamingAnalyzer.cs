@@ -233,7 +233,7 @@ internal static class GamingAnalyzer
                 $"{shape} This suggests instability beyond your local network, although the exact source cannot be identified: it may be the router's "
                     + "internet connection, the provider's network or the route to these endpoints.",
                 new[] { "gaming-upstream-instability" }, alternatives.Concat(new[] { "Congestion at busy times of day can cause this; repeat the test at another time." }),
-                f.UpstreamConfidence == Confidence.Low ? GamingSteps.Upstream : GamingSteps.Upstream.Take(2));
+                f.UpstreamConfidence == Confidence.Medium ? GamingSteps.Upstream : GamingSteps.Upstream.Take(2));
         }
 
         // The combinations left here are the ones where the router could not be measured, so the
@@ -290,7 +290,7 @@ internal static class GamingAnalyzer
             return general;
         }
 
-        if (general.Outcome == VerdictOutcome.Failing)
+        if (general.Outcome == VerdictOutcome.Degraded)
         {
             // Latency was steady, but the general problem still stands, so its verdict is kept and
             // extended; Trim drops the trailing space when the idle sentence is empty.
@@ -750,7 +750,7 @@ internal static class GamingAnalyzer
                 : Confidence.Low;
             // Several unstable references make upstream instability Possible; a single one leaves
             // it Unlikely.
-            UpstreamConfidence = UnstableReferences.Length > 1 ? Confidence.Low : Confidence.Low;
+            UpstreamConfidence = UnstableReferences.Length > 1 ? Confidence.Medium : Confidence.Low;
             // Computed last because LoadOf needs Best, Gateway and Vpn, which are set above.
             Load = LoadOf(run, Best, Gateway, Vpn);
         }

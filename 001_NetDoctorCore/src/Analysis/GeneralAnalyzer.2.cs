@@ -75,7 +75,7 @@ internal static partial class GeneralAnalyzer
             // Each flagged server gets its own finding. The message names the configuration
             // source, escaped and limited to 120 characters, so a reader can find where the
             // address came from.
-            foreach (ServerFact server in dns.Servers.Where(s => s.ProblemWithPublicNames).ToArray())
+            foreach (ServerFact server in dns.Servers.Where(s => s.Behavior != ServerBehavior.Answering && !s.IsPolicyScoped && !s.IsVpnServer).ToArray())
             {
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-server-not-answering",
@@ -90,7 +90,7 @@ internal static partial class GeneralAnalyzer
 
             // Distinct is applied to the displayed names, so a name that failed in several
             // observations is listed once. The evidence still carries every failed observation id.
-            DnsObservation[] failed = dns.System.Where(o => !o.Answered).ToArray();
+            DnsObservation[] failed = dns.System.Where(o => o.Outcome is not (DnsOutcome.Answered or DnsOutcome.NameNotFound)).ToArray();
             if (failed.Length > 0)
             {
                 run.Findings.Add(VerdictBuilder.Finding(
@@ -100,7 +100,7 @@ internal static partial class GeneralAnalyzer
                     EvidenceBasis.Measured,
                     Confidence.High,
                     "Some test names did not resolve",
-                    $"The Windows resolver resolved some test names but not {Text.List(failed.Select(o => DisplayText.TestName(o.Name)).Distinct())}. Intermittent DNS failures make some websites or connections fail to start.",
+                    $"The Windows resolver resolved some test names but not {Text.List(failed.Select(o => DisplayText.TestName(o.QueryName)).Distinct())}. Intermittent DNS failures make some websites or connections fail to start.",
                     failed.Select(o => o.Id)));
             }
 
@@ -122,13 +122,13 @@ internal static partial class GeneralAnalyzer
         }
 
         // A name that resolved, just to a different address than the documented one.
-        DnsObservation[] altered = dns.System.Where(o => o.AddressChanged).ToArray();
+        DnsObservation[] altered = dns.System.Where(o => o.MatchesExpected == false).ToArray();
         // Unlike the checks above, this one runs whether or not the resolver worked overall,
         // because an altered answer is still an answer.
         if (altered.Length > 0)
         {
             bool blocked = altered
-                .SelectMany(o => o.Addresses)
+                .SelectMany(o => o.Answers)
                 .Select(IpFacts.TryParse)
                 .Any(a => a is { } ip && (ip.Equals(IPAddress.Any) || ip.Equals(IPAddress.IPv6Any) || IPAddress.IsLoopback(ip)));
 
@@ -139,7 +139,7 @@ internal static partial class GeneralAnalyzer
                 EvidenceBasis.Measured,
                 Confidence.High,
                 "DNS answers differ from the documented ones",
-                $"{Text.List(altered.Select(o => DisplayText.TestName(o.Name)).Distinct())} resolved to {Text.List(altered.SelectMany(o => o.Addresses).Distinct())}, not to the documented addresses. "
+                $"{Text.List(altered.Select(o => DisplayText.TestName(o.QueryName)).Distinct())} resolved to {Text.List(altered.SelectMany(o => o.Answers).Distinct())}, not to the documented addresses. "
                     + (blocked
                         ? "An answer of 0.0.0.0 or a loopback address is how DNS filters (ad blockers, parental controls, security software) block a name."
                         : "Captive portals, some internet providers and DNS filters change answers like this."),
@@ -159,7 +159,7 @@ internal static partial class GeneralAnalyzer
                 EvidenceBasis.Measured,
                 Confidence.High,
                 "Public control resolvers answer",
-                $"As a control only, the public resolvers {Text.List(dns.Controls.Where(c => c.Answered).Select(c => c.Name))} answered the same test name. DNS traffic reaches the internet; the configured resolution path is what fails.",
+                $"As a control only, the public resolvers {Text.List(dns.Controls.Where(c => c.Outcome is DnsOutcome.Answered or DnsOutcome.NameNotFound).Select(c => c.Server!))} answered the same test name. DNS traffic reaches the internet; the configured resolution path is what fails.",
                 dns.Controls.Select(c => c.Id)));
         }
     }

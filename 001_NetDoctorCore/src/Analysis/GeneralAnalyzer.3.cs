@@ -41,16 +41,16 @@ internal static partial class GeneralAnalyzer
                 EvidenceBasis.Measured, Confidence.High, "No network adapter", 
                 "Windows reports no enabled network adapter that can carry traffic.", ["adapters"]));
             return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NoNetworkAdapter, ProblemArea.ThisDevice, Confidence.High,
-                title: "This computer has no working network adapter.",
+                headline: "This computer has no working network adapter.",
                 explanation: "Windows reports no enabled Ethernet, Wi-Fi or other network adapter that can carry traffic. Disabled adapters and adapters without a working driver do not appear.",
-                evidence: ["adapters-none"], limits: [], nextSteps: NextSteps.NoAdapter);
+                findings: ["adapters-none"], alternatives: [], nextSteps: NextSteps.NoAdapter);
         }
 
         // A selected adapter that is up without IP configuration of its own overrides every aggregate conclusion:
         // no probe can be bound to it.
         var selected = run.BoundAdapter;
-        // Status Up is distinct from Connected here. This check runs before the connected count,
-        // so a selected adapter that is Up yields an inconclusive verdict even when no adapter is
+        // Status NotConfiguredForIp (up without IP) is not Connected. This check runs before the connected count,
+        // so a selected adapter without IP yields an inconclusive verdict even when no adapter is
         // connected.
         if (selected?.Status == AdapterStatus.NotConfiguredForIp)
             return SelectedNotConfiguredForIp(selected, connected);
@@ -66,10 +66,10 @@ internal static partial class GeneralAnalyzer
                 ["adapters"]));
             // The explanation names every relevant adapter together with its reported status.
             return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NotConnected, ProblemArea.LocalNetwork, Confidence.High,
-                title: "This computer is not connected to any network.",
+                headline: "This computer is not connected to any network.",
                 explanation: "Windows reports no connected link on any adapter: "
                              + Text.List(adapters.Select(a => ConfigurationStages.Describe(a) + " is " + Status(a.Status))) + ".",
-                evidence: ["adapters-none-connected"], limits: [], nextSteps: NextSteps.NotConnected(hasWifi, hasEthernet));
+                findings: ["adapters-none-connected"], alternatives: [], nextSteps: NextSteps.NotConnected(hasWifi, hasEthernet));
         }
 
         // A selected adapter that is not connected is not carrying traffic either. Without this branch the other
@@ -115,7 +115,7 @@ internal static partial class GeneralAnalyzer
         // At this point the internet was tested and no endpoint was reached. Each proxy
         // explanation below requires that no web check was reachable. They are tried in a fixed
         // order: authentication challenge, unevaluated script, withheld script sign-in, then
-        // script resolutions that got no answer or stayed undecided.
+        // script resolutions that could not be downloaded, run or signed in to.
         if (internetWorks && !internetReached)
         {
             // A proxy can be the reason nothing worked: either it needs credentials, which the ordinary
@@ -135,8 +135,8 @@ internal static partial class GeneralAnalyzer
                 return ScriptSignInWithheld(run, "Connections to public endpoints by IP address failed, and so did the web checks made without the proxy configuration.");
 
             if (!webWorks && !PathGatewaysDown(run)
-                && run.Facts.Proxy.Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.Error
-                                                        or ProxyResolutionOutcome.Error))
+                && run.Facts.Proxy.Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.ScriptDownloadFailed
+                                                        or ProxyResolutionOutcome.ScriptFailed or ProxyResolutionOutcome.ScriptSignInRefused))
                 return ScriptUnavailable(run, "Connections to public endpoints by IP address failed, and so did the web checks made without the proxy configuration.");
 
             // No internet despite connectivity (test 5) - the deepest valid answer. A working web connection
@@ -204,10 +204,10 @@ internal static partial class GeneralAnalyzer
 
         return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NotConnected,
             bound.Status == AdapterStatus.Disconnected ? ProblemArea.LocalNetwork : ProblemArea.ThisDevice, Confidence.High,
-            title: observation,
+            headline: observation,
             explanation: meaning + ", and NetDoctor sent no probes through it."
                          + NotTestedInItsPlace(name, connected),
-            evidence: ["adapter-selected-not-connected"], limits: [], nextSteps: NextSteps.SelectedNotConnected(bound));
+            findings: ["adapter-selected-not-connected"], alternatives: [], nextSteps: NextSteps.SelectedNotConnected(bound));
     }
 
     /// <summary>A selected adapter Windows runs without IP configuration of its own, typically shared with a virtual switch.</summary>
@@ -224,12 +224,12 @@ internal static partial class GeneralAnalyzer
         // IP can be normal. Unlike the other early exits, this method has no access to the run and
         // adds nothing to run.Findings.
         return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Low,
-            title: $"The selected adapter {name} has no IP configuration of its own, so it could not be tested.",
+            headline: $"The selected adapter {name} has no IP configuration of its own, so it could not be tested.",
             explanation: $"Windows reports {ConfigurationStages.Describe(bound)} as up but not configured for IP. This is normal when it is shared with a Hyper-V or other virtual switch, whose virtual adapter then carries its traffic; its link itself may be working."
                          + switchHint + " Probes cannot be bound to an adapter without IP, so NetDoctor sent none through it."
                          + NotTestedInItsPlace(name, connected),
-            evidence: ["adapter-not-configured-for-ip"],
-            limits: ["If " + name + " is not shared with a virtual switch, IPv4 and IPv6 may have been turned off in its properties."],
+            findings: ["adapter-not-configured-for-ip"],
+            alternatives: ["If " + name + " is not shared with a virtual switch, IPv4 and IPv6 may have been turned off in its properties."],
             nextSteps: NextSteps.SelectedNotConfiguredForIp(bound, candidates));
     }
 
@@ -255,8 +255,8 @@ internal static partial class GeneralAnalyzer
         var duplicate = run.Findings.FirstOrDefault(f => f.Code == "address-conflict");
         if (duplicate is not null)
             return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.AddressConflict, ProblemArea.LocalNetwork, Confidence.High,
-                title: "Another device on the network uses this computer's IP address.",
-                explanation: duplicate.Explanation, evidence: [duplicate.Code], limits: [], nextSteps: NextSteps.AddressConflict);
+                headline: "Another device on the network uses this computer's IP address.",
+                explanation: duplicate.Explanation, findings: [duplicate.Code], alternatives: [], nextSteps: NextSteps.AddressConflict);
 
         // A usable plan needs a gateway, a preferred address and the family's Windows configuration.
         // Missing one can leave others available, so no-route-and-no-address is not correct here.
@@ -267,10 +267,10 @@ internal static partial class GeneralAnalyzer
             var missing = run.Findings.FirstOrDefault(f => f.Code is "address-dhcp-no-answer" or "address-link-local-only");
             var observation = missing?.Explanation ?? ("The connected adapter has no usable address: " + routeFacts);
             return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NoValidAddress, ProblemArea.LocalNetwork, Confidence.High,
-                title: "The network connection has no valid IP address, so nothing beyond this computer can be reached.",
+                headline: "The network connection has no valid IP address, so nothing beyond this computer can be reached.",
                 explanation: observation,
-                evidence: missing is null ? Array.Empty<string>() : new[] { missing.Code },
-                limits: ["A captive network or a router that limits the number of devices can also withhold addresses."],
+                findings: missing is null ? Array.Empty<string>() : new[] { missing.Code },
+                alternatives: ["A captive network or a router that limits the number of devices can also withhold addresses."],
                 nextSteps: NextSteps.NoAddress);
         }
         // This is checked only after no plan lacks a usable address, so a plan that has an address
@@ -285,8 +285,8 @@ internal static partial class GeneralAnalyzer
                 "The network connection has no default gateway, so the internet is out of reach.",
                 "The adapter has an address but no default gateway, so Windows has no route for traffic beyond the local network. "
                 + routeFacts,
-                evidence: ["path-no-default-route"],
-                limits: ["This is normal for a network that is intentionally isolated (for example a direct cable to another computer)."],
+                findings: ["path-no-default-route"],
+                alternatives: ["This is normal for a network that is intentionally isolated (for example a direct cable to another computer)."],
                 nextSteps: NextSteps.NoGateway);
         }
 
@@ -294,7 +294,7 @@ internal static partial class GeneralAnalyzer
         return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.NoValidAddress, ProblemArea.ThisDevice, Confidence.High,
             "The connected adapter has no IP configuration.",
             "Neither IPv4 nor IPv6 is enabled on the connected adapters. " + routeFacts,
-            evidence: [], limits: [], nextSteps: NextSteps.NoAddress);
+            findings: [], alternatives: [], nextSteps: NextSteps.NoAddress);
     }
 
     /// <summary>Public endpoints were not permitted: the verdict covers only what was measured, never internet access.</summary>
@@ -313,23 +313,23 @@ internal static partial class GeneralAnalyzer
         // while facts already recorded say it does not.
         if (dns.SystemFailedEntirely)
             return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Low,
-                title: "Names do not resolve, but without testing the internet the cause cannot be located.",
+                headline: "Names do not resolve, but without testing the internet the cause cannot be located.",
                 explanation: "The Windows resolver could not resolve the test names. " + onlyScope
                              + " A DNS failure and a general internet outage look the same from here.",
-                evidence: [], limits: new[] { "The configured DNS servers are not working.", "The internet connection is down, so no DNS server can be reached." },
+                findings: [], alternatives: new[] { "The configured DNS servers are not working.", "The internet connection is down, so no DNS server can be reached." },
                 nextSteps: ["Run the diagnosis again with public endpoints permitted to tell these apart."]);
         // The gateway clause takes one of three forms: nothing when there are no gateways,
         // "responded" only when every gateway is Responding, and the "did not answer" wording
         // otherwise. Example: one Responding and one Unreachable gateway gives the third form. The
         // name clause is added only when dns.SystemWorks.
         return VerdictBuilder.Verdict(VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Medium,
-            title: "The local network works; the internet was not tested.",
+            headline: "The local network works; the internet was not tested.",
             explanation: onlyScope + " The adapter and its address are in order"
                          + (gateways.Length == 0 ? string.Empty
                              : gateways.All(g => g.State == GatewayState.Responding) ? ", the gateway responded"
                                  : ", the gateway did not answer probes (many routers ignore them)")
                          + (dns.SystemWorks ? ", and names resolved" : string.Empty) + ".",
-            evidence: [], limits: [], nextSteps: ["Run the diagnosis again with public endpoints permitted for a complete answer."]);
+            findings: [], alternatives: [], nextSteps: ["Run the diagnosis again with public endpoints permitted for a complete answer."]);
     }
 
     /// <summary>Test 12: signs of a captive portal, stated in direct HTTP terms, with the limit attached.</summary>
@@ -347,11 +347,11 @@ internal static partial class GeneralAnalyzer
         // more signs, and otherwise the web-filter caveat.
         return VerdictBuilder.Verdict(VerdictOutcome.Failing, VerdictKind.CaptivePortal, ProblemArea.CaptivePortal,
             captive.Strength >= 2 && captive.StrongHttp && !captive.ThroughProxy ? Confidence.High : Confidence.Medium,
-            title: "This network requires you to sign in or accept terms before it gives internet access.",
+            headline: "This network requires you to sign in or accept terms before it gives internet access.",
             explanation: "Web traffic is being intercepted: " + Text.List(captive.Signs)
                          + ". This is how hotel, airport, café and guest networks show their sign-in page.",
-            evidence: ["captive-portal"],
-            limits: captive.ThroughProxy ? new[] { "A company proxy or web filter may be answering instead of a captive portal." }
+            findings: ["captive-portal"],
+            alternatives: captive.ThroughProxy ? new[] { "A company proxy or web filter may be answering instead of a captive portal." }
                    : captive.Strength >= 2 ? Array.Empty<string>()
                    : new[] { "A web filter or an intercepting proxy on the network can produce the same sign." },
             nextSteps: NextSteps.CaptivePortal);
@@ -375,12 +375,12 @@ internal static partial class GeneralAnalyzer
                 "Web requests succeeded directly, but connections to the public reference endpoints by IP address did not. The network may block those particular addresses, or allow only web traffic.",
                 evidence));
             return VerdictBuilder.Verdict(VerdictOutcome.Degraded, VerdictKind.ProxyFailure, ProblemArea.Unknown, Confidence.Low,
-                title: "Websites work, but connections to the reference endpoints by IP address failed.",
+                headline: "Websites work, but connections to the reference endpoints by IP address failed.",
                 explanation: "Web requests reached their servers, but direct connections to public reference endpoints "
                              + "by IP address did not. Browsing should work; other programs may or may not connect, "
                              + "depending on what the network blocks.",
-                evidence: ["reference-endpoints-blocked"],
-                limits: new[]
+                findings: ["reference-endpoints-blocked"],
+                alternatives: new[]
                 {
                     "The network may block these particular public addresses (some networks block public DNS providers).",
                     "The network may allow only web traffic, which would affect games and other programs.",
@@ -392,12 +392,12 @@ internal static partial class GeneralAnalyzer
             "Web requests through the proxy succeeded, but direct connections to the reference endpoints did not. Company and school networks often allow only web traffic through their proxy or firewall.",
             evidence));
         return VerdictBuilder.Verdict(VerdictOutcome.Degraded, VerdictKind.ProxyFailure, ProblemArea.Proxy, Confidence.Medium,
-            title: "Websites work through the proxy, but direct internet connections are blocked.",
+            headline: "Websites work through the proxy, but direct internet connections are blocked.",
             explanation: "Web requests reached their servers through the proxy, but direct connections to public "
                          + "endpoints by IP address did not. Browsing should work; programs that do not use the web "
                          + "proxy, such as games and some apps, may not connect.",
-            evidence: ["direct-connections-blocked"],
-            limits: ["The reference endpoints may be blocked specifically, while other direct connections work."],
+            findings: ["direct-connections-blocked"],
+            alternatives: ["The reference endpoints may be blocked specifically, while other direct connections work."],
             nextSteps: NextSteps.ProxyOnly);
     }
 

@@ -40,7 +40,7 @@ internal static partial class GeneralAnalyzer
         // Null proxy names are dropped and the rest are de-duplicated without regard to case, so
         // "a:8080" and "A:8080" give a single name; each is passed through DisplayText.Escape
         // before it goes into user-facing text.
-        string[] names = challenged.Select(w => w.ProxyUsed)
+        string[] names = challenged.Select(w => w.System.ProxyUsed)
             .OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase)
             .Select(p => DisplayText.Escape(p, 120)).ToArray();
         // When no check recorded a proxy name, the sentences start with the bare "The proxy";
@@ -50,7 +50,7 @@ internal static partial class GeneralAnalyzer
         // The finding is added before the verdict is built, and every challenged check's Id
         // becomes evidence, including checks with no proxy name.
         run.Findings.Add(VerdictBuilder.Finding(
-            id: "proxy-authentication-required",
+            code: "proxy-authentication-required",
             severity: FindingSeverity.Problem,
             area: ProblemArea.Proxy,
             basis: EvidenceBasis.Measured,
@@ -61,7 +61,7 @@ internal static partial class GeneralAnalyzer
                 : signInSupported
                     ? $"{proxies} answered the web checks with a demand for sign-in (status 407) by a method NetDoctor does not answer. NetDoctor offers only your Windows sign-in (Negotiate, NTLM or Kerberos), or a user name set in a proxy environment variable."
                     : $"{proxies} answered the web checks with a demand for sign-in (status 407). NetDoctor offers your Windows sign-in only to a proxy you configured yourself (a manual proxy, a proxy environment variable, or one chosen by a configuration script you set while automatic detection is off), so it did not sign in to this one.",
-            evidence: challenged.Select(w => w.Id)));
+            evidence: challenged.Select(w => w.System.Id)));
 
         // The same three-way choice as the finding explanation above is repeated here, so both
         // texts must be changed together to stay consistent; all three verdicts reference the
@@ -71,7 +71,7 @@ internal static partial class GeneralAnalyzer
                 outcome: VerdictOutcome.Failing,
                 kind: VerdictKind.ProxyFailure,
                 area: ProblemArea.Proxy,
-                actionConfidence: Confidence.Low,
+                confidence: Confidence.Low,
                 headline: "The proxy does not accept your sign-in, so websites cannot be reached through it.",
                 explanation: $"{proxies} is reachable and answered, so the network up to it works, but it asked for sign-in (status 407) and refused the sign-in NetDoctor offered (your Windows sign-in, or the user name set for the proxy).",
                 findings: new[] { "proxy-authentication-required" },
@@ -86,7 +86,7 @@ internal static partial class GeneralAnalyzer
                     outcome: VerdictOutcome.Inconclusive,
                     kind: VerdictKind.ProxyFailure,
                     area: ProblemArea.Proxy,
-                    actionConfidence: Confidence.Low,
+                    confidence: Confidence.Low,
                     headline: "The proxy asks for sign-in, so web access through it was not tested.",
                     explanation: $"{proxies} is reachable and answered, so the network up to it works, but it asked for sign-in (status 407) by a method NetDoctor does not answer, such as a user name and password. Programs that sign in to the proxy may still reach websites.",
                     findings: new[] { "proxy-authentication-required" },
@@ -96,7 +96,7 @@ internal static partial class GeneralAnalyzer
                     outcome: VerdictOutcome.Inconclusive,
                     kind: VerdictKind.ProxyFailure,
                     area: ProblemArea.Proxy,
-                    actionConfidence: Confidence.Low,
+                    confidence: Confidence.Low,
                     headline: "The proxy asks for sign-in, so web access through it was not tested.",
                     explanation: $"{proxies} is reachable and answered, so the network up to it works, but it asked for sign-in (status 407). NetDoctor did not offer your Windows sign-in to it, because only a proxy you configured yourself receives it. Programs that sign in to the proxy may still reach websites.",
                     findings: new[] { "proxy-authentication-required" },
@@ -115,7 +115,7 @@ internal static partial class GeneralAnalyzer
         outcome: VerdictOutcome.Inconclusive,
         kind: VerdictKind.ProxyFailure,
         area: ProblemArea.Proxy,
-        actionConfidence: Confidence.Low,
+        confidence: Confidence.Low,
         headline: "Web access could not be tested without your automatic proxy configuration.",
         explanation: observed + " Your proxy settings name a configuration script, which NetDoctor does not "
             + "evaluate while internet traffic goes through " + NetworkStages.TunnelName(run)
@@ -141,7 +141,7 @@ internal static partial class GeneralAnalyzer
         var refused = run.Facts.Proxy.Resolutions
             .Where(r => r.Outcome == ProxyResolutionOutcome.ScriptSignInWithheld).ToArray();
         run.Findings.Add(VerdictBuilder.Finding(
-            id: "proxy-script-authentication-required",
+            code: "proxy-script-authentication-required",
             severity: FindingSeverity.Problem,
             area: ProblemArea.Proxy,
             basis: EvidenceBasis.Measured,
@@ -157,7 +157,7 @@ internal static partial class GeneralAnalyzer
             outcome: VerdictOutcome.Inconclusive,
             kind: VerdictKind.ProxyFailure,
             area: ProblemArea.Proxy,
-            actionConfidence: Confidence.Low,
+            confidence: Confidence.Low,
             headline: "Web access could not be tested: the proxy configuration asks for sign-in.",
             explanation: observed + " The server of your automatic proxy configuration asked for sign-in, which "
                          + "NetDoctor does not give to a configuration found by automatic detection, so "
@@ -202,7 +202,7 @@ internal static partial class GeneralAnalyzer
         outcome: VerdictOutcome.Failing,
         kind: VerdictKind.ProxyFailure,
         area: ProblemArea.Proxy,
-        actionConfidence: Confidence.Low,
+        confidence: Confidence.Low,
         headline: refused
             ? "The server of your proxy configuration script refuses your Windows sign-in, and websites could not be reached without it."
             : "Your proxy configuration script cannot be loaded, and websites could not be reached without it.",
@@ -271,7 +271,7 @@ internal static partial class GeneralAnalyzer
                 outcome: VerdictOutcome.Failing,
                 kind: VerdictKind.InternetUnreachable,
                 area: ProblemArea.ThisDevice,
-                actionConfidence: Confidence.Medium,
+                confidence: Confidence.Medium,
                 headline: "This computer's firewall or security software is blocking internet connections.",
                 explanation: "Windows refused to open connections to the internet because a firewall "
                              + "rule or security software on this computer blocked them, before "
@@ -287,7 +287,7 @@ internal static partial class GeneralAnalyzer
         if (reachable is not null)
         {
             run.Findings.Add(VerdictBuilder.Finding(
-                id: "route-selection-wrong-adapter",
+                code: "route-selection-wrong-adapter",
                 severity: FindingSeverity.Problem,
                 area: ProblemArea.ThisDevice,
                 basis: EvidenceBasis.Measured,
@@ -302,7 +302,7 @@ internal static partial class GeneralAnalyzer
                 outcome: VerdictOutcome.Failing,
                 kind: VerdictKind.RouteSelectionProblem,
                 area: ProblemArea.ThisDevice,
-                actionConfidence: Confidence.Medium,
+                confidence: Confidence.Medium,
                 headline: $"Windows sends internet traffic through {Text.Name(plan.Adapter)}, which has no internet " +
                           $"access, although {Text.Name(reachable.Adapter)} does.",
                 explanation: $"The route through {Text.Name(plan.Adapter)} ({Text.Kind(plan.Adapter.Kind)}) has the lowest "
@@ -328,7 +328,7 @@ internal static partial class GeneralAnalyzer
                 : $" The local network itself responds: the gateway {Text.Address(gateway.Gateway)} on " +
                   $"{Text.Name(gateway.Adapter)} answered.";
             run.Findings.Add(VerdictBuilder.Finding(
-                id: "vpn-no-traffic",
+                code: "vpn-no-traffic",
                 severity: FindingSeverity.Problem,
                 area: ProblemArea.Vpn,
                 basis: EvidenceBasis.Measured,
@@ -342,7 +342,7 @@ internal static partial class GeneralAnalyzer
                 outcome: VerdictOutcome.Failing,
                 kind: VerdictKind.VpnConnectivityFailure,
                 area: ProblemArea.Vpn,
-                actionConfidence: gateway is not null ? Confidence.Medium : Confidence.Low,
+                confidence: gateway is not null ? Confidence.Medium : Confidence.Low,
                 headline: "Your VPN is connected, but no internet traffic gets through it.",
                 explanation: $"Windows routes internet traffic through the VPN {Text.Name(plan.Adapter)}" +
                              (plan.Adapter.VpnProduct is { } product ? $" ({product})" : string.Empty) +
@@ -403,7 +403,7 @@ internal static partial class GeneralAnalyzer
         // The evidence joins the failed main-route probes with every main gateway's evidence,
         // whatever state each gateway is in.
         run.Findings.Add(VerdictBuilder.Finding(
-            id: "internet-unreachable",
+            code: "internet-unreachable",
             severity: FindingSeverity.Problem,
             area: area,
             basis: EvidenceBasis.Measured,
@@ -420,7 +420,7 @@ internal static partial class GeneralAnalyzer
             outcome: VerdictOutcome.Failing,
             kind: VerdictKind.InternetUnreachable,
             area: area,
-            actionConfidence: confidence,
+            confidence: confidence,
             headline: gatewaysUp && !reset
                 ? "Your local network works, but the internet cannot be reached through the router."
                 : "Nothing on the internet can be reached.",
@@ -456,7 +456,7 @@ internal static partial class GeneralAnalyzer
         if (plan.ThroughVpn)
         {
             run.Findings.Add(VerdictBuilder.Finding(
-                id: "vpn-no-traffic",
+                code: "vpn-no-traffic",
                 severity: FindingSeverity.Problem,
                 area: ProblemArea.Vpn,
                 basis: EvidenceBasis.Measured,
@@ -469,7 +469,7 @@ internal static partial class GeneralAnalyzer
                 outcome: VerdictOutcome.Failing,
                 kind: VerdictKind.VpnConnectivityFailure,
                 area: ProblemArea.Vpn,
-                actionConfidence: Confidence.Low,
+                confidence: Confidence.Low,
                 headline: "Your VPN is connected, but no IPv4 traffic gets through it.",
                 explanation: $"Windows routes IPv4 internet traffic through the VPN {Text.Name(plan.Adapter)}, and " +
                              "nothing on the internet answered over IPv4, while IPv6 connections worked. Most " +
@@ -490,7 +490,7 @@ internal static partial class GeneralAnalyzer
         // The finding is Likely but the verdict's action confidence is only Possible: IPv4 failing
         // is observed, while what to do about it is less certain.
         run.Findings.Add(VerdictBuilder.Finding(
-            id: "ipv4-not-working",
+            code: "ipv4-not-working",
             severity: FindingSeverity.Problem,
             area: localHeals ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
             basis: EvidenceBasis.Measured,
@@ -503,9 +503,9 @@ internal static partial class GeneralAnalyzer
         // are the same ones as the general no-internet case.
         return VerdictBuilder.Verdict(
             outcome: VerdictOutcome.Failing,
-            kind: VerdictKind.Ipv6Degraded,
+            kind: VerdictKind.PartialConnectivity,
             area: localHeals ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
-            actionConfidence: Confidence.Low,
+            confidence: Confidence.Low,
             headline: "Your connection works over IPv6, but IPv4 does not reach the internet.",
             explanation: "Connections over IPv4 to independent public endpoints all failed, while IPv6 connections "
                          + "worked." + (localHeals ? " The router answers over IPv4, so the local network works." : string.Empty)

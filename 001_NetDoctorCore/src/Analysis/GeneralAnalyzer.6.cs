@@ -65,7 +65,7 @@ internal static partial class GeneralAnalyzer
                     "Names do not resolve because no DNS server is configured.",
                     "Windows could not resolve any test name, and no DNS server is configured on the adapters that carry traffic. " +
                     Reachability,
-                    ids: ["dns-no-servers"], details: [], next: DnsNoServers);
+                    findings: ["dns-no-servers"], alternatives: [], nextSteps: DnsNoServers);
             }
 
             // Confidence is only Medium because no single server was checked. The details name
@@ -80,10 +80,10 @@ internal static partial class GeneralAnalyzer
                 $"Windows could not resolve any test name with the configured DNS servers ({Text.List(configured.Select(s => DisplayText.Escape(s, 60)))}). " +
                 Reachability +
                 " This test did not query each server separately; the general diagnosis ('netdoctor diagnose') does.",
-                ids: ["dns-resolution-failing"],
-                details: ["DNS traffic may be filtered by the network.",
+                findings: ["dns-resolution-failing"],
+                alternatives: ["DNS traffic may be filtered by the network.",
                           "Security software or a VPN client on this computer may intercept DNS."],
-                next: DnsServers);
+                nextSteps: DnsServers);
         }
 
         // Name resolution policy rule sending everything to a server that does not answer.
@@ -103,9 +103,9 @@ internal static partial class GeneralAnalyzer
                 "Names do not resolve: a name resolution policy sends them to a DNS server that does not answer.",
                 $"A name resolution policy (set by Group Policy, a management tool or a VPN client) sends every name to {Text.List(policyServers.Select(s => Text.Address(s.Server)))}, which {Behavior(policyServers[0].Behavior)}. " +
                 Reachability,
-                ids: ["dns-policy-server-failing"],
-                details: ["The VPN or company network that provides this server may be disconnected or down."],
-                next: DnsThisDevice);
+                findings: ["dns-policy-server-failing"],
+                alternatives: ["The VPN or company network that provides this server may be disconnected or down."],
+                nextSteps: DnsThisDevice);
         }
 
         // Scoped servers that are excused for public names are left out here, so only scoped
@@ -125,9 +125,9 @@ internal static partial class GeneralAnalyzer
                 "Names do not resolve: the only DNS servers configured do not answer.",
                 $"The DNS servers {Text.List(scoped.Select(s => Text.Address(s.Server) + " (" + DisplayText.Escape(s.Source, 80) + ")"))} did not answer at all, and no other DNS server is configured for public names. " +
                 Reachability,
-                ids: ["dns-scoped-server-silent"],
-                details: ["The VPN or network that provides these servers may not route traffic to them."],
-                next: certain ? VpnDns : DnsServers);
+                findings: ["dns-scoped-server-silent"],
+                alternatives: ["The VPN or network that provides these servers may not route traffic to them."],
+                nextSteps: certain ? VpnDns : DnsServers);
         }
 
         // The path is through a VPN whose name server does not answer.
@@ -157,9 +157,9 @@ internal static partial class GeneralAnalyzer
                     $"The VPN {Text.Name(plan.Adapter)} provides the DNS servers {Text.List(vpnServers.Select(s => Text.Address(s.Server)))}, and they {Behavior(vpnServers[0].Behavior)}. " +
                     $"Windows could not resolve any test name. " + Reachability +
                     (f.ControlWorks ? " Public control resolvers answered through the same path." : string.Empty),
-                    ids: ["vpn-dns-not-answering", .. ControlFinding(f)],
-                    details: [],
-                    next: VpnDns);
+                    findings: ["vpn-dns-not-answering", .. ControlFinding(f)],
+                    alternatives: [],
+                    nextSteps: VpnDns);
             }
         }
 
@@ -176,7 +176,7 @@ internal static partial class GeneralAnalyzer
                 "Names do not resolve because no DNS server is configured.",
                 "Windows could not resolve any test name, and no DNS server is configured on the adapters that carry traffic. " +
                 Reachability,
-                ids: ["dns-no-servers"], details: [], next: DnsNoServers);
+                findings: ["dns-no-servers"], alternatives: [], nextSteps: DnsNoServers);
         }
 
         // Servers exist but none is public. Any non-excused scoped server would already have
@@ -194,32 +194,32 @@ internal static partial class GeneralAnalyzer
                 "Names do not resolve: no DNS server for public names is configured.",
                 $"Windows could not resolve any test name. The DNS servers configured serve specific domains only (a VPN's or a company's), and none is configured for public names. " +
                 Reachability,
-                ids: ["dns-no-public-servers"],
-                details: ["A VPN client may have replaced the DNS servers of the other adapters."],
-                next: DnsNoServers);
+                findings: ["dns-no-public-servers"],
+                alternatives: ["A VPN client may have replaced the DNS servers of the other adapters."],
+                nextSteps: DnsNoServers);
         }
 
         // Direct queries to the servers answer, but the Windows resolver fails.
         ServerFact[] answering = public_.Where(s => s.Behavior == ServerBehavior.Answering).ToArray();
 
         // If even one public server answered a direct query, the fault is placed in the Windows
-        // resolver rather than in the servers, so the area becomes WindowsResolver.
+        // resolver rather than in the servers, so the area becomes ThisDevice.
         if (answering.Length != 0)
         {
-            run.Findings.Add(Finding("dns-windows-resolver-failing", FindingSeverity.Problem, ProblemArea.Dns, EvidenceBasis.Measured, Confidence.Medium,
+            run.Findings.Add(Finding("dns-windows-resolver-failing", FindingSeverity.Problem, ProblemArea.ThisDevice, EvidenceBasis.Measured, Confidence.Medium,
                 "Windows' resolver fails while the servers answer",
                 $"Queried directly, {Text.List(answering.Select(s => Text.Address(s.Server)))} answered correctly, but the Windows resolver could not resolve the same names.",
                 [.. allNames, .. answering.SelectMany(s => s.Observations.Select(o => o.Id))]));
 
-            return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.Dns, Confidence.Medium,
+            return Verdict(VerdictOutcome.Failing, VerdictKind.DnsFailure, ProblemArea.ThisDevice, Confidence.Medium,
                 "Names do not resolve on this computer, although its DNS servers answer.",
                 $"The DNS servers {Text.List(answering.Select(s => Text.Address(s.Server)))} answered direct queries, but the Windows resolver, which applications use, failed. Something on this computer between applications and the DNS servers is interfering. " +
                 Reachability,
-                ids: ["dns-windows-resolver-failing"],
-                details: ["A name resolution policy (NRPT) may send names to a server that does not answer.",
+                findings: ["dns-windows-resolver-failing"],
+                alternatives: ["A name resolution policy (NRPT) may send names to a server that does not answer.",
                           "Security software or a VPN client may intercept DNS.",
                           "The Windows DNS Client service may be malfunctioning."],
-                next: DnsThisDevice);
+                nextSteps: DnsThisDevice);
         }
 
         // No configured server for public names answered.
@@ -241,11 +241,11 @@ internal static partial class GeneralAnalyzer
                 "Names do not resolve: DNS traffic appears to be blocked.",
                 $"The configured DNS servers ({serverList}) and public control resolvers all failed to answer, while connections to the internet by IP address worked. " +
                 Reachability,
-                ids: ["dns-traffic-blocked"],
-                details: ["Security software or a firewall on this computer may block DNS.",
+                findings: ["dns-traffic-blocked"],
+                alternatives: ["Security software or a firewall on this computer may block DNS.",
                           "The network may allow DNS only to servers that are not configured here.",
                           "The configured DNS servers and the controls may be failing at the same time (unlikely)."],
-                next: DnsBlocked);
+                nextSteps: DnsBlocked);
         }
 
         // Confidence rises to High only when the control resolvers answered. That shows DNS
@@ -279,8 +279,8 @@ internal static partial class GeneralAnalyzer
             $"The configured DNS servers ({serverList}) did not resolve any test name. {Reachability}" +
             (f.ControlWorks ? " As a control, public resolvers answered the same query, so DNS traffic itself reaches the internet." : string.Empty) +
             (serverIsGateway ? " The DNS server is the router itself, whose DNS service is often what has stopped." : string.Empty),
-            ids: ["dns-configured-servers-not-answering", .. ControlFinding(f)],
-            details: details,
-            next: serverIsGateway ? DnsRouter : DnsServers);
+            findings: ["dns-configured-servers-not-answering", .. ControlFinding(f)],
+            alternatives: details,
+            nextSteps: serverIsGateway ? DnsRouter : DnsServers);
     }
 }

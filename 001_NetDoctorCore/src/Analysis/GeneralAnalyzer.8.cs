@@ -38,7 +38,7 @@ internal static partial class GeneralAnalyzer
         }
 
         // Only these three core tests count; if any of them was skipped, interrupted or timed out,
-        // confidence drops to High instead of Proven.
+        // confidence drops to Medium instead of High.
         var notRun = run.Tests.Where(test => test.Status is TestStatus.Skipped or TestStatus.Interrupted or TestStatus.Interrupted && test.Id is "internet.ip" or "web.https" or "dns.system").Select(t => t.Title).ToArray();
 
         var plan = run.PrimaryPlan;
@@ -76,7 +76,7 @@ internal static partial class GeneralAnalyzer
         // Codes of findings at Warning severity or higher are attached, the same findings whose
         // titles fill the caveats text.
         return VerdictBuilder.Verdict(VerdictOutcome.Healthy, VerdictKind.NoProblemFound,
-            ProblemArea.None, notRun.Length > 0 ? Confidence.High : Confidence.High,
+            ProblemArea.None, notRun.Length > 0 ? Confidence.Medium : Confidence.High,
             "Your network and internet connection are working.",
             $"Traffic leaves through {Name(plan.Adapter)} ({Kind(plan.Adapter.Kind)}){works}"
                 + (notRun.Length > 0 ? " Not tested: " + List(notRun) + "." : string.Empty)

@@ -153,7 +153,7 @@ internal static partial class GeneralAnalyzer
                 .Where(p => p.MayBeTunnel)
                 .OrderByDescending(p => p.Tunnel)
                 .FirstOrDefault();
-            // The wording becomes hedged and confidence drops to Strongly only when a candidate
+            // The wording becomes hedged and confidence drops to Medium only when a candidate
             // exists whose evidence is below Identified. For example, such a plan yields "X, which
             // may be a VPN," and "outside it" instead of "the VPN".
             var certain = vpn is null || vpn.Tunnel == TunnelEvidence.Identified;
@@ -161,7 +161,7 @@ internal static partial class GeneralAnalyzer
                 ? $"The VPN {Text.Name(vpn?.Adapter)}"
                 : $"{Text.Name(vpn!.Adapter)}, which may be a VPN,";
             run.Findings.Add(VerdictBuilder.Finding(
-                "path-vpn-family-bypass", FindingSeverity.Warning, ProblemArea.Vpn, EvidenceBasis.Measured, certain ? Confidence.High : Confidence.High,
+                "path-vpn-family-bypass", FindingSeverity.Warning, ProblemArea.Vpn, EvidenceBasis.Measured, certain ? Confidence.High : Confidence.Medium,
                 title: $"{Text.Family(withheld.Family)} traffic bypasses the VPN",
                 explanation: $"{described} carries {Text.Family(vpn?.Family ?? IpFamily.IPv4)} internet traffic, but {Text.Family(withheld.Family)} traffic leaves through " +
                              $"{Text.Name(withheld.Adapter)}, outside {(certain ? "the VPN" : "it")}. Websites and services reachable over " +

@@ -47,7 +47,7 @@ internal sealed record GatewayFact
     /// </summary>
     public GatewayState State =>
         IcmpAnswered || TcpAnswered ? GatewayState.Responding
-        : Neighbor is NeighborState.Unreachable or NeighborState.Unreachable ? GatewayState.Unreachable
+        : Neighbor is NeighborState.Unreachable or NeighborState.Incomplete ? GatewayState.Unreachable
         : Neighbor is NeighborState.Reachable or NeighborState.Stale or NeighborState.Probing or NeighborState.Unknown ? GatewayState.Silent
         : GatewayState.NoReplies;
 }

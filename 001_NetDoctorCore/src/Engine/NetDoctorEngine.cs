@@ -44,7 +44,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
         var configuration = await Task.Run(() =>
             _platform.ReadConfigurationAsync(includeWirelessDetails: false, cancellationToken),
             cancellationToken).ConfigureAwait(false);
-        return InventoryBuilder.Build(configuration);
+        return InventoryBuilder.Build(configuration ?? throw new InvalidOperationException("Windows returned no network configuration"));
     }
 
     /// <summary>
@@ -233,7 +233,8 @@ public sealed class NetDoctorEngine : INetDoctorEngine
             // Configuration reading gets the linked token, so the time limit also applies before
             // any stage starts.
             configuration = await _platform.ReadConfigurationAsync(
-                request.IncludeWirelessDetails, effective.Token).ConfigureAwait(false);
+                request.IncludeWirelessDetails, effective.Token).ConfigureAwait(false)
+                ?? throw new InvalidOperationException("Windows returned no network configuration");
         }
         catch (OperationCanceledException) when (effective.IsCancellationRequested)
         {
@@ -285,7 +286,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
                     request,
                     runStartedUtc,
                     clock.UtcNow,
-                    DiagnosticCompletion.NotStarted,
+                    DiagnosticCompletion.AdapterChanged,
                     run.Inventory,
                     "No adapter with the identifier "
                     + DisplayText.Escape(adapterId, 80)
@@ -374,7 +375,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
                 }
             }
 
-            // The stage time is rounded to whole milliseconds. Skipped and Error results never
+            // The stage time is rounded to whole milliseconds. Skipped and NotPermitted results never
             // receive it, and results that already carry a duration keep their own value.
             var stageMs = Math.Round(clock.GetElapsedTime(stopwatch).TotalMilliseconds, 0);
             for (var i = before; i < run.Tests.Count; i++)
@@ -383,7 +384,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
                 // build-up failures that explain a dependent outcome) keep
                 // their own measurement; only the rest get the stage's time.
                 if (run.Tests[i].DurationMs is null
-                    && run.Tests[i].Status is not (TestStatus.Skipped or TestStatus.Failed))
+                    && run.Tests[i].Status is not (TestStatus.Skipped or TestStatus.NotPermitted))
                 {
                     run.Tests[i] = run.Tests[i] with { DurationMs = stageMs };
                 }
@@ -606,15 +607,15 @@ public sealed class NetDoctorEngine : INetDoctorEngine
             Inventory = inventory,
             Verdict = VerdictBuilder.Verdict(
                 VerdictOutcome.Inconclusive,
-                completion == DiagnosticCompletion.NotStarted
+                completion == DiagnosticCompletion.AdapterChanged
                     ? VerdictKind.Incomplete : VerdictKind.Incomplete,
                 ProblemArea.Unknown,
                 Confidence.Low,
                 "The diagnosis could not start.",
                 detail,
-                unfinishedAreas: Array.Empty<string>(),
-                limitations: Array.Empty<string>(),
-                nextSteps: completion != DiagnosticCompletion.NotStarted
+                findings: Array.Empty<string>(),
+                alternatives: Array.Empty<string>(),
+                nextSteps: completion != DiagnosticCompletion.AdapterChanged
                     ? new[] { "Run the diagnosis again." }
                     : new[] { "Choose an adapter from the current list and run the diagnosis again." }),
         };

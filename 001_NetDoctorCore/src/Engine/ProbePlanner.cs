@@ -38,7 +38,7 @@ internal static class ProbePlanner
         INetworkPlatform platform, DiagnosticRequest request, CancellationToken cancellationToken)
     {
         PlatformConfiguration configuration = await platform.ReadConfigurationAsync(false, cancellationToken)
-            .ConfigureAwait(false);
+            .ConfigureAwait(false) ?? throw new InvalidOperationException("Windows returned no network configuration");
         // The run is built from the request and the inventory so that the NetworkStages helpers
         // below derive targets exactly as a real run would.
         var run = new DiagnosticRun(request, platform, null, 0, cancellationToken)

@@ -88,7 +88,7 @@ internal static class Probes
             run.Account(ProbeKind.IcmpEcho, ScopeOf(role), IpFacts.Format(target), null, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.IcmpEcho));
             var reply = await run.Platform
                 .PingAsync(new PingProbe(target, timeout) { Binding = binding }, run.Token)
-                .ConfigureAwait(false);
+                .ConfigureAwait(false) ?? new ProbeReply(ReachabilityOutcome.Error);
             // Only a Reachable reply contributes a round-trip time; any other outcome stores null
             // even if the reply carries a time.
             rtts.Add(reply.Outcome == ReachabilityOutcome.Reached ? reply.RttMs : null);
@@ -156,7 +156,7 @@ internal static class Probes
             run.Account(ProbeKind.TcpConnect, ScopeOf(role), IpFacts.Format(target.Address), target.Port, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.TcpConnect));
             reply = await run.Platform
                 .ConnectAsync(new TcpProbe(target, timeout) { Binding = binding }, run.Token)
-                .ConfigureAwait(false);
+                .ConfigureAwait(false) ?? new ProbeReply(ReachabilityOutcome.Error);
         }
 
         // The invariant culture keeps the port number free of locale-specific formatting.
@@ -207,9 +207,9 @@ internal static class Probes
         string serverSource,
         DnsTestName name,
         DnsRecordType type,
-        ProbeBinding? binding,
-        string @operator,
-        string purpose)
+        ProbeBinding? binding = null,
+        string? @operator = null,
+        string purpose = "")
     {
         // A query through the Windows resolver has no single server address to route to, so its
         // path is marked Resolver instead of being derived.
@@ -217,7 +217,7 @@ internal static class Probes
             ? new ProbePath { Binding = PathBinding.SystemResolver }
             : run.PathTo(server, binding);
         // The scope follows the resolver kind alone, not whether a server address was given.
-        var scope = resolver == DnsResolverKind.System ? ProbeScope.PublicEndpoint : ProbeScope.LocalNetwork;
+        var scope = resolver == DnsResolverKind.ControlResolver ? ProbeScope.PublicEndpoint : ProbeScope.ConfiguredDnsServer;
         var serverDescription = server is null
             ? "Windows resolver (your configured DNS servers)"
             : IpFacts.Format(server);
@@ -248,7 +248,7 @@ internal static class Probes
             run.Account(ProbeKind.DnsQuery, scope, serverDescription, server is null ? null : 53, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.DnsQuery));
             reply = await run.Platform
                 .QueryDnsAsync(new DnsProbe(name.Name, type, timeout) { Server = server, Binding = binding }, run.Token)
-                .ConfigureAwait(false);
+                .ConfigureAwait(false) ?? new DnsReply(DnsOutcome.Error, [], null);
             // Any outcome other than a timeout ends the loop. Example: a direct query that times
             // out and then answers reports Answer with sent = 2.
             if (reply.Outcome != DnsOutcome.TimedOut)
@@ -348,7 +348,7 @@ internal static class Probes
         HttpReply? request = null;
         try
         {
-            var reply = await run.Platform.SendHttpAsync(probe, run.Token).ConfigureAwait(false);
+            var reply = await run.Platform.SendHttpAsync(probe, run.Token).ConfigureAwait(false) ?? new HttpReply { Failure = HttpFailure.Other };
             request = reply;
 
             string? redirectHost = null;
@@ -460,7 +460,7 @@ internal static class Probes
                 // that lookup is itself a contact the audit report must not omit.
                 run.Account(
                     ProbeKind.DnsQuery,
-                    ProbeScope.LocalNetwork,
+                    ProbeScope.ConfiguredDnsServer,
                     "Windows resolver (web check host names)",
                     null,
                     null,
@@ -531,7 +531,7 @@ internal static class Probes
             ReachabilityOutcome.Reached,
             ReachabilityOutcome.Refused,
             ReachabilityOutcome.Unreachable,
-            ReachabilityOutcome.Refused,
+            ReachabilityOutcome.BlockedLocally,
             ReachabilityOutcome.NotAttempted,
             ReachabilityOutcome.NoReply,
         };

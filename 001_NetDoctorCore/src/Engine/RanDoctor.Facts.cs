@@ -222,11 +222,11 @@ internal sealed record WebResult
     public bool ProxyTrusted { get; init; }
 
     /// <summary>
-    /// Reads only the system-path request, requiring both an HttpError outcome and status 407; the
+    /// Reads only the system-path request, requiring both a ProxyFailed outcome and status 407; the
     /// Direct probe is never consulted.
     /// </summary>
     public bool ProxyAuthenticationRequired =>
-        System.Outcome == HttpOutcome.UnexpectedResponse && System.StatusCode == 407;
+        System.Outcome == HttpOutcome.ProxyFailed && System.StatusCode == 407;
 }
 
 /// <summary>

@@ -109,6 +109,9 @@ internal static class Text
     /// <summary>The name of an address family.</summary>
     public static string Family(IpFamily family) => family == IpFamily.IPv6 ? "IPv6" : "IPv4";
 
+    /// <summary>A DNS name with its trailing dot — "corp.example" becomes "corp.example.".</summary>
+    public static string WithDot(string name) => name.EndsWith('.') ? name : name + ".";
+
     /// <summary>A list of items with an "and" before the last one — "Ethernet and Wi-Fi".</summary>
     public static string List(IEnumerable<string> items)
     {

@@ -223,7 +223,7 @@ public static class IpFacts
     }
 
     /// <summary>Whether the address is missing or one of the unspecified addresses, IPv4 or IPv6.</summary>
-    public static bool IsUnspecified(IPAddress address) =>
+    public static bool IsUnspecified(this IPAddress address) =>
         address is null || address.Equals(IPAddress.Any) || address.Equals(IPAddress.IPv6Any);
 
     /// <summary>An IPv6 address without its scope identifier.</summary>

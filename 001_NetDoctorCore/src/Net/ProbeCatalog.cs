@@ -86,6 +86,27 @@ namespace NetDoctor.Core.Net
         };
 
         /// <summary>
+        /// NETDOCTOR_PUBLIC_ENDPOINTS, "&lt;ipv4&gt;,&lt;ipv6&gt;;&lt;ipv4&gt;,&lt;ipv6&gt;", gives one address pair per
+        /// entry in order (Cloudflare, then Quad9) and replaces the addresses of both lists above,
+        /// keeping their operators, so a stand-in network can take their place. Unset, they stay.
+        /// </summary>
+        static ProbeCatalog()
+        {
+            if (Environment.GetEnvironmentVariable("NETDOCTOR_PUBLIC_ENDPOINTS") is not { Length: > 0 } setting)
+            {
+                return;
+            }
+
+            string[][] pairs = setting.Split(';').Select(pair => pair.Split(',')).ToArray();
+            PublicEndpoint Replaced(PublicEndpoint endpoint, int index) => endpoint with
+            {
+                IPv4 = IPAddress.Parse(pairs[index][0].Trim()), IPv6 = IPAddress.Parse(pairs[index][1].Trim())
+            };
+            ReferenceEndpoints = ReferenceEndpoints.Select(Replaced).ToArray();
+            ControlResolvers = ControlResolvers.Select(Replaced).ToArray();
+        }
+
+        /// <summary>
         /// Each test name carries a host, an operator and two address arrays, the first of IPv4 and
         /// the second of IPv6 addresses.
         /// </summary>

@@ -13,7 +13,7 @@ public sealed record HttpProbe(Uri Url, ProxyMode ProxyMode, TimeSpan Timeout)
     /// <summary>
     /// Left unset, it holds the default value of ProbeBinding.
     /// </summary>
-    public ProbeBinding Binding { get; init; }
+    public ProbeBinding? Binding { get; init; }
 
     /// <summary>Which address family the connection should use. Null: let the resolver choose.</summary>
     public IpFamily? Family { get; init; }
@@ -21,7 +21,7 @@ public sealed record HttpProbe(Uri Url, ProxyMode ProxyMode, TimeSpan Timeout)
     /// <summary>
     /// Has no initializer, so it is null unless the caller sets it.
     /// </summary>
-    public IReadOnlyList<int> TunnelInterfaces { get; init; }
+    public IReadOnlyList<int>? TunnelInterfaces { get; init; }
 
     /// <summary>Whether the automatic proxy settings are used.</summary>
     public bool AutomaticProxy { get; init; } = true;

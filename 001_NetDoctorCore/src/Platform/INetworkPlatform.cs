@@ -32,23 +32,23 @@ public interface INetworkPlatform
 {
     IDiagnosticClock Clock { get; }
 
-    Task<PlatformConfiguration> ReadConfigurationAsync(bool includeWirelessDetails, CancellationToken cancellationToken);
+    Task<PlatformConfiguration?> ReadConfigurationAsync(bool includeWirelessDetails, CancellationToken cancellationToken);
 
-    RouteDecision FindRoute(IPAddress destination, int? interfaceIndex);
+    RouteDecision? FindRoute(IPAddress destination, int? interfaceIndex);
 
     NeighborEntry FindNeighbor(IPAddress address, int interfaceIndex);
 
-    InterfaceCounters ReadCounters(int interfaceIndex);
+    InterfaceCounters? ReadCounters(int interfaceIndex);
 
-    Task<ProbeReply> PingAsync(PingProbe probe, CancellationToken cancellationToken);
+    Task<ProbeReply?> PingAsync(PingProbe probe, CancellationToken cancellationToken);
 
-    Task<ProbeReply> ConnectAsync(TcpProbe probe, CancellationToken cancellationToken);
+    Task<ProbeReply?> ConnectAsync(TcpProbe probe, CancellationToken cancellationToken);
 
-    Task<DnsReply> QueryDnsAsync(DnsProbe probe, CancellationToken cancellationToken);
+    Task<DnsReply?> QueryDnsAsync(DnsProbe probe, CancellationToken cancellationToken);
 
-    Task<ProxyReply> ResolveProxyAsync(Uri url, CancellationToken cancellationToken);
+    Task<ProxyReply?> ResolveProxyAsync(Uri url, CancellationToken cancellationToken);
 
-    Task<HttpReply> SendHttpAsync(HttpProbe probe, CancellationToken cancellationToken);
+    Task<HttpReply?> SendHttpAsync(HttpProbe probe, CancellationToken cancellationToken);
 
-    Task<LoadReply> TransferAsync(LoadProbe probe, IProgress<long>? progress, CancellationToken cancellationToken);
+    Task<LoadReply?> TransferAsync(LoadProbe probe, IProgress<long>? progress, CancellationToken cancellationToken);
 }

@@ -13,14 +13,14 @@ public sealed record LoadProbe(Uri Url, LoadDirection Direction, long MaxBytes, 
     /// <summary>Parallel streams.</summary>
     public int Streams { get; init; } = 4;
 
-    public ProbeBinding Binding { get; init; }
+    public ProbeBinding? Binding { get; init; }
 
     public IpFamily? Family { get; init; }
 
     /// <summary>
     /// Like the other tunnel list, it is null unless set, since it has no initializer.
     /// </summary>
-    public IReadOnlyList<int> TunnelInterfaces { get; init; }
+    public IReadOnlyList<int>? TunnelInterfaces { get; init; }
 
     /// <summary>Whether the automatic proxy settings are used.</summary>
     public bool AutomaticProxy { get; init; } = true;

@@ -36,10 +36,10 @@ public sealed record AdapterFacts
     /// <summary>
     /// Each snapshot gets fresh configuration objects unless the initializer supplies others.
     /// </summary>
-    public IpConfiguration IPv4 { get; init; } = new();
-    public IpConfiguration IPv6 { get; init; } = new();
+    public IpConfiguration IPv4 { get; init; } = new() { Family = IpFamily.IPv4 };
+    public IpConfiguration IPv6 { get; init; } = new() { Family = IpFamily.IPv6 };
     public string DnsSuffix { get; init; } = "";
-    public WirelessDetails Wireless { get; init; } = new();
+    public WirelessDetails Wireless { get; init; } = new() { Availability = WirelessDetailsAvailability.NotRequested };
 }
 
 public sealed record RouteFacts
@@ -57,10 +57,10 @@ public sealed record RouteDecision
     public required int InterfaceIndex { get; init; }
     public IPAddress? NextHop { get; init; }
     public IPAddress? SourceAddress { get; init; }
-    public string RoutePrefix { get; init; }
+    public string? RoutePrefix { get; init; }
 }
 
-public sealed record NeighborEntry(NeighborState State, bool HardwareAddressKnown)
+public sealed record NeighborEntry(NeighborState State, bool HardwareAddressKnown = false)
 {
     /// <summary>
     /// One shared instance, and record equality makes any entry with the same values compare equal

@@ -30,7 +30,7 @@ internal static class ConfigurationStages
     /// "no usable adapter" into a puzzle about adapters nobody asked NetDoctor to look at.
     /// </remarks>
     public static IEnumerable<NetworkAdapter> Relevant(NetworkInventory inventory)
-        => inventory.Adapters.Where(a => a.Kind != AdapterKind.Loopback && a.Kind != AdapterKind.Wireless);
+        => inventory.Adapters.Where(a => a.Kind != AdapterKind.Loopback);
 
     /// <summary>
     /// Sorts the relevant adapters into connected, up without an address, and the rest. The branch
@@ -306,7 +306,7 @@ internal static class ConfigurationStages
                 SourceAddress = source is null ? null : IpFacts.Format(source),
                 EffectiveMetric = route?.EffectiveMetric,
                 ThroughVpn = adapter.Kind == AdapterKind.Vpn,
-                Selection = bound is null ? PathSelection.NoConnectedAdapter : PathSelection.UserSelected,
+                Selection = bound is null ? PathSelection.Automatic : PathSelection.UserSelected,
                 RouteLookupDestination = IpFacts.Format(reference),
                 Explanation = explanation,
                 OtherDefaultRoutes = others

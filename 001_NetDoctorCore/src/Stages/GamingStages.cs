@@ -6,6 +6,7 @@
  * run.Facts.Gaming, and then rereads the configuration to record connection changes. Stability,
  * AdapterComparison and UserEndpoint only read those stored facts, so they find data only after
  * IdleSampling has run; otherwise they record a skipped result.
+ * Loaded samples the main targets again while a transfer the user started runs in each direction.
  */
 using System.Globalization;
 using System.Net;
@@ -51,7 +52,7 @@ internal static class GamingStages
         return
             ConfigurationStages.DefaultRoutes(run.Inventory, run.PrimaryPlan!.Family)
                 .Select(r => run.Inventory.Adapters.FirstOrDefault(a => a.Id == r.AdapterId))
-                .FirstOrDefault(a => a is { Kind: AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Cellular or AdapterKind.Cellular });
+                .FirstOrDefault(a => a is { Kind: AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Cellular or AdapterKind.Bluetooth });
     }
 
     /// <summary>The Wi-Fi link of the connection that carries internet traffic: signal, radio and link rate.</summary>
@@ -146,7 +147,13 @@ internal static class GamingStages
         // Reads the configuration again without external lookups, then builds a fresh inventory so
         // adapters can be matched by Id against run.Inventory, which holds the state from before
         // sampling.
-        PlatformConfiguration after = await run.Platform.ReadConfigurationAsync(external: false, run.Token).ConfigureAwait(false);
+        PlatformConfiguration? after = await run.Platform.ReadConfigurationAsync(includeWirelessDetails: false, run.Token).ConfigureAwait(false);
+        // A configuration that could not be read gives nothing to compare with.
+        if (after is null)
+        {
+            return;
+        }
+
         NetworkInventory recheck = InventoryBuilder.Build(after);
         foreach (NetworkAdapter before in ConfigurationStages.Relevant(run.Inventory))
         {
@@ -255,7 +262,7 @@ internal static class GamingStages
         if (plan.ThroughVpn)
         {
             GatewayFact? beneath = run.Facts.Gateways.FirstOrDefault(
-                g => g.Alternate && g.Adapter.Kind != AdapterKind.VirtualSwitch && g.State == TestStatus.Passed
+                g => g.Alternate && g.Adapter.Kind != AdapterKind.VirtualSwitch && g.State == GatewayState.Responding
                      && g.Adapter.Id == PhysicalAdapter(run)?.Id);
             if (beneath is not null)
             {
@@ -268,7 +275,7 @@ internal static class GamingStages
                 targets.Add(target with { Label = "local router (beneath the VPN)" });
             }
         }
-        else if (gateway is { State: TestStatus.Passed })
+        else if (gateway is { State: GatewayState.Responding })
         {
             // The same address the probe measured, bound the same way.
             targets.Add(GatewayTarget(gateway, plan.Binding, alternate: false));
@@ -305,7 +312,7 @@ internal static class GamingStages
         if (run.Request.Probes.AllowAlternateAdapters && run.BoundAdapter is null)
         {
             foreach (GatewayFact other in run.Facts.Gateways
-                         .Where(g => g.Alternate && g.State == TestStatus.Passed && targets.All(t => t.Adapter?.Id != g.Adapter.Id))
+                         .Where(g => g.Alternate && g.State == GatewayState.Responding && targets.All(t => t.Adapter?.Id != g.Adapter.Id))
                          .Take(1))
             {
                 IPAddress source = RouteSelector.SourceFor(other.Adapter, other.Family);
@@ -556,8 +563,8 @@ internal static class GamingStages
         run.Account(kind, Probes.ScopeOf(target.Role), IpFacts.Format(target.Address), target.Port,
             target.Endpoint?.Operator, purpose, ProbeCatalog.ApproximateBytes(kind));
         ProbeReply reply = target.Method == ProbeMethod.IcmpEcho
-            ? await run.Platform.PingAsync(new PingProbe(target.Address, Timeouts.Sample) { Binding = target.Binding }, run.Token).ConfigureAwait(false)
-            : await run.Platform.ConnectAsync(new TcpProbe(new IPEndPoint(target.Address, target.Port!.Value), Timeouts.Sample) { Binding = target.Binding }, run.Token).ConfigureAwait(false);
+            ? await run.Platform.PingAsync(new PingProbe(target.Address, Timeouts.Sample) { Binding = target.Binding }, run.Token).ConfigureAwait(false) ?? new ProbeReply(ReachabilityOutcome.Error)
+            : await run.Platform.ConnectAsync(new TcpProbe(new IPEndPoint(target.Address, target.Port!.Value), Timeouts.Sample) { Binding = target.Binding }, run.Token).ConfigureAwait(false) ?? new ProbeReply(ReachabilityOutcome.Error);
         // A TCP refusal counts as an answer for gateways and the user's endpoint, but not for
         // reference endpoints, where only a full success counts.
         bool answered = reply.Outcome == ReachabilityOutcome.Reached
@@ -831,6 +838,149 @@ internal static class GamingStages
     // Under load
     // ------------------------------------------------------------------
 
+    /// <summary>
+    /// Latency to the idle targets while a bounded transfer runs in each chosen direction (Both:
+    /// download, then upload). No load is generated unless the user started the test.
+    /// </summary>
+    public static async Task Loaded(DiagnosticRun run)
+    {
+        GamingFacts gaming = run.Facts.Gaming;
+        LoadedLatencyOptions? load = run.Request.Gaming.LoadedLatency;
+        if (load is null)
+        {
+            run.Tests.Add(NetworkStages.Skipped("latency.loaded", DiagnosticStage.LoadedLatency, "Latency under load",
+                "Not requested: the loaded-latency test was not selected."));
+            return;
+        }
+
+        gaming.LoadRequested = true;
+        if (!load.UserInitiated || !run.PublicAllowed)
+        {
+            run.Tests.Add(NetworkStages.NotPermitted("latency.loaded", DiagnosticStage.LoadedLatency, "Latency under load",
+                load.UserInitiated
+                    ? "Not run: probes to public endpoints were not permitted."
+                    : "Not run: the loaded-latency test was not started by the user, so no load was generated."));
+            return;
+        }
+
+        // The main targets of the idle window; the other adapter and the user's endpoint are
+        // measured only at idle.
+        SampleTarget[] targets = gaming.Idle.Where(s => !s.Alternate && s.Role != TargetRole.UserEndpoint)
+            .Select(s => s.Target).OfType<SampleTarget>().ToArray();
+        if (run.PrimaryPlan is not { } plan || targets.Length == 0)
+        {
+            run.Tests.Add(NetworkStages.Skipped("latency.loaded", DiagnosticStage.LoadedLatency, "Latency under load",
+                "Skipped: idle latency was not measured, so there is nothing to compare latency under load with."));
+            return;
+        }
+
+        var summary = new List<string>();
+        var evidence = new List<string>();
+        LoadDirection[] directions = load.Direction == LoadDirection.Both
+            ? [LoadDirection.Download, LoadDirection.Upload]
+            : [load.Direction];
+        foreach (LoadDirection direction in directions)
+        {
+            if (run.Token.IsCancellationRequested)
+            {
+                break;
+            }
+
+            Uri url = LoadUrl(load, direction);
+            SamplingPhase phase = direction == LoadDirection.Upload ? SamplingPhase.LoadedUpload : SamplingPhase.LoadedDownload;
+            var progress = new LoadProgress(run, url.IdnHost, phase);
+            // Bound, kept inside a tunnel and proxied the way the web checks are.
+            var probe = new LoadProbe(url, direction, load.MaxBytes, load.MaxDuration)
+            {
+                Streams = LoadStreams, Binding = plan.Binding, Family = run.ConnectFamily,
+                TunnelInterfaces = run.TunnelInterfaces, AutomaticProxy = !run.TunnelGuarded
+            };
+
+            // Sampling runs beside the transfer and ends with it, one round past MaxDuration at
+            // the latest.
+            long start = run.Clock.GetTimestamp();
+            Task<LoadReply?> transfer = run.Platform.TransferAsync(probe, progress, run.Token);
+            LatencySeries[] series = await SampleWindow(run, targets, phase, load.MaxDuration, run.Request.Gaming.SampleInterval, transfer).ConfigureAwait(false);
+            double loadedFor = Math.Round(run.Clock.GetElapsedTime(start).TotalMilliseconds, 0);
+            LoadReply reply;
+            try
+            {
+                // No reply means the transfer could not be made.
+                reply = await transfer.ConfigureAwait(false) ?? new LoadReply(progress.Bytes, loadedFor, LoadStopReason.Failed);
+            }
+            catch (OperationCanceledException) when (run.Token.IsCancellationRequested)
+            {
+                reply = new LoadReply(progress.Bytes, loadedFor, LoadStopReason.Cancelled);
+            }
+
+            // Recorded with the bytes it moved, together with the lookups of the server's name its
+            // streams make; a transfer withheld before it connected is not recorded.
+            if (!reply.Withheld)
+            {
+                run.Account(direction == LoadDirection.Upload ? ProbeKind.LoadUpload : ProbeKind.LoadDownload, ProbeScope.LoadTest,
+                    url.GetLeftPart(UriPartial.Path), null, LoadOperator(url),
+                    $"loaded-latency test: {(direction == LoadDirection.Upload ? "upload" : "download")} up to {Text.Bytes(load.MaxBytes)}{(direction == LoadDirection.Upload ? " of filler data" : string.Empty)} in at most {Text.Seconds(load.MaxDuration)}",
+                    reply.BytesTransferred);
+                for (int i = 0; i < LoadStreams; i++)
+                {
+                    run.Account(ProbeKind.DnsQuery, ProbeScope.ConfiguredDnsServer, "Windows resolver (load test host name)", null, null,
+                        "resolve the load test server's name", ProbeCatalog.ApproximateBytes(ProbeKind.DnsQuery));
+                }
+            }
+
+            gaming.LoadRan = true;
+            // Bits per microsecond are megabits per second.
+            LoadObservation observation = run.Add(new LoadObservation
+            {
+                Id = string.Empty, Direction = direction, ServerHost = url.IdnHost,
+                BytesTransferred = reply.BytesTransferred, DurationMs = reply.DurationMs,
+                ThroughputMbps = reply.DurationMs > 0 ? LatencyMath.Round(reply.BytesTransferred * 8 / (reply.DurationMs * 1000)) : null,
+                StopReason = reply.StopReason, Detail = LoadDetail(direction, url, reply, load)
+            });
+            summary.Add(observation.Detail);
+            evidence.Add(observation.Id);
+            for (int i = 0; i < targets.Length; i++)
+            {
+                LatencySeries recorded = run.Add(series[i] with { LoadedForMs = loadedFor });
+                var fact = new SeriesFact
+                {
+                    Series = recorded, Role = targets[i].Role, Alternate = targets[i].Alternate,
+                    Adapter = targets[i].Adapter, Endpoint = targets[i].Endpoint, Target = targets[i]
+                };
+                gaming.Loaded.Add(fact);
+                summary.Add(DescribeSeries(fact));
+                evidence.Add(recorded.Id);
+            }
+        }
+
+        // The rise at the best idle reference grades the test, by the same limits the verdict
+        // uses; without data moved there is nothing to judge.
+        bool cutShort = run.Token.IsCancellationRequested;
+        double? increase = LoadedIncrease(gaming);
+        bool lossy = gaming.Loaded.Any(s => s.Role == TargetRole.ReferenceEndpoint && GamingThresholds.IsLossy(s.Stats));
+        if (increase is { } rise)
+        {
+            summary.Add($"The median latency to the best reference endpoint changed by {Text.Ms(rise)} from idle.");
+        }
+
+        run.Tests.Add(new TestResult
+        {
+            Id = "latency.loaded",
+            Stage = DiagnosticStage.LoadedLatency,
+            Title = "Latency under load",
+            Status = cutShort ? TestStatus.Interrupted
+                : !run.Load.Any(l => l.BytesTransferred > 0) ? TestStatus.Inconclusive
+                : increase >= GamingThresholds.SevereLoadIncreaseMs ? TestStatus.Failed
+                : increase >= GamingThresholds.LoadIncreaseMs || lossy ? TestStatus.Warning
+                : increase is null ? TestStatus.Inconclusive
+                : TestStatus.Passed,
+            Summary = (cutShort ? "The test was cut short. " : string.Empty) + string.Join(" ", summary),
+            ObservationIds = evidence
+        });
+        // Cancellation is rethrown only after the partial result has been added to the tests.
+        run.Token.ThrowIfCancellationRequested();
+    }
+
     /// <summary>How far the latency to the best idle reference rose while a transfer ran.</summary>
     public static double? LoadedIncrease(GamingFacts gaming)
     {
@@ -961,7 +1111,7 @@ internal static class GamingStages
 
         // Warn on any loss at all, jitter of 10 to 20 ms, or a single spike. For example, 0.5%
         // loss with 4 ms jitter warns.
-        if (measured.Any(s => (s.Stats.LossPercent ?? 0) > 0 || (s.Stats.JitterMs ?? 0) >= 10 || s.Stats.Spikes > 0))
+        if (measured.Any(s => s.Stats.LossPercent > 0 || (s.Stats.JitterMs ?? 0) >= 10 || s.Stats.Spikes > 0))
         {
             return TestStatus.Warning;
         }

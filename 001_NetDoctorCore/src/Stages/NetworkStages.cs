@@ -42,7 +42,7 @@ internal static class NetworkStages
                 ? "Skipped: the route to the internet has no gateway to test (a point-to-point connection such as some VPNs)."
                 : "Skipped: there is no default gateway to test.";
 
-            run.Tests.Add(Skipped("gateway", DiagnosticStage.Path, "Default gateway", why));
+            run.Tests.Add(Skipped("gateway", DiagnosticStage.Gateway, "Default gateway", why));
             return;
         }
 
@@ -104,7 +104,7 @@ internal static class NetworkStages
         // Inconclusive. Only alternate gateways present gives NotEvaluated.
         GatewayFact[] main = run.Facts.Gateways.Where(g => !g.Alternate).ToArray();
         TestStatus status = main.Length == 0
-            ? TestStatus.Inconclusive
+            ? TestStatus.Skipped
             : main.All(g => g.State == GatewayState.Responding)
                 ? TestStatus.Passed
                 : main.Any(g => g.State == GatewayState.Unreachable) &&
@@ -121,7 +121,7 @@ internal static class NetworkStages
         run.Tests.Add(new TestResult
         {
             Id = "gateway",
-            Stage = DiagnosticStage.Path,
+            Stage = DiagnosticStage.Gateway,
             Title = "Default gateway",
             Status = status,
             Summary = aside + string.Join(" ", lines),
@@ -235,7 +235,7 @@ internal static class NetworkStages
         string purpose = target.Alternate ? "compare another connected adapter's gateway" : "check the local router is reachable";
 
         ReachabilityObservation icmp = await Probes
-            .PingAsync(run, target.Gateway, TargetRole.Gateway, label, replies: 3, Timeouts.GatewayIcmp, target.Binding, purpose)
+            .PingAsync(run, target.Gateway, TargetRole.Gateway, label, attempts: 3, Timeouts.GatewayIcmp, target.Binding, purpose)
             .ConfigureAwait(false);
 
         // Read after the ping, so the neighbor entry reflects the address resolution that sending
@@ -891,7 +891,7 @@ internal static class NetworkStages
                     Timeouts.ReferenceTcp, binding, purpose, endpoint.Operator);
                 Task<ReachabilityObservation>? icmpTask = alternate ? null
                     : Probes.PingAsync(run, address, TargetRole.ReferenceEndpoint, label,
-                        replies: 2, Timeouts.ReferenceIcmp, binding, purpose, endpoint.Operator);
+                        attempts: 2, Timeouts.ReferenceIcmp, binding, purpose, endpoint.Operator);
 
                 await Task.WhenAll(icmpTask is null ? new[] { tcpTask } : new[] { tcpTask, icmpTask })
                     .ConfigureAwait(false);
@@ -980,7 +980,7 @@ internal static class NetworkStages
             run.Tests.Add(new TestResult
             {
                 Id = "proxy",
-                Stage = DiagnosticStage.Web,
+                Stage = DiagnosticStage.Proxy,
                 Title = "Proxy settings",
                 Status = TestStatus.Inconclusive,
                 Summary = "The current user's proxy settings could not be read." + winHttp
@@ -993,7 +993,7 @@ internal static class NetworkStages
             run.Tests.Add(new TestResult
             {
                 Id = "proxy",
-                Stage = DiagnosticStage.Web,
+                Stage = DiagnosticStage.Proxy,
                 Title = "Proxy settings",
                 Status = TestStatus.Passed,
                 Summary = "No proxy is configured for this user; web requests go directly." + winHttp
@@ -1025,7 +1025,7 @@ internal static class NetworkStages
             run.Tests.Add(new TestResult
             {
                 Id = "proxy",
-                Stage = DiagnosticStage.Web,
+                Stage = DiagnosticStage.Proxy,
                 Title = "Proxy settings",
                 Status = TestStatus.Inconclusive,
                 Summary = $"This user's proxy settings use {settings}. Automatic proxy configuration was not evaluated: while internet traffic goes through {TunnelName(run)}, Windows would look for it and download it by its own routing, which NetDoctor cannot keep inside the tunnel. {used}" + winHttp
@@ -1051,7 +1051,7 @@ internal static class NetworkStages
 
         // Both URLs are resolved at once; the replies come back in URL order, so replies[index]
         // belongs to urls[index].
-        ProxyReply[] replies = await Task.WhenAll(urls.Select(url => run.Platform.ResolveProxyAsync(url, run.Token))).ConfigureAwait(false);
+        ProxyReply[] replies = await Task.WhenAll(urls.Select(async url => await run.Platform.ResolveProxyAsync(url, run.Token).ConfigureAwait(false) ?? new ProxyReply(ProxyResolutionOutcome.Error, []))).ConfigureAwait(false);
 
         for (int index = 0; index < urls.Length; index++)
         {
@@ -1089,7 +1089,7 @@ internal static class NetworkStages
         run.Tests.Add(new TestResult
         {
             Id = "proxy",
-            Stage = DiagnosticStage.Web,
+            Stage = DiagnosticStage.Proxy,
             Title = "Proxy settings",
             Status = status,
             Summary = "This user's proxy settings use " + settings + ". " + string.Join(" ", facts.Resolutions.Select(r => r.Detail)) + winHttp,
@@ -1307,7 +1307,7 @@ internal static class NetworkStages
     /// the request forbids a probe.
     /// </summary>
     public static TestResult Skipped(string id, DiagnosticStage stage, string title, string reason)
-        => new() { Id = id, Stage = stage, Title = title, Status = TestStatus.Inconclusive, Summary = reason };
+        => new() { Id = id, Stage = stage, Title = title, Status = TestStatus.Skipped, Summary = reason };
 
     public static TestResult NotPermitted(string id, DiagnosticStage stage, string title, string reason)
         => new() { Id = id, Stage = stage, Title = title, Status = TestStatus.NotPermitted, Summary = reason };

@@ -216,11 +216,11 @@ internal static class ReportText
             }
             foreach (var load in report.Evidence.Load)
             {
-                // The trailing period of LoadRateNote is removed and the note is lowercased so it
+                // The trailing period of ThroughputNote is removed and the note is lowercased so it
                 // fits inside the parentheses.
-                Line($"- Load test {Wording.LoadDirectionName(load.Direction).ToLowerInvariant()}: {format.Bytes(load.BytesTransferred)} in {format.Duration(TimeSpan.FromMilliseconds(load.DurationMs))}, {format.Megabits(load.ThroughputMbps)} ({Wording.LoadRateNote.TrimEnd('.').ToLowerInvariant()}); {Wording.StopReason(load.StopReason)}.");
+                Line($"- Load test {Wording.LoadDirectionName(load.Direction).ToLowerInvariant()}: {format.Bytes(load.BytesTransferred)} in {format.Duration(TimeSpan.FromMilliseconds(load.DurationMs))}, {format.Megabits(load.ThroughputMbps)} ({Wording.ThroughputNote.TrimEnd('.').ToLowerInvariant()}); {Wording.StopReason(load.StopReason)}.");
             }
-            Line(Wording.MethodLine);
+            Line(Wording.MeasurementMethodNote);
         }
 
         if (report.Findings.Count > 0)

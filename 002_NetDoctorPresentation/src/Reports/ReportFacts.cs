@@ -9,6 +9,7 @@
  */
 using System.Globalization;
 using NetDoctor.Contracts;
+using NetDoctor.Core;
 using NetDoctor.Presentation.Formatting;
 using NetDoctor.Presentation.ViewModels;
 
@@ -168,7 +169,7 @@ public static class ReportFacts
         // Either condition alone is enough. A run marked Complete that has a single Incomplete
         // test still counts as unfinished.
         return report.Completion != DiagnosticCompletion.Completed ||
-            report.Tests.Any(test => test.Status == TestStatus.Inconclusive);
+            report.Tests.Any(test => test.Status == TestStatus.Interrupted);
     }
 
     /// <summary>
@@ -240,7 +241,7 @@ public static class ReportFacts
             DiagnosticCompletion.Completed => null,
             DiagnosticCompletion.Cancelled => "You stopped the diagnosis before it finished. The result shows only what was measured before: tests that did not finish are marked, and nothing that was not tested is reported as working.",
             DiagnosticCompletion.TimedOut => "The diagnosis reached its time limit before it finished. The result shows only what was measured before: tests that did not finish are marked, and nothing that was not tested is reported as working.",
-            DiagnosticCompletion.NotStarted => "The diagnosis could not start, so nothing was probed.",
+            DiagnosticCompletion.NotStarted or DiagnosticCompletion.AdapterChanged => "The diagnosis could not start, so nothing was probed.",
             _ => "Not confirmed: the diagnosis did not finish, so a working connection cannot be confirmed.",
         };
 
@@ -296,5 +297,23 @@ public static class ReportFacts
         return adapter is not null
             ? "'" + Show(adapter.Name) + "' only (" + Wording.AdapterKindName(adapter.Kind) + "); every probe was bound to it"
             : "The adapter " + Show(adapterId, 80) + ", which no longer exists";
+    }
+
+    /// <summary>
+    /// The sentence a report says for a fixed status label, keyed by its
+    /// <see cref="StatusLabel.Code"/>, for a result that has no text of its own.
+    /// </summary>
+    public static class Catalogue
+    {
+        /// <summary>An unknown code gets the not-measured sentence, never an exception.</summary>
+        public static string Statement(string code) => code switch
+        {
+            "measured" => "Latency under load was measured.",
+            "skipped" => "Latency under load was not measured: the test was skipped.",
+            "timed-out" => "Latency under load was cut short: the diagnosis reached its time limit while the test ran.",
+            "cancelled" => "Latency under load was cut short: you stopped the diagnosis while the test ran.",
+            "not-attempted" => "Latency under load was not measured: the test could not be attempted.",
+            _ => "Latency under load was not measured.",
+        };
     }
 }

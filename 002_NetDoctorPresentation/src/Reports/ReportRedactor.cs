@@ -240,10 +240,10 @@ public static class ReportRedactor
                 plan.ConfigurationAddress(observation.Server);
             }
 
-            // Targets in the gateway and public-address roles belong to this network; targets in
-            // other roles are the probes' own destinations.
+            // Targets in the gateway role belong to this network; targets in other roles are the
+            // probes' own destinations.
             foreach (var reachable in report.Evidence.Reachability
-                .Where(r => r.Role is TargetRole.Gateway or TargetRole.ReferenceEndpoint or TargetRole.ReferenceEndpoint)
+                .Where(r => r.Role is TargetRole.Gateway)
                 .Select(r => r.Target))
             {
                 plan.ConfigurationAddress(reachable);

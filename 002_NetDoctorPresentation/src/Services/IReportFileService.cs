@@ -8,6 +8,6 @@ public enum ReportFormat { Text, Json }
 /// <summary>Picks a save target and writes report content to it.</summary>
 public interface IReportFileService
 {
-    SaveTarget PickTarget(string suggestedFileName);
+    SaveTarget? PickTarget(string suggestedFileName);
     Task WriteAsync(string path, string content, CancellationToken cancellationToken);
 }

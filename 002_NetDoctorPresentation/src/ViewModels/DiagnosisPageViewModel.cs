@@ -317,7 +317,7 @@ public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
         && Disclosure is { CanRun: true }
         && OptionsAreValid
         && !Adapters.SelectionIsMissing
-        && Adapters.State != AsyncState.Loading
+        && Adapters.State != AdapterListState.Loading
         && _disclosureKey == TryKeyOfCurrentOptions();
 
     /// <summary>

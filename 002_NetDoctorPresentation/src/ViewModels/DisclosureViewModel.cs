@@ -41,7 +41,7 @@ public sealed class DisclosureViewModel
         // keeps first-seen order, so items inside a group stay in the order of disclosure.Probes.
         // Each probe becomes its own item, even when two share a kind.
         Groups = disclosure.Probes
-            .Where(p => p.Kind is not (ProbeKind.IcmpEcho or ProbeKind.IcmpEcho))
+            .Where(p => p.Kind is not ProbeKind.IcmpEcho)
             .GroupBy(p => p.Scope)
             .OrderBy(g => g.Key)
             .Select(g => new DisclosureGroupViewModel(

@@ -65,7 +65,7 @@ public sealed class GamingResultViewModel
         // Only these two outcomes place a problem; for any other outcome no segment is flagged,
         // whatever the area says.
         var found = report.Verdict.Outcome is VerdictOutcome.Degraded or VerdictOutcome.Failing;
-        // Isp and PublicPath both flag the third segment, whose title gains the VPN wording when
+        // Upstream and Vpn both flag the third segment, whose title gains the VPN wording when
         // the report says the path ran through a VPN.
         Segments =
         [
@@ -73,7 +73,7 @@ public sealed class GamingResultViewModel
             new LocationSegmentViewModel("Your local network and router", found && area == ProblemArea.LocalNetwork),
             new LocationSegmentViewModel(
                 gaming?.ThroughVpn == true ? "Beyond your router (VPN and provider)" : "Beyond your router",
-                found && area is ProblemArea.Upstream or ProblemArea.Upstream),
+                found && area is ProblemArea.Upstream or ProblemArea.Vpn),
             new LocationSegmentViewModel("A particular destination", found && area == ProblemArea.RemoteDestination),
         ];
 
@@ -216,27 +216,26 @@ public sealed class LoadResultViewModel
     public LoadResultViewModel(DiagnosticReport report, ValueFormat format)
     {
         // The loaded test is the one user test; its status answers whether it produced evidence.
-        var loadedTest = report.Evidence.UserTests.FirstOrDefault(t => t.Id == "latency.loaded");
+        var loadedTest = report.Tests.FirstOrDefault(t => t.Id == "latency.loaded");
         // A missing loaded test gives a null status, which only the discard arm matches, so it is
         // shown as NotComparable.
         Status = loadedTest?.Status switch
         {
-            TestStatus.Passed => StatusLabel.Measured,
+            TestStatus.Passed or TestStatus.Warning or TestStatus.Failed => StatusLabel.Measured,
             TestStatus.Skipped => StatusLabel.Skipped,
-            TestStatus.Interrupted => StatusLabel.TimedOut,
+            TestStatus.Interrupted when report.Completion == DiagnosticCompletion.TimedOut => StatusLabel.TimedOut,
             TestStatus.Interrupted => StatusLabel.Cancelled,
-            TestStatus.Skipped => StatusLabel.NotAttempted,
+            TestStatus.NotPermitted => StatusLabel.NotAttempted,
             _ => StatusLabel.NotComparable,
         };
-        // A null Gaming makes the lifted comparison false, so IsMeasured needs a succeeded test
-        // and at least one load observation.
-        IsMeasured = loadedTest?.Status == TestStatus.Passed && report.Gaming?.LoadObservations.Count > 0;
+        // IsMeasured needs a test that ran to a grade and at least one load observation.
+        IsMeasured = loadedTest?.Status is TestStatus.Passed or TestStatus.Warning or TestStatus.Failed && report.Evidence.Load.Count > 0;
 
         // Aggregate has no seed and throws on an empty sequence; it is reached only when
         // IsMeasured has proved at least one observation, and it joins the lines with newlines.
         Headline = !IsMeasured
-            ? loadedTest?.Detail ?? ReportFacts.Catalogue.Statement(Status.Code)
-            : report.Gaming!.LoadObservations
+            ? loadedTest?.Summary ?? ReportFacts.Catalogue.Statement(Status.Code)
+            : report.Evidence.Load
                 .Select(load => $"{Wording.LoadDirectionName(load.Direction)}: {format.Bytes(load.BytesTransferred)} in {format.Duration(TimeSpan.FromMilliseconds(load.DurationMs))}, average {format.Megabits(load.ThroughputMbps)}; {Wording.StopReason(load.StopReason)}.")
                 .Aggregate((a, b) => a + "\n" + b);
 
@@ -244,14 +243,14 @@ public sealed class LoadResultViewModel
         // Count and Max run only on a non-empty loaded list; Max takes the largest LoadedForMs
         // over every non-idle series.
         TestSummary = IsMeasured && loadedSeries.Count > 0
-            ? $"{loadedSeries.Count(s => s.Phase is SamplingPhase.LoadedDownload or SamplingPhase.RecoveryAfterLoad)} of the samples were taken while the connection was loaded; the longest had been running {format.Duration(TimeSpan.FromMilliseconds(loadedSeries.Max(s => s.LoadedForMs)))}."
+            ? $"{loadedSeries.Count(s => s.Phase is SamplingPhase.LoadedDownload or SamplingPhase.LoadedUpload or SamplingPhase.RecoveryAfterLoad)} of the samples were taken while the connection was loaded; the longest had been running {format.Duration(TimeSpan.FromMilliseconds(loadedSeries.Max(s => s.LoadedForMs)))}."
             : null;
 
         // An empty list rather than null lets the view bind it without a check when no transfer
         // was observed.
-        Transfers = report.Gaming is null || report.Gaming.LoadObservations.Count == 0
+        Transfers = report.Evidence.Load.Count == 0
             ? []
-            : report.Gaming.LoadObservations
+            : report.Evidence.Load
                 .Select(load => $"{Wording.LoadDirectionName(load.Direction)}: {format.Bytes(load.BytesTransferred)} in {format.Duration(TimeSpan.FromMilliseconds(load.DurationMs))}, average {format.Megabits(load.ThroughputMbps)}; {Wording.StopReason(load.StopReason)}.")
                 .ToList();
     }

@@ -276,7 +276,7 @@ internal static class CommandLine
             {
                 // The normalized result is discarded; the call is made only so that its
                 // ArgumentException checks can reject the options.
-                _ = RequestNormalizer.Normalize(options.ToRequest(AdapterSelection.Automatic, onDemand: true));
+                _ = RequestNormalizer.Normalize(options.ToRequest(AdapterSelection.Automatic, includeLoad: true));
             }
             catch (ArgumentException exception)
             {

@@ -176,7 +176,7 @@ internal sealed class HumanRenderer
     {
         // Without --verbose only findings of Warning or higher are kept, which relies on the order
         // of the Severity values.
-        var shown = findings.Where(f => _verbose || f.Severity >= Severity.Warning).ToList();
+        var shown = findings.Where(f => _verbose || f.Severity >= FindingSeverity.Warning).ToList();
         var hidden = findings.Count - shown.Count;
         // The heading is skipped only when there are no findings at all. With three informational
         // findings and no --verbose, it prints the heading and "(3 informational findings not

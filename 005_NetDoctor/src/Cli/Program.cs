@@ -83,7 +83,7 @@ internal static class NetDoctorApp
         return report.Completion switch
         {
             DiagnosticCompletion.Cancelled => 130,
-            DiagnosticCompletion.NotStarted => 3,
+            DiagnosticCompletion.NotStarted or DiagnosticCompletion.AdapterChanged => 3,
             _ => report.Verdict.Outcome switch
             {
                 VerdictOutcome.Healthy => 0,
@@ -294,7 +294,7 @@ internal static class NetDoctorApp
             }
 
             var exitCode = ExitCodeFor(report);
-            if (report.Completion == DiagnosticCompletion.NotStarted)
+            if (report.Completion is DiagnosticCompletion.NotStarted or DiagnosticCompletion.AdapterChanged)
             {
                 // Everything learned before the failure stays in the result — JSON carries it, human output renders it.
                 var detail = report.CompletionDetail ?? "The diagnosis could not start.";

@@ -33,7 +33,7 @@ public sealed record DesktopSettings
     public int Version { get; init; } = CurrentVersion;
 
     /// <summary>The chosen theme.</summary>
-    public ThemePreference Theme { get; init; } = ThemePreference.Auto;
+    public ThemePreference Theme { get; init; } = ThemePreference.System;
 
     /// <summary>The zoom percentage, or null to let the window choose.</summary>
     public double? Zoom { get; init; }
@@ -42,3 +42,28 @@ public sealed record DesktopSettings
     [JsonPropertyName("placement")]
     public WindowPlacement? Window { get; init; }
 }
+
+/// <summary>The theme the window uses.</summary>
+public enum ThemePreference
+{
+    /// <summary>Follows the Windows app theme.</summary>
+    System,
+}
+
+/// <summary>The zoom percentages the window offers.</summary>
+internal static class ZoomLevels
+{
+    /// <summary>The supported steps, in percent, smallest first.</summary>
+    internal static IReadOnlyList<double> Steps { get; } = [50, 67, 75, 80, 90, 100, 110, 125, 150, 175, 200, 250, 300];
+
+    /// <summary>
+    /// The supported step closest to the given percentage; halfway between two steps gives the
+    /// smaller, so 105 gives 100 and 400 gives 300.
+    /// </summary>
+    internal static double Nearest(double zoom) => Steps.MinBy(step => Math.Abs(step - zoom));
+}
+
+/// <summary>The source-generated serializer for the settings file, with camel-case names like <c>placement</c>.</summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(DesktopSettings))]
+internal sealed partial class SettingsJsonContext : JsonSerializerContext;

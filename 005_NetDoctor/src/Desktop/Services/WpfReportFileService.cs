@@ -3,6 +3,7 @@
  * chosen extension. WriteAsync then writes the content on a worker thread to a temporary file
  * beside the target, and moves it over the target.
  */
+using System.IO;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;

@@ -158,8 +158,8 @@ public partial class DiagnosisView : UserControl
         UIElement? target = state switch
         {
             PageState.Checking or PageState.Running => CancelButton,
-            PageState.Confirmation => FindByAutomationId<Button>("DeclineLoadButton"),
-            PageState.Results => NewDiagnosisButton,
+            PageState.ConfirmingLoad => FindByAutomationId<Button>("DeclineLoadButton"),
+            PageState.Finished => NewDiagnosisButton,
             PageState.Failed => FailureNewDiagnosisButton,
             _ => StartButton.IsEnabled ? StartButton : AdapterBox,
         };
@@ -176,7 +176,7 @@ public partial class DiagnosisView : UserControl
         }
 
         target.Focus();
-        if (state == PageState.Results)
+        if (state == PageState.Finished)
         {
             // Scrolls the verdict into view so the report opens at its headline, not wherever the
             // focused button sits.
