@@ -46,7 +46,7 @@ public enum DnsRecordType { A, AAAA }
 public enum DnsOutcome { Answered, NoRecords, NameNotFound, ServerFailure, Refused, TimedOut, NetworkError, Error, NotAttempted }
 public enum CertificateProblem { Untrusted, NameMismatch, NotTimeValid, Revoked, Missing, Other }
 public enum DnsPolicySource { GroupPolicy, Local }
-public enum HttpCheckPurpose { CaptivePortal, SecureWeb, Ipv6Web, FileDownload }
+public enum HttpCheckPurpose { CaptivePortal, SecureWeb, Ipv6Web }
 public enum HttpOutcome { Expected, UnexpectedResponse, Redirected, TlsFailure, NameResolutionFailed, ConnectionFailed, ProxyFailed, TimedOut, Error }
 public enum ProxyResolutionOutcome { Direct, Proxy, AutoDetectFoundNothing, ScriptDownloadFailed, ScriptFailed, Error, ScriptSignInWithheld, ScriptSignInRefused }
 public enum LoadDirection { Download, Upload, Both }

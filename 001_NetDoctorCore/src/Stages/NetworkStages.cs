@@ -1208,11 +1208,11 @@ internal static class NetworkStages
             run.Limitations.Add($"Not sent, because Windows would route it outside {TunnelName(run)}: {Text.List(run.Facts.WebWithheld)}.");
         }
 
-        // Checks whose purpose is not FileDownload form the HTTP test; FileDownload checks form
+        // Checks whose purpose is not SecureWeb form the HTTP test; SecureWeb checks form
         // the HTTPS test. Each test is given its own planned checks, so its withheld note lists
         // only its own URLs.
-        run.Tests.Add(WebTest(run, "web.http", "Web access (HTTP)", run.Facts.Web.Where(w => w.Check.Purpose != HttpCheckPurpose.FileDownload).ToArray(), checks.Where(c => c.Purpose != HttpCheckPurpose.FileDownload)));
-        run.Tests.Add(WebTest(run, "web.https", "Secure web access (HTTPS)", run.Facts.Web.Where(w => w.Check.Purpose == HttpCheckPurpose.FileDownload).ToArray(), checks.Where(c => c.Purpose == HttpCheckPurpose.FileDownload)));
+        run.Tests.Add(WebTest(run, "web.http", "Web access (HTTP)", run.Facts.Web.Where(w => w.Check.Purpose != HttpCheckPurpose.SecureWeb).ToArray(), checks.Where(c => c.Purpose != HttpCheckPurpose.SecureWeb)));
+        run.Tests.Add(WebTest(run, "web.https", "Secure web access (HTTPS)", run.Facts.Web.Where(w => w.Check.Purpose == HttpCheckPurpose.SecureWeb).ToArray(), checks.Where(c => c.Purpose == HttpCheckPurpose.SecureWeb)));
     }
 
     /// <summary>
