@@ -36,7 +36,7 @@ public enum PathBinding { FollowsRouting, BoundToAdapter, SystemResolver }
 public enum PathSelection { Automatic, UserSelected, NoConnectedAdapter }
 public enum PathStatus { Available, NoDefaultRoute, NoUsableAddress, NotConfigured }
 public enum TargetRole { Gateway, ConfiguredDnsServer, ControlResolver, ReferenceEndpoint, WebCheck, UserEndpoint, LoadServer }
-public enum ProbeKind { IcmpEcho, TcpConnect, DnsQuery, HttpRequest, HttpsRequest, LoadDownload, LoadUpload, Discovery }
+public enum ProbeKind { IcmpEcho, TcpConnect, DnsQuery, HttpRequest, HttpsRequest, LoadDownload, LoadUpload }
 public enum ProbeScope { LocalNetwork, ConfiguredDnsServer, PublicEndpoint, UserSpecified, ProxyInfrastructure, LoadTest }
 public enum ProbeCondition { Always, WhenNeeded }
 public enum ProbeMethod { IcmpEcho, TcpConnect }

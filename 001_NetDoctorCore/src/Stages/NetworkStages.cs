@@ -1038,13 +1038,13 @@ internal static class NetworkStages
         {
             // Recorded before the resolution below, because resolving the proxy is what makes
             // Windows fetch the script.
-            run.Account(ProbeKind.HttpRequest, ProbeScope.ProxyInfrastructure, script, null, null, "Windows downloads the proxy auto-configuration script", ProbeCatalog.ApproximateBytes(ProbeKind.HttpRequest));
+            run.Account(ProbeKind.HttpRequest, ProbeScope.LocalNetwork, script, null, null, "Windows downloads the proxy auto-configuration script", ProbeCatalog.ApproximateBytes(ProbeKind.HttpRequest));
         }
 
         // Automatic detection looks for a script on the local network.
         if (proxy.AutoDetect)
         {
-            run.Account(ProbeKind.Discovery, ProbeScope.ProxyInfrastructure, "automatic proxy detection (WPAD) on the local network", null, null, "Windows looks for a proxy auto-configuration script", ProbeCatalog.ApproximateBytes(ProbeKind.Discovery));
+            run.Account(ProbeKind.DnsQuery, ProbeScope.LocalNetwork, "automatic proxy detection (WPAD) on the local network", null, null, "Windows looks for a proxy auto-configuration script", ProbeCatalog.ApproximateBytes(ProbeKind.DnsQuery));
         }
 
         Uri[] urls = new Uri[] { ProbeCatalog.MicrosoftCaptive.Url, ProbeCatalog.CloudflareSecure.Url };
