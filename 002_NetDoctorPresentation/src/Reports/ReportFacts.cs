@@ -208,6 +208,8 @@ public static class ReportFacts
         // that case a copy is made with every verdict field replaced, so no earlier headline,
         // alternative explanations or next steps survive next to the Inconclusive outcome.
         return report.Verdict.Outcome != VerdictOutcome.Inconclusive || !IsUnfinished(report)
+            // A run that never started keeps the engine's own verdict: it says why, and what to do.
+            || report.Completion is DiagnosticCompletion.NotStarted or DiagnosticCompletion.AdapterChanged
             ? report
             : report with
             {
