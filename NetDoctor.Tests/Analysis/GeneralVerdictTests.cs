@@ -96,6 +96,8 @@ public sealed class GeneralVerdictTests
         var report = await Verdicts.Run(router);
         Verdicts.Expect(report, VerdictOutcome.Failing, VerdictKind.DnsFailure, "dns-configured-servers-not-answering", "dns-control-answers");
         Assert.Equal(ProblemArea.Dns, report.Verdict.Area);
+        // A server that only timed out is told as silent, not as one answering with failures.
+        Assert.Contains("did not answer", report.Tests.Single(t => t.Id == "dns.servers").Summary);
 
         // The controls are silent too, while connections by IP address work.
         report = await Verdicts.Run(new TestPlatform { Dns = _ => TimedOut });

@@ -68,7 +68,7 @@ internal sealed record ServerFact
             if (Observations.Any(o => o.Outcome is DnsOutcome.Refused or DnsOutcome.NetworkError)) return ServerBehavior.Refusing;
             // With an empty Observations list, none of the checks above match and this line
             // returns Silent.
-            if (!Observations.Any(o => o.Outcome == DnsOutcome.TimedOut)) return ServerBehavior.Silent;
+            if (Observations.All(o => o.Outcome == DnsOutcome.TimedOut)) return ServerBehavior.Silent;
             return ServerBehavior.Failing;
         }
     }
