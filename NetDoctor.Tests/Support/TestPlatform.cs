@@ -96,10 +96,17 @@ internal sealed class TestPlatform : INetworkPlatform
     public async Task<LoadReply?> TransferAsync(LoadProbe probe, IProgress<long>? progress, CancellationToken cancellationToken)
     {
         var reply = await Reply(probe, Transfer);
-        // The transfer takes its time on the virtual clock, reporting progress as it goes.
+        // The transfer lasts its duration on the virtual clock, which the sampling beside it moves
+        // forward; it moves the clock itself only when nothing else has for a while.
+        var start = TestClock.Now;
         for (var step = 1; step <= 4 && reply is not null; step++)
         {
-            await Clock.Delay(TimeSpan.FromMilliseconds(reply.DurationMs / 4), cancellationToken);
+            var due = start + TimeSpan.FromMilliseconds(reply.DurationMs * step / 4);
+            for (var wait = 0; TestClock.Now < due && wait < 200; wait++)
+            {
+                await Task.Delay(5, cancellationToken);
+            }
+            TestClock.Advance(due - TestClock.Now);
             progress?.Report(reply.BytesTransferred * step / 4);
         }
         return reply;
