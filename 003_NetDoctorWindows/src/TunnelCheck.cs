@@ -5,12 +5,12 @@
  * own probes. An address without a route is let through. It counts the addresses checked and
  * withheld, so the caller can tell a request that never left from one that failed.
  */
-namespace NetDoctor.Windows;
-
 using System.Net;
 using System.Net.Sockets;
 using NetDoctor.Core.Inventory;
 using NetDoctor.Core.Platform;
+
+namespace NetDoctor.Windows;
 
 /// <summary>
 /// Refuses connects that Windows would route outside the tunnel.

@@ -229,7 +229,7 @@ public sealed class LoadResultViewModel
             _ => StatusLabel.NotComparable,
         };
         // IsMeasured needs a test that ran to a grade and at least one load observation.
-        IsMeasured = loadedTest?.Status is TestStatus.Passed or TestStatus.Warning or TestStatus.Failed && report.Evidence.Load.Count > 0;
+        IsMeasured = Status == StatusLabel.Measured && report.Evidence.Load.Count > 0;
 
         // Aggregate has no seed and throws on an empty sequence; it is reached only when
         // IsMeasured has proved at least one observation, and it joins the lines with newlines.
