@@ -204,6 +204,23 @@ public sealed class MainViewModelTests : IDisposable
     });
 
     [Fact]
+    public Task AReturnedAdapterIsShownAsChosenAgain() => OnWindow(async () =>
+    {
+        _window.Adapters.SelectedChoice = _window.Adapters.Choices[1];
+        await _window.Internet.PendingDisclosure;
+        _platform.Configuration = TestPlatform.Home() with { Adapters = [TestPlatform.Ethernet("{W9}", name: "Other")] };
+        await _window.Adapters.RefreshAsync(CancellationToken.None);
+        _platform.Configuration = TestPlatform.Home();
+        var changed = new List<string?>();
+        _window.Adapters.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        await _window.Adapters.RefreshAsync(CancellationToken.None);
+
+        Assert.Contains(nameof(AdapterPickerViewModel.SelectedChoice), changed);
+        Assert.False(_window.Adapters.SelectionIsMissing);
+    });
+
+    [Fact]
     public Task ARunOnAnAdapterThatVanishedEndsAdapterChangedAndRefreshesThePicker() => OnWindow(async () =>
     {
         _window.Adapters.SelectedChoice = _window.Adapters.Choices[1];

@@ -136,9 +136,14 @@ public sealed class AdapterPickerViewModel : ObservableObject
         Choices = choices;
 
         // The choice is matched by its selection, so a renamed adapter keeps being chosen. One
-        // that is gone stays chosen and is reported missing.
+        // that is gone stays chosen and is reported missing. A kept choice is announced even when
+        // equal, so a list control that cleared its selection while it was gone shows it again.
         var kept = choices.FirstOrDefault(choice => choice.Selection == _selectedChoice.Selection);
-        if (kept is not null) SetProperty(ref _selectedChoice, kept, nameof(SelectedChoice));
+        if (kept is not null)
+        {
+            _selectedChoice = kept;
+            OnPropertyChanged(nameof(SelectedChoice));
+        }
         SelectionIsMissing = kept is null;
 
         State = AdapterListState.Ready;
