@@ -1,8 +1,8 @@
 /*
  * The command line as a person or a script meets it: NetDoctorApp.RunAsync with the real engine over
  * the test platform, string writers for the output and error streams and a string reader for the
- * input. One test per command, then the --json envelope, the command-line errors, --adapter and the
- * consent the loaded-latency test needs.
+ * input. One test per command, then Ctrl+C during a run, the --json envelope, the command-line
+ * errors, --adapter and the consent the loaded-latency test needs.
  */
 using System.Net;
 using System.Text.Json;
@@ -25,14 +25,14 @@ public class CommandTests
 
     /// <summary>Runs one command line; without a platform the engine factory throws, so a run that needs no engine proves it built none.</summary>
     internal static async Task<Outcome> Run(string line, TestPlatform? platform = null, string input = "",
-        bool inputIsInteractive = false, bool errorIsInteractive = false)
+        bool inputIsInteractive = false, bool errorIsInteractive = false, CancellationToken cancellationToken = default)
     {
         var output = new StringWriter();
         var error = new StringWriter();
         var code = await NetDoctorApp.RunAsync(line.Split(' ', StringSplitOptions.RemoveEmptyEntries), output, error,
             new StringReader(input), inputIsInteractive, errorIsInteractive,
             () => platform is null ? throw new InvalidOperationException("no engine expected") : new NetDoctorEngine(platform),
-            "1.2.3", CancellationToken.None);
+            "1.2.3", cancellationToken);
         return new Outcome(code, output.ToString(), error.ToString(), platform ?? new TestPlatform());
     }
 
@@ -87,6 +87,21 @@ public class CommandTests
         Assert.Contains("Latency (idle, sampled for 10 s over Ethernet):", run.OutLines);
         Assert.Contains(run.OutLines, l => l.StartsWith("  Your endpoint ", StringComparison.Ordinal) && !l.Contains("no answer"));
         Assert.Contains(run.Platform.Sent, p => p is PingProbe ping && ping.Target.Equals(IPAddress.Parse("192.0.2.7")));
+    }
+
+    [Fact]
+    public async Task CtrlCDuringARunExits130AndWritesWhatWasMeasured()
+    {
+        using var ctrlC = new CancellationTokenSource();
+        var platform = new TestPlatform();
+        platform.Http = probe => { ctrlC.Cancel(); return TestPlatform.Expected(probe); };
+
+        var run = await Run("diagnose", platform, cancellationToken: ctrlC.Token);
+
+        Assert.Equal(130, run.Code);
+        Assert.Contains("  [ OK ] Default gateway: The default gateway 192.168.1.1 on 'Ethernet' replied to ping in 2 ms.", run.OutLines);
+        Assert.Contains(run.OutLines, l => l.StartsWith("Cancelled after ", StringComparison.Ordinal));
+        Assert.EndsWith("netdoctor: cancelled; the report shows what was measured before. Nothing was changed.", run.Err.TrimEnd());
     }
 
     [Theory]

@@ -99,7 +99,14 @@ public sealed class MainViewModelTests : IDisposable
             await gaming.ConfirmLoadCommand.ExecuteAsync();
             Assert.Equal(PageState.Finished, gaming.State);
             Assert.Contains(_platform.Sent, probe => probe is LoadProbe);
-            Assert.NotNull(gaming.Report?.Gaming);
+            var result = gaming.Report!.Gaming!;
+            Assert.Equal(new[]
+            {
+                "Your router: median 2.0 ms, 95th percentile 2.0 ms, jitter 0.0 ms, loss 0.0 %, 60 of 60 answered.",
+                "The internet (fastest reference server): median 20 ms, 95th percentile 20 ms, jitter 0.0 ms, loss 0.0 %, 60 of 60 answered.",
+            }, result.Rows.Select(r => r.AccessibleText));
+            Assert.Equal(StatusLabel.Measured, result.Load!.Status);
+            Assert.Equal("Download: 8 MB in 2.0 s, average 32 Mbit/s; ended by the server.", result.Load.Headline);
         }
         else
         {
