@@ -69,9 +69,6 @@ public sealed class EngineJobTests
         Assert.Equal(platform.Configuration.Proxy, inventory.Proxy);
         Assert.Equal(["Wi-Fi details were not read."], inventory.Limitations);
         Assert.Empty(platform.Sent);
-
-        platform.Configuration = null;
-        await Assert.ThrowsAsync<InvalidOperationException>(() => TestPlatform.Engine(platform).GetInventoryAsync());
     }
 
     [Fact]

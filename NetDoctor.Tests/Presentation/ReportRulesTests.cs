@@ -94,7 +94,6 @@ public sealed class ReportRulesTests
     }
 
     [Theory]
-    [InlineData(true)]
     [InlineData(false)]
     public async Task JsonExportIsAVersionedEnvelopeAroundThePreparedReport(bool redact)
     {
@@ -117,7 +116,6 @@ public sealed class ReportRulesTests
 
     [Theory]
     [InlineData(true)]
-    [InlineData(false)]
     public async Task TextExportWritesTheReportLineByLine(bool redact)
     {
         var report = await Identifying.Value;

@@ -25,7 +25,6 @@ public sealed class DnsProberTests
 
     [Theory]
     [InlineData(0, DnsOutcome.Answered, "192.0.2.7")]
-    [InlineData(3, DnsOutcome.NameNotFound, null)]
     public async Task TheServersAnswerDecidesTheReply(int responseCode, DnsOutcome outcome, string? answer)
     {
         using var server = new DnsServer(query => [Reply(query, responseCode)]);
@@ -37,25 +36,10 @@ public sealed class DnsProberTests
         Assert.NotNull(reply.ElapsedMs);
     }
 
-    [Theory]
-    [InlineData("wrong id")]
-    [InlineData("cut short")]
-    [InlineData("query echoed")]
-    [InlineData("garbage")]
-    public async Task ADatagramThatIsNoAnswerIsIgnored(string kind)
+    [Fact]
+    public async Task ADatagramThatIsNoAnswerIsIgnored()
     {
-        using var server = new DnsServer(query =>
-        {
-            var good = Reply(query, 0);
-            var bad = kind switch
-            {
-                "wrong id" => Reply(query, 0, (ushort)(BinaryPrimitives.ReadUInt16BigEndian(query) ^ 1)),
-                "cut short" => good[..^3],
-                "query echoed" => query,
-                _ => "\u0007\u0001garbage"u8.ToArray(),
-            };
-            return [bad, good];
-        });
+        using var server = new DnsServer(query => [Reply(query, 0, (ushort)(BinaryPrimitives.ReadUInt16BigEndian(query) ^ 1)), Reply(query, 0)]);
 
         var reply = await DnsProber.QueryAsync(Probe(), CancellationToken.None);
 

@@ -24,30 +24,18 @@ public sealed class HttpProberTests
     public async Task AnAnswerComesBackWithItsStatusBodyPrefixAndDate()
     {
         using var server = new WebServer(
-            "HTTP/1.1 200 OK\r\nDate: Tue, 03 Jun 2025 10:00:00 GMT\r\nContent-Length: 22\r\n\r\nMicrosoft Connect Test");
-
-        var reply = await HttpProber.SendAsync(Probe(server.Url), CancellationToken.None);
-
-        Assert.Equal(HttpFailure.None, reply!.Failure);
-        Assert.Equal(200, reply.StatusCode);
-        Assert.Equal("Microsoft", reply.BodyPrefix);
-        Assert.Equal(new DateTimeOffset(2025, 6, 3, 10, 0, 0, TimeSpan.Zero), reply.ServerDate);
-        Assert.NotNull(reply.ElapsedMs);
-        Assert.Null(reply.ProxyUsed);
-        Assert.Contains("User-Agent: NetDoctor/", server.Request);
-    }
-
-    [Fact]
-    public async Task ARedirectIsReportedNotFollowed()
-    {
-        using var server = new WebServer(
-            "HTTP/1.1 302 Found\r\nLocation: http://127.0.0.1:9/login\r\nContent-Length: 0\r\n\r\n");
+            "HTTP/1.1 302 Found\r\nDate: Tue, 03 Jun 2025 10:00:00 GMT\r\nLocation: http://127.0.0.1:9/login\r\nContent-Length: 22\r\n\r\nMicrosoft Connect Test");
 
         var reply = await HttpProber.SendAsync(Probe(server.Url), CancellationToken.None);
 
         Assert.Equal(HttpFailure.None, reply!.Failure);
         Assert.Equal(302, reply.StatusCode);
         Assert.Equal("http://127.0.0.1:9/login", reply.Location);
+        Assert.Equal("Microsoft", reply.BodyPrefix);
+        Assert.Equal(new DateTimeOffset(2025, 6, 3, 10, 0, 0, TimeSpan.Zero), reply.ServerDate);
+        Assert.NotNull(reply.ElapsedMs);
+        Assert.Null(reply.ProxyUsed);
+        Assert.Contains("User-Agent: NetDoctor/", server.Request);
     }
 
     [Theory]

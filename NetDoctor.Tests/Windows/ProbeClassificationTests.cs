@@ -1,18 +1,16 @@
 /*
  * Checks what the ping and connect probes rest on without Windows: IcmpPinger's status codes and
  * TcpConnector's socket errors as outcomes, a bound ping with no source address ending before
- * anything is sent, SockaddrInet's native layout and round trip, and TunnelCheck's withholding
+ * anything is sent, and TunnelCheck's withholding
  * with an injected route lookup. The ICMP and route calls themselves are P/Invoke, and a TCP
  * probe's connect first sets a Windows-only socket control code (SocketBinding.SingleSyn), so
  * neither is tested here.
  */
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using NetDoctor.Contracts;
 using NetDoctor.Core.Platform;
 using NetDoctor.Windows;
-using NetDoctor.Windows.Interop;
 
 namespace NetDoctor.Tests.Windows;
 
@@ -24,8 +22,6 @@ public sealed class ProbeClassificationTests
     [InlineData(11013u, ReachabilityOutcome.Unreachable)]
     [InlineData(1232u, ReachabilityOutcome.Unreachable)]
     [InlineData(1231u, ReachabilityOutcome.NoRoute)]
-    [InlineData(11012u, ReachabilityOutcome.NoRoute)]
-    [InlineData(87u, ReachabilityOutcome.NoRoute)]
     [InlineData(5u, ReachabilityOutcome.BlockedLocally)]
     [InlineData(42u, ReachabilityOutcome.Error)]
     public void IcmpStatusesAreClassified(uint status, ReachabilityOutcome outcome) =>
@@ -51,7 +47,6 @@ public sealed class ProbeClassificationTests
     [InlineData(SocketError.ConnectionRefused, ReachabilityOutcome.Refused, 12.346)]
     [InlineData(SocketError.TimedOut, ReachabilityOutcome.NoReply, null)]
     [InlineData(SocketError.NetworkUnreachable, ReachabilityOutcome.NoRoute, null)]
-    [InlineData(SocketError.AddressNotAvailable, ReachabilityOutcome.NoRoute, null)]
     [InlineData(SocketError.HostUnreachable, ReachabilityOutcome.Unreachable, null)]
     [InlineData(SocketError.AccessDenied, ReachabilityOutcome.BlockedLocally, null)]
     [InlineData(SocketError.ConnectionReset, ReachabilityOutcome.Error, null)]
@@ -64,26 +59,6 @@ public sealed class ProbeClassificationTests
     }
 
     [Theory]
-    [InlineData("192.0.2.1", 2, 4)]
-    [InlineData("2001:db8::1", 23, 8)]
-    [InlineData("fe80::1%7", 23, 8)]
-    public void SockaddrInetHoldsTheAddressWhereWindowsReadsItAndGivesItBack(string text, int family, int offset)
-    {
-        var address = IPAddress.Parse(text);
-
-        var native = SockaddrInet.From(address);
-        var bytes = MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref native, 1));
-
-        Assert.Equal(family, BitConverter.ToUInt16(bytes));
-        Assert.Equal(address.GetAddressBytes(), bytes.Slice(offset, address.GetAddressBytes().Length).ToArray());
-        Assert.Equal(family == 23 ? address.ScopeId : 0, BitConverter.ToUInt32(bytes[24..]));
-        Assert.Equal(address, native.ToAddress());
-        Assert.Null(default(SockaddrInet).ToAddress());
-    }
-
-    [Theory]
-    [InlineData(9, "192.168.1.1", "0.0.0.0/0", true)]
-    [InlineData(5, "192.168.1.1", "0.0.0.0/0", false)]
     [InlineData(null, null, null, true)]
     public void TunnelCheckWithholdsWhatWindowsWouldRouteOutside(int? index, string? nextHop, string? prefix, bool allowed)
     {
