@@ -37,7 +37,7 @@ public class CommandTests
     }
 
     [Fact]
-    public async Task Adapters_lists_the_configuration_and_sends_nothing()
+    public async Task AdaptersListsTheConfigurationAndSendsNothing()
     {
         var run = await Run("adapters", new TestPlatform());
 
@@ -51,7 +51,7 @@ public class CommandTests
     }
 
     [Fact]
-    public async Task Probes_describes_the_gaming_probes_and_the_load_without_sending()
+    public async Task ProbesDescribesTheGamingProbesAndTheLoadWithoutSending()
     {
         var run = await Run("probes gaming --target 192.0.2.7:3074 --loaded", new TestPlatform());
 
@@ -64,7 +64,7 @@ public class CommandTests
     }
 
     [Fact]
-    public async Task Diagnose_discloses_the_contacts_then_reports_the_verdict_and_exits_by_it()
+    public async Task DiagnoseDisclosesTheContactsThenReportsTheVerdictAndExitsByIt()
     {
         var platform = new TestPlatform { Dns = _ => new DnsReply(DnsOutcome.TimedOut, [], null) };
 
@@ -78,7 +78,7 @@ public class CommandTests
     }
 
     [Fact]
-    public async Task Gaming_samples_latency_to_the_internet_and_the_endpoint_named()
+    public async Task GamingSamplesLatencyToTheInternetAndTheEndpointNamed()
     {
         var run = await Run("gaming --duration 10 --target 192.0.2.7:3074", new TestPlatform());
 
@@ -108,7 +108,7 @@ public class CommandTests
     [InlineData("adapters --json", "adapters", "adapters")]
     [InlineData("probes --json", "probes", "probes")]
     [InlineData("diagnose --json", "diagnose", "verdict")]
-    public async Task Json_writes_one_envelope_line_and_no_progress(string line, string command, string resultMember)
+    public async Task JsonWritesOneEnvelopeLineAndNoProgress(string line, string command, string resultMember)
     {
         var run = await Run(line, new TestPlatform(), errorIsInteractive: true);
 
@@ -144,7 +144,7 @@ public class CommandTests
     [InlineData("gaming --loaded --local-only", "which --local-only does not permit")]
     [InlineData("diagnose --duration 10", "apply to 'netdoctor gaming' only.")]
     [InlineData("adapters --adapter 5", "'netdoctor adapters' only reads the configuration")]
-    public async Task A_bad_command_line_exits_2_with_the_usage_lines_and_nothing_on_stdout(string line, string message)
+    public async Task ABadCommandLineExits2WithTheUsageLinesAndNothingOnStdout(string line, string message)
     {
         var run = await Run(line);
 
@@ -159,7 +159,7 @@ public class CommandTests
     [Theory]
     [InlineData("--help --version --loaded --local-only", "NetDoctor 1.2.3")]
     [InlineData("gaming --version", "netdoctor 1.2.3")]
-    public async Task Help_and_version_answer_without_an_engine(string line, string first)
+    public async Task HelpAndVersionAnswerWithoutAnEngine(string line, string first)
     {
         var run = await Run(line);
 
@@ -172,7 +172,7 @@ public class CommandTests
     [InlineData("12", 0, "{W1}", null)]
     [InlineData("nope", 3, null, "Adapters on this computer:")]
     [InlineData("ETHERNET", 3, null, "Matching adapters:")]
-    public async Task Adapter_option_binds_one_adapter_or_stops_with_the_candidates(string wanted, int code, string? bound, string? heading)
+    public async Task AdapterOptionBindsOneAdapterOrStopsWithTheCandidates(string wanted, int code, string? bound, string? heading)
     {
         var platform = new TestPlatform
         {
@@ -203,7 +203,7 @@ public class CommandTests
     [InlineData("n\n", true, "", 4)]
     [InlineData(" Yes \n", true, "", 0)]
     [InlineData("", false, " --yes", 0)]
-    public async Task Loaded_test_runs_only_with_consent(string input, bool interactive, string yes, int code)
+    public async Task LoadedTestRunsOnlyWithConsent(string input, bool interactive, string yes, int code)
     {
         var run = await Run("gaming --duration 10 --loaded --load-direction both" + yes, new TestPlatform(), input, interactive);
 

@@ -33,7 +33,7 @@ public class RuleTests
     [InlineData(DiagnosticCompletion.Cancelled, VerdictOutcome.Healthy, 130)]
     [InlineData(DiagnosticCompletion.NotStarted, VerdictOutcome.Failing, 3)]
     [InlineData(DiagnosticCompletion.AdapterChanged, VerdictOutcome.Healthy, 3)]
-    public void Exit_code_follows_the_completion_then_the_verdict(DiagnosticCompletion completion, VerdictOutcome outcome, int code)
+    public void ExitCodeFollowsTheCompletionThenTheVerdict(DiagnosticCompletion completion, VerdictOutcome outcome, int code)
     {
         Assert.Equal(code, NetDoctorApp.ExitCodeFor(Report(completion, outcome)));
     }
@@ -52,7 +52,7 @@ public class RuleTests
     [InlineData("ETHERNET", "{E7} {V1}")]
     [InlineData("99", "")]
     [InlineData("-7", "")]
-    public void Adapter_value_matches_an_identifier_then_an_index_then_names(string wanted, string ids)
+    public void AdapterValueMatchesAnIdentifierThenAnIndexThenNames(string wanted, string ids)
     {
         NetworkAdapter[] adapters = [Adapter("{E7}", 5, "Ethernet"), Adapter("{W1}", 7, "Wi-Fi"), Adapter("{V1}", 9, "ethernet"), Adapter("{12}", 3, "7")];
 
@@ -74,7 +74,7 @@ public class RuleTests
     };
 
     [Fact]
-    public void Progress_writes_a_line_per_stage_every_tenth_sample_of_one_target_and_every_10_MB_until_closed()
+    public void ProgressWritesALinePerStageEveryTenthSampleOfOneTargetAndEvery10MBUntilClosed()
     {
         var error = new StringWriter();
         var progress = new ProgressWriter(error);
@@ -126,7 +126,7 @@ public class RuleTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void Report_holds_back_informational_findings_and_a_long_contact_list_unless_verbose(bool verbose)
+    public void ReportHoldsBackInformationalFindingsAndALongContactListUnlessVerbose(bool verbose)
     {
         var report = Report(DiagnosticCompletion.Completed, VerdictOutcome.Degraded) with
         {
@@ -153,7 +153,7 @@ public class RuleTests
     [InlineData(DiagnosticCompletion.Cancelled, "Cancelled after 2 s; the results above are what was measured before.")]
     [InlineData(DiagnosticCompletion.TimedOut, "Stopped by the time limit after 2 s; the results above are what was measured before.")]
     [InlineData(DiagnosticCompletion.NotStarted, "The diagnosis did not start; nothing was probed.")]
-    public void Report_of_an_unfinished_run_notes_why_and_says_so_last(DiagnosticCompletion completion, string last)
+    public void ReportOfAnUnfinishedRunNotesWhyAndSaysSoLast(DiagnosticCompletion completion, string last)
     {
         var report = Report(completion, VerdictOutcome.Inconclusive) with { CompletionDetail = "The reason." };
         var output = new StringWriter();

@@ -1,3 +1,8 @@
+/*
+ * The desktop's settings file through SettingsStore in a temporary folder: saved settings load
+ * back, an unreadable file gives the defaults and a folder linked elsewhere is refused, neither
+ * by throwing, and Sanitize drops or snaps the values the window cannot use.
+ */
 using NetDoctor.Desktop.Services;
 
 namespace NetDoctor.Tests.Desktop;
