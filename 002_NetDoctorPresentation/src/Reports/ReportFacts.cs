@@ -184,9 +184,9 @@ public static class ReportFacts
 
         VerdictOutcome outcome = report.Verdict.Outcome;
 
-        // An outcome outside the enum is shown with Inconclusive wording, and so is Unknown on an
-        // unfinished report. Unknown on a finished report keeps its own wording. IsUnfinished is
-        // evaluated only when the outcome is Unknown.
+        // An outcome outside the enum is shown with Inconclusive wording; any other outcome,
+        // finished or not, started or not, keeps its own. IsUnfinished is evaluated only when the
+        // outcome is Inconclusive.
         return !Enum.IsDefined(outcome) ||
             (outcome == VerdictOutcome.Inconclusive && IsUnfinished(report))
             ? Wording.Outcome(VerdictOutcome.Inconclusive)
@@ -204,9 +204,10 @@ public static class ReportFacts
     {
         ArgumentNullException.ThrowIfNull(report);
 
-        // The report comes back unchanged unless its outcome is Unknown and it is unfinished. In
-        // that case a copy is made with every verdict field replaced, so no earlier headline,
-        // alternative explanations or next steps survive next to the Inconclusive outcome.
+        // The report comes back unchanged unless its outcome is Inconclusive and a run that started
+        // did not finish. In that case a copy is made with every verdict field replaced, so no
+        // earlier headline, alternative explanations or next steps survive next to the Inconclusive
+        // outcome.
         return report.Verdict.Outcome != VerdictOutcome.Inconclusive || !IsUnfinished(report)
             // A run that never started keeps the engine's own verdict: it says why, and what to do.
             || report.Completion is DiagnosticCompletion.NotStarted or DiagnosticCompletion.AdapterChanged
