@@ -30,7 +30,7 @@ internal static partial class ConfigurationReader
 
     /// <summary>
     /// Builds adapters first, then reads routes, policies and proxy. When includeWirelessDetails is
-    /// false, no wireless service is queried and wireless adapters only carry an Unprobed marker.
+    /// false, no wireless service is queried and wireless adapters only carry a NotRequested marker.
     /// </summary>
     public static PlatformConfiguration Read(bool includeWirelessDetails)
     {
@@ -111,7 +111,7 @@ internal static partial class ConfigurationReader
         }
         else
         {
-            // Wireless adapters are marked unprobed rather than querying the
+            // Wireless adapters are marked NotRequested rather than querying the
             // native wireless services on every request.
             adapters = adapters.Select(a => IsWireless(a)
                 ? a with { Wireless = new WirelessDetails { Availability = WirelessDetailsAvailability.NotRequested } }

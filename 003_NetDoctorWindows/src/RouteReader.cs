@@ -87,7 +87,7 @@ internal static class RouteReader
         row.InterfaceIndex = (uint)interfaceIndex;
 
         var result = IpHelper.GetIpNetEntry2(&row);
-        // A missing entry is Absent, while any other failure is Unreadable, so "not in the cache"
+        // A missing entry is Absent, while any other failure is Unknown, so "not in the cache"
         // is not mistaken for "could not read".
         if (result == IpHelper.ErrorNotFound)
         {
@@ -98,7 +98,7 @@ internal static class RouteReader
             return new NeighborEntry(NeighborState.Unknown);
         }
 
-        // States 2 and 3 both map to Probing; any value outside 0-6 is reported as Unreadable.
+        // States 2 and 3 both map to Probing; any value outside 0-6 is reported as Unknown.
         var state = row.State switch
         {
             0 => NeighborState.Unreachable,

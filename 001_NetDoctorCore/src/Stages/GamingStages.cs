@@ -1086,9 +1086,9 @@ internal static class GamingStages
 
         TestStatus date = IdleStatus(bottleneck);
         TestStatus gate = IdleStatus([gateway]);
-        // The status beyond the gateway stands unless it is a Pass and the gateway is Warn or
-        // Fail, in which case it becomes Warn. A Pass beyond a failing gateway therefore yields
-        // Warn, and a NotTested bottleneck stays NotTested.
+        // The status beyond the gateway stands unless it is a Passed and the gateway is Warning or
+        // Failed, in which case it becomes Warning. A Passed beyond a failing gateway therefore yields
+        // Warning, and a Skipped bottleneck stays Skipped.
         return date != TestStatus.Passed || gate is not (TestStatus.Failed or TestStatus.Warning) ? date : TestStatus.Warning;
     }
 
@@ -1096,7 +1096,7 @@ internal static class GamingStages
     public static TestStatus IdleStatus(IEnumerable<SeriesFact> series)
     {
         SeriesFact[] measured = series.ToArray();
-        // No series, or series that sent nothing, give NotTested rather than Pass.
+        // No series, or series that sent nothing, give Skipped rather than Passed.
         if (measured.Length == 0 || measured.All(s => s.Stats.Sent == 0))
         {
             return TestStatus.Skipped;

@@ -77,7 +77,7 @@ public sealed class GamingResultViewModel
             new LocationSegmentViewModel("A particular destination", found && area == ProblemArea.RemoteDestination),
         ];
 
-        // NoProblemFound gets the reassuring sentence only for a completed run; an incomplete one
+        // Healthy gets the reassuring sentence only for a completed run; an incomplete one
         // falls through to the neutral sentence.
         LocationText = found
             ? "Where the problem is: " + Wording.AreaExplanation(area)

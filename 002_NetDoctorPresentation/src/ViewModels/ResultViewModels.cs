@@ -254,7 +254,7 @@ public sealed class PathViewModel
 
         // Any family other than Ipv6 is shown as IPv4.
         Family = path.Family == IpFamily.IPv6 ? "IPv6" : "IPv4";
-        // Works is good and Unavailable is an error. Every other status, including any added
+        // Available is good and NoDefaultRoute is an error. Every other status, including any added
         // later, gets the warning tone.
         Status = new StatusLabel(Wording.PathStatusName(path.Status), path.Status switch
         {
@@ -264,7 +264,7 @@ public sealed class PathViewModel
         });
         Explanation = ReportFacts.Show(path.Explanation, 4096);
         ThroughVpn = path.ThroughVpn;
-        // Only Pinned counts as the user's choice. Every other selection is attributed to Windows'
+        // Only UserSelected counts as the user's choice. Every other selection is attributed to Windows'
         // routing.
         Selection = path.Selection == PathSelection.UserSelected ? "chosen by you" : "chosen by Windows' routing";
     }
