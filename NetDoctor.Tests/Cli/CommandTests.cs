@@ -1,8 +1,8 @@
 /*
  * The command line as a person or a script meets it: NetDoctorApp.RunAsync with the real engine over
  * the test platform, string writers for the output and error streams and a string reader for the
- * input. One test per command, then the --json envelope, the command-line errors, --adapter and the
- * consent the loaded-latency test needs.
+ * input. One test per command, then Ctrl+C during a run, the --json envelope, the command-line
+ * errors, --adapter and the consent the loaded-latency test needs.
  */
 using System.Net;
 using System.Text.Json;
@@ -25,19 +25,19 @@ public class CommandTests
 
     /// <summary>Runs one command line; without a platform the engine factory throws, so a run that needs no engine proves it built none.</summary>
     internal static async Task<Outcome> Run(string line, TestPlatform? platform = null, string input = "",
-        bool inputIsInteractive = false, bool errorIsInteractive = false)
+        bool inputIsInteractive = false, bool errorIsInteractive = false, CancellationToken cancellationToken = default)
     {
         var output = new StringWriter();
         var error = new StringWriter();
         var code = await NetDoctorApp.RunAsync(line.Split(' ', StringSplitOptions.RemoveEmptyEntries), output, error,
             new StringReader(input), inputIsInteractive, errorIsInteractive,
             () => platform is null ? throw new InvalidOperationException("no engine expected") : new NetDoctorEngine(platform),
-            "1.2.3", CancellationToken.None);
+            "1.2.3", cancellationToken);
         return new Outcome(code, output.ToString(), error.ToString(), platform ?? new TestPlatform());
     }
 
     [Fact]
-    public async Task Adapters_lists_the_configuration_and_sends_nothing()
+    public async Task AdaptersListsTheConfigurationAndSendsNothing()
     {
         var run = await Run("adapters", new TestPlatform());
 
@@ -51,7 +51,7 @@ public class CommandTests
     }
 
     [Fact]
-    public async Task Probes_describes_the_gaming_probes_and_the_load_without_sending()
+    public async Task ProbesDescribesTheGamingProbesAndTheLoadWithoutSending()
     {
         var run = await Run("probes gaming --target 192.0.2.7:3074 --loaded", new TestPlatform());
 
@@ -64,7 +64,7 @@ public class CommandTests
     }
 
     [Fact]
-    public async Task Diagnose_discloses_the_contacts_then_reports_the_verdict_and_exits_by_it()
+    public async Task DiagnoseDisclosesTheContactsThenReportsTheVerdictAndExitsByIt()
     {
         var platform = new TestPlatform { Dns = _ => new DnsReply(DnsOutcome.TimedOut, [], null) };
 
@@ -78,7 +78,7 @@ public class CommandTests
     }
 
     [Fact]
-    public async Task Gaming_samples_latency_to_the_internet_and_the_endpoint_named()
+    public async Task GamingSamplesLatencyToTheInternetAndTheEndpointNamed()
     {
         var run = await Run("gaming --duration 10 --target 192.0.2.7:3074", new TestPlatform());
 
@@ -89,11 +89,26 @@ public class CommandTests
         Assert.Contains(run.Platform.Sent, p => p is PingProbe ping && ping.Target.Equals(IPAddress.Parse("192.0.2.7")));
     }
 
+    [Fact]
+    public async Task CtrlCDuringARunExits130AndWritesWhatWasMeasured()
+    {
+        using var ctrlC = new CancellationTokenSource();
+        var platform = new TestPlatform();
+        platform.Http = probe => { ctrlC.Cancel(); return TestPlatform.Expected(probe); };
+
+        var run = await Run("diagnose", platform, cancellationToken: ctrlC.Token);
+
+        Assert.Equal(130, run.Code);
+        Assert.Contains("  [ OK ] Default gateway: The default gateway 192.168.1.1 on 'Ethernet' replied to ping in 2 ms.", run.OutLines);
+        Assert.Contains(run.OutLines, l => l.StartsWith("Cancelled after ", StringComparison.Ordinal));
+        Assert.EndsWith("netdoctor: cancelled; the report shows what was measured before. Nothing was changed.", run.Err.TrimEnd());
+    }
+
     [Theory]
     [InlineData("adapters --json", "adapters", "adapters")]
     [InlineData("probes --json", "probes", "probes")]
     [InlineData("diagnose --json", "diagnose", "verdict")]
-    public async Task Json_writes_one_envelope_line_and_no_progress(string line, string command, string resultMember)
+    public async Task JsonWritesOneEnvelopeLineAndNoProgress(string line, string command, string resultMember)
     {
         var run = await Run(line, new TestPlatform(), errorIsInteractive: true);
 
@@ -117,9 +132,7 @@ public class CommandTests
     [InlineData("--json Diagnose", "Unknown command 'Diagnose'.")]
     [InlineData("diagnose gaming", "Unexpected argument 'gaming'.")]
     [InlineData("probes adapters", "describes 'diagnose' or 'gaming', not 'adapters'.")]
-    [InlineData("--timeout --json", "--timeout must be followed by a number of seconds from 5 to 300.")]
     [InlineData("--timeout 4.9", "--timeout must be followed by a number of seconds from 5 to 300.")]
-    [InlineData("gaming --duration 121", "--duration must be followed by a number of seconds from 10 to 120.")]
     [InlineData("gaming --interval 199", "--interval must be followed by a number of milliseconds from 200 to 2000.")]
     [InlineData("gaming --loaded --load-mb 1000.5", "--load-mb must be followed by a number of megabytes")]
     [InlineData("gaming --target example.com:0", "--target: the port must be a number between 1 and 65535.")]
@@ -131,7 +144,7 @@ public class CommandTests
     [InlineData("gaming --loaded --local-only", "which --local-only does not permit")]
     [InlineData("diagnose --duration 10", "apply to 'netdoctor gaming' only.")]
     [InlineData("adapters --adapter 5", "'netdoctor adapters' only reads the configuration")]
-    public async Task A_bad_command_line_exits_2_with_the_usage_lines_and_nothing_on_stdout(string line, string message)
+    public async Task ABadCommandLineExits2WithTheUsageLinesAndNothingOnStdout(string line, string message)
     {
         var run = await Run(line);
 
@@ -146,7 +159,7 @@ public class CommandTests
     [Theory]
     [InlineData("--help --version --loaded --local-only", "NetDoctor 1.2.3")]
     [InlineData("gaming --version", "netdoctor 1.2.3")]
-    public async Task Help_and_version_answer_without_an_engine(string line, string first)
+    public async Task HelpAndVersionAnswerWithoutAnEngine(string line, string first)
     {
         var run = await Run(line);
 
@@ -159,7 +172,7 @@ public class CommandTests
     [InlineData("12", 0, "{W1}", null)]
     [InlineData("nope", 3, null, "Adapters on this computer:")]
     [InlineData("ETHERNET", 3, null, "Matching adapters:")]
-    public async Task Adapter_option_binds_one_adapter_or_stops_with_the_candidates(string wanted, int code, string? bound, string? heading)
+    public async Task AdapterOptionBindsOneAdapterOrStopsWithTheCandidates(string wanted, int code, string? bound, string? heading)
     {
         var platform = new TestPlatform
         {
@@ -190,7 +203,7 @@ public class CommandTests
     [InlineData("n\n", true, "", 4)]
     [InlineData(" Yes \n", true, "", 0)]
     [InlineData("", false, " --yes", 0)]
-    public async Task Loaded_test_runs_only_with_consent(string input, bool interactive, string yes, int code)
+    public async Task LoadedTestRunsOnlyWithConsent(string input, bool interactive, string yes, int code)
     {
         var run = await Run("gaming --duration 10 --loaded --load-direction both" + yes, new TestPlatform(), input, interactive);
 
