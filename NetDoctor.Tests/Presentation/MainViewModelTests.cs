@@ -196,7 +196,7 @@ public sealed class MainViewModelTests : IDisposable
     });
 
     [Fact]
-    public Task AVanishedAdapterShowsItsProblem() => OnWindow(async () =>
+    public Task AVanishedAdapterShowsItsProblemAndIsShownAsChosenAgainWhenItReturns() => OnWindow(async () =>
     {
         _window.Adapters.SelectedChoice = _window.Adapters.Choices[1];
         await _window.Internet.PendingDisclosure;
@@ -208,15 +208,7 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal(Wording.AdapterMissing("Ethernet"), _window.Adapters.Message);
         Assert.Equal("{E7}", _window.Adapters.Selection.AdapterId);
         Assert.False(_window.Internet.CanStart);
-    });
 
-    [Fact]
-    public Task AReturnedAdapterIsShownAsChosenAgain() => OnWindow(async () =>
-    {
-        _window.Adapters.SelectedChoice = _window.Adapters.Choices[1];
-        await _window.Internet.PendingDisclosure;
-        _platform.Configuration = TestPlatform.Home() with { Adapters = [TestPlatform.Ethernet("{W9}", name: "Other")] };
-        await _window.Adapters.RefreshAsync(CancellationToken.None);
         _platform.Configuration = TestPlatform.Home();
         var changed = new List<string?>();
         _window.Adapters.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
