@@ -2,10 +2,9 @@
  * Builds the fixed strings a report shows from a DiagnosticReport and its parts: targets, probe
  * methods, paths, latency figures, measurement labels, outcomes and the completion notice. Every
  * piece of report-supplied text passes through Show, which caps its length and yields an empty
- * string when DisplayText returns null. Guarded and Outcome both rely on IsUnfinished, so a
- * verdict that stayed Unknown on an incomplete run is shown as Inconclusive instead of as a
- * result. CompletionNotice returns null for a complete run, so callers render no notice line at
- * all.
+ * string when DisplayText returns null. Guarded relies on IsUnfinished, so an Inconclusive
+ * verdict on an incomplete run is shown as not finished instead of as a result. CompletionNotice
+ * returns null for a complete run, so callers render no notice line at all.
  */
 using System.Globalization;
 using NetDoctor.Contracts;
@@ -185,12 +184,8 @@ public static class ReportFacts
         VerdictOutcome outcome = report.Verdict.Outcome;
 
         // An outcome outside the enum is shown with Inconclusive wording; any other outcome,
-        // finished or not, started or not, keeps its own. IsUnfinished is evaluated only when the
-        // outcome is Inconclusive.
-        return !Enum.IsDefined(outcome) ||
-            (outcome == VerdictOutcome.Inconclusive && IsUnfinished(report))
-            ? Wording.Outcome(VerdictOutcome.Inconclusive)
-            : Wording.Outcome(outcome);
+        // finished or not, started or not, keeps its own.
+        return Wording.Outcome(Enum.IsDefined(outcome) ? outcome : VerdictOutcome.Inconclusive);
     }
 
     /// <summary>
