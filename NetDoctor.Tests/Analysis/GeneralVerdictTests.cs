@@ -51,6 +51,11 @@ public sealed class GeneralVerdictTests
         };
         var noAddress = new TestPlatform { Configuration = TestPlatform.Home() with { Adapters = [selfAssigned], Routes = [] } };
         Verdicts.Expect(await Verdicts.Run(noAddress), VerdictOutcome.Failing, VerdictKind.NoValidAddress, "address-dhcp-no-answer");
+
+        // The configuration cannot be read: nothing starts, and there is no adapter list to choose from.
+        var unread = await Verdicts.Run(new TestPlatform { Configuration = null });
+        Assert.Equal(DiagnosticCompletion.NotStarted, unread.Completion);
+        Assert.Equal(["Run the diagnosis again."], unread.Verdict.NextSteps);
     }
 
     [Fact]
@@ -59,6 +64,10 @@ public sealed class GeneralVerdictTests
         // Nothing answers and the router's hardware address is unknown: the router is down.
         var dead = new TestPlatform { Ping = _ => NoReply, Connect = _ => NoReply, Http = _ => NotConnected };
         Verdicts.Expect(await Verdicts.Run(new Unresolved(dead)), VerdictOutcome.Failing, VerdictKind.GatewayUnreachable, "gateway-unreachable");
+
+        // Pings that could not leave for want of a route are recorded as such, not as an error.
+        var unrouted = await Verdicts.Run(new TestPlatform { Ping = probe => probe.Target.Equals(TestPlatform.Gateway) ? new ProbeReply(ReachabilityOutcome.NoRoute) : Reached });
+        Assert.Equal(ReachabilityOutcome.NoRoute, unrouted.Evidence.Reachability.First(r => r.Role == TargetRole.Gateway && r.Method == ProbeMethod.IcmpEcho).Outcome);
 
         // The same, while the router of a second adapter (Wi-Fi, higher metric) answers.
         var wifi = TestPlatform.Ethernet("{W9}", 7, "Wi-Fi", "10.0.0.20") with { InterfaceType = 71, PhysicalMedium = 9 };
@@ -98,6 +107,9 @@ public sealed class GeneralVerdictTests
         Assert.Equal(ProblemArea.Dns, report.Verdict.Area);
         // A server that only timed out is told as silent, not as one answering with failures.
         Assert.Contains("did not answer", report.Tests.Single(t => t.Id == "dns.servers").Summary);
+        // The Windows resolver is accounted as the configured servers it uses, the controls as public endpoints.
+        Assert.Contains(report.ProbesSent, p => p.Kind == ProbeKind.DnsQuery && p.Scope == ProbeScope.ConfiguredDnsServer && p.Target.StartsWith("Windows resolver"));
+        Assert.Contains(report.ProbesSent, p => p.Kind == ProbeKind.DnsQuery && p.Scope == ProbeScope.PublicEndpoint && p.Target == ProbeCatalog.ControlResolvers[0].IPv4.ToString());
 
         // The controls are silent too, while connections by IP address work.
         report = await Verdicts.Run(new TestPlatform { Dns = _ => TimedOut });

@@ -250,18 +250,19 @@ internal static class GamingAnalyzer
                 f.Wireless ? GamingSteps.Wireless : GamingSteps.Upstream.Take(2));
         }
 
-        // Some but not all references are unstable here. The first unstable one is compared with a
+        // Some but not all references are unstable here. The unstable ones are compared with a
         // steady one measured at the same time.
         if (f.UnstableReferences.Length > 0)
         {
             // Except cannot leave an empty sequence here, because not every reference is unstable,
             // so First always finds a steady reference.
             SeriesFact steady = f.References.Except(f.UnstableReferences).First();
+            bool one = f.UnstableReferences.Length == 1;
             return BgVerdictBuilder.Verdict(
                 VerdictOutcome.Failing, VerdictKind.DestinationSpecific, ProblemArea.RemoteDestination, Confidence.Low,
-                "Your connection looks steady; only one reference endpoint showed instability.",
-                $"The {f.UnstableReferences[0].Series.TargetLabel} was unsteady ({Stats(f.UnstableReferences[0])}), "
-                + $"while the {steady.Series.TargetLabel} was steady ({Stats(steady)}) at the same time. That points to the route to that one destination rather than to your connection."
+                $"Your connection looks steady; only {(one ? "one reference endpoint" : "some reference endpoints")} showed instability.",
+                $"The {Text.List(f.UnstableReferences.Select(s => $"{s.Series.TargetLabel} ({Stats(s)})"))} {(one ? "was" : "were")} unsteady, "
+                + $"while the {steady.Series.TargetLabel} was steady ({Stats(steady)}) at the same time. That points to the route to {(one ? "that one destination" : "those destinations")} rather than to your connection."
                 + (f.GatewayUnstable ? " The router also answered irregularly, but a steady endpoint beyond it shows traffic passes through it normally." : string.Empty),
                 new[] { "gaming-destination-instability" }, alternatives,
                 new[] { "If one particular game server lags while others do not, the problem is likely on that server's network or route." });

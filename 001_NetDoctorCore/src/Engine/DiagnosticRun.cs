@@ -3,7 +3,8 @@
  * stage can share it. Each address family gets one PathPlan in Plans. From these plans the run
  * derives which families are usable, which one is primary, and whether tunnel-guarding applies,
  * along with the interface set that guarding uses. Observations get ids from NextId and request
- * accounting goes into the ledger; a single lock serializes the counters and the ledger. Inventory
+ * accounting goes into the ledger; a single lock serializes the counters, the observation lists'
+ * additions and the ledger. Inventory
  * must be assigned before any member that reads adapters or routes is used, because it starts as
  * null!.
  */
@@ -60,8 +61,8 @@ internal sealed class DiagnosticRun(
 {
     private readonly IProgress<DiagnosticProgress>? _progress = progress;
     /// <summary>
-    /// One lock guards both the id counters and the ledger, so numbering and accounting never run
-    /// in parallel with each other.
+    /// One lock guards the id counters, the additions to the observation lists and the ledger, so
+    /// numbering, recording and accounting never run in parallel with each other.
     /// </summary>
     private readonly Lock _gate = new();
     /// <summary>
@@ -225,35 +226,35 @@ internal sealed class DiagnosticRun(
         // Every non-ICMP method shares the "tcp" sequence. Any Id the caller set is replaced, and
         // because "with" yields a new record the caller must use the return value.
         observation = observation with { Id = NextId(observation.Method == ProbeMethod.IcmpEcho ? "icmp" : "tcp") };
-        Reachability.Add(observation);
+        lock (_gate) Reachability.Add(observation);
         return observation;
     }
 
     public DnsObservation Add(DnsObservation observation)
     {
         observation = observation with { Id = NextId("dns") };
-        Dns.Add(observation);
+        lock (_gate) Dns.Add(observation);
         return observation;
     }
 
     public HttpObservation Add(HttpObservation observation)
     {
         observation = observation with { Id = NextId("http") };
-        Http.Add(observation);
+        lock (_gate) Http.Add(observation);
         return observation;
     }
 
     public NeighborObservation Add(NeighborObservation observation)
     {
         observation = observation with { Id = NextId("neighbor") };
-        Neighbors.Add(observation);
+        lock (_gate) Neighbors.Add(observation);
         return observation;
     }
 
     public ProxyResolutionObservation Add(ProxyResolutionObservation observation)
     {
         observation = observation with { Id = NextId("proxy") };
-        ProxyResolutions.Add(observation);
+        lock (_gate) ProxyResolutions.Add(observation);
         return observation;
     }
 
@@ -264,28 +265,28 @@ internal sealed class DiagnosticRun(
     public LatencySeries Add(LatencySeries series)
     {
         series = series with { Id = NextId("series") };
-        Latency.Add(series);
+        lock (_gate) Latency.Add(series);
         return series;
     }
 
     public LoadObservation Add(LoadObservation observation)
     {
         observation = observation with { Id = NextId("load") };
-        Load.Add(observation);
+        lock (_gate) Load.Add(observation);
         return observation;
     }
 
     public TrafficObservation Add(TrafficObservation observation)
     {
         observation = observation with { Id = NextId("traffic") };
-        Traffic.Add(observation);
+        lock (_gate) Traffic.Add(observation);
         return observation;
     }
 
     public ConnectionChangeObservation Add(ConnectionChangeObservation observation)
     {
         observation = observation with { Id = NextId("change") };
-        Changes.Add(observation);
+        lock (_gate) Changes.Add(observation);
         return observation;
     }
 

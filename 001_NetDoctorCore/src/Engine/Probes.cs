@@ -525,12 +525,13 @@ internal static class Probes
     public static ReachabilityOutcome Combine(IReadOnlyCollection<ReachabilityOutcome> outcomes)
     {
         // Array order is the precedence, and the first entry present wins. Refused ranks just
-        // after Reachable because a refusal still proves the host answered; TimedOut comes last.
+        // after Reached because a refusal still proves the host answered; NoReply comes last.
         ReachabilityOutcome[] preference =
         {
             ReachabilityOutcome.Reached,
             ReachabilityOutcome.Refused,
             ReachabilityOutcome.Unreachable,
+            ReachabilityOutcome.NoRoute,
             ReachabilityOutcome.BlockedLocally,
             ReachabilityOutcome.NotAttempted,
             ReachabilityOutcome.NoReply,

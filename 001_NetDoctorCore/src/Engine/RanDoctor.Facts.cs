@@ -93,7 +93,8 @@ internal sealed record ServerFact
 
     /// <summary>
     ///     A resolver that exists only for names this system cannot see is excused from a report about the public
-    ///     internet.
+    ///     internet. Every caller reads it together with NetworkStages.IsScoped: a scoped server that answers
+    ///     public names at all, if only to refuse them, is excused; a silent one is not.
     /// </summary>
     public bool ExcusedForPublicNames => Behavior != ServerBehavior.Silent;
 }
