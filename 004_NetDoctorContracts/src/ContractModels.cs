@@ -51,7 +51,7 @@ public enum HttpOutcome { Expected, UnexpectedResponse, Redirected, TlsFailure, 
 public enum ProxyResolutionOutcome { Direct, Proxy, AutoDetectFoundNothing, ScriptDownloadFailed, ScriptFailed, Error, ScriptSignInWithheld, ScriptSignInRefused }
 public enum LoadDirection { Download, Upload, Both }
 public enum LoadStopReason { DurationLimit, ByteLimit, Completed, Cancelled, Failed }
-public enum SamplingPhase { Idle, LoadedDownload, LoadedUpload, RecoveryAfterLoad }
+public enum SamplingPhase { Idle, LoadedDownload, LoadedUpload }
 public enum DiagnosticProgressKind { StageStarted, StageCompleted, Sample, LoadTransfer }
 public enum DiagnosticStage { Adapters, Path, Addressing, Gateway, Dns, ControlDns, InternetConnectivity, Proxy, Web, CaptivePortal, Wireless, IdleLatency, Stability, AdapterComparison, UserEndpoint, LoadedLatency, Analysis }
 public enum DiagnosticCompletion { Completed, Cancelled, TimedOut, NotStarted, AdapterChanged }

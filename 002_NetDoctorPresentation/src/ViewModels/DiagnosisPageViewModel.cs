@@ -67,6 +67,9 @@ public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
     private string? _notice;
     private string? _failureText;
     private bool _disposed;
+    /// <summary>Kept so that Dispose can detach them from the shared adapter picker and gate.</summary>
+    private readonly EventHandler _adaptersChanged;
+    private readonly System.ComponentModel.PropertyChangedEventHandler _adapterStateChanged, _gateChanged;
 
     /// <summary>Describes the probes a diagnosis would send, from the options alone.</summary>
     protected abstract DiagnosticRequest BuildDescriptionRequest();
@@ -94,19 +97,19 @@ public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
 
         // The adapter selection and the adapter list both feed the request, so either change can
         // alter what would be contacted.
-        Adapters.SelectionChanged += (_, _) => OnOptionsChanged();
-        Adapters.Refreshed += (_, _) => OnOptionsChanged();
+        Adapters.SelectionChanged += _adaptersChanged = (_, _) => OnOptionsChanged();
+        Adapters.Refreshed += _adaptersChanged;
         // A 'can run' can depend on the adapter list loading or on the remembered
         // adapter being present, and a control's enabled state does not follow a
         // command by itself.
-        Adapters.PropertyChanged += (_, e) =>
+        Adapters.PropertyChanged += _adapterStateChanged = (_, e) =>
         {
             if (e.PropertyName is nameof(AdapterPickerViewModel.State) or nameof(AdapterPickerViewModel.SelectionIsMissing))
                 UpdateCommands();
         };
         // A gate change can come from any page. It refreshes this page's note about another page's
         // run, and through UpdateCommands, Start and New diagnosis.
-        Gate.PropertyChanged += (_, _) =>
+        Gate.PropertyChanged += _gateChanged = (_, _) =>
         {
             OnPropertyChanged(nameof(GateNote));
             UpdateCommands();
@@ -561,9 +564,9 @@ public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
         try { recheck = await Engine.DescribeProbesAsync(described, CancellationToken.None).ConfigureAwait(true); }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            // Failure is shown only if nothing superseded this recheck and the page is still
-            // checking.
-            if (generation == _disclosureGeneration && State == PageState.Checking)
+            // Failure is shown whenever the page is still checking and not disposed, also after
+            // Abandon superseded this recheck, so the page is never left in Checking.
+            if (!_disposed && State == PageState.Checking)
             {
                 DisclosureStatus = DisclosureStatus.Failed;
                 State = PageState.Ready;
@@ -838,9 +841,14 @@ public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
     public void Dispose()
     {
         // Safe to call twice. Abandon cancels any run and invalidates pending describes, and
-        // _disposed stops their late results from being applied.
+        // _disposed stops their late results from being applied. The shared picker and gate stop
+        // reaching this page.
         if (_disposed) return;
         _disposed = true;
+        Adapters.SelectionChanged -= _adaptersChanged;
+        Adapters.Refreshed -= _adaptersChanged;
+        Adapters.PropertyChanged -= _adapterStateChanged;
+        Gate.PropertyChanged -= _gateChanged;
         Abandon();
         GC.SuppressFinalize(this);
     }

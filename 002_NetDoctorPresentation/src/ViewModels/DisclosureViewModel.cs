@@ -106,8 +106,8 @@ public sealed class DisclosureViewModel
             : $"{DestinationCount} destinations listed before the start";
 
     /// <summary>
-    /// The scenario, bound adapter, problem, ceiling, every probe, the load and every warning,
-    /// in that order, as one string.
+    /// The scenario, bound adapter, problem, ceiling, every probe, the load, every warning and
+    /// every assurance, in that order, as one string.
     /// </summary>
     public static string FingerprintOf(ProbeDisclosure disclosure)
     {
@@ -129,10 +129,12 @@ public sealed class DisclosureViewModel
         if (disclosure.Load is { } load)
             fingerprint.Append(CultureInfo.InvariantCulture,
                 $"load|{load.Direction}|{load.DownloadUrl}|{load.UploadUrl}|{load.Operator}|{load.MaxDurationPerDirection.Ticks}|{load.MaxBytesPerDirection}|{load.MaxTotalBytes}|{load.UserInitiated}\n");
-        // Warnings are appended raw, not through ReportFacts.Show, so the key follows the engine's
-        // exact text.
+        // Warnings and assurances are appended raw, not through ReportFacts.Show, so the key follows
+        // the engine's exact text.
         foreach (var warning in disclosure.Warnings)
             fingerprint.Append("warning|").Append(warning).Append('\n');
+        foreach (var assurance in disclosure.Assurances)
+            fingerprint.Append("assurance|").Append(assurance).Append('\n');
         return fingerprint.ToString();
     }
 }

@@ -240,10 +240,11 @@ public sealed class LoadResultViewModel
                 .Aggregate((a, b) => a + "\n" + b);
 
         var loadedSeries = report.Evidence.Latency.Where(s => s.Phase != SamplingPhase.Idle).ToList();
-        // Count and Max run only on a non-empty loaded list; Max takes the largest LoadedForMs
-        // over every non-idle series.
+        // Sum and Max run only on a non-empty loaded list. Sum counts the samples of the series
+        // taken under load, not those after it; Max takes the largest LoadedForMs over every
+        // non-idle series.
         TestSummary = IsMeasured && loadedSeries.Count > 0
-            ? $"{loadedSeries.Count(s => s.Phase is SamplingPhase.LoadedDownload or SamplingPhase.LoadedUpload or SamplingPhase.RecoveryAfterLoad)} of the samples were taken while the connection was loaded; the longest had been running {format.Duration(TimeSpan.FromMilliseconds(loadedSeries.Max(s => s.LoadedForMs)))}."
+            ? $"{loadedSeries.Where(s => s.Phase is SamplingPhase.LoadedDownload or SamplingPhase.LoadedUpload).Sum(s => s.Samples.Count)} of the samples were taken while the connection was loaded; the longest had been running {format.Duration(TimeSpan.FromMilliseconds(loadedSeries.Max(s => s.LoadedForMs)))}."
             : null;
 
         // An empty list rather than null lets the view bind it without a check when no transfer
