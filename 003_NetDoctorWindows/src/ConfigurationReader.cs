@@ -515,7 +515,8 @@ internal static partial class ConfigurationReader
         bitsPerSecond is 0 or ulong.MaxValue ? null : (long)Math.Min(bitsPerSecond, long.MaxValue);
 
     /// <summary>
-    /// True for IEEE 802.11 interfaces and for wireless LAN or wireless WAN physical media.
+    /// True for IEEE 802.11 interfaces and for wireless LAN physical media (1, and native 802.11,
+    /// 9): the adapters the WLAN service may have Wi-Fi details for, which a wireless WAN (8) is not.
     /// </summary>
     internal static bool IsWireless(AdapterFacts adapter) =>
         adapter.InterfaceType == 71 || adapter.PhysicalMedium is 1 or 9;

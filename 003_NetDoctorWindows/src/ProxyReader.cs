@@ -490,12 +490,14 @@ internal static class ProxyReader
         var value = setting;
         for (var at = value.IndexOf('@', StringComparison.Ordinal); at >= 0; at = value.IndexOf('@', StringComparison.Ordinal))
         {
-            // The cut starts after the nearer of the last "://" or the last '=' before the '@'.
-            // For example, "http=user:pw@proxy:80" becomes "http=proxy:80". Every pass removes one
-            // '@', so the loop ends.
+            // The cut starts after the nearest of the last "://", '=' or entry separator before the
+            // '@'. For example, "http=user:pw@proxy:80" becomes "http=proxy:80", and
+            // "http=web:80;user:pw@proxy:80" keeps its first entry. Every pass removes one '@', so
+            // the loop ends.
             var authorityStart = value.LastIndexOf("://", at, StringComparison.Ordinal);
             var valueStart = value.LastIndexOf('=', at);
-            var start = Math.Max(authorityStart >= 0 ? authorityStart + 3 : 0, valueStart >= 0 ? valueStart + 1 : 0);
+            var entryStart = value.LastIndexOfAny([';', ' ', '\t', '\r', '\n'], at);
+            var start = Math.Max(Math.Max(authorityStart >= 0 ? authorityStart + 3 : 0, valueStart >= 0 ? valueStart + 1 : 0), entryStart + 1);
             value = value[..start] + value[(at + 1)..];
         }
         return value;
@@ -615,7 +617,7 @@ internal static class ProxyReader
     private static readonly string[] EnvironmentVariables = ["HTTP_PROXY", "HTTPS_PROXY", "ALL_PROXY"];
 
     private static readonly (string Prefix, string Scheme, ushort Port)[] EnvironmentSchemes =
-        [("http://", "http", 80), ("https://", "https", 443), ("socks4://", "socks4", 80), ("socks5://", "socks5", 80), ("socks4a://", "socks4a", 80)];
+        [("http://", "http", 80), ("https://", "https", 443), ("socks4://", "socks4", 1080), ("socks5://", "socks5", 1080), ("socks4a://", "socks4a", 1080)];
 
     /// <summary>
     /// The full set captured once by Choose: the proxy variables plus the NO_PROXY list and the CGI

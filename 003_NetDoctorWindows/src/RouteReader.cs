@@ -98,13 +98,14 @@ internal static class RouteReader
             return new NeighborEntry(NeighborState.Unknown);
         }
 
-        // States 2 and 3 both map to Probing; any value outside 0-6 is reported as Unknown.
+        // Delay (3) is a stale entry whose confirmation has not started yet, so it maps to Stale
+        // with Stale (4); any value outside 0-6 is reported as Unknown.
         var state = row.State switch
         {
             0 => NeighborState.Unreachable,
             1 => NeighborState.Incomplete,
-            2 or 3 => NeighborState.Probing,
-            4 => NeighborState.Stale,
+            2 => NeighborState.Probing,
+            3 or 4 => NeighborState.Stale,
             5 => NeighborState.Reachable,
             6 => NeighborState.Permanent,
             _ => NeighborState.Unknown,

@@ -46,6 +46,7 @@ public sealed class ProxyReaderTests
     [InlineData("user:p%40ss@proxy:3128", "http://proxy:3128/", "user", "p@ss")]
     [InlineData("CORP%5Calice:s%3Acret@proxy:3128", "http://proxy:3128/", @"CORP\alice", "s:cret")]
     [InlineData("https://secure", "https://secure/", null, null)]
+    [InlineData("socks5://relay", "socks5://relay:1080/", null, null)]
     [InlineData("[::1]:8080", "http://[::1]:8080/", null, null)]
     [InlineData("proxy:", null, null, null)]
     [InlineData("proxy:70000", null, null, null)]
