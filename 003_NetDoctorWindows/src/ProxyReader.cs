@@ -496,7 +496,7 @@ internal static class ProxyReader
             // the loop ends.
             var authorityStart = value.LastIndexOf("://", at, StringComparison.Ordinal);
             var valueStart = value.LastIndexOf('=', at);
-            var entryStart = value.LastIndexOfAny([';', ' ', '\t', '\r', '\n'], at);
+            var entryStart = value.LastIndexOfAny(EntrySeparators, at);
             var start = Math.Max(Math.Max(authorityStart >= 0 ? authorityStart + 3 : 0, valueStart >= 0 ? valueStart + 1 : 0), entryStart + 1);
             value = value[..start] + value[(at + 1)..];
         }
@@ -608,8 +608,11 @@ internal static class ProxyReader
         return value.Trim();
     }
 
+    /// <summary>What separates the entries of a proxy or bypass list.</summary>
+    private static readonly char[] EntrySeparators = [';', ' ', '\t', '\r', '\n'];
+
     private static string[] Split(string value)
-        => value.Split([';', ' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        => value.Split(EntrySeparators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     /// <summary>
     /// Only these three variables count when Read reports whether an environment proxy is set.

@@ -4,9 +4,8 @@
  * derives which families are usable, which one is primary, and whether tunnel-guarding applies,
  * along with the interface set that guarding uses. Observations get ids from NextId and request
  * accounting goes into the ledger; a single lock serializes the counters, the observation lists'
- * additions and the ledger. Inventory
- * must be assigned before any member that reads adapters or routes is used, because it starts as
- * null!.
+ * additions and the ledger. Inventory must be assigned before any member that reads adapters or
+ * routes is used, because it starts as null!.
  */
 using System.Net;
 using System.Net.Sockets;
