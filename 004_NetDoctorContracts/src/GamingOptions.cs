@@ -61,7 +61,7 @@ public sealed record LoadedLatencyOptions
     /// <summary>
     /// Gets the maximum bytes in a direction.
     /// </summary>
-    public long MaxBytes { get; init; } = 100_000_000;
+    public long MaxBytes { get; init; } = NetDoctorLimits.DefaultLoadBytes;
 
     /// <summary>
     /// Gets the explicit HTTPS download URL for download, or both/none.
