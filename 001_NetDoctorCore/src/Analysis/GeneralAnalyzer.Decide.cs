@@ -15,7 +15,7 @@ using NetDoctor.Core.Stages;
 namespace NetDoctor.Core.Analysis;
 
 /// <summary>
-/// General mode: tests 1 through 15 of the diagnostic order. The logic is a single chain of answers,
+/// General mode. The logic is a single chain of answers,
 /// one answer per question, and where the evidence is weak the scope is broader rather than the wording louder.
 /// </summary>
 internal static partial class GeneralAnalyzer
@@ -139,7 +139,7 @@ internal static partial class GeneralAnalyzer
                                                         or ProxyResolutionOutcome.ScriptFailed or ProxyResolutionOutcome.ScriptSignInRefused))
                 return ScriptUnavailable(run, "Connections to public endpoints by IP address failed, and so did the web checks made without the proxy configuration.");
 
-            // No internet despite connectivity (test 5) - the deepest valid answer. A working web connection
+            // No internet despite connectivity - the deepest valid answer. A working web connection
             // through a proxy does not change it: only what the proxy carries is reachable.
             if (!webWorks) return Hedged(run, NoInternet(run));
             // The web works although direct probes failed, so browsing is possible and the outcome
@@ -242,7 +242,7 @@ internal static partial class GeneralAnalyzer
         => connected.Length == 0 ? " No other adapter is connected."
             : $" Other adapters are connected ({Text.List(connected.Select(ConfigurationStages.Describe))}), but they were not tested in its place, and results from the Windows resolver or proxy settings are system-wide: they do not show that {name} works.";
 
-    /// <summary>Test 2: a default route exists for neither family (or no address either). States the route fact verbatim.</summary>
+    /// <summary>A default route exists for neither family (or no address either). States the route fact verbatim.</summary>
     private static Verdict NoPath(DiagnosticRun run)
     {
         // plans takes every plan in run.Plans, not only the available ones, so their statuses can
@@ -332,7 +332,7 @@ internal static partial class GeneralAnalyzer
             findings: [], alternatives: [], nextSteps: ["Run the diagnosis again with public endpoints permitted for a complete answer."]);
     }
 
-    /// <summary>Test 12: signs of a captive portal, stated in direct HTTP terms, with the limit attached.</summary>
+    /// <summary>Signs of a captive portal, stated in direct HTTP terms, with the limit attached.</summary>
     private static Verdict CaptivePortal(DiagnosticRun run, CaptiveEvidence captive)
     {
         // The finding is Certain at two or more signs and Probable otherwise. The verdict below is
@@ -357,7 +357,7 @@ internal static partial class GeneralAnalyzer
             nextSteps: NextSteps.CaptivePortal);
     }
 
-    /// <summary>Test 8: only web traffic reaches the internet - the answer is bounded, not alarmed.</summary>
+    /// <summary>Only web traffic reaches the internet - the answer is bounded, not alarmed.</summary>
     private static Verdict ProxyOnly(DiagnosticRun run)
     {
         // The evidence gathers ids from all internet facts, alternates included, and from every

@@ -9,7 +9,7 @@ using NetDoctor.Contracts;
 namespace NetDoctor.Core.Engine;
 
 /// <summary>
-/// What the gateway diagnosis (§10.2.1) found about one adapter's gateway over one address family:
+/// What the gateway diagnosis found about one adapter's gateway over one address family:
 /// discovery, neighbor resolution, ICMP and TCP-port reachability, and capability hints. Feeds the
 /// LocalGateway decision node. <see cref="BlockedLocally"/> is a blocked probe's own verdict, kept
 /// apart from the gateway's answers so that a Windows policy lock is not mistaken for a network fact.

@@ -37,7 +37,7 @@ internal sealed record EndpointResult
 }
 
 /// <summary>
-/// What the public-endpoint probes (§10.6) found over one address family and, when the
+/// What the public-endpoint probes found over one address family and, when the
 /// alternative-adapter comparison ran, over one adapter. The alternate path repeats these same
 /// probes over a different adapter and path.
 /// </summary>
@@ -61,7 +61,7 @@ internal sealed record InternetFact
     /// </summary>
     public bool AllReached => Endpoints.Count > 0 && ReachedCount == Endpoints.Count;
 
-    /// <summary>A destination was withheld by a local filtering policy (§10.7).</summary>
+    /// <summary>A destination was withheld by a local filtering policy.</summary>
     public bool BlockedLocally => Endpoints.Any(e => e.Tcp.Outcome is ReachabilityOutcome.BlockedLocally);
 
     /// <summary>A network demarcation device actively refused a destination.</summary>

@@ -20,7 +20,7 @@ namespace NetDoctor.Core.Engine;
 /// <summary>
 /// The typed helpers stages use to run one declared probe. Each helper derives the probe's inspection
 /// scope from its target role, records the accounting event for the contact, and reads the typed reply;
-/// nothing here spawns a process (docs/privilege-contract.md § Probe accounting, § Platform boundary).
+/// nothing here spawns a process.
 ///
 /// The helpers are pure compositions over <see cref="DiagnosticRun.Platform"/> and the run's budget,
 /// cancellation, and clock.
@@ -39,7 +39,7 @@ internal static class Probes
     /// <summary>
     /// Sends <paramref name="attempts"/> ICMP Echo Requests and classifies the set: any reply proves the
     /// round trip; otherwise the outcome is the most informative failure ICMP reports, with total silence
-    /// left ambiguous because ICMP is legitimately blocked (docs/network-diagnostics.md).
+    /// left ambiguous because ICMP is legitimately blocked.
     /// </summary>
     public static async Task<ReachabilityObservation> PingAsync(
         DiagnosticRun run,
@@ -123,8 +123,7 @@ internal static class Probes
     }
 
     /// <summary>
-    /// Makes one TCP connection to <paramref name="target"/> and classifies the answer
-    /// (docs/network-diagnostics.md).
+    /// Makes one TCP connection to <paramref name="target"/> and classifies the answer.
     /// </summary>
     /// <param name="role">How the answer distinguishes a refusal, which proves the peer is there, from a
     /// silence that proves nothing; <see cref="TargetRole.ServiceBackend"/> accepts connections on its
@@ -197,8 +196,7 @@ internal static class Probes
 
     /// <summary>
     /// Sends a DNS query for <paramref name="name"/> to <paramref name="server"/>, or through the Windows
-    /// resolver when it is <c>null</c>, and compares the answer with the documented one
-    /// (docs/network-diagnostics.md).
+    /// resolver when it is <c>null</c>, and compares the answer with the documented one.
     /// </summary>
     public static async Task<DnsObservation> QueryAsync(
         DiagnosticRun run,
@@ -312,8 +310,8 @@ internal static class Probes
     }
 
     /// <summary>
-    /// Performs one HTTP(S) request for a web check through the run's transport and classifies the reply
-    /// (docs/network-diagnostics.md § Web checks). Each host is resolved to one address of
+    /// Performs one HTTP(S) request for a web check through the run's transport and classifies the reply.
+    /// Each host is resolved to one address of
     /// <see cref="DiagnosticRun.ConnectFamily"/>. The returned tuple's second value is the typed reply,
     /// kept so a caller can read the proxy trust and credential facts the observation does not carry;
     /// ordinary callers discard it.
@@ -402,8 +400,8 @@ internal static class Probes
             };
 
             // A certificate NetDoctor accepted still leaves its story on the observation: the issuer the
-            // endpoint vouched for, and the not-a-defect mismatch reason (docs/network-diagnostics.md
-            // § The local PKI boundary). A secure-connection failure carries the reasons in the detail.
+            // endpoint vouched for, and the not-a-defect mismatch reason.
+            // A secure-connection failure carries the reasons in the detail.
             var tls = kind == ProbeKind.HttpsRequest && (reply.CertificateProblems.Count > 0 || reply.CertificateIssuer is not null)
                 ? new TlsObservation { CertificateProblems = reply.CertificateProblems, Issuer = reply.CertificateIssuer }
                 : null;
@@ -439,7 +437,7 @@ internal static class Probes
         }
         finally
         {
-            // docs/transparency-and-audit.md § Retention and redaction: one entry per attempted contact,
+            // One entry per attempted contact,
             // with the destination stripped of its query string. A request withheld before any
             // connection is not recorded.
             if (request is not { Withheld: true })
@@ -471,7 +469,7 @@ internal static class Probes
     }
 
     /// <summary>Classifies one web-check reply; a redirect wins over content, because the endpoint was
-    /// reachable but did not answer itself (docs/network-diagnostics.md).</summary>
+    /// reachable but did not answer itself.</summary>
     public static HttpOutcome Classify(WebCheck check, HttpReply reply)
     {
         ArgumentNullException.ThrowIfNull(check);
@@ -496,7 +494,7 @@ internal static class Probes
         }
 
         // 407 is the proxy's own challenge — the proxy refused on its own terms before the request could
-        // reach the origin (docs/network-diagnostics.md § Web checks).
+        // reach the origin.
         if (reply.StatusCode == 407)
         {
             return HttpOutcome.ProxyFailed;
@@ -581,7 +579,7 @@ internal static class Probes
     /// <summary>
     /// Why a targeted probe was withheld rather than sent, or <c>null</c>. While the protected tunnel is
     /// up (<see cref="DiagnosticRun.TunnelGuarded"/>) a destination Windows would now carry outside it is
-    /// never contacted (docs/network-diagnostics.md § Candidate paths). Probes with an explicit
+    /// never contacted. Probes with an explicit
     /// <paramref name="binding"/> are exempt.
     /// </summary>
     internal static string? Withheld(DiagnosticRun run, IPAddress target, ProbeBinding? binding) =>

@@ -18,7 +18,7 @@ namespace NetDoctor.Core.Engine;
 /// Everything applied to a user's request before any probe or provider sees it, explicit about
 /// each default. Unlike a routine command runner, which leaves unset timeouts to limits inside
 /// the called tools, NetDoctor's behavior should never depend on another program's hidden
-/// defaults, so every bound here is written down and tested (§5.1.3, §6.1).
+/// defaults, so every bound here is written down and tested.
 /// </summary>
 public static class RequestNormalizer
 {

@@ -11,7 +11,7 @@ namespace NetDoctor.Core.Engine;
 /// The observations of this run, held apart from the report being built from them: gateway
 /// facts, per-endpoint measurements, the DNS and proxy evidence, web probe results, and which
 /// stages the user interrupted. A stage that ended early records nothing, so "not observed"
-/// and "observed OK" are two different answers (§3.3).
+/// and "observed OK" are two different answers.
 /// </summary>
 internal sealed class RunFacts
 {
@@ -36,7 +36,7 @@ internal sealed class RunFacts
     public HashSet<DiagnosticStage> Interrupted { get; } = [];
 
     /// <summary>
-    /// A stage the request left out of the run (§3.3: "skipped", a different word from
+    /// A stage the request left out of the run ("skipped", a different word from
     /// "not observed").
     /// </summary>
     public HashSet<DiagnosticStage> NotRun { get; } = [];
