@@ -10,13 +10,12 @@
 using NetDoctor.Contracts;
 using NetDoctor.Core.Engine;
 using NetDoctor.Core.Stages;
-using BgVerdictBuilder = NetDoctor.Core.Analysis.VerdictBuilder;
 
 namespace NetDoctor.Core.Analysis;
 
 /// <summary>Diagnosis of a connection's suitability for gaming.</summary>
 /// <remarks>
-/// Separate from <see cref="Analyzer"/> because none of its thresholds describe slow <em>responses</em>: an online game
+/// Separate from <see cref="GeneralAnalyzer"/> because none of its thresholds describe slow <em>responses</em>: an online game
 /// needs <em>steady</em> latency, so packet loss, large jitter and short latency spikes matter far more than a high
 /// average. Like that analyzer, the logic here works only on recorded facts, so every branch is reachable by a test
 /// without touching the network.
@@ -53,14 +52,14 @@ internal static class GamingAnalyzer
             // useful step is to permit them rather than simply retry.
             if (!run.PublicAllowed)
             {
-                return BgVerdictBuilder.Verdict(
+                return VerdictBuilder.Verdict(
                     VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Low,
                     "Latency could not be measured without contacting public endpoints.",
                     "The gaming diagnosis measures latency to public reference endpoints, which the request did not permit.",
                     Array.Empty<string>(), Array.Empty<string>(), new[] { "Run the gaming diagnosis with public endpoints permitted." });
             }
 
-            return BgVerdictBuilder.Verdict(
+            return VerdictBuilder.Verdict(
                 VerdictOutcome.Inconclusive, VerdictKind.Inconclusive, ProblemArea.Unknown, Confidence.Low,
                 "Latency could not be measured.",
                 "No sampling took place, so there is no evidence about latency, jitter or loss.",
@@ -92,7 +91,7 @@ internal static class GamingAnalyzer
             // kind stays at Possible.
             bool collapsed = f.PathChanges.Any(c => c.Kind is ConnectionChangeKind.AdapterDisconnected or ConnectionChangeKind.DefaultRouteChanged);
             // Trim removes the trailing space left when the idle sentence is empty.
-            return BgVerdictBuilder.Verdict(
+            return VerdictBuilder.Verdict(
                 VerdictOutcome.Failing, f.Wireless ? VerdictKind.LocalWirelessInstability : VerdictKind.LocalNetworkInstability, ProblemArea.LocalNetwork,
                 collapsed ? Confidence.Medium : Confidence.Low,
                 collapsed
@@ -119,7 +118,7 @@ internal static class GamingAnalyzer
                 // WiredSteady is an idle Ethernet series that replied and stayed steady. Citing it
                 // strengthens the case that the Wi-Fi link, not the router, is unsteady.
                 string steady = f.WiredSteady is { } wired ? $" Over Ethernet ({Text.Name(wired.Adapter)}), the local link was steady ({Stats(wired)})." : string.Empty;
-                return BgVerdictBuilder.Verdict(
+                return VerdictBuilder.Verdict(
                     VerdictOutcome.Failing, VerdictKind.LocalWirelessInstability, ProblemArea.LocalNetwork, f.LocalConfidence,
                     "Your Wi-Fi link is unstable, which can cause ping spikes and packet loss in games.",
                     $"{shape}{signal}{steady} Instability that starts on the first hop points to the Wi-Fi link: interference, "
@@ -133,7 +132,7 @@ internal static class GamingAnalyzer
             // true and this branch is reached only for a mobile link.
             if (f.Cellular)
             {
-                return BgVerdictBuilder.Verdict(
+                return VerdictBuilder.Verdict(
                     VerdictOutcome.Failing, VerdictKind.LocalNetworkInstability, ProblemArea.LocalNetwork, f.LocalConfidence,
                     "Your mobile connection is unstable from its first hop, which can cause ping spikes and packet loss in games.",
                     $"{shape} Instability that starts on the first hop points to the mobile link: signal strength or a busy cell.",
@@ -142,7 +141,7 @@ internal static class GamingAnalyzer
 
             // Fallback for wired adapters and for any adapter kind that is neither Wi-Fi nor
             // cellular, including no identified physical adapter.
-            return BgVerdictBuilder.Verdict(
+            return VerdictBuilder.Verdict(
                 VerdictOutcome.Failing, VerdictKind.LocalNetworkInstability, ProblemArea.LocalNetwork, f.LocalConfidence,
                 "Your local network is unstable, which can cause ping spikes and packet loss in games.",
                 $"{shape} Instability that starts on the first hop points to the local network: the cable, a switch, or the router itself.",
@@ -192,7 +191,7 @@ internal static class GamingAnalyzer
             // Confidence comes from LoadOf, which already stays at Possible when the path goes
             // through a VPN. The extra alternative tells the user how to separate the VPN's queue
             // from the link's.
-            return BgVerdictBuilder.Verdict(
+            return VerdictBuilder.Verdict(
                 VerdictOutcome.Failing, VerdictKind.QueueingUnderLoad, area, load.Confidence,
                 "Your connection responds normally when idle, but latency rises substantially during network activity.",
                 $"Idle, the median latency to the {bestLoaded.Series.TargetLabel} was {Text.Ms(bestLoaded.Stats.MedianMs)}{Jitter(bestLoaded.Stats, " (jitter ", ")")}.{increase}{newLoss}{router} "
@@ -216,7 +215,7 @@ internal static class GamingAnalyzer
             // this branch takes precedence over the provider verdict.
             if (f.Vpn)
             {
-                return BgVerdictBuilder.Verdict(
+                return VerdictBuilder.Verdict(
                     VerdictOutcome.Failing, VerdictKind.VpnPathInstability, ProblemArea.Vpn, f.UpstreamConfidence,
                     "Latency beyond your router is unstable, and your traffic goes through a VPN that may be contributing.",
                     $"{shape} All internet traffic goes through the VPN {Text.Name(run.PrimaryPlan.Adapter)}, so the instability lies somewhere on the VPN "
@@ -227,7 +226,7 @@ internal static class GamingAnalyzer
             // With more than one unstable reference, confidence is Possible and all upstream steps
             // are listed. With only one, which here means the only reference, confidence is
             // Unlikely and only the first two steps are given.
-            return BgVerdictBuilder.Verdict(
+            return VerdictBuilder.Verdict(
                 VerdictOutcome.Failing, VerdictKind.UpstreamInstability, ProblemArea.Upstream, f.UpstreamConfidence,
                 "Your local network is steady, but latency to internet endpoints was unstable during the test.",
                 $"{shape} This suggests instability beyond your local network, although the exact source cannot be identified: it may be the router's "
@@ -240,7 +239,7 @@ internal static class GamingAnalyzer
         // start of the instability cannot be located.
         if (f.AllReferencesUnstable)
         {
-            return BgVerdictBuilder.Verdict(
+            return VerdictBuilder.Verdict(
                 VerdictOutcome.Failing, VerdictKind.UnlocatedInstability, ProblemArea.Unknown, Confidence.Low,
                 "Latency to the internet is unstable, but where it starts cannot be determined.",
                 $"The reference endpoints showed instability ({Text.List(f.UnstableReferences.Select(s => $"{s.Series.TargetLabel}: {Stats(s)}"))}), "
@@ -258,7 +257,7 @@ internal static class GamingAnalyzer
             // so First always finds a steady reference.
             SeriesFact steady = f.References.Except(f.UnstableReferences).First();
             bool one = f.UnstableReferences.Length == 1;
-            return BgVerdictBuilder.Verdict(
+            return VerdictBuilder.Verdict(
                 VerdictOutcome.Failing, VerdictKind.DestinationSpecific, ProblemArea.RemoteDestination, Confidence.Low,
                 $"Your connection looks steady; only {(one ? "one reference endpoint" : "some reference endpoints")} showed instability.",
                 $"The {Text.List(f.UnstableReferences.Select(s => $"{s.Series.TargetLabel} ({Stats(s)})"))} {(one ? "was" : "were")} unsteady, "
@@ -275,7 +274,7 @@ internal static class GamingAnalyzer
             && GamingThresholds.IsUnstable(named.Stats, 20)
             && f.UnstableReferences.Length == 0)
         {
-            return BgVerdictBuilder.Verdict(
+            return VerdictBuilder.Verdict(
                 VerdictOutcome.Failing, VerdictKind.DestinationSpecific, ProblemArea.RemoteDestination, Confidence.Low,
                 "Your connection looks steady; the endpoint you named is not.",
                 $"The reference endpoints were steady ({Text.List(f.References.Select(s => $"{s.Series.TargetLabel}: {Stats(s)}"))}), but "
@@ -360,7 +359,7 @@ internal static class GamingAnalyzer
 
         // Only findings of Warning severity or above are attached by code. The informational
         // findings appear in the explanation text instead.
-        return BgVerdictBuilder.Verdict(
+        return VerdictBuilder.Verdict(
             VerdictOutcome.Healthy, VerdictKind.NoProblemFound, ProblemArea.None, confidence,
             "No latency, jitter or packet-loss problem was measured during the test.",
             idle + summary + loaded + (findings.Length > 0 ? " " + findings : string.Empty)
@@ -463,7 +462,7 @@ internal static class GamingAnalyzer
         // never claims the router merely deprioritises pings.
         if (f.GatewayUnstable && !f.AllReferencesUnstable && references.Any(r => !unstable.Contains(r)))
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-gateway-ping-deprioritized", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Inferred, Confidence.Low,
                 "The router answers pings irregularly, but forwards traffic steadily",
                 "Pings to the router were irregular (" + Stats(gateway!) + "), but at least one endpoint beyond it was steady at the same time. Routers often answer pings addressed to themselves last, so this is not a fault.",
@@ -476,7 +475,7 @@ internal static class GamingAnalyzer
         {
             if (f.GatewayUnstable)
             {
-                run.Findings.Add(BgVerdictBuilder.Finding(
+                run.Findings.Add(VerdictBuilder.Finding(
                     "gaming-local-instability", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Inferred, f.LocalConfidence,
                     "Instability starts on the local network",
                     "The router was unsteady (" + Stats(gateway!) + ") and every reference endpoint beyond it was unsteady too.",
@@ -486,7 +485,7 @@ internal static class GamingAnalyzer
             {
                 // The area follows the VPN flag, just as the verdict switches between the VPN and
                 // provider cases.
-                run.Findings.Add(BgVerdictBuilder.Finding(
+                run.Findings.Add(VerdictBuilder.Finding(
                     "gaming-upstream-instability", FindingSeverity.Problem, f.Vpn ? ProblemArea.Vpn : ProblemArea.Upstream, EvidenceBasis.Inferred, f.UpstreamConfidence,
                     "Instability starts beyond the router",
                     $"The router was steady ({Stats(gateway!)}), but {Text.List(unstable.Select(static s => s.Series.TargetLabel + " (" + Stats(s) + ")"))} {(unstable.Length == 1 ? "was" : "were")} not.",
@@ -494,7 +493,7 @@ internal static class GamingAnalyzer
             }
             else
             {
-                run.Findings.Add(BgVerdictBuilder.Finding(
+                run.Findings.Add(VerdictBuilder.Finding(
                     "gaming-unlocated-instability", FindingSeverity.Problem, ProblemArea.Unknown, EvidenceBasis.Inferred, Confidence.Low,
                     "Instability whose origin cannot be located",
                     "The reference endpoints were unsteady, but the router could not be measured, so the local network cannot be compared with the path beyond it.",
@@ -505,7 +504,7 @@ internal static class GamingAnalyzer
         {
             // Instability towards a single destination is only a Warning, because a steady
             // reference shows the connection itself carries traffic normally.
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-destination-instability", FindingSeverity.Warning, ProblemArea.RemoteDestination, EvidenceBasis.Inferred, Confidence.Low,
                 "Instability towards one destination",
                 Text.List(unstable.Select(static s => s.Series.TargetLabel + " (" + Stats(s) + ")")) + " " + (unstable.Length == 1 ? "was" : "were") + " unsteady while another reference endpoint was steady.",
@@ -516,7 +515,7 @@ internal static class GamingAnalyzer
         // always appear together.
         if (latency.IdleUser is { } named && GamingThresholds.IsUnstable(named.Stats, 20) && unstable.Length == 0)
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-endpoint-instability", FindingSeverity.Problem, ProblemArea.RemoteDestination, EvidenceBasis.Inferred, Confidence.Low,
                 "The endpoint you named is unsteady",
                 Capitalize(named.Series.TargetLabel) + " was unsteady (" + Stats(named) + ") while the reference endpoints were steady.",
@@ -534,7 +533,7 @@ internal static class GamingAnalyzer
             };
             // The evidence lists every load burst and every loaded series, not just the reference
             // quoted in the explanation.
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-queueing-under-load", FindingSeverity.Problem, area, EvidenceBasis.Inferred, f.Load.Confidence,
                 "Latency rises under load",
                 f.Load.Increase is { } rise
@@ -548,7 +547,7 @@ internal static class GamingAnalyzer
         SeriesFact? single = latency.Idle.FirstOrDefault(static s => s.Stats.Sent - s.Stats.Received == 1 && !GamingThresholds.IsLossy(s.Stats));
         if (single is not null)
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-isolated-loss", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.Medium,
                 "A single lost probe",
                 $"One of {single.Stats.Sent} probes to the {single.Series.TargetLabel} got no reply. A single loss is too little to indicate a problem.",
@@ -558,7 +557,7 @@ internal static class GamingAnalyzer
         // Uses the same summed 1 Mbps threshold that adds the matching alternative in Analyze.
         if (latency.Traffic is { } traffic && traffic.ReceiveMbps + traffic.SendMbps >= 1)
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-background-traffic", FindingSeverity.Warning, ProblemArea.ThisDevice, EvidenceBasis.Measured, Confidence.Medium,
                 "Other traffic during the test",
                 $"While latency was sampled, this computer's adapter carried about {Text.Mbps(traffic.ReceiveMbps)} down and {Text.Mbps(traffic.SendMbps)} up besides NetDoctor's own probes. Downloads, updates, streaming or cloud sync can raise latency; which program it was is not known.",
@@ -567,7 +566,7 @@ internal static class GamingAnalyzer
 
         if (f.PathChanges.Length > 0)
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-connection-changed", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Measured, Confidence.Medium,
                 "The connection changed during the test",
                 string.Join(" ", f.PathChanges.Select(static c => c.Detail)),
@@ -579,7 +578,7 @@ internal static class GamingAnalyzer
         ConnectionChangeObservation[] otherChanges = run.Changes.Except(f.PathChanges).ToArray();
         if (otherChanges.Length > 0)
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-other-adapter-changed", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.Medium,
                 "Another adapter changed during the test",
                 string.Join(" ", otherChanges.Select(static c => c.Detail)) + " That adapter did not carry the measured traffic.",
@@ -589,7 +588,7 @@ internal static class GamingAnalyzer
         // Signal quality below 50 is the same cut that raises LocalConfidence for Wi-Fi.
         if (f.Wireless && f.Physical?.Wireless?.SignalQualityPercent is { } quality && quality < 50)
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-wifi-weak-signal", FindingSeverity.Problem, ProblemArea.LocalNetwork, EvidenceBasis.Measured, Confidence.Medium,
                 "Weak Wi-Fi signal",
                 $"Windows reports a Wi-Fi signal quality of {quality}%. A weak signal causes retransmissions, which add latency spikes and loss.",
@@ -599,7 +598,7 @@ internal static class GamingAnalyzer
         // Fires only on Wi-Fi, when some Ethernet adapter exists but is not up.
         if (f.Wireless && run.Inventory.Adapters.Any(static a => a.Kind == AdapterKind.Ethernet && a.Status != AdapterStatus.Connected))
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-ethernet-available", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.Medium,
                 "An Ethernet adapter is available",
                 "This computer has an Ethernet adapter that is not connected. For games, a cable to the router usually gives steadier latency than Wi-Fi.",
@@ -608,7 +607,7 @@ internal static class GamingAnalyzer
 
         if (f.Vpn)
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-through-vpn", FindingSeverity.Warning, ProblemArea.Vpn, EvidenceBasis.Measured, Confidence.Medium,
                 "Game traffic would go through a VPN",
                 "The measured path goes through a VPN. A VPN adds the detour to its server to every packet, and its server's load and location affect latency. Comparing with the VPN disconnected shows how much it adds.",
@@ -618,7 +617,7 @@ internal static class GamingAnalyzer
         // The recorded problem text is passed through unchanged as the explanation.
         if (latency.UserEndpointProblem is { } problem)
         {
-            run.Findings.Add(BgVerdictBuilder.Finding(
+            run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-endpoint-no-response", FindingSeverity.Info, ProblemArea.Unknown, EvidenceBasis.Measured, Confidence.Medium,
                 "Your endpoint could not be measured",
                 problem,

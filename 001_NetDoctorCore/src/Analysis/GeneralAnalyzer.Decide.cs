@@ -75,8 +75,8 @@ internal static partial class GeneralAnalyzer
         // A selected adapter that is not connected is not carrying traffic either. Without this branch the other
         // aggregates could still pass through the other connected adapters, while this run measured nothing
         // through the selected one. Explicit selection means the selected adapter is the diagnosis.
-        if (run.BoundAdapter is { } evicted && evicted.Status != AdapterStatus.Connected)
-            return SelectedNotConnected(run, evicted, connected);
+        if (run.BoundAdapter is { } bound && bound.Status != AdapterStatus.Connected)
+            return SelectedNotConnected(run, bound, connected);
 
         // No available plan means there is no usable path for either family. NoPath then explains
         // which prerequisite is absent.
@@ -87,28 +87,28 @@ internal static partial class GeneralAnalyzer
         if (!run.PublicAllowed)
             return LocalOnly(run);
 
-        // Alternate internet facts are set aside, so only the primary ones decide. internetWorks
+        // Alternate internet facts are set aside, so only the primary ones decide. internetTested
         // is true whenever at least one such fact exists, whatever its result. internetReached is
         // true only when one of them reached an endpoint, so the pair separates tested-and-failed
         // from never tested.
         var internet = run.Facts.Internet.Where(f => !f.Alternate).ToArray();
-        var internetWorks = internet.Length > 0;
+        var internetTested = internet.Length > 0;
         var internetReached = internet.Any(f => f.AnyReached);
         var webWorks = run.Facts.Web.Any(w => w.System.Outcome == HttpOutcome.Expected);
-        // Only checks whose purpose is DirectWeb count here. One reachable DirectWeb check rules
+        // Only checks whose purpose is SecureWeb count here. One reachable SecureWeb check rules
         // out the captive portal verdict below.
-        var webByIpWorked = run.Facts.Web.Any(w => w.Check.Purpose == HttpCheckPurpose.SecureWeb
+        var secureWebWorked = run.Facts.Web.Any(w => w.Check.Purpose == HttpCheckPurpose.SecureWeb
                                                    && w.System.Outcome == HttpOutcome.Expected);
         // The proxy-failing finding must already be in run.Findings at this point. If it is
         // present, it also vetoes the captive portal verdict.
         var proxyFailing = run.Findings.Any(f => f.Code == "proxy-failing");
 
         var captive = CaptiveEvidence.From(run);
-        // A captive portal needs no DirectWeb success and no failing proxy. After that it needs
+        // A captive portal needs no SecureWeb success and no failing proxy. After that it needs
         // either two or more signs, or a strong HTTP sign when web checks ran and none was
         // reachable. Example: Strength 1, StrongHttp true and three web results that all failed
         // give a captive verdict, but the same with one reachable web result does not.
-        if (!webByIpWorked && !proxyFailing
+        if (!secureWebWorked && !proxyFailing
             && (captive.Strength >= 2 || (captive.StrongHttp && run.Facts.Web.Count > 0 && !webWorks)))
             return CaptivePortal(run, captive);
 
@@ -116,7 +116,7 @@ internal static partial class GeneralAnalyzer
         // explanation below requires that no web check was reachable. They are tried in a fixed
         // order: authentication challenge, unevaluated script, withheld script sign-in, then
         // script resolutions that could not be downloaded, run or signed in to.
-        if (internetWorks && !internetReached)
+        if (internetTested && !internetReached)
         {
             // A proxy can be the reason nothing worked: either it needs credentials, which the ordinary
             // web probes cannot carry, or the Windows proxy settings answer every request the same way.
@@ -150,7 +150,7 @@ internal static partial class GeneralAnalyzer
         // Without network connectivity there is no internet at all. The internet fact holds only results
         // measured while public testing was permitted: results of an earlier permitted run cannot establish
         // that the connection is up now.
-        if (!internetWorks)
+        if (!internetTested)
             return Unfinished(run, "The internet connection itself was not tested.");
 
         // From here on, internet probes reached something. The remaining checks go from a whole

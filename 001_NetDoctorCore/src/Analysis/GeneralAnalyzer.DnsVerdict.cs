@@ -36,7 +36,7 @@ internal static partial class GeneralAnalyzer
         var allNames = f.System.Select(o => o.Id).ToArray();
         // Servers that NetworkStages.IsScoped does not mark as scoped are treated as the ones that
         // can resolve public names. Several later branches read this list.
-        ServerFact[] public_ = f.Servers.Where(s => !NetworkStages.IsScoped(run, s)).ToArray();
+        ServerFact[] publicServers = f.Servers.Where(s => !NetworkStages.IsScoped(run, s)).ToArray();
 
         // This sentence is appended to every verdict's explanation, so each message repeats that
         // IP connectivity worked.
@@ -116,18 +116,18 @@ internal static partial class GeneralAnalyzer
         // scoped server does. If any of those servers is a VPN server, the verdict becomes
         // DependsExternal in the Vpn area with VpnDns steps. Otherwise it is a LocalFault in the
         // Dns area with DnsServers steps.
-        if (public_.Length == 0 && scoped.Length != 0)
+        if (publicServers.Length == 0 && scoped.Length != 0)
         {
-            bool certain = scoped.Any(s => s.IsVpnServer);
+            bool vpn = scoped.Any(s => s.IsVpnServer);
 
-            return Verdict(VerdictOutcome.Failing, certain ? VerdictKind.VpnDnsFailure : VerdictKind.DnsFailure,
-                certain ? ProblemArea.Vpn : ProblemArea.Dns, Confidence.Medium,
+            return Verdict(VerdictOutcome.Failing, vpn ? VerdictKind.VpnDnsFailure : VerdictKind.DnsFailure,
+                vpn ? ProblemArea.Vpn : ProblemArea.Dns, Confidence.Medium,
                 "Names do not resolve: the only DNS servers configured do not answer.",
                 $"The DNS servers {Text.List(scoped.Select(s => Text.Address(s.Server) + " (" + DisplayText.Escape(s.Source, 80) + ")"))} did not answer at all, and no other DNS server is configured for public names. " +
                 Reachability,
                 findings: ["dns-scoped-server-silent"],
                 alternatives: ["The VPN or network that provides these servers may not route traffic to them."],
-                nextSteps: certain ? VpnDns : DnsServers);
+                nextSteps: vpn ? VpnDns : DnsServers);
         }
 
         // The path is through a VPN whose name server does not answer.
@@ -135,7 +135,7 @@ internal static partial class GeneralAnalyzer
         {
             // When the plan runs through a VPN, plan.Adapter is assumed to be non-null. Only
             // public servers bound to that same adapter are considered.
-            ServerFact[] vpnServers = public_.Where(s => s.Adapter?.Id == plan.Adapter!.Id).ToArray();
+            ServerFact[] vpnServers = publicServers.Where(s => s.Adapter?.Id == plan.Adapter!.Id).ToArray();
 
             // Every VPN server must be silent or refused. If even one answers, this branch is
             // skipped and the later checks decide.
@@ -181,7 +181,7 @@ internal static partial class GeneralAnalyzer
 
         // Servers exist but none is public. Any non-excused scoped server would already have
         // returned above, so every server here is scoped and excused for public names.
-        if (public_.Length == 0)
+        if (publicServers.Length == 0)
         {
             // Every server's observations are listed as evidence, since all of them together show
             // that no public resolver exists.
@@ -200,7 +200,7 @@ internal static partial class GeneralAnalyzer
         }
 
         // Direct queries to the servers answer, but the Windows resolver fails.
-        ServerFact[] answering = public_.Where(s => s.Behavior == ServerBehavior.Answering).ToArray();
+        ServerFact[] answering = publicServers.Where(s => s.Behavior == ServerBehavior.Answering).ToArray();
 
         // If even one public server answered a direct query, the fault is placed in the Windows
         // resolver rather than in the servers, so the area becomes ThisDevice.
@@ -223,10 +223,10 @@ internal static partial class GeneralAnalyzer
         }
 
         // No configured server for public names answered.
-        string serverList = Text.List(public_.Select(s => Text.Address(s.Server) + " (" + Behavior(s.Behavior) + ")"));
+        string serverList = Text.List(publicServers.Select(s => Text.Address(s.Server) + " (" + Behavior(s.Behavior) + ")"));
         // At this point no public server answered. Its observation ids are gathered once and
         // shared by both remaining findings.
-        string[] observations = public_.SelectMany(s => s.Observations.Select(o => o.Id)).ToArray();
+        string[] observations = publicServers.SelectMany(s => s.Observations.Select(o => o.Id)).ToArray();
 
         // The blocked-traffic verdict needs the controls to have been tested and all of them to
         // have failed. An untested control never leads here.
@@ -260,7 +260,7 @@ internal static partial class GeneralAnalyzer
 
         // Each public server address is compared with the gateway of every plan in run.Plans, not
         // just the primary plan. One match is enough to name the router as the DNS server.
-        bool serverIsGateway = public_.Any(s => run.Plans.Values.Any(p => p.Gateway is { } gw && gw.Equals(s.Server)));
+        bool serverIsGateway = publicServers.Any(s => run.Plans.Values.Any(p => p.Gateway is { } gw && gw.Equals(s.Server)));
 
         // The details cover three cases: no extra detail when the controls worked, possible
         // filtering when the controls were tested but did not all succeed, and a warning that

@@ -324,7 +324,7 @@ internal static partial class GeneralAnalyzer
                 g => g.Alternate && g.State == GatewayState.Responding);
             // Empty when no such gateway exists, so the explanations end straight after the
             // sentence about the VPN.
-            string mapped = gateway is null ? string.Empty
+            string gatewayNote = gateway is null ? string.Empty
                 : $" The local network itself responds: the gateway {Text.Address(gateway.Gateway)} on " +
                   $"{Text.Name(gateway.Adapter)} answered.";
             run.Findings.Add(VerdictBuilder.Finding(
@@ -335,7 +335,7 @@ internal static partial class GeneralAnalyzer
                 confidence: gateway is not null ? Confidence.Medium : Confidence.Low,
                 title: "Nothing passes through the VPN",
                 explanation: $"Internet traffic goes through the VPN {Text.Name(plan.Adapter)}, and no reference endpoint "
-                             + $"could be reached through it.{mapped}",
+                             + $"could be reached through it.{gatewayNote}",
                 evidence: barrierIds.Concat(gateway?.EvidenceIds ?? [])));
             // The VPN product name is appended in parentheses only when the adapter reports one.
             return VerdictBuilder.Verdict(
@@ -346,7 +346,7 @@ internal static partial class GeneralAnalyzer
                 headline: "Your VPN is connected, but no internet traffic gets through it.",
                 explanation: $"Windows routes internet traffic through the VPN {Text.Name(plan.Adapter)}" +
                              (plan.Adapter.VpnProduct is { } product ? $" ({product})" : string.Empty) +
-                             ", and nothing on the internet answered through it." + mapped,
+                             ", and nothing on the internet answered through it." + gatewayNote,
                 findings: new[] { "vpn-no-traffic" },
                 alternatives: gateway is not null
                     ? Array.Empty<string>()
@@ -485,30 +485,30 @@ internal static partial class GeneralAnalyzer
         // Any main IPv4 gateway that responds shows the local link works over IPv4, which moves
         // the area from RoutingOrGateway to InternetOrProvider and adds a sentence about the
         // router.
-        bool localHeals = run.Facts.Gateways.Any(g => !g.Alternate && g.Family == IpFamily.IPv4
+        bool routerAnswers = run.Facts.Gateways.Any(g => !g.Alternate && g.Family == IpFamily.IPv4
             && g.State == GatewayState.Responding);
         // The finding is Likely but the verdict's action confidence is only Possible: IPv4 failing
         // is observed, while what to do about it is less certain.
         run.Findings.Add(VerdictBuilder.Finding(
             code: "ipv4-not-working",
             severity: FindingSeverity.Problem,
-            area: localHeals ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
+            area: routerAnswers ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
             basis: EvidenceBasis.Measured,
             confidence: Confidence.Medium,
             title: "IPv4 does not reach the internet",
             explanation: $"No reference endpoint could be reached over IPv4 through {Text.Name(plan.Adapter)}, " +
                          "while IPv6 worked.",
             evidence: v4Ids.Concat(v6Ids)));
-        // The verdict's area follows the same localHeals choice as the finding, and its next steps
+        // The verdict's area follows the same routerAnswers choice as the finding, and its next steps
         // are the same ones as the general no-internet case.
         return VerdictBuilder.Verdict(
             outcome: VerdictOutcome.Failing,
             kind: VerdictKind.PartialConnectivity,
-            area: localHeals ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
+            area: routerAnswers ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
             confidence: Confidence.Low,
             headline: "Your connection works over IPv6, but IPv4 does not reach the internet.",
             explanation: "Connections over IPv4 to independent public endpoints all failed, while IPv6 connections "
-                         + "worked." + (localHeals ? " The router answers over IPv4, so the local network works." : string.Empty)
+                         + "worked." + (routerAnswers ? " The router answers over IPv4, so the local network works." : string.Empty)
                          + " Websites that support IPv6 may load, but most games and many services need IPv4 and "
                          + "will not connect.",
             findings: new[] { "ipv4-not-working" },

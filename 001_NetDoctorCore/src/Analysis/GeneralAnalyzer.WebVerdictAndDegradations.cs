@@ -28,12 +28,12 @@ internal static partial class GeneralAnalyzer
         // With no web results there is nothing to judge, so the caller gets null rather than a
         // verdict that everything works.
         if (web.Length == 0) return null;
-        var domestic = web.Where(w => w.Check.Purpose == HttpCheckPurpose.SecureWeb).ToArray();
-        var international = web.Where(w => w.Check.Purpose == HttpCheckPurpose.CaptivePortal).ToArray();
+        var secure = web.Where(w => w.Check.Purpose == HttpCheckPurpose.SecureWeb).ToArray();
+        var plain = web.Where(w => w.Check.Purpose == HttpCheckPurpose.CaptivePortal).ToArray();
         // Both flags are false when their group is empty, because All on an empty array would
         // otherwise report a failure that never happened.
-        var allSecureFailed = domestic.Length > 0 && domestic.All(w => w.System.Outcome != HttpOutcome.Expected);
-        var allPlainFailed = international.Length > 0 && international.All(w => w.System.Outcome != HttpOutcome.Expected);
+        var allSecureFailed = secure.Length > 0 && secure.All(w => w.System.Outcome != HttpOutcome.Expected);
+        var allPlainFailed = plain.Length > 0 && plain.All(w => w.System.Outcome != HttpOutcome.Expected);
 
         if (allSecureFailed || allPlainFailed)
         {
@@ -106,7 +106,7 @@ internal static partial class GeneralAnalyzer
             // confidence.
             var clockIsWrong = run.Findings.Any(f => f.Code == "clock-wrong")
                                || !clockKnownRight
-                               && domestic.Any(w => w.System.Detail.Contains("certificate is not yet valid", StringComparison.Ordinal)
+                               && secure.Any(w => w.System.Detail.Contains("certificate is not yet valid", StringComparison.Ordinal)
                                                     || w.System.Detail.Contains("certificate has expired", StringComparison.Ordinal));
             if (clockIsWrong)
             {
@@ -132,7 +132,7 @@ internal static partial class GeneralAnalyzer
             // This is reached only when the clock was not blamed, so an untrusted certificate is
             // read as interception. Any tls-untrusted-issuer findings are cited, and that list can
             // be empty.
-            if (domestic.Any(w => w.System.Outcome == HttpOutcome.TlsFailure))
+            if (secure.Any(w => w.System.Outcome == HttpOutcome.TlsFailure))
             {
                 return Verdict(
                     VerdictOutcome.Failing, VerdictKind.SecureWebFailure, ProblemArea.Unknown, Confidence.Medium,
@@ -153,12 +153,12 @@ internal static partial class GeneralAnalyzer
                 "web-https-failing", FindingSeverity.Warning, ProblemArea.Unknown,
                 EvidenceBasis.Measured,
                 Confidence.Medium, "Secure web connections fail",
-                $"All HTTPS checks failed: {List(domestic.Select(w => $"{w.System.Url} ({w.System.Outcome})"))}. Names resolve and the internet is reachable by IP address.",
-                domestic.Select(w => w.System.Id)));
+                $"All HTTPS checks failed: {List(secure.Select(w => $"{w.System.Url} ({w.System.Outcome})"))}. Names resolve and the internet is reachable by IP address.",
+                secure.Select(w => w.System.Id)));
             return Verdict(
                 VerdictOutcome.Failing, VerdictKind.SecureWebFailure, ProblemArea.Unknown, Confidence.Medium,
                 "Names resolve and the internet is reachable, but secure (HTTPS) websites fail.",
-                $"Every HTTPS check failed ({List(domestic.Select(w => w.System.Detail))}), while DNS and connections by IP address work.",
+                $"Every HTTPS check failed ({List(secure.Select(w => w.System.Detail))}), while DNS and connections by IP address work.",
                 new[] { "web-https-failing" },
                 [
                     "A firewall, proxy or security software may block or break HTTPS.",
@@ -168,18 +168,18 @@ internal static partial class GeneralAnalyzer
 
         // Any case where every HTTPS check failed has already returned above, so a non-empty HTTPS
         // group here means at least one HTTPS check succeeded.
-        if (allPlainFailed && domestic.Length > 0)
+        if (allPlainFailed && secure.Length > 0)
         {
             run.Findings.Add(Finding(
                 "web-http-failing", FindingSeverity.Notice, ProblemArea.Unknown,
                 EvidenceBasis.Measured,
                 Confidence.Medium, "Plain HTTP fails while HTTPS works",
                 "The plain-HTTP checks failed, while the HTTPS checks worked. Most websites use HTTPS, so browsing mostly works, but Windows' own connectivity check uses plain HTTP and may report 'No internet'.",
-                international.Select(w => w.System.Id)));
+                plain.Select(w => w.System.Id)));
             return Verdict(
                 VerdictOutcome.Degraded, VerdictKind.PartialConnectivity, ProblemArea.Unknown, Confidence.Medium,
                 "Secure websites work, but plain HTTP requests fail.",
-                $"The plain-HTTP checks failed ({List(international.Select(w => w.System.Detail))}), while the HTTPS checks succeeded.",
+                $"The plain-HTTP checks failed ({List(plain.Select(w => w.System.Detail))}), while the HTTPS checks succeeded.",
                 new[] { "web-http-failing" },
                 [
                     "A filter on the network may block unencrypted web traffic.",

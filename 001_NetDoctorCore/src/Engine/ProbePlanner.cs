@@ -369,14 +369,14 @@ internal static class ProbePlanner
             }
 
             // The operator's name where it is known, else the distinct host names, compared without case.
-            string tunnelWebName = load.Operator ?? Text.List((
+            string serverName = load.Operator ?? Text.List((
                     from part in new[] { download ? downloadUrl.IdnHost : null, upload ? uploadUrl.IdnHost : null }
                     where part is not null
                     select part)
                 .Distinct(StringComparer.OrdinalIgnoreCase));
             // The duration shown is the per-direction maximum times the number of directions,
             // matching the total byte figure.
-            warnings.Add($"The loaded-latency test transfers up to {Text.Bytes(load.MaxTotalBytes)} with {tunnelWebName} over "
+            warnings.Add($"The loaded-latency test transfers up to {Text.Bytes(load.MaxTotalBytes)} with {serverName} over "
                          + $"at most {Text.Seconds(disclosed.MaxDuration * directions)}. On a metered or capped connection this "
                          + "counts against your data allowance.");
             // A load that is not marked as started by the user is still disclosed, with a warning

@@ -5,7 +5,7 @@
  * recorded; a sent one is recorded through run.Account before the platform call. Web checks are
  * always handed to the platform and are recorded afterwards in a finally block, together with the
  * resolver lookup they imply. ScopeOf maps target roles to accounting scopes and sends every role
- * it does not name, ServiceBackend included, to PublicInternet.
+ * it does not name, ReferenceEndpoint included, to PublicEndpoint.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -126,7 +126,7 @@ internal static class Probes
     /// Makes one TCP connection to <paramref name="target"/> and classifies the answer.
     /// </summary>
     /// <param name="role">How the answer distinguishes a refusal, which proves the peer is there, from a
-    /// silence that proves nothing; <see cref="TargetRole.ServiceBackend"/> accepts connections on its
+    /// silence that proves nothing; <see cref="TargetRole.ReferenceEndpoint"/> accepts connections on its
     /// port by design, so a refusal there is the finding.</param>
     public static async Task<ReachabilityObservation> ConnectAsync(
         DiagnosticRun run,
@@ -161,7 +161,7 @@ internal static class Probes
         // The invariant culture keeps the port number free of locale-specific formatting.
         var port = target.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
         var what = $"{label} ({Text.Address(target.Address)}) on TCP port {port}";
-        // Arm order matters: the ServiceBackend guard sits above the plain Refused arm, or a reset
+        // Arm order matters: the ReferenceEndpoint guard sits above the plain Refused arm, or a reset
         // from a server that always accepts would read as a simply closed port. Every outcome
         // without its own arm, NotAttempted included, gets the generic sentence with the error
         // suffix.
@@ -304,7 +304,7 @@ internal static class Probes
             Outcome = reply.Outcome,
             Answers = reply.Answers.Select(IpFacts.Format).ToList(),
             MatchesExpected = matches,
-            ElapsedMs = reply.ElapsedMs is { } miliseconds ? Math.Round(miliseconds, 2) : null,
+            ElapsedMs = reply.ElapsedMs is { } milliseconds ? Math.Round(milliseconds, 2) : null,
             Detail = detail,
         };
     }
@@ -343,11 +343,11 @@ internal static class Probes
         };
         // Set only once SendHttpAsync returns and null if the send throws; the finally block uses
         // it to decide whether to record the contact.
-        HttpReply? request = null;
+        HttpReply? received = null;
         try
         {
             var reply = await run.Platform.SendHttpAsync(probe, run.Token).ConfigureAwait(false) ?? new HttpReply { Failure = HttpFailure.Other };
-            request = reply;
+            received = reply;
 
             string? redirectHost = null;
             // A relative Location is resolved against the check's URL, and IdnHost gives the host
@@ -428,7 +428,7 @@ internal static class Probes
                 StatusCode = reply.StatusCode,
                 RedirectHost = outcome == HttpOutcome.Redirected ? redirectHost : null,
                 Tls = tls,
-                ElapsedMs = reply.ElapsedMs is { } miliseconds ? Math.Round(miliseconds, 2) : null,
+                ElapsedMs = reply.ElapsedMs is { } milliseconds ? Math.Round(milliseconds, 2) : null,
                 Detail = detail,
             };
             // The reply is returned alongside the observation, and the finally block still runs
@@ -440,7 +440,7 @@ internal static class Probes
             // One entry per attempted contact,
             // with the destination stripped of its query string. A request withheld before any
             // connection is not recorded.
-            if (request is not { Withheld: true })
+            if (received is not { Withheld: true })
             {
                 // Runs whether the request succeeded, failed or threw, so a send that throws is
                 // still recorded. Only a reply the platform marked Withheld is skipped. Both

@@ -157,17 +157,17 @@ public static class RequestNormalizer
             return NetDoctorLimits.DefaultGeneralTimeLimit;
         }
 
-        var gaming_ = NetDoctorLimits.DefaultGeneralTimeLimit + gaming.SamplingDuration;
+        var limit = NetDoctorLimits.DefaultGeneralTimeLimit + gaming.SamplingDuration;
         if (gaming.LoadedLatency is { } load)
         {
             // Up and down run separately, each bounded by its own duration.
             var directions = load.Direction == LoadDirection.Both ? 2 : 1;
-            gaming_ += load.MaxDuration * directions;
+            limit += load.MaxDuration * directions;
         }
 
         // Only the upper end is capped. When the sum passes the maximum, the maximum itself is
         // returned, so a default never fails the inclusive upper check in Normalize.
-        return gaming_ > NetDoctorLimits.MaximumTimeLimit ? NetDoctorLimits.MaximumTimeLimit : gaming_;
+        return limit > NetDoctorLimits.MaximumTimeLimit ? NetDoctorLimits.MaximumTimeLimit : limit;
     }
 
     /// <summary>
