@@ -39,7 +39,7 @@ internal static partial class GeneralAnalyzer
 
         // Only these three core tests count; if any of them was skipped, interrupted or timed out,
         // confidence drops to Medium instead of High.
-        var notRun = run.Tests.Where(test => test.Status is TestStatus.Skipped or TestStatus.Interrupted or TestStatus.Interrupted && test.Id is "internet.ip" or "web.https" or "dns.system").Select(t => t.Title).ToArray();
+        var notRun = run.Tests.Where(test => test.Status is TestStatus.Skipped or TestStatus.Interrupted && test.Id is "internet.ip" or "web.https" or "dns.system").Select(t => t.Title).ToArray();
 
         var plan = run.PrimaryPlan;
         var main = run.MainInternet(plan.Family);
@@ -47,7 +47,7 @@ internal static partial class GeneralAnalyzer
         // null when main is null or nothing was reached, and a null drops the "fastest" suffix
         // below.
         var fastest = main?.Endpoints.Where(endpoint => endpoint.Reached)
-            .Select(endpoint => (double?)endpoint.Tcp.AttemptsMs[0])
+            .Select(endpoint => endpoint.Tcp.AttemptsMs[0])
             .Where(result => result.HasValue).Min();
 
         var caveats = string.Join(" ",

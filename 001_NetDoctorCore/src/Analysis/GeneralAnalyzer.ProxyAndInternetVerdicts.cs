@@ -45,7 +45,7 @@ internal static partial class GeneralAnalyzer
             .Select(p => DisplayText.Escape(p, 120)).ToArray();
         // When no check recorded a proxy name, the sentences start with the bare "The proxy";
         // otherwise the names are joined into one phrase, for example "The proxy a:8080".
-        string proxies = names.Length == 0 ? "The proxy" : "The proxy " + NetDoctor.Core.Engine.Text.List(names);
+        string proxies = names.Length == 0 ? "The proxy" : "The proxy " + Text.List(names);
 
         // The finding is added before the verdict is built, and every challenged check's Id
         // becomes evidence, including checks with no proxy name.
@@ -392,7 +392,7 @@ internal static partial class GeneralAnalyzer
             alternatives.Add("The network may block these particular public addresses.");
         }
         alternatives.AddRange(gatewaysUp
-            ? (IEnumerable<string>)new[] { "A firewall on the router or network may block outgoing connections." }
+            ? new[] { "A firewall on the router or network may block outgoing connections." }
             : new[]
             {
                 "The router or modem may be down or still starting.",

@@ -137,7 +137,7 @@ internal static partial class GeneralAnalyzer
                     run.Findings.Add(VerdictBuilder.Finding(
                         "path-multiple-default-routes", FindingSeverity.Info, ProblemArea.None, EvidenceBasis.Measured, Confidence.High,
                         title: $"Several adapters offer an {family} route to the internet",
-                        explanation: $"{Text.Count(routes.Select(r => r.AdapterId).Distinct(StringComparer.OrdinalIgnoreCase).Count(), "adapter")} have an {family} default route. " +
+                        explanation: $"{Text.Count(defaultAdapters, "adapter")} have an {family} default route. " +
                                      $"Windows uses the one with the lowest metric, {Text.Name(adapter)}; the others are standby routes, used only if it disappears.",
                         evidence: ["path"]));
                 }

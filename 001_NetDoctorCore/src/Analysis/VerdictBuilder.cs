@@ -113,17 +113,16 @@ internal static class VerdictBuilder
 
         // These adapter kinds keep their confidence and alternatives; only the note is appended to
         // their explanation.
-        bool layerToLayerKind = verdict.Kind
-            is VerdictKind.NoNetworkAdapter or VerdictKind.NotConnected or VerdictKind.NotConnected
-            or VerdictKind.NotConnected or VerdictKind.NotConnected;
+        bool adapterVerdict = verdict.Kind
+            is VerdictKind.NoNetworkAdapter or VerdictKind.NotConnected;
 
         // Every other field, including outcome, kind, headline and next steps, is kept; confidence
         // drops one step, so High becomes Medium, and Medium or Low becomes Low.
         return verdict with
         {
-            Confidence = layerToLayerKind ? verdict.Confidence : Lower(verdict.Confidence),
+            Confidence = adapterVerdict ? verdict.Confidence : Lower(verdict.Confidence),
             Explanation = $"{verdict.Explanation} Note: the diagnosis {stop}.{skipped}",
-            AlternativeExplanations = layerToLayerKind
+            AlternativeExplanations = adapterVerdict
                 ? verdict.AlternativeExplanations
                 : [.. verdict.AlternativeExplanations, "The tests that did not finish could have changed this conclusion."],
         };

@@ -607,8 +607,7 @@ public sealed class NetDoctorEngine : INetDoctorEngine
             Inventory = inventory,
             Verdict = VerdictBuilder.Verdict(
                 VerdictOutcome.Inconclusive,
-                completion == DiagnosticCompletion.AdapterChanged
-                    ? VerdictKind.Incomplete : VerdictKind.Incomplete,
+                VerdictKind.Incomplete,
                 ProblemArea.Unknown,
                 Confidence.Low,
                 "The diagnosis could not start.",
