@@ -78,7 +78,7 @@ internal static class GamingAnalyzer
         List<string> alternatives = new();
         // Receive and send rates are summed against 1 Mbps, the same threshold as the
         // background-traffic finding. For example, 0.6 down plus 0.5 up gives 1.1 and counts.
-        if (latency.Traffic is { } heavy && heavy.ReceiveMbps + heavy.SendMbps >= 1)
+        if (latency.Traffic is { } heavy && heavy.ReceiveMbps + heavy.SendMbps >= GamingThresholds.BackgroundMbps)
         {
             alternatives.Add($"Other traffic on this computer ({Text.Mbps(heavy.ReceiveMbps)} down, {Text.Mbps(heavy.SendMbps)} up during the test) may have affected the measurements; which program caused it is not known.");
         }
@@ -271,7 +271,7 @@ internal static class GamingAnalyzer
         // when no reference was unstable. Instability shared with the references was already
         // handled above.
         if (latency.IdleUser is { } named
-            && GamingThresholds.IsUnstable(named.Stats, 20)
+            && GamingThresholds.IsUnstable(named.Stats, GamingThresholds.HighJitterMs)
             && f.UnstableReferences.Length == 0)
         {
             return VerdictBuilder.Verdict(
@@ -328,7 +328,7 @@ internal static class GamingAnalyzer
         // lost probe lists a reference. For example, 49 replies to 50 probes appears here even
         // when the reference was not judged unstable.
         string[] irregular = f.References
-            .Where(static s => s.Stats.JitterMs >= 10 || s.Stats.Spikes > 0 || s.Stats.Received < s.Stats.Sent)
+            .Where(static s => s.Stats.JitterMs >= GamingThresholds.NoticeableJitterMs || s.Stats.Spikes > 0 || s.Stats.Received < s.Stats.Sent)
             .Select(static s => s.Series.TargetLabel + ": " + Stats(s) + (s.Stats.Spikes > 0 ? ", " + Text.Count(s.Stats.Spikes, "spike") : string.Empty))
             .ToArray();
 
@@ -368,7 +368,7 @@ internal static class GamingAnalyzer
                     : " Problems that come and go may not appear in a short test."),
             run.Findings.Where(static finding => finding.Severity >= FindingSeverity.Warning).Select(static finding => finding.Code),
             alternatives,
-            latency.LoadRan ? GamingSteps.Healthy : GamingSteps.Healthy.Concat(new[] { "If lag appears when someone else uses the connection, run the gaming test with the loaded-latency option to check for queueing." }).ToArray());
+            latency.LoadRan ? GamingSteps.Healthy : GamingSteps.Healthy.Concat(new[] { GamingSteps.TryLoaded }).ToArray());
     }
 
     /// <summary>
@@ -430,7 +430,7 @@ internal static class GamingAnalyzer
         // Likely needs a rise of at least 100, at least 5 replies in every loaded series, data
         // actually moved, and no VPN. A null rise makes the comparison false. For example, a rise
         // of 120 with one series answering only 4 times gives Possible.
-        Confidence confidence = increase >= 100 && fewestReplies >= 5 && dataMoved && !vpn ? Confidence.Medium : Confidence.Low;
+        Confidence confidence = increase >= GamingThresholds.SevereLoadIncreaseMs && fewestReplies >= 5 && dataMoved && !vpn ? Confidence.Medium : Confidence.Low;
 
         return new LoadResult
         {
@@ -513,7 +513,7 @@ internal static class GamingAnalyzer
 
         // Same condition as the named-endpoint verdict in Analyze, so the finding and the verdict
         // always appear together.
-        if (latency.IdleUser is { } named && GamingThresholds.IsUnstable(named.Stats, 20) && unstable.Length == 0)
+        if (latency.IdleUser is { } named && GamingThresholds.IsUnstable(named.Stats, GamingThresholds.HighJitterMs) && unstable.Length == 0)
         {
             run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-endpoint-instability", FindingSeverity.Problem, ProblemArea.RemoteDestination, EvidenceBasis.Inferred, Confidence.Low,
@@ -555,7 +555,7 @@ internal static class GamingAnalyzer
         }
 
         // Uses the same summed 1 Mbps threshold that adds the matching alternative in Analyze.
-        if (latency.Traffic is { } traffic && traffic.ReceiveMbps + traffic.SendMbps >= 1)
+        if (latency.Traffic is { } traffic && traffic.ReceiveMbps + traffic.SendMbps >= GamingThresholds.BackgroundMbps)
         {
             run.Findings.Add(VerdictBuilder.Finding(
                 "gaming-background-traffic", FindingSeverity.Warning, ProblemArea.ThisDevice, EvidenceBasis.Measured, Confidence.Medium,
@@ -697,7 +697,7 @@ internal static class GamingAnalyzer
         public double? RouterIncrease { get; init; }
 
         /// <summary>Whether the run's loaded measurements clear the bar for naming queueing.</summary>
-        public bool Queueing => Ran && DataMoved && (Increase is { } d && d >= 30 || LoadedLoss);
+        public bool Queueing => Ran && DataMoved && (Increase is { } d && d >= GamingThresholds.LoadIncreaseMs || LoadedLoss);
 
         /// <summary>How confident the queueing finding is.</summary>
         public Confidence Confidence { get; init; }
@@ -719,7 +719,7 @@ internal static class GamingAnalyzer
             Vpn = run.PrimaryPlan?.ThroughVpn == true;
             // Wireless links get a looser gateway threshold, so ordinary radio jitter alone does
             // not mark the router unstable.
-            double unstableJitterMs = Wireless || Cellular ? 10 : 5;
+            double unstableJitterMs = Wireless || Cellular ? GamingThresholds.WirelessGatewayJitterMs : GamingThresholds.WiredGatewayJitterMs;
 
             Gateway = latency.IdleGateway;
             // References with no probes sent are dropped, so they count neither as steady nor as
@@ -730,7 +730,7 @@ internal static class GamingAnalyzer
             // missing gateway counts as not measured.
             GatewayMeasured = Gateway?.Stats?.Received > 0;
             GatewayUnstable = GatewayMeasured && GamingThresholds.IsUnstable(Gateway!.Stats, unstableJitterMs);
-            UnstableReferences = References.Where(static s => GamingThresholds.IsUnstable(s.Stats, 20)).ToArray();
+            UnstableReferences = References.Where(static s => GamingThresholds.IsUnstable(s.Stats, GamingThresholds.HighJitterMs)).ToArray();
             // Requires at least one reference, so an empty list is never treated as "all
             // unstable".
             AllReferencesUnstable = References.Length > 0 && UnstableReferences.Length == References.Length;
@@ -740,7 +740,7 @@ internal static class GamingAnalyzer
             // only if it replied and passed the strict threshold of 5.
             SeriesFact? idleSteady = latency.Idle.FirstOrDefault(static s => s.Alternate && s.Adapter?.Kind == AdapterKind.Ethernet);
             WiredSteady = idleSteady is not null && idleSteady.Stats.Received > 0
-                && !GamingThresholds.IsUnstable(idleSteady.Stats, 5) ? idleSteady : null;
+                && !GamingThresholds.IsUnstable(idleSteady.Stats, GamingThresholds.WiredGatewayJitterMs) ? idleSteady : null;
 
             int? quality = Wireless ? Physical?.Wireless?.SignalQualityPercent : null;
             // Likely only for Wi-Fi with either a signal below 50 or a steady wired comparison,

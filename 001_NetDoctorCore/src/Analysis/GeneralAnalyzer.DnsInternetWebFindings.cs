@@ -107,7 +107,7 @@ internal static partial class GeneralAnalyzer
             // The threshold is strict and a null slowest time skips the check. 1000 ms does not
             // trigger the finding, while 1200 ms does. The evidence cites all system observations,
             // not only the slowest one.
-            if (dns.SlowestSystemMs is { } slowest && slowest > 1000)
+            if (dns.SlowestSystemMs is { } slowest && slowest > Timeouts.SlowDnsMs)
             {
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-slow",
@@ -234,7 +234,7 @@ internal static partial class GeneralAnalyzer
                     EvidenceBasis.Inferred,
                     Confidence.Medium,
                     "Connections were reset on the way",
-                    $"Connections to {Text.List(resetIn.Select(e => $"{e.Endpoint.Operator} ({Text.Address(e.Address)})"))} on port {443} were reset. These servers always accept connections on that port, so the reset came from something on the path: a firewall, a captive portal or security software. They are not counted as reached.",
+                    $"Connections to {Text.List(resetIn.Select(e => $"{e.Endpoint.Operator} ({Text.Address(e.Address)})"))} on port {ProbeCatalog.ReferencePort} were reset. These servers always accept connections on that port, so the reset came from something on the path: a firewall, a captive portal or security software. They are not counted as reached.",
                     resetIn.Select(e => e.Tcp.Id)));
             }
         }

@@ -135,7 +135,7 @@ internal static class ProbePlanner
             PublicEndpoint reference = ProbeCatalog.ReferenceEndpoints[0];
             foreach (var group in NetworkStages.GatewayTargets(run).Where(g => g.Alternate).GroupBy(g => g.Family))
             {
-                Add(ProbeKind.TcpConnect, ProbeScope.PublicEndpoint, IpFacts.Format(reference.For(group.Key)), 443,
+                Add(ProbeKind.TcpConnect, ProbeScope.PublicEndpoint, IpFacts.Format(reference.For(group.Key)), ProbeCatalog.ReferencePort,
                     reference.Operator,
                     "check whether another connected adapter reaches the internet, only if the default one does not",
                     ProbeCondition.WhenNeeded, group.Count());
@@ -152,7 +152,7 @@ internal static class ProbePlanner
             // four times each.
             foreach (NetworkStages.ServerTarget server in NetworkStages.ConfiguredServers(run, null))
             {
-                Add(ProbeKind.DnsQuery, ProbeScope.ConfiguredDnsServer, IpFacts.Format(server.Address), 53, null,
+                Add(ProbeKind.DnsQuery, ProbeScope.ConfiguredDnsServer, IpFacts.Format(server.Address), ProbeCatalog.DnsPort, null,
                     "check each configured DNS server directly", ProbeCondition.Always, 4);
             }
 
@@ -162,7 +162,7 @@ internal static class ProbePlanner
                 {
                     // ForceWhenRelevant makes the control queries unconditional; the other enabled
                     // mode leaves them conditional.
-                    Add(ProbeKind.DnsQuery, ProbeScope.PublicEndpoint, Address(resolver, plans), 53,
+                    Add(ProbeKind.DnsQuery, ProbeScope.PublicEndpoint, Address(resolver, plans), ProbeCatalog.DnsPort,
                         resolver.Operator, "control comparison for DNS",
                         request.Probes.ControlDns == ControlDnsMode.Always
                             ? ProbeCondition.Always
@@ -188,7 +188,7 @@ internal static class ProbePlanner
                     // When gaming, both the TCP and ping probes also carry every sampling and
                     // loaded-latency attempt.
                     int extra = gaming ? sampleAttempts + loadedLatencyAttempts : 0;
-                    Add(ProbeKind.TcpConnect, ProbeScope.PublicEndpoint, address, 443, publicEndpoint.Operator,
+                    Add(ProbeKind.TcpConnect, ProbeScope.PublicEndpoint, address, ProbeCatalog.ReferencePort, publicEndpoint.Operator,
                         gaming
                             ? "reach the internet by IP address, and measure latency if it ignores ping" + loadNote
                             : "reach the internet by IP address, without DNS",
@@ -328,7 +328,7 @@ internal static class ProbePlanner
                 UploadUrl = upload ? uploadUrl.GetLeftPart(UriPartial.Path) : null,
                 Operator = (!download || downloadUrl.IdnHost == ProbeCatalog.DefaultDownloadUrl.IdnHost)
                            && (!upload || uploadUrl.IdnHost == ProbeCatalog.DefaultUploadUrl.IdnHost)
-                    ? "Cloudflare" : null,
+                    ? ProbeCatalog.DefaultLoadOperator : null,
                 MaxDurationPerDirection = disclosed.MaxDuration,
                 MaxBytesPerDirection = disclosed.MaxBytes,
                 MaxTotalBytes = disclosed.MaxBytes * directions,

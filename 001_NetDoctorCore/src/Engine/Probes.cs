@@ -243,7 +243,7 @@ internal static class Probes
             }
             sent++;
             // Port 53 is recorded only for direct queries; the resolver entry carries no port.
-            run.Account(ProbeKind.DnsQuery, scope, serverDescription, server is null ? null : 53, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.DnsQuery));
+            run.Account(ProbeKind.DnsQuery, scope, serverDescription, server is null ? null : ProbeCatalog.DnsPort, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.DnsQuery));
             reply = await run.Platform
                 .QueryDnsAsync(new DnsProbe(name.Name, type, timeout) { Server = server, Binding = binding }, run.Token)
                 .ConfigureAwait(false) ?? new DnsReply(DnsOutcome.Error, [], null);

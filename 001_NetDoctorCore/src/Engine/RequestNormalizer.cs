@@ -78,9 +78,9 @@ public static class RequestNormalizer
             InRange(load.MaxDuration, NetDoctorLimits.MinimumLoadDuration, NetDoctorLimits.MaximumLoadDuration, "load duration");
             // The byte bound is inclusive at both ends: 5,000,000 and 1,000,000,000 pass, while
             // 4,999,999 throws.
-            if (load.MaxBytes is < 5_000_000 or > 1_000_000_000)
+            if (load.MaxBytes is < NetDoctorLimits.MinimumLoadBytes or > NetDoctorLimits.MaximumLoadBytes)
             {
-                throw new ArgumentException($"The load data limit must be between {5_000_000L} and {1_000_000_000L} bytes.", nameof(request));
+                throw new ArgumentException($"The load data limit must be between {NetDoctorLimits.MinimumLoadBytes} and {NetDoctorLimits.MaximumLoadBytes} bytes.", nameof(request));
             }
             // Each URL is handled on its own. A null URL takes the catalog default, but a URL that
             // is present and unacceptable throws, so a bad user value is never silently replaced.
