@@ -195,7 +195,7 @@ internal static partial class GeneralAnalyzer
                 "Selected adapter not connected"),
         };
 
-        // The problem area is Network for a disconnected link and Adapter for every other status,
+        // The problem area is LocalNetwork for a disconnected link and ThisDevice for every other status,
         // in both the finding and the verdict. The meaning carries no final period, so the finding
         // adds one and the verdict appends its own clause.
         run.Findings.Add(VerdictBuilder.Finding("adapter-selected-not-connected", FindingSeverity.Problem,

@@ -54,7 +54,7 @@ internal static partial class GeneralAnalyzer
             }
             else
             {
-                // Silence escalates from Warning to Error when the Windows resolver also failed.
+                // Silence escalates from Warning to Problem when the Windows resolver also failed.
                 // The area is Vpn for a VPN server and DnsName otherwise.
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-scoped-server-silent",
@@ -292,7 +292,7 @@ internal static partial class GeneralAnalyzer
             // problem list makes the comparison false.
             TlsObservation tls = loaded.System.Tls!;
 
-            // Results whose certificate problems do not include NotTrusted, or that have no
+            // Results whose certificate problems do not include Untrusted, or that have no
             // issuer, are skipped, and the loop moves on to the next result.
             if (tls.CertificateProblems.Contains(CertificateProblem.Untrusted) && tls.Issuer is not null)
             {

@@ -114,7 +114,7 @@ internal static partial class GeneralAnalyzer
 
         // This branch applies only when no public server exists and at least one non-excused
         // scoped server does. If any of those servers is a VPN server, the verdict becomes
-        // DependsExternal in the Vpn area with VpnDns steps. Otherwise it is a LocalFault in the
+        // VpnDnsFailure in the Vpn area with VpnDns steps. Otherwise it is a DnsFailure in the
         // Dns area with DnsServers steps.
         if (publicServers.Length == 0 && scoped.Length != 0)
         {

@@ -25,7 +25,7 @@ internal static partial class GeneralAnalyzer
     /// Chooses one of three explanations for web checks answered with status 407: sign-in was
     /// offered and refused, every challenging proxy was trusted but asked for a method NetDoctor
     /// does not answer, or at least one proxy was not trusted, so no sign-in was offered. Only the
-    /// first is BrokenFound; the other two are Undetermined because web access through the proxy
+    /// first is Failing; the other two are Inconclusive because web access through the proxy
     /// was never really tried. With an empty array, Any gives false and All gives true, so the
     /// second wording is chosen with the generic name "The proxy".
     /// </summary>
@@ -131,8 +131,8 @@ internal static partial class GeneralAnalyzer
 
     /// <summary>
     /// Covers a proxy-script server that asked for sign-in where NetDoctor withheld credentials. It
-    /// adds a finding whose evidence is every proxy resolution with the CredentialsWithheld
-    /// outcome, then returns an Undetermined verdict that refers to that finding by id.
+    /// adds a finding whose evidence is every proxy resolution with the ScriptSignInWithheld
+    /// outcome, then returns an Inconclusive verdict that refers to that finding by id.
     /// </summary>
     private static Verdict ScriptSignInWithheld(DiagnosticRun run, string observed)
     {
@@ -151,7 +151,7 @@ internal static partial class GeneralAnalyzer
                          + "your Windows sign-in only to the server of a script you named while automatic "
                          + "detection is off, so it did not sign in and did not evaluate the configuration.",
             evidence: refused.Select(r => r.Id)));
-        // Undetermined rather than BrokenFound: the web checks ran without the script's proxy, so
+        // Inconclusive rather than Failing: the web checks ran without the script's proxy, so
         // their failure may only reflect a network that requires that proxy.
         return VerdictBuilder.Verdict(
             outcome: VerdictOutcome.Inconclusive,
@@ -196,7 +196,7 @@ internal static partial class GeneralAnalyzer
     private static Verdict ScriptUnavailable(DiagnosticRun run, string observed)
     {
         // Unlike ScriptSignInWithheld, this path concerns a script the user named, where sign-in
-        // was offered and refused, so the outcome is BrokenFound.
+        // was offered and refused, so the outcome is Failing.
         bool refused = run.Facts.Proxy.ScriptSignInRefused;
         return VerdictBuilder.Verdict(
         outcome: VerdictOutcome.Failing,
@@ -224,8 +224,8 @@ internal static partial class GeneralAnalyzer
     /// </summary>
     private static Verdict Hedged(DiagnosticRun run, Verdict verdict)
     {
-        // Returned unchanged unless automatic detection was skipped and the verdict is BrokenFound
-        // or Undetermined; any other outcome is left alone even when detection was skipped.
+        // Returned unchanged unless automatic detection was skipped and the verdict is Failing
+        // or Inconclusive; any other outcome is left alone even when detection was skipped.
         if (!(run.Facts.Proxy.AutomaticNotEvaluated
               && verdict.Outcome is VerdictOutcome.Failing or VerdictOutcome.Inconclusive))
             return verdict;
@@ -375,7 +375,7 @@ internal static partial class GeneralAnalyzer
         bool webChecked = run.Facts.Web.Count > 0;
         // Likely needs all gateways responding, at least one web check and no reset connections.
         // For example, one responding and one silent gateway makes gatewaysUp false, so confidence
-        // is Possible and the area is RoutingOrGateway.
+        // is Possible and the area is LocalNetwork.
         Confidence confidence = gatewaysUp && webChecked && !reset ? Confidence.Medium : Confidence.Low;
         // Only a fully answering router with no resets points past the local network to the
         // internet or provider.
@@ -414,7 +414,7 @@ internal static partial class GeneralAnalyzer
             evidence: barrierIds.Concat(gateways.SelectMany(g => g.EvidenceIds))));
 
         // The headline names the router only in the same case that sets the area to
-        // InternetOrProvider. When connections were reset, the verdict also lists the reset
+        // Upstream. When connections were reset, the verdict also lists the reset
         // finding id next to the unreachable one.
         return VerdictBuilder.Verdict(
             outcome: VerdictOutcome.Failing,
@@ -483,7 +483,7 @@ internal static partial class GeneralAnalyzer
         }
 
         // Any main IPv4 gateway that responds shows the local link works over IPv4, which moves
-        // the area from RoutingOrGateway to InternetOrProvider and adds a sentence about the
+        // the area from LocalNetwork to Upstream and adds a sentence about the
         // router.
         bool routerAnswers = run.Facts.Gateways.Any(g => !g.Alternate && g.Family == IpFamily.IPv4
             && g.State == GatewayState.Responding);

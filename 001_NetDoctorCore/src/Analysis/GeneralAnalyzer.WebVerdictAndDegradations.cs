@@ -63,7 +63,7 @@ internal static partial class GeneralAnalyzer
         if ((allSecureFailed || allPlainFailed) && run.Facts.Proxy.ScriptFailed)
             return ScriptUnavailable(run, "Names resolve and the internet is reachable by IP address, but the web checks made without the proxy configuration failed.");
 
-        // A failed check here is any outcome other than Success, including IPv6 endpoint checks.
+        // A failed check here is any outcome other than Expected, including IPv6 endpoint checks.
         var failed = web.Where(w => w.System.Outcome != HttpOutcome.Expected).ToArray();
         if (failed.Length > 0)
         {

@@ -90,7 +90,7 @@ internal static class VerdictBuilder
         // unfinished list is empty.
         string skipped = unfinished.Count > 0 ? $" These tests did not finish: {Engine.Text.List(unfinished)}." : string.Empty;
 
-        // Healthy and Inconclusive are both replaced by a new low-confidence Undetermined verdict
+        // Healthy and Inconclusive are both replaced by a new low-confidence Inconclusive verdict
         // that keeps only the supporting findings. In the inconclusive case the original headline
         // is quoted with its final period trimmed, so 'No cause was found.' reads '(No cause was
         // found)'.

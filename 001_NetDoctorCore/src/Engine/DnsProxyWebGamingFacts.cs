@@ -53,7 +53,7 @@ internal sealed record ServerFact
     {
         // The checks run in a fixed order and the first match wins, so the order is the ranking.
         // An answer not marked wrong beats everything; a mismatched resolution comes next, then
-        // refusal or unreachability. For example, one Resolved observation with MatchesExpected
+        // refusal or unreachability. For example, one Answered observation with MatchesExpected
         // false plus one TimedOut fails the first check and matches the second, giving Mismatched.
         get
         {
@@ -61,9 +61,9 @@ internal sealed record ServerFact
             // recorded, count as a real answer; only an explicit false is held back.
             if (Observations.Any(o => o.Outcome is DnsOutcome.Answered or DnsOutcome.NameNotFound
                                       && o.MatchesExpected != false))
-                return ServerBehavior.Answering;      // Resolved or negative — either is a real answer
-            // This line is reached only when every Resolved observation was explicitly marked as
-            // not matching, so any Resolved seen here is a wrong answer.
+                return ServerBehavior.Answering;      // Answered or negative — either is a real answer
+            // This line is reached only when every Answered observation was explicitly marked as
+            // not matching, so any Answered seen here is a wrong answer.
             if (Observations.Any(o => o.Outcome == DnsOutcome.Answered)) return ServerBehavior.Mismatched;
             if (Observations.Any(o => o.Outcome is DnsOutcome.Refused or DnsOutcome.NetworkError)) return ServerBehavior.Refusing;
             // With an empty Observations list, none of the checks above match and this line
@@ -154,7 +154,7 @@ internal sealed class DnsFacts
         .Max(o => o.ElapsedMs);
 
     /// <summary>
-    /// Stricter than the all-failed test below: only a Resolved answer not marked wrong counts. A
+    /// Stricter than the all-failed test below: only an Answered observation not marked wrong counts. A
     /// lone NameNotFound therefore makes neither ControlWorks nor ControlAllFailed true.
     /// </summary>
     public bool ControlWorks => Controls.Any(o => o.Outcome == DnsOutcome.Answered && o.MatchesExpected != false);
@@ -180,7 +180,7 @@ internal sealed class ProxyFacts
     public List<ProxyResolutionObservation> Resolutions { get; } = new();
     /// <summary>
     /// A refused sign-in is counted as a script failure too, so ScriptSignInRefused true always
-    /// implies ScriptFailed true. ScriptBlockedHttp is not counted here.
+    /// implies ScriptFailed true. ScriptSignInWithheld is not counted here.
     /// </summary>
     public bool ScriptFailed => Resolutions.Any(r => r.Outcome is ProxyResolutionOutcome.ScriptFailed or ProxyResolutionOutcome.ScriptDownloadFailed
                                                       or ProxyResolutionOutcome.ScriptSignInRefused);

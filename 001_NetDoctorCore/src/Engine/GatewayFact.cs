@@ -40,9 +40,9 @@ internal sealed record GatewayFact
     public required IReadOnlyList<string> EvidenceIds { get; init; }
 
     /// <summary>
-    /// Neighbor states are tested in order. Unreachable or Failed gives Unreachable; Resolved,
+    /// Neighbor states are tested in order. Unreachable or Incomplete gives Unreachable; Reachable,
     /// Stale, Probing or Unknown gives Silent; any other state falls through to NoReplies. Example:
-    /// no replies with a Stale entry yields Silent, while a Failed entry with TcpAnswered yields
+    /// no replies with a Stale entry yields Silent, while an Incomplete entry with TcpAnswered yields
     /// Responding.
     /// </summary>
     public GatewayState State =>

@@ -160,7 +160,7 @@ internal static class ProbePlanner
             {
                 foreach (PublicEndpoint resolver in ProbeCatalog.ControlResolvers)
                 {
-                    // ForceWhenRelevant makes the control queries unconditional; the other enabled
+                    // Always makes the control queries unconditional; the other enabled
                     // mode leaves them conditional.
                     Add(ProbeKind.DnsQuery, ProbeScope.PublicEndpoint, Address(resolver, plans), ProbeCatalog.DnsPort,
                         resolver.Operator, "control comparison for DNS",

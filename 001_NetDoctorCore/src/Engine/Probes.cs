@@ -89,20 +89,20 @@ internal static class Probes
             var reply = await run.Platform
                 .PingAsync(new PingProbe(target, timeout) { Binding = binding }, run.Token)
                 .ConfigureAwait(false) ?? new ProbeReply(ReachabilityOutcome.Error);
-            // Only a Reachable reply contributes a round-trip time; any other outcome stores null
+            // Only a Reached reply contributes a round-trip time; any other outcome stores null
             // even if the reply carries a time.
             rtts.Add(reply.Outcome == ReachabilityOutcome.Reached ? reply.RttMs : null);
             outcomes.Add(reply.Outcome);
             error ??= reply.Error;
         }
 
-        // Example: TimedOut, Reachable, TimedOut combine to Reachable with replied = 1; TimedOut,
-        // NotAttempted, TimedOut combine to NotAttempted. With attempts = 0 both lists are empty
-        // and Combine returns Unknown.
+        // Example: NoReply, Reached, NoReply combine to Reached with replied = 1; NoReply,
+        // NotAttempted, NoReply combine to NotAttempted. With attempts = 0 both lists are empty
+        // and Combine returns Error.
         var outcome = Combine(outcomes);
         var replied = outcomes.Count(o => o == ReachabilityOutcome.Reached);
         var what = $"{label} ({Text.Address(target)})";
-        // The Reachable branch reports the minimum of the non-null times; Min over double? skips
+        // The Reached branch reports the minimum of the non-null times; Min over double? skips
         // the nulls left by failed or withheld attempts.
         var detail = outcome == ReachabilityOutcome.Reached
             ? $"{Text.Number(replied)} of {Text.Count(attempts, "ICMP echo request")} to {what} got a reply; the fastest took {Text.Ms(rtts.Where(r => r.HasValue).Min())}."
@@ -248,7 +248,7 @@ internal static class Probes
                 .QueryDnsAsync(new DnsProbe(name.Name, type, timeout) { Server = server, Binding = binding }, run.Token)
                 .ConfigureAwait(false) ?? new DnsReply(DnsOutcome.Error, [], null);
             // Any outcome other than a timeout ends the loop. Example: a direct query that times
-            // out and then answers reports Answer with sent = 2.
+            // out and then answers reports Answered with sent = 2.
             if (reply.Outcome != DnsOutcome.TimedOut)
             {
                 break;
@@ -256,7 +256,7 @@ internal static class Probes
         }
 
         // matches has three values: true when any answer equals any expected value, false when the
-        // outcome is Answer but none match, null when there was no Answer or no documented answer
+        // outcome is Answered but none match, null when there was no Answered or no documented answer
         // for this record type. Example: expected {A}, answers {B, A} gives true; answers {B}
         // gives false.
         var expected = name.Expected(type);
@@ -541,8 +541,8 @@ internal static class Probes
                 return candidate;
             }
         }
-        // Reached for an empty collection, or for one holding only values outside the list such as
-        // Unknown.
+        // Error for an empty collection, or for one holding only values outside the list such as
+        // Error itself.
         return ReachabilityOutcome.Error;
     }
 
