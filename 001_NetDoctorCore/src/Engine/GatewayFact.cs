@@ -9,7 +9,7 @@ using NetDoctor.Contracts;
 namespace NetDoctor.Core.Engine;
 
 /// <summary>
-/// What the gateway diagnosis (§10.2.1) found about one adapter's gateway over one address family:
+/// What the gateway diagnosis found about one adapter's gateway over one address family:
 /// discovery, neighbor resolution, ICMP and TCP-port reachability, and capability hints. Feeds the
 /// LocalGateway decision node. <see cref="BlockedLocally"/> is a blocked probe's own verdict, kept
 /// apart from the gateway's answers so that a Windows policy lock is not mistaken for a network fact.
@@ -40,9 +40,9 @@ internal sealed record GatewayFact
     public required IReadOnlyList<string> EvidenceIds { get; init; }
 
     /// <summary>
-    /// Neighbor states are tested in order. Unreachable or Failed gives Unreachable; Resolved,
+    /// Neighbor states are tested in order. Unreachable or Incomplete gives Unreachable; Reachable,
     /// Stale, Probing or Unknown gives Silent; any other state falls through to NoReplies. Example:
-    /// no replies with a Stale entry yields Silent, while a Failed entry with TcpAnswered yields
+    /// no replies with a Stale entry yields Silent, while an Incomplete entry with TcpAnswered yields
     /// Responding.
     /// </summary>
     public GatewayState State =>

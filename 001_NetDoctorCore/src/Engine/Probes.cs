@@ -5,7 +5,7 @@
  * recorded; a sent one is recorded through run.Account before the platform call. Web checks are
  * always handed to the platform and are recorded afterwards in a finally block, together with the
  * resolver lookup they imply. ScopeOf maps target roles to accounting scopes and sends every role
- * it does not name, ServiceBackend included, to PublicInternet.
+ * it does not name, ReferenceEndpoint included, to PublicEndpoint.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +20,7 @@ namespace NetDoctor.Core.Engine;
 /// <summary>
 /// The typed helpers stages use to run one declared probe. Each helper derives the probe's inspection
 /// scope from its target role, records the accounting event for the contact, and reads the typed reply;
-/// nothing here spawns a process (docs/privilege-contract.md § Probe accounting, § Platform boundary).
+/// nothing here spawns a process.
 ///
 /// The helpers are pure compositions over <see cref="DiagnosticRun.Platform"/> and the run's budget,
 /// cancellation, and clock.
@@ -39,7 +39,7 @@ internal static class Probes
     /// <summary>
     /// Sends <paramref name="attempts"/> ICMP Echo Requests and classifies the set: any reply proves the
     /// round trip; otherwise the outcome is the most informative failure ICMP reports, with total silence
-    /// left ambiguous because ICMP is legitimately blocked (docs/network-diagnostics.md).
+    /// left ambiguous because ICMP is legitimately blocked.
     /// </summary>
     public static async Task<ReachabilityObservation> PingAsync(
         DiagnosticRun run,
@@ -89,20 +89,20 @@ internal static class Probes
             var reply = await run.Platform
                 .PingAsync(new PingProbe(target, timeout) { Binding = binding }, run.Token)
                 .ConfigureAwait(false) ?? new ProbeReply(ReachabilityOutcome.Error);
-            // Only a Reachable reply contributes a round-trip time; any other outcome stores null
+            // Only a Reached reply contributes a round-trip time; any other outcome stores null
             // even if the reply carries a time.
             rtts.Add(reply.Outcome == ReachabilityOutcome.Reached ? reply.RttMs : null);
             outcomes.Add(reply.Outcome);
             error ??= reply.Error;
         }
 
-        // Example: TimedOut, Reachable, TimedOut combine to Reachable with replied = 1; TimedOut,
-        // NotAttempted, TimedOut combine to NotAttempted. With attempts = 0 both lists are empty
-        // and Combine returns Unknown.
+        // Example: NoReply, Reached, NoReply combine to Reached with replied = 1; NoReply,
+        // NotAttempted, NoReply combine to NotAttempted. With attempts = 0 both lists are empty
+        // and Combine returns Error.
         var outcome = Combine(outcomes);
         var replied = outcomes.Count(o => o == ReachabilityOutcome.Reached);
         var what = $"{label} ({Text.Address(target)})";
-        // The Reachable branch reports the minimum of the non-null times; Min over double? skips
+        // The Reached branch reports the minimum of the non-null times; Min over double? skips
         // the nulls left by failed or withheld attempts.
         var detail = outcome == ReachabilityOutcome.Reached
             ? $"{Text.Number(replied)} of {Text.Count(attempts, "ICMP echo request")} to {what} got a reply; the fastest took {Text.Ms(rtts.Where(r => r.HasValue).Min())}."
@@ -123,11 +123,10 @@ internal static class Probes
     }
 
     /// <summary>
-    /// Makes one TCP connection to <paramref name="target"/> and classifies the answer
-    /// (docs/network-diagnostics.md).
+    /// Makes one TCP connection to <paramref name="target"/> and classifies the answer.
     /// </summary>
     /// <param name="role">How the answer distinguishes a refusal, which proves the peer is there, from a
-    /// silence that proves nothing; <see cref="TargetRole.ServiceBackend"/> accepts connections on its
+    /// silence that proves nothing; <see cref="TargetRole.ReferenceEndpoint"/> accepts connections on its
     /// port by design, so a refusal there is the finding.</param>
     public static async Task<ReachabilityObservation> ConnectAsync(
         DiagnosticRun run,
@@ -162,7 +161,7 @@ internal static class Probes
         // The invariant culture keeps the port number free of locale-specific formatting.
         var port = target.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
         var what = $"{label} ({Text.Address(target.Address)}) on TCP port {port}";
-        // Arm order matters: the ServiceBackend guard sits above the plain Refused arm, or a reset
+        // Arm order matters: the ReferenceEndpoint guard sits above the plain Refused arm, or a reset
         // from a server that always accepts would read as a simply closed port. Every outcome
         // without its own arm, NotAttempted included, gets the generic sentence with the error
         // suffix.
@@ -197,8 +196,7 @@ internal static class Probes
 
     /// <summary>
     /// Sends a DNS query for <paramref name="name"/> to <paramref name="server"/>, or through the Windows
-    /// resolver when it is <c>null</c>, and compares the answer with the documented one
-    /// (docs/network-diagnostics.md).
+    /// resolver when it is <c>null</c>, and compares the answer with the documented one.
     /// </summary>
     public static async Task<DnsObservation> QueryAsync(
         DiagnosticRun run,
@@ -245,12 +243,12 @@ internal static class Probes
             }
             sent++;
             // Port 53 is recorded only for direct queries; the resolver entry carries no port.
-            run.Account(ProbeKind.DnsQuery, scope, serverDescription, server is null ? null : 53, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.DnsQuery));
+            run.Account(ProbeKind.DnsQuery, scope, serverDescription, server is null ? null : ProbeCatalog.DnsPort, @operator, purpose, ProbeCatalog.ApproximateBytes(ProbeKind.DnsQuery));
             reply = await run.Platform
                 .QueryDnsAsync(new DnsProbe(name.Name, type, timeout) { Server = server, Binding = binding }, run.Token)
                 .ConfigureAwait(false) ?? new DnsReply(DnsOutcome.Error, [], null);
             // Any outcome other than a timeout ends the loop. Example: a direct query that times
-            // out and then answers reports Answer with sent = 2.
+            // out and then answers reports Answered with sent = 2.
             if (reply.Outcome != DnsOutcome.TimedOut)
             {
                 break;
@@ -258,7 +256,7 @@ internal static class Probes
         }
 
         // matches has three values: true when any answer equals any expected value, false when the
-        // outcome is Answer but none match, null when there was no Answer or no documented answer
+        // outcome is Answered but none match, null when there was no Answered or no documented answer
         // for this record type. Example: expected {A}, answers {B, A} gives true; answers {B}
         // gives false.
         var expected = name.Expected(type);
@@ -306,14 +304,14 @@ internal static class Probes
             Outcome = reply.Outcome,
             Answers = reply.Answers.Select(IpFacts.Format).ToList(),
             MatchesExpected = matches,
-            ElapsedMs = reply.ElapsedMs is { } miliseconds ? Math.Round(miliseconds, 2) : null,
+            ElapsedMs = reply.ElapsedMs is { } milliseconds ? Math.Round(milliseconds, 2) : null,
             Detail = detail,
         };
     }
 
     /// <summary>
-    /// Performs one HTTP(S) request for a web check through the run's transport and classifies the reply
-    /// (docs/network-diagnostics.md § Web checks). Each host is resolved to one address of
+    /// Performs one HTTP(S) request for a web check through the run's transport and classifies the reply.
+    /// Each host is resolved to one address of
     /// <see cref="DiagnosticRun.ConnectFamily"/>. The returned tuple's second value is the typed reply,
     /// kept so a caller can read the proxy trust and credential facts the observation does not carry;
     /// ordinary callers discard it.
@@ -345,11 +343,11 @@ internal static class Probes
         };
         // Set only once SendHttpAsync returns and null if the send throws; the finally block uses
         // it to decide whether to record the contact.
-        HttpReply? request = null;
+        HttpReply? received = null;
         try
         {
             var reply = await run.Platform.SendHttpAsync(probe, run.Token).ConfigureAwait(false) ?? new HttpReply { Failure = HttpFailure.Other };
-            request = reply;
+            received = reply;
 
             string? redirectHost = null;
             // A relative Location is resolved against the check's URL, and IdnHost gives the host
@@ -402,8 +400,8 @@ internal static class Probes
             };
 
             // A certificate NetDoctor accepted still leaves its story on the observation: the issuer the
-            // endpoint vouched for, and the not-a-defect mismatch reason (docs/network-diagnostics.md
-            // § The local PKI boundary). A secure-connection failure carries the reasons in the detail.
+            // endpoint vouched for, and the not-a-defect mismatch reason.
+            // A secure-connection failure carries the reasons in the detail.
             var tls = kind == ProbeKind.HttpsRequest && (reply.CertificateProblems.Count > 0 || reply.CertificateIssuer is not null)
                 ? new TlsObservation { CertificateProblems = reply.CertificateProblems, Issuer = reply.CertificateIssuer }
                 : null;
@@ -430,7 +428,7 @@ internal static class Probes
                 StatusCode = reply.StatusCode,
                 RedirectHost = outcome == HttpOutcome.Redirected ? redirectHost : null,
                 Tls = tls,
-                ElapsedMs = reply.ElapsedMs is { } miliseconds ? Math.Round(miliseconds, 2) : null,
+                ElapsedMs = reply.ElapsedMs is { } milliseconds ? Math.Round(milliseconds, 2) : null,
                 Detail = detail,
             };
             // The reply is returned alongside the observation, and the finally block still runs
@@ -439,10 +437,10 @@ internal static class Probes
         }
         finally
         {
-            // docs/transparency-and-audit.md § Retention and redaction: one entry per attempted contact,
+            // One entry per attempted contact,
             // with the destination stripped of its query string. A request withheld before any
             // connection is not recorded.
-            if (request is not { Withheld: true })
+            if (received is not { Withheld: true })
             {
                 // Runs whether the request succeeded, failed or threw, so a send that throws is
                 // still recorded. Only a reply the platform marked Withheld is skipped. Both
@@ -471,7 +469,7 @@ internal static class Probes
     }
 
     /// <summary>Classifies one web-check reply; a redirect wins over content, because the endpoint was
-    /// reachable but did not answer itself (docs/network-diagnostics.md).</summary>
+    /// reachable but did not answer itself.</summary>
     public static HttpOutcome Classify(WebCheck check, HttpReply reply)
     {
         ArgumentNullException.ThrowIfNull(check);
@@ -496,7 +494,7 @@ internal static class Probes
         }
 
         // 407 is the proxy's own challenge — the proxy refused on its own terms before the request could
-        // reach the origin (docs/network-diagnostics.md § Web checks).
+        // reach the origin.
         if (reply.StatusCode == 407)
         {
             return HttpOutcome.ProxyFailed;
@@ -543,8 +541,8 @@ internal static class Probes
                 return candidate;
             }
         }
-        // Reached for an empty collection, or for one holding only values outside the list such as
-        // Unknown.
+        // Error for an empty collection, or for one holding only values outside the list such as
+        // Error itself.
         return ReachabilityOutcome.Error;
     }
 
@@ -581,7 +579,7 @@ internal static class Probes
     /// <summary>
     /// Why a targeted probe was withheld rather than sent, or <c>null</c>. While the protected tunnel is
     /// up (<see cref="DiagnosticRun.TunnelGuarded"/>) a destination Windows would now carry outside it is
-    /// never contacted (docs/network-diagnostics.md § Candidate paths). Probes with an explicit
+    /// never contacted. Probes with an explicit
     /// <paramref name="binding"/> are exempt.
     /// </summary>
     internal static string? Withheld(DiagnosticRun run, IPAddress target, ProbeBinding? binding) =>

@@ -18,7 +18,7 @@ namespace NetDoctor.Core.Engine;
 /// Everything applied to a user's request before any probe or provider sees it, explicit about
 /// each default. Unlike a routine command runner, which leaves unset timeouts to limits inside
 /// the called tools, NetDoctor's behavior should never depend on another program's hidden
-/// defaults, so every bound here is written down and tested (§5.1.3, §6.1).
+/// defaults, so every bound here is written down and tested.
 /// </summary>
 public static class RequestNormalizer
 {
@@ -78,9 +78,9 @@ public static class RequestNormalizer
             InRange(load.MaxDuration, NetDoctorLimits.MinimumLoadDuration, NetDoctorLimits.MaximumLoadDuration, "load duration");
             // The byte bound is inclusive at both ends: 5,000,000 and 1,000,000,000 pass, while
             // 4,999,999 throws.
-            if (load.MaxBytes is < 5_000_000 or > 1_000_000_000)
+            if (load.MaxBytes is < NetDoctorLimits.MinimumLoadBytes or > NetDoctorLimits.MaximumLoadBytes)
             {
-                throw new ArgumentException($"The load data limit must be between {5_000_000L} and {1_000_000_000L} bytes.", nameof(request));
+                throw new ArgumentException($"The load data limit must be between {NetDoctorLimits.MinimumLoadBytes} and {NetDoctorLimits.MaximumLoadBytes} bytes.", nameof(request));
             }
             // Each URL is handled on its own. A null URL takes the catalog default, but a URL that
             // is present and unacceptable throws, so a bad user value is never silently replaced.
@@ -157,17 +157,17 @@ public static class RequestNormalizer
             return NetDoctorLimits.DefaultGeneralTimeLimit;
         }
 
-        var gaming_ = NetDoctorLimits.DefaultGeneralTimeLimit + gaming.SamplingDuration;
+        var limit = NetDoctorLimits.DefaultGeneralTimeLimit + gaming.SamplingDuration;
         if (gaming.LoadedLatency is { } load)
         {
             // Up and down run separately, each bounded by its own duration.
             var directions = load.Direction == LoadDirection.Both ? 2 : 1;
-            gaming_ += load.MaxDuration * directions;
+            limit += load.MaxDuration * directions;
         }
 
         // Only the upper end is capped. When the sum passes the maximum, the maximum itself is
         // returned, so a default never fails the inclusive upper check in Normalize.
-        return gaming_ > NetDoctorLimits.MaximumTimeLimit ? NetDoctorLimits.MaximumTimeLimit : gaming_;
+        return limit > NetDoctorLimits.MaximumTimeLimit ? NetDoctorLimits.MaximumTimeLimit : limit;
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ internal static partial class GeneralAnalyzer
             }
             else
             {
-                // Silence escalates from Warning to Error when the Windows resolver also failed.
+                // Silence escalates from Warning to Problem when the Windows resolver also failed.
                 // The area is Vpn for a VPN server and DnsName otherwise.
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-scoped-server-silent",
@@ -107,7 +107,7 @@ internal static partial class GeneralAnalyzer
             // The threshold is strict and a null slowest time skips the check. 1000 ms does not
             // trigger the finding, while 1200 ms does. The evidence cites all system observations,
             // not only the slowest one.
-            if (dns.SlowestSystemMs is { } slowest && slowest > 1000)
+            if (dns.SlowestSystemMs is { } slowest && slowest > Timeouts.SlowDnsMs)
             {
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-slow",
@@ -234,7 +234,7 @@ internal static partial class GeneralAnalyzer
                     EvidenceBasis.Inferred,
                     Confidence.Medium,
                     "Connections were reset on the way",
-                    $"Connections to {Text.List(resetIn.Select(e => $"{e.Endpoint.Operator} ({Text.Address(e.Address)})"))} on port {443} were reset. These servers always accept connections on that port, so the reset came from something on the path: a firewall, a captive portal or security software. They are not counted as reached.",
+                    $"Connections to {Text.List(resetIn.Select(e => $"{e.Endpoint.Operator} ({Text.Address(e.Address)})"))} on port {ProbeCatalog.ReferencePort} were reset. These servers always accept connections on that port, so the reset came from something on the path: a firewall, a captive portal or security software. They are not counted as reached.",
                     resetIn.Select(e => e.Tcp.Id)));
             }
         }
@@ -292,7 +292,7 @@ internal static partial class GeneralAnalyzer
             // problem list makes the comparison false.
             TlsObservation tls = loaded.System.Tls!;
 
-            // Results whose certificate problems do not include NotTrusted, or that have no
+            // Results whose certificate problems do not include Untrusted, or that have no
             // issuer, are skipped, and the loop moves on to the next result.
             if (tls.CertificateProblems.Contains(CertificateProblem.Untrusted) && tls.Issuer is not null)
             {

@@ -25,7 +25,7 @@ internal static partial class GeneralAnalyzer
     /// Chooses one of three explanations for web checks answered with status 407: sign-in was
     /// offered and refused, every challenging proxy was trusted but asked for a method NetDoctor
     /// does not answer, or at least one proxy was not trusted, so no sign-in was offered. Only the
-    /// first is BrokenFound; the other two are Undetermined because web access through the proxy
+    /// first is Failing; the other two are Inconclusive because web access through the proxy
     /// was never really tried. With an empty array, Any gives false and All gives true, so the
     /// second wording is chosen with the generic name "The proxy".
     /// </summary>
@@ -45,7 +45,7 @@ internal static partial class GeneralAnalyzer
             .Select(p => DisplayText.Escape(p, 120)).ToArray();
         // When no check recorded a proxy name, the sentences start with the bare "The proxy";
         // otherwise the names are joined into one phrase, for example "The proxy a:8080".
-        string proxies = names.Length == 0 ? "The proxy" : "The proxy " + NetDoctor.Core.Engine.Text.List(names);
+        string proxies = names.Length == 0 ? "The proxy" : "The proxy " + Text.List(names);
 
         // The finding is added before the verdict is built, and every challenged check's Id
         // becomes evidence, including checks with no proxy name.
@@ -131,8 +131,8 @@ internal static partial class GeneralAnalyzer
 
     /// <summary>
     /// Covers a proxy-script server that asked for sign-in where NetDoctor withheld credentials. It
-    /// adds a finding whose evidence is every proxy resolution with the CredentialsWithheld
-    /// outcome, then returns an Undetermined verdict that refers to that finding by id.
+    /// adds a finding whose evidence is every proxy resolution with the ScriptSignInWithheld
+    /// outcome, then returns an Inconclusive verdict that refers to that finding by id.
     /// </summary>
     private static Verdict ScriptSignInWithheld(DiagnosticRun run, string observed)
     {
@@ -151,7 +151,7 @@ internal static partial class GeneralAnalyzer
                          + "your Windows sign-in only to the server of a script you named while automatic "
                          + "detection is off, so it did not sign in and did not evaluate the configuration.",
             evidence: refused.Select(r => r.Id)));
-        // Undetermined rather than BrokenFound: the web checks ran without the script's proxy, so
+        // Inconclusive rather than Failing: the web checks ran without the script's proxy, so
         // their failure may only reflect a network that requires that proxy.
         return VerdictBuilder.Verdict(
             outcome: VerdictOutcome.Inconclusive,
@@ -196,7 +196,7 @@ internal static partial class GeneralAnalyzer
     private static Verdict ScriptUnavailable(DiagnosticRun run, string observed)
     {
         // Unlike ScriptSignInWithheld, this path concerns a script the user named, where sign-in
-        // was offered and refused, so the outcome is BrokenFound.
+        // was offered and refused, so the outcome is Failing.
         bool refused = run.Facts.Proxy.ScriptSignInRefused;
         return VerdictBuilder.Verdict(
         outcome: VerdictOutcome.Failing,
@@ -224,8 +224,8 @@ internal static partial class GeneralAnalyzer
     /// </summary>
     private static Verdict Hedged(DiagnosticRun run, Verdict verdict)
     {
-        // Returned unchanged unless automatic detection was skipped and the verdict is BrokenFound
-        // or Undetermined; any other outcome is left alone even when detection was skipped.
+        // Returned unchanged unless automatic detection was skipped and the verdict is Failing
+        // or Inconclusive; any other outcome is left alone even when detection was skipped.
         if (!(run.Facts.Proxy.AutomaticNotEvaluated
               && verdict.Outcome is VerdictOutcome.Failing or VerdictOutcome.Inconclusive))
             return verdict;
@@ -324,7 +324,7 @@ internal static partial class GeneralAnalyzer
                 g => g.Alternate && g.State == GatewayState.Responding);
             // Empty when no such gateway exists, so the explanations end straight after the
             // sentence about the VPN.
-            string mapped = gateway is null ? string.Empty
+            string gatewayNote = gateway is null ? string.Empty
                 : $" The local network itself responds: the gateway {Text.Address(gateway.Gateway)} on " +
                   $"{Text.Name(gateway.Adapter)} answered.";
             run.Findings.Add(VerdictBuilder.Finding(
@@ -335,7 +335,7 @@ internal static partial class GeneralAnalyzer
                 confidence: gateway is not null ? Confidence.Medium : Confidence.Low,
                 title: "Nothing passes through the VPN",
                 explanation: $"Internet traffic goes through the VPN {Text.Name(plan.Adapter)}, and no reference endpoint "
-                             + $"could be reached through it.{mapped}",
+                             + $"could be reached through it.{gatewayNote}",
                 evidence: barrierIds.Concat(gateway?.EvidenceIds ?? [])));
             // The VPN product name is appended in parentheses only when the adapter reports one.
             return VerdictBuilder.Verdict(
@@ -346,7 +346,7 @@ internal static partial class GeneralAnalyzer
                 headline: "Your VPN is connected, but no internet traffic gets through it.",
                 explanation: $"Windows routes internet traffic through the VPN {Text.Name(plan.Adapter)}" +
                              (plan.Adapter.VpnProduct is { } product ? $" ({product})" : string.Empty) +
-                             ", and nothing on the internet answered through it." + mapped,
+                             ", and nothing on the internet answered through it." + gatewayNote,
                 findings: new[] { "vpn-no-traffic" },
                 alternatives: gateway is not null
                     ? Array.Empty<string>()
@@ -375,7 +375,7 @@ internal static partial class GeneralAnalyzer
         bool webChecked = run.Facts.Web.Count > 0;
         // Likely needs all gateways responding, at least one web check and no reset connections.
         // For example, one responding and one silent gateway makes gatewaysUp false, so confidence
-        // is Possible and the area is RoutingOrGateway.
+        // is Possible and the area is LocalNetwork.
         Confidence confidence = gatewaysUp && webChecked && !reset ? Confidence.Medium : Confidence.Low;
         // Only a fully answering router with no resets points past the local network to the
         // internet or provider.
@@ -392,7 +392,7 @@ internal static partial class GeneralAnalyzer
             alternatives.Add("The network may block these particular public addresses.");
         }
         alternatives.AddRange(gatewaysUp
-            ? (IEnumerable<string>)new[] { "A firewall on the router or network may block outgoing connections." }
+            ? new[] { "A firewall on the router or network may block outgoing connections." }
             : new[]
             {
                 "The router or modem may be down or still starting.",
@@ -414,7 +414,7 @@ internal static partial class GeneralAnalyzer
             evidence: barrierIds.Concat(gateways.SelectMany(g => g.EvidenceIds))));
 
         // The headline names the router only in the same case that sets the area to
-        // InternetOrProvider. When connections were reset, the verdict also lists the reset
+        // Upstream. When connections were reset, the verdict also lists the reset
         // finding id next to the unreachable one.
         return VerdictBuilder.Verdict(
             outcome: VerdictOutcome.Failing,
@@ -483,32 +483,32 @@ internal static partial class GeneralAnalyzer
         }
 
         // Any main IPv4 gateway that responds shows the local link works over IPv4, which moves
-        // the area from RoutingOrGateway to InternetOrProvider and adds a sentence about the
+        // the area from LocalNetwork to Upstream and adds a sentence about the
         // router.
-        bool localHeals = run.Facts.Gateways.Any(g => !g.Alternate && g.Family == IpFamily.IPv4
+        bool routerAnswers = run.Facts.Gateways.Any(g => !g.Alternate && g.Family == IpFamily.IPv4
             && g.State == GatewayState.Responding);
         // The finding is Likely but the verdict's action confidence is only Possible: IPv4 failing
         // is observed, while what to do about it is less certain.
         run.Findings.Add(VerdictBuilder.Finding(
             code: "ipv4-not-working",
             severity: FindingSeverity.Problem,
-            area: localHeals ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
+            area: routerAnswers ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
             basis: EvidenceBasis.Measured,
             confidence: Confidence.Medium,
             title: "IPv4 does not reach the internet",
             explanation: $"No reference endpoint could be reached over IPv4 through {Text.Name(plan.Adapter)}, " +
                          "while IPv6 worked.",
             evidence: v4Ids.Concat(v6Ids)));
-        // The verdict's area follows the same localHeals choice as the finding, and its next steps
+        // The verdict's area follows the same routerAnswers choice as the finding, and its next steps
         // are the same ones as the general no-internet case.
         return VerdictBuilder.Verdict(
             outcome: VerdictOutcome.Failing,
             kind: VerdictKind.PartialConnectivity,
-            area: localHeals ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
+            area: routerAnswers ? ProblemArea.Upstream : ProblemArea.LocalNetwork,
             confidence: Confidence.Low,
             headline: "Your connection works over IPv6, but IPv4 does not reach the internet.",
             explanation: "Connections over IPv4 to independent public endpoints all failed, while IPv6 connections "
-                         + "worked." + (localHeals ? " The router answers over IPv4, so the local network works." : string.Empty)
+                         + "worked." + (routerAnswers ? " The router answers over IPv4, so the local network works." : string.Empty)
                          + " Websites that support IPv6 may load, but most games and many services need IPv4 and "
                          + "will not connect.",
             findings: new[] { "ipv4-not-working" },
