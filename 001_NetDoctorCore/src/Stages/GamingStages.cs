@@ -302,7 +302,7 @@ internal static class GamingStages
                 bool echo = endpoint.Icmp?.Outcome == ReachabilityOutcome.Reached;
                 targets.Add(new SampleTarget(TargetRole.ReferenceEndpoint, $"{endpoint.Endpoint.Operator} reference endpoint",
                     endpoint.Address,
-                    echo ? ProbeMethod.IcmpEcho : ProbeMethod.TcpConnect, echo ? null : 443,
+                    echo ? ProbeMethod.IcmpEcho : ProbeMethod.TcpConnect, echo ? null : ProbeCatalog.ReferencePort,
                     binding, Alternate: false, internetFact.Adapter, endpoint.Endpoint));
             }
         }
@@ -332,7 +332,7 @@ internal static class GamingStages
         var description = alternate ? $"gateway of {Text.Name(gateway.Adapter)}" : "default gateway";
         return gateway.IcmpAnswered
             ? new SampleTarget(TargetRole.Gateway, description, gateway.Gateway, ProbeMethod.IcmpEcho, null, binding, alternate, gateway.Adapter, null)
-            : new SampleTarget(TargetRole.Gateway, description, gateway.Gateway, ProbeMethod.TcpConnect, gateway.TcpPort ?? 53, binding, alternate, gateway.Adapter, null);
+            : new SampleTarget(TargetRole.Gateway, description, gateway.Gateway, ProbeMethod.TcpConnect, gateway.TcpPort ?? ProbeCatalog.DnsPort, binding, alternate, gateway.Adapter, null);
     }
 
     /// <summary>
@@ -1034,7 +1034,7 @@ internal static class GamingStages
     /// compared in IDN form; otherwise null.
     /// </summary>
     private static string? LoadOperator(Uri url) =>
-        url.IdnHost == ProbeCatalog.DefaultDownloadUrl.IdnHost ? "Cloudflare" : null;
+        url.IdnHost == ProbeCatalog.DefaultDownloadUrl.IdnHost ? ProbeCatalog.DefaultLoadOperator : null;
 
     private static string LoadDetail(LoadDirection direction, Uri url, LoadReply reply, LoadedLatencyOptions load)
     {

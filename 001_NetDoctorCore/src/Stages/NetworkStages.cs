@@ -887,7 +887,7 @@ internal static class NetworkStages
                 IPAddress address = endpoint.For(family);
                 string label = endpoint.Operator + " reference endpoint";
                 Task<ReachabilityObservation> tcpTask = Probes.ConnectAsync(
-                    run, new IPEndPoint(address, 443), TargetRole.ReferenceEndpoint, label,
+                    run, new IPEndPoint(address, ProbeCatalog.ReferencePort), TargetRole.ReferenceEndpoint, label,
                     Timeouts.ReferenceTcp, binding, purpose, endpoint.Operator);
                 Task<ReachabilityObservation>? icmpTask = alternate ? null
                     : Probes.PingAsync(run, address, TargetRole.ReferenceEndpoint, label,
