@@ -1104,14 +1104,14 @@ internal static class GamingStages
 
         // Fail when any series is lossy by GamingThresholds or has jitter of 20 ms or more;
         // unknown jitter counts as 0.
-        if (measured.Any(s => GamingThresholds.IsLossy(s.Stats) || (s.Stats.JitterMs ?? 0) >= 20))
+        if (measured.Any(s => GamingThresholds.IsLossy(s.Stats) || (s.Stats.JitterMs ?? 0) >= GamingThresholds.HighJitterMs))
         {
             return TestStatus.Failed;
         }
 
         // Warn on any loss at all, jitter of 10 to 20 ms, or a single spike. For example, 0.5%
         // loss with 4 ms jitter warns.
-        if (measured.Any(s => s.Stats.LossPercent > 0 || (s.Stats.JitterMs ?? 0) >= 10 || s.Stats.Spikes > 0))
+        if (measured.Any(s => s.Stats.LossPercent > 0 || (s.Stats.JitterMs ?? 0) >= GamingThresholds.NoticeableJitterMs || s.Stats.Spikes > 0))
         {
             return TestStatus.Warning;
         }
