@@ -351,11 +351,11 @@ internal static class ConfigurationStages
             {
                 // Looks the adapter up in the whole inventory, not just the relevant adapters. A
                 // route whose adapter id is missing passes null to Text.Name.
-                var name = inventory.Adapters.FirstOrDefault(a => a.Id == o.AdapterId);
+                var owner = inventory.Adapters.FirstOrDefault(a => a.Id == o.AdapterId);
                 // Routes without an effective metric are described as having an unknown metric,
                 // not as zero.
                 var value = o.EffectiveMetric is { } v ? $"metric {v}" : "unknown metric";
-                return $"{Text.Name(name)} ({value})";
+                return $"{Text.Name(owner)} ({value})";
             });
 
             // Lists the competing routes in best-first order, as DefaultRoutes sorted them.
@@ -577,11 +577,11 @@ internal static class ConfigurationStages
 
         // Adds one note per usable DHCP-assigned address. The server and remaining lifetime are
         // included only when known.
-        foreach (var duplicate in usable.Where(a => a.Origin == AddressOrigin.Dhcp))
+        foreach (var leased in usable.Where(a => a.Origin == AddressOrigin.Dhcp))
         {
-            var lifetime = duplicate.ValidLifetimeSeconds is { } valid ? $", valid for {Text.Seconds(TimeSpan.FromSeconds(valid))} more" : "";
+            var lifetime = leased.ValidLifetimeSeconds is { } valid ? $", valid for {Text.Seconds(TimeSpan.FromSeconds(valid))} more" : "";
             var server = ip.DhcpServer is { } srv ? $" from DHCP server {srv}" : " from DHCP";
-            notes.Add($"{name} has {duplicate.Address}/{duplicate.PrefixLength}{server}{lifetime}.");
+            notes.Add($"{name} has {leased.Address}/{leased.PrefixLength}{server}{lifetime}.");
         }
 
         // Static addresses get their own note, which has no lifetime or server.
