@@ -1084,12 +1084,12 @@ internal static class GamingStages
             return IdleStatus(main);
         }
 
-        TestStatus date = IdleStatus(bottleneck);
+        TestStatus beyond = IdleStatus(bottleneck);
         TestStatus gate = IdleStatus([gateway]);
         // The status beyond the gateway stands unless it is a Passed and the gateway is Warning or
         // Failed, in which case it becomes Warning. A Passed beyond a failing gateway therefore yields
         // Warning, and a Skipped bottleneck stays Skipped.
-        return date != TestStatus.Passed || gate is not (TestStatus.Failed or TestStatus.Warning) ? date : TestStatus.Warning;
+        return beyond != TestStatus.Passed || gate is not (TestStatus.Failed or TestStatus.Warning) ? beyond : TestStatus.Warning;
     }
 
     /// <summary>The status of a set of series by their loss, jitter and spikes.</summary>
