@@ -411,9 +411,9 @@ internal static class NetworkStages
 
         NetworkAdapter[] connected = ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.Connected).ToArray();
 
-        foreach (NetworkAdapter hardware in connected.Where(a => a.Kind == AdapterKind.VirtualSwitch))
+        foreach (NetworkAdapter virtualSwitch in connected.Where(a => a.Kind == AdapterKind.VirtualSwitch))
         {
-            Collect(hardware);
+            Collect(virtualSwitch);
         }
 
         // Under a tunnel guard, adapters that merely own a default route, and the fallback to
