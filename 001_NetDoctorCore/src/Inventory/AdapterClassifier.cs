@@ -209,7 +209,7 @@ namespace NetDoctor.Core.Inventory
                 // connector then stands in for it.
                 bool mediaIsEthernet = facts.PhysicalMedium == Medium8023
                     || (facts.PhysicalMedium == 0 && facts.ConnectorPresent == true);
-                // For example, IsHardware true, medium 0 and connector true give WiredEthernet.
+                // For example, IsHardware true, medium 0 and connector true give Ethernet.
                 // IsHardware true, medium 0 and a connector that is false or null fall through.
                 if (hardware && mediaIsEthernet)
                 {
@@ -237,7 +237,7 @@ namespace NetDoctor.Core.Inventory
             }
 
             // A catch-all for interface types not tested above, so an unhandled type ends here as
-            // Unknown instead of failing.
+            // Other instead of failing.
             return new AdapterClassification(
                 AdapterKind.Other,
                 "Windows reports an interface type NetDoctor does not specifically recognise.",

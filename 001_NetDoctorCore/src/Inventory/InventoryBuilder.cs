@@ -35,7 +35,7 @@ public static class InventoryBuilder
             AdapterClassification classification = AdapterClassifier.Classify(facts);
             // Addresses are exposed only when IP is bound, and Wireless details only for adapters
             // classified as wireless. IsHardware needs a hardware flag of true (null counts as
-            // false) and a kind of Physical, Wireless, Virtual or WindowsLoopback. A blank DNS
+            // false) and a kind of Ethernet, Wireless, VirtualSwitch or Loopback. A blank DNS
             // suffix is stored as null.
             adapters.Add(new NetworkAdapter
             {
@@ -111,7 +111,7 @@ public static class InventoryBuilder
     public static AdapterStatus StatusOf(AdapterFacts facts)
     {
         ArgumentNullException.ThrowIfNull(facts);
-        // An adapter that is up but has no bound IP is reported as Unconfigured before any media
+        // An adapter that is up but has no bound IP is reported as NotConfiguredForIp before any media
         // check.
         if (facts.OperationalState == OperationalState.Up && !facts.IpBound)
         {

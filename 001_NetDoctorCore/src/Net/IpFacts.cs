@@ -150,7 +150,7 @@ public static class IpFacts
     {
         ArgumentNullException.ThrowIfNull(address);
         // Private, shared carrier, unique-local and global addresses pass the scope test. The
-        // state must then be Unknown or Valid.
+        // state must then be Unknown or Preferred.
         return address.Scope is not (AddressScope.LinkLocal or AddressScope.Loopback or AddressScope.Reserved)
                && address.State is AddressState.Unknown or AddressState.Preferred;
     }

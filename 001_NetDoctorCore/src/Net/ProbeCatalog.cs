@@ -152,7 +152,7 @@ namespace NetDoctor.Core.Net
             HttpCheckPurpose.CaptivePortal, 204, null);
 
         /// <summary>
-        /// Same path as CloudflareCaptive but over HTTPS, tagged SecureEgress rather than
+        /// Same path as CloudflareCaptive but over HTTPS, tagged SecureWeb rather than
         /// CaptivePortal.
         /// </summary>
         public static WebCheck CloudflareSecure { get; } = new(
@@ -160,7 +160,7 @@ namespace NetDoctor.Core.Net
             HttpCheckPurpose.SecureWeb, 204, null);
 
         /// <summary>
-        /// A second SecureEgress check from another operator, so a failure at one operator can be
+        /// A second SecureWeb check from another operator, so a failure at one operator can be
         /// told apart from failure at both.
         /// </summary>
         public static WebCheck GoogleSecure { get; } = new(
@@ -169,7 +169,7 @@ namespace NetDoctor.Core.Net
 
         /// <summary>
         /// Uses the same path and expected body as MicrosoftCaptive on a host with an ipv6 label.
-        /// It is tagged Ipv6 and kept out of GeneralWebChecks.
+        /// It is tagged Ipv6Web and kept out of GeneralWebChecks.
         /// </summary>
         public static WebCheck MicrosoftIpv6 { get; } = new(
             new Uri("http://ipv6.msftconnecttest.com/connecttest.txt"), "Microsoft",

@@ -47,7 +47,7 @@ internal static class GamingStages
 
         // For a virtual adapter, the default routes of the plan's family are walked in the order
         // ConfigurationStages returns them. The first route whose adapter is Ethernet, Wireless,
-        // Mobile or Tethered wins. Routes that point at an unknown adapter id yield null and are
+        // Cellular or Bluetooth wins. Routes that point at an unknown adapter id yield null and are
         // passed over. If no physical route exists, the result is null.
         return
             ConfigurationStages.DefaultRoutes(run.Inventory, run.PrimaryPlan!.Family)
@@ -83,7 +83,7 @@ internal static class GamingStages
             ? $" The link rate is {Text.Mbps(receive / 1e6)} receive and {Text.Mbps((adapter.TransmitLinkSpeedBitsPerSecond ?? receive) / 1e6)} transmit."
             : string.Empty;
         WirelessDetails? details = adapter.Wireless;
-        // Pass is the default, so NotRequested and null availability still pass with a plain
+        // Passed is the default, so NotRequested and null availability still pass with a plain
         // description.
         TestStatus status = TestStatus.Passed;
         string summary;
@@ -158,7 +158,7 @@ internal static class GamingStages
         foreach (NetworkAdapter before in ConfigurationStages.Relevant(run.Inventory))
         {
             // An adapter missing from the reread inventory counts as not connected. A relevant
-            // adapter that vanished is therefore reported as LinkDown.
+            // adapter that vanished is therefore reported as AdapterDisconnected.
             NetworkAdapter? now = recheck.Adapters.FirstOrDefault(a => a.Id == before.Id);
             bool wasUp = before.Status == AdapterStatus.Connected;
             bool isUp = now?.Status == AdapterStatus.Connected;
@@ -202,7 +202,7 @@ internal static class GamingStages
             IPAddress referenceNow = ProbeCatalog.ReferenceEndpoints[0].For(plan.Family);
             RouteDecision? decision = RouteSelector.Select(recheck, referenceNow);
             // A null decision, meaning no route at all, records nothing here; a lost link is
-            // already covered by the LinkDown check above.
+            // already covered by the AdapterDisconnected check above.
             if (decision is not null && decision.InterfaceIndex != plan.Adapter?.InterfaceIndex)
             {
                 // AdapterId may end up null when the new interface index matches no adapter in the
@@ -665,7 +665,7 @@ internal static class GamingStages
         }
 
         // Formats one adapter's median, jitter and loss; an adapter that is missing is shown as
-        // kind Unknown.
+        // kind Other.
         static string Line(SeriesFact s) =>
             $"{Text.Name(s.Adapter)} ({Text.Kind(s.Adapter?.Kind ?? AdapterKind.Other)}): median {Text.Ms(s.Stats.MedianMs)}, jitter {Text.Ms(s.Stats.JitterMs)}, loss {Text.Percent(s.Stats.LossPercent)}";
 

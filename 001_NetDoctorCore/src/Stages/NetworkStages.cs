@@ -74,7 +74,7 @@ internal static class NetworkStages
             ids.AddRange(tcpFacts.Select(t => t.Id));
             string[] evidenceIds = ids.ToArray();
 
-            // A TCP outcome of NotListening counts as an answer, because a refused connection
+            // A TCP outcome of Refused counts as an answer, because a refused connection
             // still shows that the host is present; TcpPort is the first port that answered in
             // that sense. IcmpRttMs is the fastest ping reply, or null when no attempt got a
             // reply, since Min over nullable values ignores nulls and returns null for none.
@@ -101,7 +101,7 @@ internal static class NetworkStages
 
         // Example: IPv4 gateway Responding and IPv6 gateway Unreachable gives Warning, because one
         // main gateway still answers. Both Unreachable gives Failed. All Silent gives
-        // Inconclusive. Only alternate gateways present gives NotEvaluated.
+        // Inconclusive. Only alternate gateways present gives Skipped.
         GatewayFact[] main = run.Facts.Gateways.Where(g => !g.Alternate).ToArray();
         TestStatus status = main.Length == 0
             ? TestStatus.Skipped
@@ -521,7 +521,7 @@ internal static class NetworkStages
             Probes.QueryAsync(run, DnsResolverKind.ConfiguredServer, server.Address, server.Source, ProbeCatalog.Cloudflare, type, server.Binding, purpose: "check each configured DNS server directly"));
 
     /// <summary>
-    /// Builds the Windows-resolver test. NoDataForType counts as success, because the name exists
+    /// Builds the Windows-resolver test. NoRecords counts as success, because the name exists
     /// even though it has no record of the requested type. Status: nothing resolved gives Failed.
     /// Everything resolved, no interception and a slowest answer of at most 1000 ms gives Passed.
     /// Anything else gives Warning.
@@ -758,7 +758,7 @@ internal static class NetworkStages
             dns.Controls.Add(run.Add(result));
         }
 
-        // ControlWorks gives Passed. Otherwise any Success gives Warning, which the summary
+        // ControlWorks gives Passed. Otherwise any Answered gives Warning, which the summary
         // explains as answers with undocumented addresses. No success at all gives Failed.
         TestStatus status = dns.ControlWorks
             ? TestStatus.Passed
@@ -957,8 +957,8 @@ internal static class NetworkStages
 
     /// <summary>
     /// Reports the current user's proxy configuration and what it chooses for two catalog URLs.
-    /// Branches, in order: settings unreadable gives InfoOnly; nothing configured gives Passed;
-    /// automatic configuration under a tunnel guard gives NotEvaluated. Otherwise the script
+    /// Branches, in order: settings unreadable gives Inconclusive; nothing configured gives Passed;
+    /// automatic configuration under a tunnel guard gives Inconclusive. Otherwise the script
     /// download and detection are recorded as probes, the proxy for both URLs is resolved in
     /// parallel, and ScriptFailed gives Failed, an undetermined or authentication-blocked result
     /// gives Warning, and anything else gives Passed.
@@ -1303,7 +1303,7 @@ internal static class NetworkStages
     }
 
     /// <summary>
-    /// Skipped tests carry NotEvaluated, which is distinct from the NotPermitted status used when
+    /// Skipped tests carry the Skipped status, which is distinct from the NotPermitted status used when
     /// the request forbids a probe.
     /// </summary>
     public static TestResult Skipped(string id, DiagnosticStage stage, string title, string reason)
