@@ -47,7 +47,7 @@ internal static class GamingStages
 
         // For a virtual adapter, the default routes of the plan's family are walked in the order
         // ConfigurationStages returns them. The first route whose adapter is Ethernet, Wireless,
-        // Mobile or Tethered wins. Routes that point at an unknown adapter id yield null and are
+        // Cellular or Bluetooth wins. Routes that point at an unknown adapter id yield null and are
         // passed over. If no physical route exists, the result is null.
         return
             ConfigurationStages.DefaultRoutes(run.Inventory, run.PrimaryPlan!.Family)
@@ -83,7 +83,7 @@ internal static class GamingStages
             ? $" The link rate is {Text.Mbps(receive / 1e6)} receive and {Text.Mbps((adapter.TransmitLinkSpeedBitsPerSecond ?? receive) / 1e6)} transmit."
             : string.Empty;
         WirelessDetails? details = adapter.Wireless;
-        // Pass is the default, so NotRequested and null availability still pass with a plain
+        // Passed is the default, so NotRequested and null availability still pass with a plain
         // description.
         TestStatus status = TestStatus.Passed;
         string summary;
@@ -158,7 +158,7 @@ internal static class GamingStages
         foreach (NetworkAdapter before in ConfigurationStages.Relevant(run.Inventory))
         {
             // An adapter missing from the reread inventory counts as not connected. A relevant
-            // adapter that vanished is therefore reported as LinkDown.
+            // adapter that vanished is therefore reported as AdapterDisconnected.
             NetworkAdapter? now = recheck.Adapters.FirstOrDefault(a => a.Id == before.Id);
             bool wasUp = before.Status == AdapterStatus.Connected;
             bool isUp = now?.Status == AdapterStatus.Connected;
@@ -202,7 +202,7 @@ internal static class GamingStages
             IPAddress referenceNow = ProbeCatalog.ReferenceEndpoints[0].For(plan.Family);
             RouteDecision? decision = RouteSelector.Select(recheck, referenceNow);
             // A null decision, meaning no route at all, records nothing here; a lost link is
-            // already covered by the LinkDown check above.
+            // already covered by the AdapterDisconnected check above.
             if (decision is not null && decision.InterfaceIndex != plan.Adapter?.InterfaceIndex)
             {
                 // AdapterId may end up null when the new interface index matches no adapter in the
@@ -302,7 +302,7 @@ internal static class GamingStages
                 bool echo = endpoint.Icmp?.Outcome == ReachabilityOutcome.Reached;
                 targets.Add(new SampleTarget(TargetRole.ReferenceEndpoint, $"{endpoint.Endpoint.Operator} reference endpoint",
                     endpoint.Address,
-                    echo ? ProbeMethod.IcmpEcho : ProbeMethod.TcpConnect, echo ? null : 443,
+                    echo ? ProbeMethod.IcmpEcho : ProbeMethod.TcpConnect, echo ? null : ProbeCatalog.ReferencePort,
                     binding, Alternate: false, internetFact.Adapter, endpoint.Endpoint));
             }
         }
@@ -332,7 +332,7 @@ internal static class GamingStages
         var description = alternate ? $"gateway of {Text.Name(gateway.Adapter)}" : "default gateway";
         return gateway.IcmpAnswered
             ? new SampleTarget(TargetRole.Gateway, description, gateway.Gateway, ProbeMethod.IcmpEcho, null, binding, alternate, gateway.Adapter, null)
-            : new SampleTarget(TargetRole.Gateway, description, gateway.Gateway, ProbeMethod.TcpConnect, gateway.TcpPort ?? 53, binding, alternate, gateway.Adapter, null);
+            : new SampleTarget(TargetRole.Gateway, description, gateway.Gateway, ProbeMethod.TcpConnect, gateway.TcpPort ?? ProbeCatalog.DnsPort, binding, alternate, gateway.Adapter, null);
     }
 
     /// <summary>
@@ -665,7 +665,7 @@ internal static class GamingStages
         }
 
         // Formats one adapter's median, jitter and loss; an adapter that is missing is shown as
-        // kind Unknown.
+        // kind Other.
         static string Line(SeriesFact s) =>
             $"{Text.Name(s.Adapter)} ({Text.Kind(s.Adapter?.Kind ?? AdapterKind.Other)}): median {Text.Ms(s.Stats.MedianMs)}, jitter {Text.Ms(s.Stats.JitterMs)}, loss {Text.Percent(s.Stats.LossPercent)}";
 
@@ -1034,7 +1034,7 @@ internal static class GamingStages
     /// compared in IDN form; otherwise null.
     /// </summary>
     private static string? LoadOperator(Uri url) =>
-        url.IdnHost == ProbeCatalog.DefaultDownloadUrl.IdnHost ? "Cloudflare" : null;
+        url.IdnHost == ProbeCatalog.DefaultDownloadUrl.IdnHost ? ProbeCatalog.DefaultLoadOperator : null;
 
     private static string LoadDetail(LoadDirection direction, Uri url, LoadReply reply, LoadedLatencyOptions load)
     {
@@ -1084,12 +1084,12 @@ internal static class GamingStages
             return IdleStatus(main);
         }
 
-        TestStatus date = IdleStatus(bottleneck);
+        TestStatus beyond = IdleStatus(bottleneck);
         TestStatus gate = IdleStatus([gateway]);
         // The status beyond the gateway stands unless it is a Passed and the gateway is Warning or
         // Failed, in which case it becomes Warning. A Passed beyond a failing gateway therefore yields
         // Warning, and a Skipped bottleneck stays Skipped.
-        return date != TestStatus.Passed || gate is not (TestStatus.Failed or TestStatus.Warning) ? date : TestStatus.Warning;
+        return beyond != TestStatus.Passed || gate is not (TestStatus.Failed or TestStatus.Warning) ? beyond : TestStatus.Warning;
     }
 
     /// <summary>The status of a set of series by their loss, jitter and spikes.</summary>
@@ -1104,14 +1104,14 @@ internal static class GamingStages
 
         // Fail when any series is lossy by GamingThresholds or has jitter of 20 ms or more;
         // unknown jitter counts as 0.
-        if (measured.Any(s => GamingThresholds.IsLossy(s.Stats) || (s.Stats.JitterMs ?? 0) >= 20))
+        if (measured.Any(s => GamingThresholds.IsLossy(s.Stats) || (s.Stats.JitterMs ?? 0) >= GamingThresholds.HighJitterMs))
         {
             return TestStatus.Failed;
         }
 
         // Warn on any loss at all, jitter of 10 to 20 ms, or a single spike. For example, 0.5%
         // loss with 4 ms jitter warns.
-        if (measured.Any(s => s.Stats.LossPercent > 0 || (s.Stats.JitterMs ?? 0) >= 10 || s.Stats.Spikes > 0))
+        if (measured.Any(s => s.Stats.LossPercent > 0 || (s.Stats.JitterMs ?? 0) >= GamingThresholds.NoticeableJitterMs || s.Stats.Spikes > 0))
         {
             return TestStatus.Warning;
         }
