@@ -108,10 +108,9 @@ internal static class IcmpPinger
             // A zero reply count means the send failed, so the last error becomes the status.
             // Otherwise the status is read from the reply buffer at an offset that differs between
             // the IPv6 and IPv4 reply layouts.
-            var ipStatus = count == 0 ? Marshal.GetLastPInvokeError() : (int)IpSuccess;
             var status = count > 0
                 ? (uint)(ipv6 ? *(int*)(reply + 28) : *(int*)(reply + 4))
-                : (uint)ipStatus;
+                : (uint)Marshal.GetLastPInvokeError();
             // The time is measured around the native call, not read from the reply, and is rounded
             // to three decimals on success: 12.34567 ms becomes 12.346.
             var rtt = Stopwatch.GetElapsedTime(started, ended).TotalMilliseconds;

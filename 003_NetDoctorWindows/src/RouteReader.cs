@@ -57,7 +57,7 @@ internal static class RouteReader
                     SourceAddress = source.ToAddress() is { } s && !s.IsUnspecified() ? s : null,
                     RoutePrefix = prefix is null
                         ? null
-                        : $"{IpFacts.FormatPrefix(prefix, (int)row.DestinationPrefixLength)}",
+                        : IpFacts.FormatPrefix(prefix, row.DestinationPrefixLength),
                 };
                 return true;
             default:
