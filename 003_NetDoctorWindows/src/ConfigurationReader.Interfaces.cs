@@ -13,7 +13,7 @@ internal static partial class ConfigurationReader
     {
         var result = new Dictionary<Guid, IfRow>();
 
-        if (IpHelper.GetIfTable2(out var table) != 0 || table == null)
+        if (IpHelper.GetIfTable2(out var table) != IpHelper.ErrorSuccess || table == null)
         {
             limitations.Add("Windows did not provide its interface table; hardware, connector and media details are missing.");
             return result;

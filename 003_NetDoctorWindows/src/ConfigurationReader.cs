@@ -343,7 +343,7 @@ internal static partial class ConfigurationReader
 
         foreach (var (family, addrFamily) in new[] { ((ushort)AddressFamily.InterNetwork, AddressFamily.InterNetwork), ((ushort)AddressFamily.InterNetworkV6, AddressFamily.InterNetworkV6) })
         {
-            if (IpHelper.GetIpInterfaceTable(family, out var table) != 0 || table == null)
+            if (IpHelper.GetIpInterfaceTable(family, out var table) != IpHelper.ErrorSuccess || table == null)
             {
                 continue;
             }
@@ -379,7 +379,7 @@ internal static partial class ConfigurationReader
         var routes = new List<RouteFacts>();
 
         // Family 0 is the unspecified family, so IPv4 and IPv6 routes come back in one table.
-        if (IpHelper.GetIpForwardTable2(0, out var table) != 0 || table == null)
+        if (IpHelper.GetIpForwardTable2((ushort)AddressFamily.Unspecified, out var table) != IpHelper.ErrorSuccess || table == null)
         {
             limitations.Add("Windows did not provide its routing table; the path is taken from Windows' route decisions only.");
             return routes;
@@ -519,7 +519,7 @@ internal static partial class ConfigurationReader
     /// 9): the adapters the WLAN service may have Wi-Fi details for, which a wireless WAN (8) is not.
     /// </summary>
     internal static bool IsWireless(AdapterFacts adapter) =>
-        adapter.InterfaceType == 71 || adapter.PhysicalMedium is 1 or 9;
+        adapter.InterfaceType == (int)NetworkInterfaceType.Wireless80211 || adapter.PhysicalMedium is 1 or 9;
 
     /// <summary>
     /// One native interface table row as used here. Filter rows are never shown, and Hardware and

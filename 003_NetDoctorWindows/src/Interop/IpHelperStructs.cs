@@ -89,7 +89,7 @@ internal unsafe struct SockaddrIn6
     public static SockaddrIn6 From(IPAddress? address)
     {
         var result = default(SockaddrIn6);
-        result.Family = 23;
+        result.Family = (ushort)AddressFamily.InterNetworkV6;
         if (address is not null)
         {
             var bytes = address.GetAddressBytes();
