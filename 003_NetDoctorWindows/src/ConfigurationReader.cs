@@ -279,7 +279,7 @@ internal static partial class ConfigurationReader
     }
 
     /// <summary>
-    /// Converts one unicast entry. Any link-local address is labelled Apipa whatever its reported
+    /// Converts one unicast entry. Any link-local address is labelled SelfAssigned whatever its reported
     /// prefix origin, and an origin or state outside the listed values maps to Unknown.
     /// </summary>
     private static IpAddressInfo Address(UnicastIPAddressInformation information)

@@ -130,8 +130,8 @@ internal static class IcmpPinger
     }
 
     /// <summary>
-    /// IpReqTimedOut gives Timeout, ErrorNetworkUnreachable gives NoRoute and ErrorAccessDenied
-    /// gives LocallyBlocked. Any status not listed falls to LocalError.
+    /// IpReqTimedOut gives NoReply, ErrorNetworkUnreachable gives NoRoute and ErrorAccessDenied
+    /// gives BlockedLocally. Any status not listed falls to Error.
     /// </summary>
     internal static ReachabilityOutcome Classify(uint status) => status switch
     {

@@ -309,7 +309,7 @@ internal static class ProxyReader
             ProxyReply? reply;
             try
             {
-                // A timeout becomes a LookupError reply. Cancellation through cancellationToken is
+                // A timeout becomes an Error reply. Cancellation through cancellationToken is
                 // not caught and reaches the caller as an exception.
                 reply = await work.WaitAsync(ResolutionLimit, cancellationToken).ConfigureAwait(false);
             }

@@ -1,7 +1,7 @@
 /*
  * Runs one TCP connect to the probe target and turns the result into a ProbeReply. The socket is
  * bound through SocketBinding first; a binding failure becomes NoRoute before any traffic is sent.
- * The timeout starts only after setup, so the connect alone is timed. A timeout yields Blackholed,
+ * The timeout starts only after setup, so the connect alone is timed. A timeout yields NoReply,
  * while the caller's own cancellation propagates; socket errors are mapped by Classify.
  */
 namespace NetDoctor.Windows;
