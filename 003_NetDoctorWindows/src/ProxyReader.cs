@@ -94,10 +94,10 @@ internal static class ProxyReader
         var rest = value;
         // The first matching prefix wins. A value with none of these prefixes keeps the http
         // defaults and the whole string as its remainder.
-        foreach (var (prefix, scheme1, port1) in EnvironmentSchemes)
+        foreach (var (prefix, prefixScheme, defaultPort) in EnvironmentSchemes)
             if (value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
-                scheme = scheme1; port = port1; rest = value[prefix.Length..]; break;
+                scheme = prefixScheme; port = defaultPort; rest = value[prefix.Length..]; break;
             }
 
         string? user = null, password = null;
@@ -524,7 +524,7 @@ internal static class ProxyReader
                 continue;
             }
             // Entries may carry a scheme and a port, and "*" wildcards in the host.
-            var server = SanitizeServer((raw.Contains("://", StringComparison.Ordinal) ? raw : "x://" + raw));
+            var server = SanitizeServer(raw.Contains("://", StringComparison.Ordinal) ? raw : "x://" + raw);
             var colon = server.LastIndexOf(':');
             // A trailing port is dropped unless the entry ends with ']', which marks a bracketed
             // IPv6 host with no port.
