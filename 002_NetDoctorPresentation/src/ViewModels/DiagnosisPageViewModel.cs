@@ -23,12 +23,12 @@ namespace NetDoctor.Presentation.ViewModels;
 /// text, the report's light presentation, and what is in the exported file; they do
 /// not differ in how a diagnosis is disclosed, started, confirmed, cancelled or files
 /// away, and three implementations of that machinery would be three copies of the one
-/// rule that the disclosure must be the report (spec section 15).
+/// rule that the disclosure must be the report.
 /// The states run Preparing → Ready → Checking → (ConfirmingLoad) → Running → (Stopping) →
 /// (Finished | Failed). The disclosure is rebuilt from the options alone, by the engine's
-/// DescribeProbesAsync, so it lists enough to authorize the run without sending anything
-/// (section 13). A page may be left while a diagnosis runs on it; Abandon is what then
-/// keeps a late completion from updating a page no one is looking at (spec section 23.2).
+/// DescribeProbesAsync, so it lists enough to authorize the run without sending anything.
+/// A page may be left while a diagnosis runs on it; Abandon is what then
+/// keeps a late completion from updating a page no one is looking at.
 /// </summary>
 public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
 {
@@ -280,7 +280,7 @@ public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
     /// What the page is doing, in words, for the window's automation name. The page
     /// has no heading of its own where this sits, and the heading is what a screen
     /// reader reads first, so without this a focus announcement names a page and says
-    /// nothing about what to do on it. Spec sections 18.1 and 20: the same facts a
+    /// nothing about what to do on it. The same facts a
     /// sighted user reads.
     /// </summary>
     public string StatusText => State switch
@@ -708,7 +708,7 @@ public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
             Report = view;
             State = PageState.Finished;
             // Cancellation reports what was measured before; it is a normal
-            // completion with a reduced report, not an error (spec section 6.7).
+            // completion with a reduced report, not an error.
             Feedback.Announce(result!.Completion == DiagnosticCompletion.Cancelled
                 ? "Diagnosis cancelled. The result shows only what was measured before."
                 : Wording.Finished(view.Verdict.Outcome.Text, view.Verdict.Headline));
@@ -736,7 +736,7 @@ public abstract class DiagnosisPageViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Switches the page away from a diagnosis that may still be running. The diagnosis
     /// is cancelled, the screen stops being refreshed from it and its completion, if it
-    /// ever comes, is dropped (spec section 23.2).
+    /// ever comes, is dropped.
     /// </summary>
     public void Abandon()
     {
