@@ -496,13 +496,13 @@ public static class ReportRedactor
                         continue;
                     }
 
-                    var endingText = ShortenedPlaceholder(text.AsSpan(beginning, ending - beginning));
-                    if (endingText is null)
+                    var placeholder = ShortenedPlaceholder(text.AsSpan(beginning, ending - beginning));
+                    if (placeholder is null)
                     {
                         continue;
                     }
 
-                    result.Append(text, copiedThrough, beginning - copiedThrough).Append(endingText);
+                    result.Append(text, copiedThrough, beginning - copiedThrough).Append(placeholder);
                     // The ellipsis is consumed together with the run, so no "..." is left after
                     // the placeholder.
                     copiedThrough = ending + Ellipsis.Length;
@@ -526,7 +526,7 @@ public static class ReportRedactor
         {
             // A token matches only if it is strictly longer than the run and starts with it,
             // ignoring case; the first registered match wins.
-            foreach (var (prefix, endingText) in _shortenable)
+            foreach (var (prefix, placeholder) in _shortenable)
             {
                 if (prefix.Length <= beginning.Length
                     || !prefix.AsSpan().StartsWith(beginning, StringComparison.OrdinalIgnoreCase))
@@ -534,7 +534,7 @@ public static class ReportRedactor
                     continue;
                 }
 
-                return endingText;
+                return placeholder;
             }
 
             return null;
@@ -731,16 +731,16 @@ public static class ReportRedactor
             // placeholder is made for the bare key and given to the braced form before Add looks
             // it up. The bare key is searched as a Name only when it has at least eight
             // characters.
-            var optionsKey = id.Trim('{', '}');
-            var placeholder = PlaceholderFor(optionsKey, "adapter", numbered: true);
+            var bareId = id.Trim('{', '}');
+            var placeholder = PlaceholderFor(bareId, "adapter", numbered: true);
             _placeholderOf.TryAdd(id, placeholder);
             Add(id, "adapter", TokenKind.Exact, numbered: true);
 
             // The identifier without its braces is searched for too, when it is
             // long enough to be specific.
-            if (optionsKey.Length >= 8)
+            if (bareId.Length >= 8)
             {
-                Add(optionsKey, "adapter", TokenKind.Name, numbered: true);
+                Add(bareId, "adapter", TokenKind.Name, numbered: true);
             }
         }
 

@@ -259,8 +259,8 @@ public sealed class EvidenceIndex
     {
         // The adapter identifier is matched without regard to case. With no inventory, or no
         // matching adapter, the item falls back to "the tested adapter".
-        var adapterName = report.Inventory?.Adapters.FirstOrDefault(a => string.Equals(a.Id, traffic.AdapterId, StringComparison.OrdinalIgnoreCase));
-        var adapter = adapterName is not null ? $"'{ReportFacts.Show(adapterName.Name, 120)}'" : "the tested adapter";
+        var match = report.Inventory?.Adapters.FirstOrDefault(a => string.Equals(a.Id, traffic.AdapterId, StringComparison.OrdinalIgnoreCase));
+        var adapter = match is not null ? $"'{ReportFacts.Show(match.Name, 120)}'" : "the tested adapter";
         return new EvidenceItemViewModel(traffic.Id, "Traffic counters", "Traffic on " + adapter + " while latency was sampled", new StatusLabel("Measured", Tone.Info),
             "The adapter's own counters; which program caused the traffic is not known.",
             [string.Create(format.Culture, $"Received {format.Bytes(traffic.ReceivedBytes)} ({format.Megabits(traffic.ReceiveMbps)}), sent {format.Bytes(traffic.SentBytes)} ({format.Megabits(traffic.SendMbps)}) over {format.Duration(TimeSpan.FromMilliseconds(traffic.WindowMs))}")]);
