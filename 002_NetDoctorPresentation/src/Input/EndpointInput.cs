@@ -91,7 +91,7 @@ public static class EndpointInput
             // empty port as in "host:" fails, an overflowing number fails, and 0 or 65536 fall
             // outside the range.
             if (!int.TryParse(portText, NumberStyles.None, CultureInfo.InvariantCulture, out var number) ||
-                number is < 1 or > 65_535)
+                number is < 1 or > IPEndPoint.MaxPort)
             {
                 error = "The port must be a number from 1 to 65535.";
                 return null;

@@ -228,7 +228,7 @@ internal static class ReportText
             Section("Findings");
             foreach (var finding in report.Findings)
             {
-                Line($"- [{Wording.Severity(finding.Severity).Text} · {Wording.Basis(finding.Basis).Text} · {Wording.ConfidenceWord(finding.Confidence).ToLowerInvariant()}] {ReportFacts.Show(finding.Title, 4096)}");
+                Line($"- [{Wording.Severity(finding.Severity).Text} · {Wording.Basis(finding.Basis).Text} · {Wording.ConfidenceWord(finding.Confidence).ToLowerInvariant()}] {ReportFacts.Show(finding.Title, DisplayText.DefaultMaximumLength)}");
                 Line($"  {ReportFacts.Show(finding.Explanation)}");
                 if (finding.EvidenceIds.Count > 0)
                 {

@@ -31,7 +31,7 @@ public static class ReportFacts
     /// The report's own wording for <paramref name="text"/>, with anything that could
     /// change how text renders already replaced word for word.
     /// </summary>
-    public static string Show(string text, int maximumLength = 4096) =>
+    public static string Show(string text, int maximumLength = DisplayText.DefaultMaximumLength) =>
         DisplayText.Reveal(text, maximumLength) ?? string.Empty;
 
     /// <summary>

@@ -10,6 +10,7 @@
 using System.Globalization;
 using System.Text;
 using NetDoctor.Contracts;
+using NetDoctor.Core;
 using NetDoctor.Presentation.Formatting;
 using NetDoctor.Presentation.Reports;
 
@@ -35,7 +36,7 @@ public sealed class DisclosureViewModel
         Fingerprint = FingerprintOf(disclosure);
         // A null Problem and an empty Problem both leave Problem null, so CanRun is true; only a
         // non-empty string blocks the start.
-        Problem = disclosure.Problem is { Length: > 0 } problem ? ReportFacts.Show(problem, 4096) : null;
+        Problem = disclosure.Problem is { Length: > 0 } problem ? ReportFacts.Show(problem, DisplayText.DefaultMaximumLength) : null;
         // Pings are removed before grouping, so a scope whose probes are all pings gets no group
         // rather than an empty one. Groups follow the default ordering of the scope key. GroupBy
         // keeps first-seen order, so items inside a group stay in the order of disclosure.Probes.
@@ -51,8 +52,8 @@ public sealed class DisclosureViewModel
         // The ceiling is taken as given from MaximumProbeBytes and only formatted; it is not
         // summed from the probes.
         TotalText = Wording.DisclosureTotal(format.Bytes(disclosure.MaximumProbeBytes));
-        Warnings = disclosure.Warnings.Select(w => ReportFacts.Show(w, 4096)).ToList();
-        Assurances = disclosure.Assurances.Select(a => ReportFacts.Show(a, 4096)).ToList();
+        Warnings = disclosure.Warnings.Select(w => ReportFacts.Show(w, DisplayText.DefaultMaximumLength)).ToList();
+        Assurances = disclosure.Assurances.Select(a => ReportFacts.Show(a, DisplayText.DefaultMaximumLength)).ToList();
         Load = disclosure.Load is { } load ? new LoadDisclosureViewModel(load, format) : null;
         // Only whether BoundAdapterId is null matters; the id itself is never shown.
         BoundAdapterNote = disclosure.BoundAdapterId is null
@@ -179,7 +180,7 @@ public sealed class DisclosureItemViewModel
         Target = ReportFacts.Target(probe.Target, probe.Port);
         // An empty operator name counts as none, which leaves Destination as the bare Target.
         Operator = probe.Operator is { Length: > 0 } operatorName ? ReportFacts.Show(operatorName, 80) : null;
-        Purpose = ReportFacts.Show(probe.Purpose, 4096);
+        Purpose = ReportFacts.Show(probe.Purpose, DisplayText.DefaultMaximumLength);
         // Any condition other than IfNeeded is treated as unconditional in Detail.
         OnlyIfNeeded = probe.Condition == ProbeCondition.WhenNeeded;
         // Only a count of exactly 1 reads "at most once". Every other value, 0 included, takes the

@@ -8,6 +8,7 @@
  */
 using System.Globalization;
 using NetDoctor.Contracts;
+using NetDoctor.Core;
 using NetDoctor.Presentation.Formatting;
 using NetDoctor.Presentation.Reports;
 
@@ -56,7 +57,7 @@ public sealed class EvidenceIndex
         // observation's never replaces it in the lookup.
         foreach (var test in report.Tests)
         {
-            _byId.TryAdd(test.Id, new EvidenceItemViewModel(test.Id, "Test", ReportFacts.Show(test.Title, 200), Wording.TestStatusLabel(test.Status), ReportFacts.Show(test.Summary, 4096), []));
+            _byId.TryAdd(test.Id, new EvidenceItemViewModel(test.Id, "Test", ReportFacts.Show(test.Title, 200), Wording.TestStatusLabel(test.Status), ReportFacts.Show(test.Summary, DisplayText.DefaultMaximumLength), []));
         }
 
         Groups = groups;
@@ -114,7 +115,7 @@ public sealed class EvidenceIndex
         // Any method other than Tcp is labelled as ICMP echo.
         return new EvidenceItemViewModel(probe.Id, probe.Method is ProbeMethod.TcpConnect ? "TCP connection set-up" : "ICMP echo (ping)",
             ReportFacts.Show(probe.TargetLabel, 120) + ": " + ReportFacts.Target(probe.Target, probe.Port), status,
-            ReportFacts.Show(probe.Detail, 4096),
+            ReportFacts.Show(probe.Detail, DisplayText.DefaultMaximumLength),
             ["Attempts: " + (attempts.Length > 0 ? attempts : "none"), "Path: " + ReportFacts.Path(probe.Path)]);
     }
 
@@ -162,7 +163,7 @@ public sealed class EvidenceIndex
         if (query.ElapsedMs is { } e) { rows.Add("Time: " + format.Milliseconds(e)); }
         rows.Add("Path: " + ReportFacts.Path(query.Path));
         return new EvidenceItemViewModel(query.Id, resolver, $"{ReportFacts.Show(query.QueryName, 200)} ({query.RecordType})", status,
-            ReportFacts.Show(query.Detail, 4096), rows);
+            ReportFacts.Show(query.Detail, DisplayText.DefaultMaximumLength), rows);
     }
 
     private static EvidenceItemViewModel Http(HttpObservation request, ValueFormat format)
@@ -199,7 +200,7 @@ public sealed class EvidenceIndex
         // HTTP request.
         return new EvidenceItemViewModel(request.Id, request.Url.StartsWith("https:", StringComparison.OrdinalIgnoreCase) ? "HTTPS request" : "HTTP request",
             ReportFacts.Show(request.Url, 300) + " (" + ReportFacts.Show(request.Operator, 80) + ")", status,
-            ReportFacts.Show(request.Detail, 4096), rows);
+            ReportFacts.Show(request.Detail, DisplayText.DefaultMaximumLength), rows);
     }
 
     private static EvidenceItemViewModel Proxy(ProxyResolutionObservation resolution)
@@ -218,7 +219,7 @@ public sealed class EvidenceIndex
         // When there are no proxies the item has no rows, rather than an empty "Proxies:" row.
         IReadOnlyList<string> rows = resolution.Proxies.Count > 0 ? ["Proxies: " + string.Join(", ", resolution.Proxies.Select(p => ReportFacts.Show(p, 120)))] : [];
         return new EvidenceItemViewModel(resolution.Id, "Proxy settings evaluated", ReportFacts.Show(resolution.Url, 300), status,
-            ReportFacts.Show(resolution.Detail, 4096), rows);
+            ReportFacts.Show(resolution.Detail, DisplayText.DefaultMaximumLength), rows);
     }
 
     private static EvidenceItemViewModel Latency(LatencySeries series, ValueFormat format)
@@ -251,7 +252,7 @@ public sealed class EvidenceIndex
             _ => new StatusLabel(char.ToUpperInvariant(Wording.StopReason(transfer.StopReason)[0]) + Wording.StopReason(transfer.StopReason)[1..], Tone.Info)
         };
         return new EvidenceItemViewModel(transfer.Id, "Load transfer", Wording.LoadDirectionName(transfer.Direction) + " with " + ReportFacts.Show(transfer.ServerHost, 200), status,
-            ReportFacts.Show(transfer.Detail, 4096),
+            ReportFacts.Show(transfer.Detail, DisplayText.DefaultMaximumLength),
             [$"Transferred {format.Bytes(transfer.BytesTransferred)} in {format.Duration(TimeSpan.FromMilliseconds(transfer.DurationMs))}", $"Average {format.Megabits(transfer.ThroughputMbps)}: The rate of NetDoctor's own transfer, not a calibrated speed test."]);
     }
 
@@ -278,6 +279,6 @@ public sealed class EvidenceIndex
         };
         // Every kind of change gets the same warning status, since any change during the test can
         // affect the measurements.
-        return new EvidenceItemViewModel(change.Id, "Connection change", kind, new StatusLabel("Changed", Tone.Warning), ReportFacts.Show(change.Detail, 4096), []);
+        return new EvidenceItemViewModel(change.Id, "Connection change", kind, new StatusLabel("Changed", Tone.Warning), ReportFacts.Show(change.Detail, DisplayText.DefaultMaximumLength), []);
     }
 }

@@ -172,7 +172,7 @@ public sealed class GamingDiagnosisViewModel : DiagnosisPageViewModel
         _loadSeconds = LoadSecondsChoices.First(c => c.Value == (int)NetDoctorLimits.DefaultLoadDuration.TotalSeconds);
         // Picks the entry whose byte count is 100,000,000, that is the 100 MB choice, using the
         // same scale as LoadOptions.
-        _loadMegabytes = LoadMegabyteChoices.First(c => c.Value * 1_000_000L == 100_000_000L);
+        _loadMegabytes = LoadMegabyteChoices.First(c => c.Value * 1_000_000L == NetDoctorLimits.DefaultLoadBytes);
         // Confirm needs both the ConfirmingLoad state and a listed load disclosure; decline needs
         // only the state.
         ConfirmLoadCommand = new AsyncRelayCommand(ConfirmLoadAsync, () => State == PageState.ConfirmingLoad && LoadConfirmation is not null);

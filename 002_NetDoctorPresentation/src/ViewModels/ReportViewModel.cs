@@ -8,6 +8,7 @@
  */
 using System.Globalization;
 using NetDoctor.Contracts;
+using NetDoctor.Core;
 using NetDoctor.Presentation.Formatting;
 using NetDoctor.Presentation.Reports;
 
@@ -33,7 +34,7 @@ public sealed class ContactedRowViewModel
         // style of format.
         CountText = "x" + format.Number(probe.Count);
         BytesText = "about " + format.Bytes(probe.ApproximateBytes);
-        Purpose = ReportFacts.Show(probe.Purpose, 4096);
+        Purpose = ReportFacts.Show(probe.Purpose, DisplayText.DefaultMaximumLength);
     }
 
     /// <summary>Exchange kind, display-safe.</summary>
@@ -192,9 +193,9 @@ public sealed class ReportViewModel
         // original.
         var verdict = ReportFacts.Guarded(report).Verdict;
         Verdict = new VerdictViewModel(report with { Verdict = verdict });
-        NextSteps = [.. verdict.NextSteps.Select(s => ReportFacts.Show(s, 4096))];
-        Alternatives = [.. verdict.AlternativeExplanations.Select(s => ReportFacts.Show(s, 4096))];
-        Limitations = [.. report.Limitations.Select(s => ReportFacts.Show(s, 4096))];
+        NextSteps = [.. verdict.NextSteps.Select(s => ReportFacts.Show(s, DisplayText.DefaultMaximumLength))];
+        Alternatives = [.. verdict.AlternativeExplanations.Select(s => ReportFacts.Show(s, DisplayText.DefaultMaximumLength))];
+        Limitations = [.. report.Limitations.Select(s => ReportFacts.Show(s, DisplayText.DefaultMaximumLength))];
         Tests = [.. report.Tests.Select(t => new TestRowViewModel(t, Index.Resolve(t.ObservationIds), format))];
         // The supporting set is taken from report.Verdict and matched against finding codes with
         // ordinal comparison, so a finding is flagged only on an exact code match.

@@ -7,6 +7,7 @@
  */
 using System.Globalization;
 using NetDoctor.Contracts;
+using NetDoctor.Core;
 using NetDoctor.Presentation.Formatting;
 using NetDoctor.Presentation.Reports;
 
@@ -24,8 +25,8 @@ public sealed class VerdictViewModel
         // Only Completed counts as finished. Every other completion value produces the "Did not
         // finish" chip and the extra text in AccessibleText.
         IsFinished = report.Completion == DiagnosticCompletion.Completed;
-        Headline = ReportFacts.Show(verdict.Headline, 4096);
-        Explanation = ReportFacts.Show(verdict.Explanation, 4096);
+        Headline = ReportFacts.Show(verdict.Headline, DisplayText.DefaultMaximumLength);
+        Explanation = ReportFacts.Show(verdict.Explanation, DisplayText.DefaultMaximumLength);
         ConfidenceTitle = Wording.ConfidenceWord(verdict.Confidence);
         ConfidenceExplanation = Wording.ConfidenceExplanation(verdict.Confidence);
         AreaTitle = Wording.AreaTitle(verdict.Area);
@@ -136,7 +137,7 @@ public sealed class TestRowViewModel
         Id = test.Id;
         Title = ReportFacts.Show(test.Title, 200);
         Status = Wording.TestStatusLabel(test.Status);
-        Summary = ReportFacts.Show(test.Summary, 4096);
+        Summary = ReportFacts.Show(test.Summary, DisplayText.DefaultMaximumLength);
         // A missing duration stays null rather than becoming zero. A recorded 1500 ms becomes a
         // 1.5-second TimeSpan before formatting.
         DurationText = test.DurationMs is { } duration ? format.Duration(TimeSpan.FromMilliseconds(duration)) : null;
@@ -176,7 +177,7 @@ public sealed class FindingViewModel
 
         Code = finding.Code;
         Title = ReportFacts.Show(finding.Title, 300);
-        Explanation = ReportFacts.Show(finding.Explanation, 4096);
+        Explanation = ReportFacts.Show(finding.Explanation, DisplayText.DefaultMaximumLength);
         Severity = Wording.Severity(finding.Severity);
         Basis = Wording.Basis(finding.Basis);
         BasisExplanation = Wording.BasisExplanation(finding.Basis);
@@ -262,7 +263,7 @@ public sealed class PathViewModel
             PathStatus.NoDefaultRoute => Tone.Danger,
             _ => Tone.Warning,
         });
-        Explanation = ReportFacts.Show(path.Explanation, 4096);
+        Explanation = ReportFacts.Show(path.Explanation, DisplayText.DefaultMaximumLength);
         ThroughVpn = path.ThroughVpn;
         // Only UserSelected counts as the user's choice. Every other selection is attributed to Windows'
         // routing.
