@@ -91,8 +91,8 @@ public static class ReportFacts
             _ => "through " + adapter + ", as Windows routed it",
         };
 
-        // The next hop is never added for ResolverChosen, whose wording already leaves servers and
-        // adapters to the resolver. For example, ForcedAdapter with the name "Wi-Fi" and the hop
+        // The next hop is never added for SystemResolver, whose wording already leaves servers and
+        // adapters to the resolver. For example, BoundToAdapter with the name "Wi-Fi" and the hop
         // "gw" reads "bound to 'Wi-Fi', via gw".
         if (path.Binding != PathBinding.SystemResolver
             && path.NextHop is { Length: > 0 } hop)
@@ -165,7 +165,7 @@ public static class ReportFacts
     {
         ArgumentNullException.ThrowIfNull(report);
 
-        // Either condition alone is enough. A run marked Complete that has a single Incomplete
+        // Either condition alone is enough. A run marked Completed that has a single Interrupted
         // test still counts as unfinished.
         return report.Completion != DiagnosticCompletion.Completed ||
             report.Tests.Any(test => test.Status == TestStatus.Interrupted);
@@ -232,7 +232,7 @@ public static class ReportFacts
     {
         ArgumentNullException.ThrowIfNull(report);
 
-        // Complete yields no notice. A completion value not listed here gets the generic
+        // Completed yields no notice. A completion value not listed here gets the generic
         // not-confirmed sentence.
         string? core = report.Completion switch
         {
@@ -254,7 +254,7 @@ public static class ReportFacts
             core += " " + Show(detail);
         }
 
-        // An unfinished run whose verdict stayed Unknown also gets the not-confirmed sentence, so
+        // An unfinished run whose verdict stayed Inconclusive also gets the not-confirmed sentence, so
         // the notice states outright that a working connection is unconfirmed.
         if (report.Verdict.Outcome == VerdictOutcome.Inconclusive &&
             report.Completion != DiagnosticCompletion.Completed)

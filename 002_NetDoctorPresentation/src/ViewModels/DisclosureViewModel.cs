@@ -21,7 +21,7 @@ namespace NetDoctor.Presentation.ViewModels;
 /// diagnosis MAY touch, and no new intelligence. The engine's own text is shown fenced through
 /// <see cref="ReportFacts.Show"/>, never paraphrased.
 ///
-/// <see cref="ProbeKind.Ping"/> and <see cref="ProbeKind.MultiSampleLoadedPing"/> probes are left
+/// <see cref="ProbeKind.IcmpEcho"/> probes are left
 /// out of the grouped listing; they still count towards <see cref="DestinationCount"/>.
 /// </summary>
 public sealed class DisclosureViewModel
@@ -181,7 +181,7 @@ public sealed class DisclosureItemViewModel
         // An empty operator name counts as none, which leaves Destination as the bare Target.
         Operator = probe.Operator is { Length: > 0 } operatorName ? ReportFacts.Show(operatorName, 80) : null;
         Purpose = ReportFacts.Show(probe.Purpose, DisplayText.DefaultMaximumLength);
-        // Any condition other than IfNeeded is treated as unconditional in Detail.
+        // Any condition other than WhenNeeded is treated as unconditional in Detail.
         OnlyIfNeeded = probe.Condition == ProbeCondition.WhenNeeded;
         // Only a count of exactly 1 reads "at most once". Every other value, 0 included, takes the
         // "up to … times" form, with the number rendered by format.Number.
@@ -204,7 +204,7 @@ public sealed class DisclosureItemViewModel
     public string CountText { get; }
 
     /// <summary>
-    /// The conditional clause appears only for IfNeeded probes; it makes the difference between a
+    /// The conditional clause appears only for WhenNeeded probes; it makes the difference between a
     /// probe that always runs and one that may never run.
     /// </summary>
     public string Detail => OnlyIfNeeded

@@ -112,7 +112,7 @@ public sealed class EvidenceIndex
         // current culture). An empty list gives an empty string, which the rows below write as
         // "none".
         var attempts = string.Join(", ", probe.AttemptsMs.Select(a => a is { } d ? d.ToString("0.0", CultureInfo.CurrentCulture) + " ms" : "no reply"));
-        // Any method other than Tcp is labelled as ICMP echo.
+        // Any method other than TcpConnect is labelled as ICMP echo.
         return new EvidenceItemViewModel(probe.Id, probe.Method is ProbeMethod.TcpConnect ? "TCP connection set-up" : "ICMP echo (ping)",
             ReportFacts.Show(probe.TargetLabel, 120) + ": " + ReportFacts.Target(probe.Target, probe.Port), status,
             ReportFacts.Show(probe.Detail, DisplayText.DefaultMaximumLength),

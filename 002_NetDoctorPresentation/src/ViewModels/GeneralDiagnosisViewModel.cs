@@ -44,7 +44,7 @@ public sealed class GeneralDiagnosisViewModel : DiagnosisPageViewModel
 
     /// <summary>
     /// ControlDnsChoices is already filled by its property initializer when this body runs, so
-    /// index 0 exists and the default is Conditional. The scenario given to the base matches the
+    /// index 0 exists and the default is WhenNeeded. The scenario given to the base matches the
     /// Scenario in the request built below.
     /// </summary>
     internal GeneralDiagnosisViewModel(PageServices services) : base(DiagnosticScenario.General, services) =>

@@ -102,7 +102,7 @@ public sealed class RunProgressViewModel : ObservableObject
     public LatencyChartViewModel Chart { get; }
 
     /// <summary>
-    /// At most one row per stage, added when it first starts; the Complete stage never gets a row.
+    /// At most one row per stage, added when it first starts; the Analysis stage never gets a row.
     /// </summary>
     public ObservableCollection<StageRowViewModel> Stages { get; } = [];
 
