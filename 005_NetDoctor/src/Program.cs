@@ -47,7 +47,7 @@ internal class Program
         {
             await Console.Error.WriteLineAsync($"netdoctor: internal error: {exception.GetType().Name}: {DisplayText.Escape(exception.Message, 256)}");
             await Console.Error.WriteLineAsync("netdoctor: no network setting was changed.");
-            return 1;
+            return ExitCodes.InternalError;
         }
     }
 

@@ -37,19 +37,19 @@ internal static class NetDoctorApp
             await error.WriteLineAsync($"{ToolName}: {parseError}");
             await error.WriteLineAsync($"Usage: {ToolName} [diagnose|gaming|adapters|probes [diagnose|gaming]] [options]");
             await error.WriteLineAsync($"Run '{ToolName} --help' for details.");
-            return 2;
+            return ExitCodes.Usage;
         }
 
         // Help is checked before version, so giving both flags prints only the help.
         if (options.ShowHelp)
         {
             await output.WriteLineAsync(HelpText.Full(version));
-            return 0;
+            return ExitCodes.Success;
         }
         if (options.ShowVersion)
         {
             await output.WriteLineAsync($"{ToolName} {version}");
-            return 0;
+            return ExitCodes.Success;
         }
 
         var run = new Run(options, output, error, input, inputIsInteractive, errorIsInteractive, version);
@@ -69,7 +69,7 @@ internal static class NetDoctorApp
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             await error.WriteLineAsync($"{ToolName}: cancelled before the diagnosis started; nothing was sent and nothing was changed.");
-            return 130;
+            return ExitCodes.Cancelled;
         }
     }
 
@@ -82,14 +82,14 @@ internal static class NetDoctorApp
         // NeedsFurtherChecks to 6, and any other outcome falls to 7.
         return report.Completion switch
         {
-            DiagnosticCompletion.Cancelled => 130,
-            DiagnosticCompletion.NotStarted or DiagnosticCompletion.AdapterChanged => 3,
+            DiagnosticCompletion.Cancelled => ExitCodes.Cancelled,
+            DiagnosticCompletion.NotStarted or DiagnosticCompletion.AdapterChanged => ExitCodes.CouldNotStart,
             _ => report.Verdict.Outcome switch
             {
-                VerdictOutcome.Healthy => 0,
-                VerdictOutcome.Failing => 5,
-                VerdictOutcome.Degraded => 6,
-                _ => 7,
+                VerdictOutcome.Healthy => ExitCodes.Success,
+                VerdictOutcome.Failing => ExitCodes.Failing,
+                VerdictOutcome.Degraded => ExitCodes.Degraded,
+                _ => ExitCodes.Inconclusive,
             },
         };
     }
@@ -211,7 +211,7 @@ internal static class NetDoctorApp
         {
             var inventory = await engine.GetInventoryAsync(cancellationToken);
             await Write(inventory, () => _human.Adapters(inventory));
-            return 0;
+            return ExitCodes.Success;
         }
 
         internal async Task<int> Probes(INetDoctorEngine engine, CancellationToken cancellationToken)
@@ -227,7 +227,7 @@ internal static class NetDoctorApp
             await Write(disclosure, () => _human.Probes(disclosure));
             // A disclosure that reports a problem is still written, but it turns the exit code to
             // 3.
-            return disclosure.Problem is null ? 0 : 3;
+            return disclosure.Problem is null ? ExitCodes.Success : ExitCodes.CouldNotStart;
         }
 
         internal async Task<int> Diagnose(INetDoctorEngine engine, CancellationToken cancellationToken)
@@ -249,7 +249,7 @@ internal static class NetDoctorApp
                 {
                     // A problem found while describing stops the run with exit code 3 before
                     // DiagnoseAsync is ever called.
-                    return await Fail(3, "notStarted", cannot);
+                    return await Fail(ExitCodes.CouldNotStart, "notStarted", cannot);
                 }
 
                 if (!_options.Json)
@@ -333,7 +333,7 @@ internal static class NetDoctorApp
             var wanted = _options.Adapter;
             if (wanted is null)
             {
-                return (AdapterSelection.Automatic, 0);
+                return (AdapterSelection.Automatic, ExitCodes.Success);
             }
 
             var inventory = await engine.GetInventoryAsync(cancellationToken);
@@ -344,15 +344,15 @@ internal static class NetDoctorApp
             switch (matches.Count)
             {
                 case 1:
-                    return (AdapterSelection.ForAdapter(matches[0].Id), 0);
+                    return (AdapterSelection.ForAdapter(matches[0].Id), ExitCodes.Success);
                 case 0:
                     // A miss lists every adapter on the computer; an ambiguous value lists only
                     // the adapters it matched.
-                    var notFound = await Fail(3, "adapterNotFound",
+                    var notFound = await Fail(ExitCodes.CouldNotStart, "adapterNotFound",
                         $"No adapter has the name, interface index or identifier '{shown}'. Nothing was sent.", Candidates("Adapters on this computer:", inventory.Adapters));
                     return (null, notFound);
                 default:
-                    var ambiguous = await Fail(3, "adapterAmbiguous",
+                    var ambiguous = await Fail(ExitCodes.CouldNotStart, "adapterAmbiguous",
                         $"'{shown}' matches {matches.Count} adapters; name one by its interface index or identifier. Nothing was sent.",
                         Candidates("Matching adapters:", matches));
                     return (null, ambiguous);
@@ -367,7 +367,7 @@ internal static class NetDoctorApp
             // 3.
             if (load is null)
             {
-                return await Fail(3, "notStarted", "The loaded-latency test could not be described, so it was not started. Nothing was sent.");
+                return await Fail(ExitCodes.CouldNotStart, "notStarted", "The loaded-latency test could not be described, so it was not started. Nothing was sent.");
             }
             // The disclosure is shown in every case except JSON with --yes. A JSON run that still
             // has to prompt shows it on stderr first.
@@ -383,7 +383,7 @@ internal static class NetDoctorApp
             // blocking on a read nobody can answer.
             if (!_inputIsInteractive)
             {
-                return await Fail(4, "loadNotConfirmed", "The loaded-latency test needs your confirmation, and no one can answer here (input is redirected); add --yes to start it. Nothing was sent.");
+                return await Fail(ExitCodes.Refused, "loadNotConfirmed", "The loaded-latency test needs your confirmation, and no one can answer here (input is redirected); add --yes to start it. Nothing was sent.");
             }
             // The prompt has no newline and is flushed, so it appears before the read blocks.
             await _error.WriteAsync(LoadPrompt);
@@ -396,7 +396,7 @@ internal static class NetDoctorApp
             // trimmed and compared case-insensitively, so " Yes " accepts and "yep" declines.
             if (answer?.Trim().ToUpperInvariant() is not ("Y" or "YES"))
             {
-                return await Fail(4, "loadNotConfirmed", "The loaded-latency test was not confirmed, so no diagnosis ran. Nothing was sent.");
+                return await Fail(ExitCodes.Refused, "loadNotConfirmed", "The loaded-latency test was not confirmed, so no diagnosis ran. Nothing was sent.");
             }
             return null;
         }
