@@ -78,8 +78,8 @@ internal static class NetDoctorApp
     {
         ArgumentNullException.ThrowIfNull(report);
         // Completion is checked before the verdict, so a cancelled or unfinished report gets 130
-        // or 3 whatever its outcome. A finished report maps CleanBill to 0, FoundProblem to 5 and
-        // NeedsFurtherChecks to 6, and any other outcome falls to 7.
+        // or 3 whatever its outcome. A finished report maps Healthy to 0, Failing to 5 and
+        // Degraded to 6, and any other outcome falls to 7.
         return report.Completion switch
         {
             DiagnosticCompletion.Cancelled => ExitCodes.Cancelled,
