@@ -112,7 +112,7 @@ internal sealed record CommandLineOptions
                 UserInitiated = true,
                 Direction = LoadDirection ?? default,
                 MaxDuration = LoadDuration ?? NetDoctorLimits.DefaultLoadDuration,
-                MaxBytes = LoadBytes ?? 100_000_000,
+                MaxBytes = LoadBytes ?? NetDoctorLimits.DefaultLoadBytes,
                 DownloadUrl = LoadUrl,
                 UploadUrl = UploadUrl
             }
