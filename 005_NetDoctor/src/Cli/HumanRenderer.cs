@@ -568,7 +568,7 @@ internal sealed class HumanRenderer
         // With --verbose every address shows its origin and state. Otherwise the state is added
         // only when it is not Valid.
         var addresses = configuration.Addresses.Select(a =>
-            E(a.Address, 60).ToString(CultureInfo.InvariantCulture) + "/" + a.PrefixLength.ToString(CultureInfo.InvariantCulture)
+            E(a.Address, 60) + "/" + a.PrefixLength.ToString(CultureInfo.InvariantCulture)
                 + (_verbose || a.State != AddressState.Preferred ? $" ({Format.OriginName(a.Origin)}, {a.State.ToString().ToLowerInvariant()})" : " (" + Format.OriginName(a.Origin) + ")"));
 
         // An IP family that is present but has no addresses prints "no address".
