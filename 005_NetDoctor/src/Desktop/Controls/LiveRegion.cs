@@ -29,7 +29,7 @@ public static class LiveRegion
         DependencyProperty.RegisterAttached("IsPending", typeof(bool), typeof(LiveRegion), new PropertyMetadata(false));
 
     private static readonly DependencyProperty SettleTimerProperty =
-        DependencyProperty.RegisterAttached("SettleTimer", typeof(DispatcherTimer), typeof(LiveRegion), new PropertyMetadata((PropertyChangedCallback?)null));
+        DependencyProperty.RegisterAttached("SettleTimer", typeof(DispatcherTimer), typeof(LiveRegion), new PropertyMetadata(null));
 
     public static object? GetContent(DependencyObject element)
     {
