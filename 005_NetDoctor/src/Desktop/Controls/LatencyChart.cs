@@ -66,7 +66,7 @@ public sealed class LatencyChart : ChartElement
 
         var maximumY = chart.MaximumMilliseconds;
         var maximumX = Math.Max(chart.MaximumX, 1);
-        var labels = new ValueTextCache(this, axisBrush);
+        var labels = new ValueTextFactory(this, axisBrush);
         double[] ticks = [0, maximumY / 2, maximumY];
         // The gutter is the widest tick label plus LabelGap, so every label right-aligns against
         // the plot; if the widest of 0 ms, 50 ms and 100 ms is 42 px, the gutter is 48 px.
@@ -162,7 +162,7 @@ public sealed class LatencyChart : ChartElement
     /// Height of one caption line in the theme font, measured from a sample string; the brush has
     /// no effect on it.
     /// </summary>
-    private double TextHeight() => new ValueTextCache(this, Brushes.Black).Create("0").Height;
+    private double TextHeight() => new ValueTextFactory(this, Brushes.Black).Create("0").Height;
 
     private static void OnChartChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {

@@ -10,12 +10,12 @@ using System.Windows.Media;
 namespace NetDoctor.Desktop.Controls;
 
 /// <summary>Builds caption-sized chart text in the owner's theme font.</summary>
-internal readonly struct ValueTextCache
+internal readonly struct ValueTextFactory
 {
     private readonly FrameworkElement owner;
     private readonly Brush brush;
 
-    public ValueTextCache(FrameworkElement owner, Brush brush)
+    public ValueTextFactory(FrameworkElement owner, Brush brush)
     {
         this.owner = owner;
         this.brush = brush;
