@@ -187,7 +187,7 @@ internal static class NetworkStages
 
         foreach (NetworkAdapter adapter in ConfigurationStages.Relevant(run.Inventory)
                      .Where(a => a.Status == AdapterStatus.Connected &&
-                                 (a.Kind is AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Ethernet or AdapterKind.VirtualSwitch) &&
+                                 (a.Kind is AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.VirtualSwitch) &&
                                  !used.Contains(a.Id))
                      .OrderBy(a => a.InterfaceIndex))
         {
@@ -656,7 +656,7 @@ internal static class NetworkStages
 
         // Other adapters are compared only when every path runs over a hardware adapter, no connected
         // adapter is virtual, and no default or split default route belongs to a connected non-hardware adapter.
-        return !run.AvailablePlans.Any(p => p.Adapter is not { IsHardware: true, Kind: AdapterKind.Ethernet or AdapterKind.Wireless or AdapterKind.Ethernet }) &&
+        return !run.AvailablePlans.Any(p => p.Adapter is not { IsHardware: true, Kind: AdapterKind.Ethernet or AdapterKind.Wireless }) &&
                !ConfigurationStages.Relevant(run.Inventory).Where(a => a.Status == AdapterStatus.Connected).Any(a => a.Kind == AdapterKind.VirtualSwitch) &&
                !run.Inventory.Routes.Any(route => (route.IsDefault || route.Destination.EndsWith("/1", StringComparison.Ordinal))
                    && run.Inventory.Adapters.FirstOrDefault(a => a.Id == route.AdapterId) is { Status: AdapterStatus.Connected } owner
