@@ -55,7 +55,7 @@ internal static partial class GeneralAnalyzer
             else
             {
                 // Silence escalates from Warning to Problem when the Windows resolver also failed.
-                // The area is Vpn for a VPN server and DnsName otherwise.
+                // The area is Vpn for a VPN server and Dns otherwise.
                 run.Findings.Add(VerdictBuilder.Finding(
                     "dns-scoped-server-silent",
                     dns.SystemWorks ? FindingSeverity.Warning : FindingSeverity.Problem,

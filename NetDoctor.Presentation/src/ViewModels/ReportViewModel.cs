@@ -217,7 +217,7 @@ public sealed class ReportViewModel
         // Each DNS policy rule becomes one line: namespaces A and B with no servers under Group
         // Policy read "A, B → no servers (Group Policy)". Any other source reads "local".
         PolicyLines = [.. report.Inventory?.DnsPolicies.Select(r => FormattableString.Invariant($"{string.Join(", ", r.Namespaces.Select(n => ReportFacts.Show(n, 200)))} → {(r.DnsServers.Count > 0 ? string.Join(", ", r.DnsServers.Select(s => ReportFacts.Show(s, 60))) : "no servers")} ({(r.Source == DnsPolicySource.GroupPolicy ? "Group Policy" : "local")})")) ?? []];
-        // Only PingDoctor runs get a gaming view. Every other scenario leaves Gaming null.
+        // Only gaming runs get a gaming view. Every other scenario leaves Gaming null.
         Gaming = Scenario == DiagnosticScenario.Gaming ? new GamingResultViewModel(report, format) : null;
         // Duration is FinishedUtc minus StartedUtc, formatted by format.Duration.
         TimingText = ReportFacts.ScenarioName(Scenario) + " started " + format.Timestamp(report.StartedUtc) + ", took " + format.Duration(report.FinishedUtc - report.StartedUtc) + ".";
